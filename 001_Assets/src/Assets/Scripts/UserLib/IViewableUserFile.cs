@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+public interface IViewableUserFile
+{
+    List<Tag> Tags { get; }
+
+    UserFile.Contents GetContents(VProcess vprocess, Guid viewerID = default);
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Concurrent;
+using Newtonsoft.Json;
+using UnityEngine;
+using VFS;
+
+public partial class BBS
+{
+	[JsonObject(MemberSerialization.OptIn)]
+	public partial class Callers : BBS.Module
+	{
+		public Callers(FileHandle<BBS> bbs, Guid id) : base(bbs, id)
+		{
+			InitProperties();
+		}
+	}
+}

@@ -1,0 +1,618 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using VFS;
+
+public partial class BBS
+{
+    public partial class Page : Module, IConfigurable
+    {
+        bool IConfigurable.Process(Program program, SConcurrentDictionary<string, object> values, KInput.InputEvent inputEvent)
+        {
+            Page removedPage;
+            UserLib userLib = program.UserLib;
+            VProcess vProcess = program.VProcess;
+            List<List<string>> pages = (List<List<string>>)values["pages"];
+            List<List<string>> modules = (List<List<string>>)values["modules"];
+            UserLib.SelectAttributes menuSelectAttrs = (UserLib.SelectAttributes)values["menuSelectAttrs"];
+            UserLib.SelectAttributes moduleSelectAttrs = (UserLib.SelectAttributes)values["moduleSelectAttrs"];
+            List<UserLib.ButtonAttribute> menuButtons = (List<UserLib.ButtonAttribute>)values["menuButtons"];
+            Page activePage = (Page)values["activePage"];
+            Module activeModule = (Module)values["activeModule"];
+            int menuMode = (int)values["menuMode"];
+            int sortCol = (int)values["sortCol"];
+            List<UserLib.ButtonAttribute> dialogButtons = UserLib.ButtonAttribute.GenList(new List<string>
+            {
+                "OK",
+                "Cancel"
+            });
+            bool handled;
+
+            try
+            {
+                bool switchToModules = (menuMode == 0 && inputEvent.Keyboard.HasValue && inputEvent.Keyboard.Value.Code == UnityEngine.KeyCode.Return);
+
+                if (switchToModules)
+                {
+                    menuMode = 1;
+                }
+
+                bool switchToMenus = (menuMode == 1 && inputEvent.Keyboard.HasValue && inputEvent.Keyboard.Value.Code == UnityEngine.KeyCode.F1);
+
+                if (switchToMenus)
+                {
+                    menuMode = 0;
+                }
+
+                for (int i = 0; i < 2; i++)
+                {
+                    if ((i + menuMode) % 2 == 0)
+                    {
+                        UserLib.SelectResult selectResult;
+                        bool menuSelected = userLib.Forms.ProcessSelect(inputEvent, menuSelectAttrs, out selectResult);
+                        menuSelectAttrs = selectResult.SelectAttributes;
+
+                        if (menuSelected)
+                        {
+                            menuMode = 0;
+                            return true;
+                        }
+                    }
+
+                    if ((i + menuMode) % 2 == 1)
+                    {
+                        UserLib.SelectResult selectResult2;
+                        bool moduleSelected = userLib.Forms.ProcessSelect(inputEvent, moduleSelectAttrs, out selectResult2);
+                        moduleSelectAttrs = selectResult2.SelectAttributes;
+
+                        if (moduleSelected)
+                        {
+                            menuMode = 1;
+                            return true;
+                        }
+                    }
+                }
+
+                int buttonPressed = UserLib.CheckButtons(inputEvent, menuButtons, 0);
+
+                if (buttonPressed < 0)
+                {
+                    handled = false;
+                }
+                else
+                {
+                    if (menuMode == 0 && buttonPressed == 0)
+                    {
+                        string menuName = "";
+
+                        while (true)
+                        {
+                            try
+                            {
+                                vProcess.StartMethod(delegate (VThread vthread)
+                                {
+                                    menuName = userLib.Forms.ShowInputDialog(Styles.InputBoxAttributes, "Enter menu name", null, "", null, false, null, true);
+                                }, null, VThread.RelayType.None);
+
+                                if (menuName == null)
+                                {
+                                    break;
+                                }
+
+                                if (menuName == "")
+                                {
+                                    vProcess.StartMethod(delegate (VThread vthread)
+                                    {
+                                        userLib.Forms.ShowQuestionDialog(Styles.ConfirmBoxAttributes, "Invalid menu name!", dialogButtons.GetRange(0, 1), true);
+                                    }, null, VThread.RelayType.None);
+                                }
+                                else if (BBS.Value.GetPage(menuName) != null)
+                                {
+                                    vProcess.StartMethod(delegate (VThread vthread)
+                                    {
+                                        userLib.Forms.ShowQuestionDialog(Styles.ConfirmBoxAttributes, "Menu name already exists!", dialogButtons.GetRange(0, 1), true);
+                                    }, null, VThread.RelayType.None);
+                                }
+                                else
+                                {
+                                    BBS.Value.AddPage(menuName, PageType.Menu);
+                                    break;
+                                }
+                            }
+                            finally
+                            {
+                                userLib.Video.DelLayer("overlay", -1, false);
+                            }
+                        }
+                    }
+
+                    if (menuMode == 0 && buttonPressed == 1)
+                    {
+                        if (userLib.Forms.ShowQuestionDialog(Styles.ConfirmBoxAttributes, "Delete \"" + activePage.Name + "\"?", dialogButtons, true) == 0)
+                        {
+                            BBS.Value.Pages.TryRemove(activePage.ID.ToString(), out removedPage);
+                        }
+                    }
+
+                    if (menuMode == 0 && buttonPressed == 2)
+                    {
+                        string menuName = "";
+
+                        while (true)
+                        {
+                            try
+                            {
+                                vProcess.StartMethod(delegate (VThread vthread)
+                                {
+                                    menuName = userLib.Forms.ShowInputDialog(Styles.InputBoxAttributes, "Enter menu name", null, activePage.Name, null, false, null, true);
+                                }, null, VThread.RelayType.None);
+
+                                if (menuName == null)
+                                {
+                                    break;
+                                }
+
+                                if (menuName == "")
+                                {
+                                    vProcess.StartMethod(delegate (VThread vthread)
+                                    {
+                                        userLib.Forms.ShowQuestionDialog(Styles.ConfirmBoxAttributes, "Invalid menu name!", dialogButtons.GetRange(0, 1), true);
+                                    }, null, VThread.RelayType.None);
+                                }
+                                else if (BBS.Value.GetPage(menuName) != null && BBS.Value.GetPage(menuName) != activePage)
+                                {
+                                    vProcess.StartMethod(delegate (VThread vthread)
+                                    {
+                                        userLib.Forms.ShowQuestionDialog(Styles.ConfirmBoxAttributes, "Menu name already exists!", dialogButtons.GetRange(0, 1), true);
+                                    }, null, VThread.RelayType.None);
+                                }
+                                else
+                                {
+                                    activePage.Name = menuName;
+                                    break;
+                                }
+                            }
+                            finally
+                            {
+                                userLib.Video.DelLayer("overlay", -1, false);
+                            }
+                        }
+                    }
+
+                    if (menuMode == 0 && buttonPressed == 3)
+                    {
+                        UserLib.SelectResult selectResult3 = default(UserLib.SelectResult);
+                        List<UserLib.ButtonAttribute> buttons = UserLib.ButtonAttribute.GenList
+                        (
+                            new List<string>
+                            {
+                                "OK",
+                                "Cancel"
+                            }
+                        );
+                        List<List<string>> list = new List<List<string>>();
+                        list.Add(new List<string>
+                        {
+                            "Default"
+                        });
+                        int selectedIndex = 0;
+                        List<FileHandle<UserFile.Image>> images = new List<FileHandle<UserFile.Image>>(Enumerable.OrderBy(new DirectoryDictionary<UserFile.Image>((VFS.Directory)BBS.Value.Computer.VFS.GetNode("/Images")), (FileHandle<UserFile.Image> x) => x.Name, StringComparer.OrdinalIgnoreCase));
+
+                        for (int j = 0; j < images.Count; j++)
+                        {
+                            FileHandle<UserFile.Image> image = images[j];
+                            list.Add(new List<string>
+                            {
+                                image.Name
+                            });
+
+                            if (activePage.Image != null && activePage.Image.Name == image.Name)
+                            {
+                                selectedIndex = j + 1;
+                            }
+                        }
+
+                        UserLib.SelectAttributes selectAttrs = new UserLib.SelectAttributes(Styles.SmSelectBoxAttributes.Copy(null, null, null, null, null, null, null, "Select Image", null, null, null, false, false), list, Color16.Blue, UserLib.TableColAttribute.GenList(new List<int>
+                        {
+                            36
+                        }, new KVideo.TextAttribute?(new KVideo.TextAttribute(Color16.White, Color16.Cyan, KVideo.TextAttribute.TextVisibility.Solid)), UserLib.TableColAttribute.TextAlignment.Left), null, 1, 0, selectedIndex, 0, false);
+
+                        vProcess.StartMethod(delegate (VThread vthread)
+                        {
+                            selectResult3 = userLib.Forms.ShowSelectDialog(selectAttrs, buttons, true, null, -1, null);
+                        }, null, VThread.RelayType.None);
+
+                        if (selectResult3.Confirmed)
+                        {
+                            if (selectResult3.SelectAttributes.SelectRow == 0)
+                            {
+                                activePage.Image = null;
+                            }
+                            else
+                            {
+                                activePage.Image = images[selectResult3.SelectAttributes.SelectRow - 1];
+                            }
+                        }
+                    }
+
+                    if (menuMode == 1 && buttonPressed == 0)
+                    {
+                        string key = "";
+
+                        while (true)
+                        {
+                            try
+                            {
+                                vProcess.StartMethod(delegate (VThread vthread)
+                                {
+                                    key = userLib.Forms.ShowInputDialog(Styles.InputBoxAttributes, "Enter menu key", null, "", null, false, "^.?$", true);
+                                }, null, VThread.RelayType.None);
+
+                                if (key == null)
+                                {
+                                    break;
+                                }
+
+                                if (key == "")
+                                {
+                                    vProcess.StartMethod(delegate (VThread vthread)
+                                    {
+                                        userLib.Forms.ShowQuestionDialog(Styles.ConfirmBoxAttributes, "Invalid menu key!", dialogButtons.GetRange(0, 1), true);
+                                    }, null, VThread.RelayType.None);
+                                }
+                                else if (!activePage.SetOption(activeModule, key.ToUpper()[0], null))
+                                {
+                                    vProcess.StartMethod(delegate (VThread vthread)
+                                    {
+                                        userLib.Forms.ShowQuestionDialog(Styles.ConfirmBoxAttributes, "Menu key already set!", dialogButtons.GetRange(0, 1), true);
+                                    }, null, VThread.RelayType.None);
+                                }
+                                else
+                                {
+                                    break;
+                                }
+                            }
+                            finally
+                            {
+                                userLib.Video.DelLayer("overlay", -1, false);
+                            }
+                        }
+                    }
+
+                    if (menuMode == 1 && buttonPressed == 1)
+                    {
+                        Tuple<char, bool> option = activePage.GetOption(activeModule);
+
+                        if (option != null)
+                        {
+                            Tuple<IFileHandleVariant<BBS.Module>, bool> tuple;
+                            activePage.MenuOptions.TryRemove(option.Item1, out tuple);
+                            activePage._menuReverseCache.TryRemove((tuple != null) ? tuple.Item1.Value.ID : default(Guid), out char c);
+                        }
+                    }
+
+                    if (menuMode == 1 && buttonPressed == 2)
+                    {
+                        Tuple<char, bool> option2 = activePage.GetOption(activeModule);
+
+                        if (option2 != null)
+                        {
+                            activePage.SetOption(activeModule, null, !option2.Item2);
+                        }
+                    }
+
+                    if (menuMode == 1 && buttonPressed == 3)
+                    {
+                        sortCol = (1 + sortCol) % 3;
+                    }
+
+                    handled = true;
+                }
+            }
+            finally
+            {
+                values["menuSelectAttrs"] = menuSelectAttrs;
+                values["moduleSelectAttrs"] = moduleSelectAttrs;
+                values["activePage"] = activePage;
+                values["activeModule"] = activeModule;
+                values["sortCol"] = sortCol;
+
+                if (menuMode != (int)values["menuMode"])
+                {
+                    values["menuMode"] = menuMode;
+                    ((IConfigurable)this).Select(program, values);
+                }
+            }
+            return handled;
+        }
+
+        public Tuple<char, bool> GetOption(Module module)
+        {
+            foreach (char key in MenuOptions.Keys)
+            {
+                Tuple<IFileHandleVariant<BBS.Module>, bool> tuple = MenuOptions[key];
+
+                if (tuple.Item1.Value == module)
+                {
+                    return new Tuple<char, bool>(key, tuple.Item2);
+                }
+            }
+
+            return null;
+        }
+
+        public bool SetOption(Module module, char? key = null, bool? hidden = null)
+        {
+            Tuple<char, bool> option = GetOption(module);
+
+            if (!hidden.HasValue)
+            {
+                hidden = new bool?(option != null && option.Item2);
+            }
+
+            if (!key.HasValue)
+            {
+                if (option == null)
+                {
+                    return false;
+                }
+
+                key = new char?(option.Item1);
+            }
+
+            if (MenuOptions.ContainsKey(key.Value) && MenuOptions[key.Value].Item1.Value != module)
+            {
+                return false;
+            }
+
+            List<IFileHandleVariant<Module>> list = new List<IFileHandleVariant<Module>>();
+            list.AddRange(BBS.Value.Modules);
+            list.AddRange(BBS.Value.Pages);
+
+            foreach (IFileHandleVariant<Module> fileHandle in list)
+            {
+                if (fileHandle.Value == module)
+                {
+                    MenuOptions[key.Value] = new Tuple<IFileHandleVariant<Module>, bool>(fileHandle, hidden.Value);
+                    _menuReverseCache[fileHandle.Value.ID] = key.Value;
+
+                    if (option != null && option.Item1 != key.Value)
+                    {
+                        MenuOptions.TryRemove(option.Item1, out Tuple<IFileHandleVariant<Module>, bool> tuple);
+                    }
+                }
+            }
+
+            return true;
+        }
+
+        public bool GetModuleEnabled(Guid moduleID)
+        {
+            return _menuReverseCache.ContainsKey(moduleID);
+        }
+
+        public override void Main(VThread vthread)
+        {
+            UserLib userLib = vthread.VProcess.UserLib;
+
+            while (true)
+            {
+                Render(vthread);
+
+                switch (Type)
+                {
+                    case PageType.Menu:
+                        UGame.Log(string.Format("Menu page {0} thread ID {1} relay {2}", Name, Thread.CurrentThread.ManagedThreadId, vthread.RelayCallbacks), UGame.LogLevel.Debug, true);
+                        var chars = new List<char>(MenuOptions.Keys);
+                        int promptResult = BBS.Value.DisplayPrompt(vthread, chars, Name, false, true, ": ", new Dictionary<string, object>
+                        {
+                            {
+                                "navigation",
+                                GenNavigation(null)
+                            }
+                        });
+                        Module selectedModule = MenuOptions[chars[promptResult]].Item1.Value;
+                        if (selectedModule.GetType() != typeof(Page))
+                        {
+                            vthread.VProcess.StartModule(selectedModule, vthread);
+                            continue;
+                        }
+                        else
+                        {
+                            vthread.VProcess.StartModule(selectedModule, vthread.ParentThread);
+                        }
+                        break;
+
+                    case PageType.Splash:
+                        BBS.Value.DisplayContinue(vthread, null);
+                        vthread.VProcess.StartModule(MenuOptions['0'].Item1.Value, vthread.ParentThread);
+                        break;
+                }
+
+                break;
+            }
+        }
+
+        public override void FinalizePromptTag(Tag tag)
+        {
+            tag.Attributes["navigation"] = GenNavigation(null);
+        }
+
+        public void Render(VThread vthread)
+        {
+            UserLib userLib = vthread.VProcess.UserLib;
+            var virtualFileSystem = vthread.VProcess.Computer.VFS;
+            bool boolServerBBS = BBS.Value.Modules.ContainsKey("ac47f2bb-837d-4442-8d3a-e0790abeb383");
+            SConcurrentBag<Guid> computers = boolServerBBS ? ((BBSList)BBS.Value.Modules["ac47f2bb-837d-4442-8d3a-e0790abeb383"].Value).Entries : new SConcurrentBag<Guid>();
+            UserFile.Image value = Image?.Value;
+
+            if (value == null)
+            {
+                if (Type == PageType.Menu)
+                {
+                    value = UserFile.UserFiles[new Guid("1fb2ec14-eea6-4e59-b8d9-a2edb217e686")].GetValue<UserFile.Image>();
+                }
+
+                if (Type == PageType.Login)
+                {
+                    value = UserFile.UserFiles[new Guid("0d934a35-9c36-43e7-bd61-613a3649906e")].GetValue<UserFile.Image>();
+                }
+
+                if (Type == PageType.Logout)
+                {
+                    if (!boolServerBBS)
+                    {
+                        value = UserFile.UserFiles[new Guid("21d41d25-00b7-407a-b9ea-b40fd3290798")].GetValue<UserFile.Image>();
+                    }
+                    else
+                    {
+                        value = UserFile.UserFiles[new Guid("89d558b9-37d3-4974-b111-2dbd7aaf12e6")].GetValue<UserFile.Image>();
+                    }
+                }
+
+                if (Type == PageType.Splash)
+                {
+                    return;
+                }
+            }
+
+            List<Tag> tags = new List<Tag>(value.Tags);
+            List<char> menu = new List<char>(Enumerable.Select(Enumerable.OrderBy(MenuOptions, x => x.Key.ToString(), StringComparer.OrdinalIgnoreCase), x => x.Key));
+            List<Guid> bbsComputers = new List<Guid>(Enumerable.OrderBy(computers, x => global::Computer.Computers[x].BBS.Value.BBSName, StringComparer.OrdinalIgnoreCase));
+            int menuIndex = 0;
+            int bbsIndex = 0;
+
+            for (int row = 0; row < value.Layer.Dimensions.Rows; row++)
+            {
+                for (int col = 0; col < value.Layer.Dimensions.Cols; col++)
+                {
+                    foreach (Tag tag in value.Tags)
+                    {
+                        if (tag.IsTypeOf("BBSName"))
+                        {
+                            tags.Add(new Tag("Text", new Dictionary<string, object>
+                            {
+                                {
+                                    "text",
+                                    BBS.Value.BBSName
+                                },
+                                {
+                                    "rect",
+                                    (Rect)tag.Attributes["rect"]
+                                },
+                                {
+                                    "align",
+                                    "center"
+                                }
+                            }));
+                        }
+
+                        if (tag.IsTypeOf("PageName"))
+                        {
+                            tags.Add(new Tag("Text", new Dictionary<string, object>
+                            {
+                                {
+                                    "text",
+                                    Name
+                                },
+                                {
+                                    "rect",
+                                    (Rect)tag.Attributes["rect"]
+                                },
+                                {
+                                    "align",
+                                    "center"
+                                }
+                            }));
+                        }
+
+                        if (menuIndex < menu.Count && tag.IsTypeOf("MenuBlock"))
+                        {
+                            Rect rect = (Rect)tag.Attributes["rect"];
+
+                            if (col == rect.X && row >= rect.Y && row < rect.Y + rect.Rows)
+                            {
+                                Rect rect2 = new Rect(col, row, rect.Cols, 1);
+                                string text = string.Format("[{0}] {1}", menu[menuIndex], MenuOptions[menu[menuIndex]].Item1.Value.Name);
+                                Tag item = new Tag("MenuItem", new Dictionary<string, object>
+                                {
+                                    {
+                                        "text",
+                                        text
+                                    },
+                                    {
+                                        "rect",
+                                        rect2
+                                    },
+                                    {
+                                        "key",
+                                        menu[menuIndex]
+                                    }
+                                });
+                                tags.Add(item);
+                                menuIndex++;
+                            }
+                        }
+
+                        if (bbsIndex < bbsComputers.Count && tag.IsTypeOf("BBSBlock"))
+                        {
+                            Rect rect3 = (Rect)tag.Attributes["rect"];
+
+                            if (col == rect3.X && row >= rect3.Y && row < rect3.Y + rect3.Rows)
+                            {
+                                Rect rect4 = new Rect(col, row, rect3.Cols, 1);
+                                Computer computer = global::Computer.Computers[bbsComputers[bbsIndex]];
+                                BBS remoteBBS = computer.BBS.Value;
+                                string content = remoteBBS.GetListingStr(rect3.Cols.Value);
+                                tags.Add(new Tag("Text", new Dictionary<string, object>
+                                {
+                                    {
+                                        "text",
+                                        content
+                                    },
+                                    {
+                                        "rect",
+                                        rect4
+                                    }
+                                }));
+                                tags.Add(new Tag("Execute", new Dictionary<string, object>
+                                {
+                                    {
+                                        "id",
+                                        Guid.Empty
+                                    },
+                                    {
+                                        "repeat",
+                                        true
+                                    },
+                                    {
+                                        "sender",
+                                        Guid.Empty
+                                    },
+                                    {
+                                        "action",
+                                        string.Format("add_entry(%r_id%, \"{0}\")", computer.ID)
+                                    }
+                                }));
+                                bbsIndex++;
+                            }
+                        }
+                    }
+                }
+            }
+
+            foreach (Tag tag2 in tags)
+            {
+                if (tag2.IsTypeOf("Text"))
+                {
+                    userLib.Client.Owner.ProcessTag(tag2);
+                }
+            }
+
+            userLib.Client.Video.SetEndMode(KVideo.BufferEndMode.Overwrite, null);
+            userLib.Client.Video.Print("<<S:white:black:1>>" + value.GetContents(vthread.VProcess, tags, userLib.Client.Owner.CharacterID).Data, true, true, null, null);
+        }
+    }
+}

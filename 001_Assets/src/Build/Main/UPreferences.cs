@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class UPreferences : MonoBehaviour
+{
+	public static bool RealisticPrint { get; set; }
+
+	static UPreferences()
+	{
+		RealisticPrint = true;
+	}
+}
