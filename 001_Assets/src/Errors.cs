@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-using KInput;
+using static KInput;
 
 public partial class UserLib {
     #region Errors

@@ -6,7 +6,7 @@ using System.Net.Sockets;
 using System.Net;
 using System.Text;
 using System.Reflection;
-using VFS;
+using static VFS;
 using Newtonsoft.Json;
 
 public class KNetwork : Kernel

@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using Newtonsoft.Json;
 
-using VFS;
+using static VFS;
 using Interop;
-using KVideo;
+using static KVideo;
 using Task = System.Guid;
 
 public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, INetwork, IOwner, IClientAudio, IClientBBS, IServerBBS, IClientForms, IClientInput, IClientModem, IClientNetwork, IServerNetwork, IClientOwner, IServerShared, IClientText, IClientUtils, IServerUtils, IClientVideo, IClientUserLib, IServerUserLib, IShared, IText, IUtils, IVideo {

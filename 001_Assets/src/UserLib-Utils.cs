@@ -1,7 +1,7 @@
 using Interop;
 using static UnityEngine.Mathf;
 
-using VFS;
+using static VFS;
 using Task = System.Guid;
 
 public partial class UserLib {

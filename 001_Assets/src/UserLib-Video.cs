@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Newtonsoft.Json;
 
-using KVideo;
+using static KVideo;
 
 public partial class UserLib {
     #region IVideo

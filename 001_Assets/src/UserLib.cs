@@ -1,12 +1,9 @@
 using System;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using KSA;
 using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;
-using Bonding;
-using LibComputer;
 using Object = System.Object;
 
 public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, INetwork, IOwner, IClientAudio, IClientBBS, IServerBBS, IClientForms, IClientInput, IClientModem, IClientNetwork, IServerNetwork, IClientOwner, IServerShared, IClientText, IClientUtils, IServerUtils, IClientVideo, IClientUserLib, IServerUserLib, IShared, IText, IUtils, IVideo

@@ -2,11 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using ANSI;
-using KInput;
-using KVideo;
+using static ANSI;
+using static KInput;
+using static KVideo;
 using UnityEngine;
-using VFileSystem;
 using static UserLib;
 
 public class UserManager : Program {

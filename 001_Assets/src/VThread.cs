@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.IO;
 using System.Threading;
-using KSA;
-using StardotTap;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Loading = KSA.Loading;

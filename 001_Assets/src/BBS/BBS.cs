@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using Newtonsoft.Json;
 using UnityEngine;
-using VFS;
+using static VFS;
 
 public partial class BBS : IConfigurable
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using Newtonsoft.Json;
 using UnityEngine;
-using VFS;
+using static VFS;
 
 public partial class BBS
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
 using static UserLib;
-using VFS;
+using static VFS;
 
 public partial class BBS
 {

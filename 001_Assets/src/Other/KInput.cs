@@ -1,5 +1,4 @@
 using System;
-using System.ClrExtensions;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,3 @@
-using KMath;
-using KSerialization;
-using NCalc;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
@@ -8,8 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ComponentModel;
-using Console;
-using MEC;
 using Newtonsoft.Json.Linq;
 
 public partial class BBS : BBS.IConfigurable

@@ -1,23 +1,11 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using KMath;
-using UIGameAPI;
 using UnityEngine;
-using Cryptography;
-using Core;
-using UIHardwareAPI;
 
-using VConsole;
-using VComp;
-using VFS;
+using static VFS;
 
-using TextMeshTools;
-using Cartifact;
-using ANSI;
-using KUtility;
-using Sound;
-using SaveRestoreAPI;
+using static ANSI;
 
 using static UserLib;
 using static Styles;

@@ -10,7 +10,6 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using AdvancedInputFieldPlugin;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
 using Newtonsoft.Json;

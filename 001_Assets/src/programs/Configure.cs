@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using BBS;
+using static BBS;
 using ANSI = ANSIConsole.KANSIConsole;
 using Color16 = ANSIConsole.KANSIConsole.Color16;
 using Glyph16 = ANSIConsole.KANSIConsole.Glyph16;

@@ -6,11 +6,10 @@ using System.Text.RegularExpressions;
 using System.IO;
 using Newtonsoft.Json;
 using UnityEngine;
-using OEBIF;
-using KInput;
-using KVideo;
-using UserFile;
-using VFS;
+using static KInput;
+using static KVideo;
+using static UserFile;
+using static VFS;
 
 public class Paint : Program
 {

@@ -1,4 +1,4 @@
-using KVideo;
+using static KVideo;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;

@@ -5,7 +5,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Cryptography;
 using UnityEngine;
-using VFS;
+using static VFS;
 
 public partial class BBS : BBS.IConfigurable
 {

@@ -1,4 +1,3 @@
-using KMedia;
 using System;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-using KAudio;
+using static KAudio;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

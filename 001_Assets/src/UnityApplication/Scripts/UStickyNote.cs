@@ -1,4 +1,3 @@
-using Michsky.MUIP;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

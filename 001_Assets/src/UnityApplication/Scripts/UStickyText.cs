@@ -1,4 +1,4 @@
-using KInput;
+using static KInput;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -4,8 +4,8 @@ using System.Linq;
 
 using UnityEngine;
 
-using KInput;
-using KVideo;
+using static KInput;
+using static KVideo;
 
 // Represents a specific BBS system.
 public partial class BBS

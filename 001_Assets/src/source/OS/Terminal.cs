@@ -5,9 +5,7 @@ using System.Threading;
 using System.Runtime.ExceptionServices;
 using UnityEngine;
 
-using CommandCenter;
-using UserLib;
-using UserLib.Menu;
+using static UserLib;
 
 public class Terminal : Program
 {

@@ -1,8 +1,6 @@
-using KVideo;
-using VFS;
+using static KVideo;
+using static VFS;
 
-namespace DeathBBS.UserInterface
-{
 	public class Kernel
 	{
 		protected VProcess _context;
@@ -22,4 +20,3 @@ namespace DeathBBS.UserInterface
 
 		}
 	}
-}

@@ -1,9 +1,7 @@
-using KVideo;
+using static KVideo;
 using System;
-using UserLib;
+using static UserLib;
 
-namespace DeathBBS.UserInterface
-{
 	public class Styles
 	{
 		#region Old Select Box
@@ -186,4 +184,3 @@ namespace DeathBBS.UserInterface
 
 		#endregion
 	}
-}

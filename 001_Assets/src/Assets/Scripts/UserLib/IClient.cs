@@ -1,4 +1,4 @@
-using BBS;
+using static BBS;
 using System;
 using System.Collections.Generic;
 

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using KVideo;
-using ANSI;
-using KInput;
-using UserLib;
+using static KVideo;
+using static ANSI;
+using static KInput;
+using static UserLib;
 using UnityEngine;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using System;
-using KInput;
-using KVideo;
-using UserLib;
+using static KInput;
+using static KVideo;
+using static UserLib;
 using UnityEngine;
 
 /// <summary>

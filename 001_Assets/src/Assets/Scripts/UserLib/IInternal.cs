@@ -1,11 +1,11 @@
-using UserLib;
+using static UserLib;
 using System.Collections.Generic;
 using System;
-using KInput;
-using KVideo;
-using VFS;
+using static KInput;
+using static KVideo;
+using static VFS;
 using UnityEngine;
-using ANSI;
+using static ANSI;
 
 /// <summary>
 /// UserLib API for problem solutions, programs, and the OS (or clients).

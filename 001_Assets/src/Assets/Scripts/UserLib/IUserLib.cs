@@ -1,5 +1,5 @@
-using BBS;
-using KInput;
+using static BBS;
+using static KInput;
 using System;
 using System.Collections.Generic;
 

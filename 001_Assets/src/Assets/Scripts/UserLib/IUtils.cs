@@ -1,5 +1,5 @@
 using System;
-using VFS;
+using static VFS;
 
 /// <summary>
 /// UserLib API for problem solutions, programs, and the OS (client and server).

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using KVideo;
+using static KVideo;
 
 /// <summary>
 /// UserLib API for problem solutions, programs, and the OS.

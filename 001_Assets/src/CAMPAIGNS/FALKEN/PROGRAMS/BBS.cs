@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VFS;
+using static VFS;
 
 public partial class BBS : BBS.IConfigurable
 {

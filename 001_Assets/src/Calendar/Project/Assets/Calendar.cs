@@ -6,13 +6,12 @@ using System.Linq;
 using UnityEngine;
 using Newtonsoft.Json;
 using UnityEngine.SceneManagement;
-using VDrive;
 using VPath = VDrive.VPath;
 
 
 using Object = System.Object;
 using File = VDrive.File;
-using UserLib;
+using static UserLib;
 
 
 public class Calendar : Program

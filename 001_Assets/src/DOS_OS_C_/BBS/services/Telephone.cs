@@ -1,11 +1,9 @@
-using Selteza;
-using KVideo;
+using static KVideo;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
-using VFS;
+using static VFS;
 
 public partial class BBS : BBS.IConfigurable {
     public partial class Service {

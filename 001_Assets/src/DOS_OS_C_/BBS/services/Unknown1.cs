@@ -1,8 +1,7 @@
-using Selteza;
-using KVideo;
+using static KVideo;
 using Newtonsoft.Json;
 using System;
-using VFS;
+using static VFS;
 using Console = KVideo.Console;
 
 public partial class BBS : BBS.IConfigurable {

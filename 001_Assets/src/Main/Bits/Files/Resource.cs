@@ -1,11 +1,11 @@
 using System;
 using Newtonsoft.Json;
-using VFS;
+using static VFS;
 
 [JsonObject(MemberSerialization.OptIn)]
 public abstract class Resource : UserFile
 {
-    public static (bool valid, File nodeInstalled) InstallResourceFile(Guid recipeID, VFS.VFS vfs, bool perform, int? quantity = null, string path = null)
+    public static (bool valid, File nodeInstalled) InstallResourceFile(Guid recipeID, VFS vfs, bool perform, int? quantity = null, string path = null)
     {
         Recipe recipe = Recipe.Recipes[recipeID];
         (Type type, string name, int defaultQuantity) = recipe.GetProduct();

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Medallion;
 using Newtonsoft.Json;
 using System.Linq;
-using VFS;
+using static VFS;
 using System.Collections.Concurrent;
-using Cysharp.Threading.Tasks;
-using Cysharp.Threading.Tasks.Linq;
 
 [JsonObject(MemberSerialization.OptIn)]
 public abstract class UserFile : ICloneable
@@ -37,7 +34,7 @@ public abstract class UserFile : ICloneable
         UserFiles = JsonConvert.DeserializeObject<SConcurrentDictionary<Guid, File>>(file.text);
     }
 
-    public static void RefreshUserFiles(VFS.VFS vfs = null)
+    public static void RefreshUserFiles(VFS vfs = null)
     {
         List<string> relevantFolders = _types.Select(x => x.Value.path).ToList();
         relevantFolders.Add("/System/ModuleData/BBS+Files_1154397a-1fde-40e9-85fa-88cd0e093eec/files");
@@ -75,7 +72,7 @@ public abstract class UserFile : ICloneable
         }
     }
 
-    public static File InstallUserFile(Guid fileID, VFS.VFS vfs, string path = null)
+    public static File InstallUserFile(Guid fileID, VFS vfs, string path = null)
     {
         File file = UserFiles[fileID];
         path ??= GetProperties(file.Value.GetType()).path;

@@ -1,9 +1,6 @@
-using Medallion;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.IO;
-using Cysharp.Threading.Tasks;
-using Cysharp.Threading.Tasks.Linq;
 using UnityEngine;
 
 [JsonObject(MemberSerialization.OptIn)]

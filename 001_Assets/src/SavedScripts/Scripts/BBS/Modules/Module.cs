@@ -5,10 +5,8 @@ using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
 using TMPro;
-using VFS;
-using VSpectre;
-using VCompress;
-using static VFS.VFS;
+using static VFS;
+using static VFS;
 
 public partial class BBS {
     // This is a base class for all BBS modules

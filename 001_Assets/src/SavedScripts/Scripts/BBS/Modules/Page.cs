@@ -6,10 +6,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using TMPro;
-using VFS;
-using VSpectre;
-using VCompress;
-using static VFS.VFS;
+using static VFS;
+using static VFS;
 
 public partial class BBS {
     [JsonObject(MemberSerialization.OptIn)]
@@ -43,12 +41,12 @@ public partial class BBS {
         [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         private Dictionary<char, (string, Tuple<object, bool>)> MenuOptionsSerializer {
             get => MenuOptions.ToDictionary((x) => x.Key, (x) =>
-                (VFS.VFS.GetTypeName(x.Value.Item1.Value.GetType()) + ".Handle", 
+                (VFS.GetTypeName(x.Value.Item1.Value.GetType()) + ".Handle", 
                 new Tuple<object, bool>(x.Value.Item1, x.Value.Item2)));
             set {
                 foreach(var key in value.Keys) {
                     var item = (IFileHandleVariant<Module>)((JObject)value[key].Item2.Item1)
-                            .ToObject(VFS.VFS.GetNameType(value[key].Item1));
+                            .ToObject(VFS.GetNameType(value[key].Item1));
                     MenuOptions[key] = new Tuple<IFileHandleVariant<Module>, bool>(item, value[key].Item2.Item2);
                 }
             }

@@ -12,8 +12,6 @@ using Color16 = KVideo.Color16;
 using TextAttribute = KVideo.TextAttribute;
 using BufferEndMode = KVideo.BufferEndMode;
 
-using static KMath.Functions;
-using static Help;
 
 // Bulletin Board System (BBS)
 public partial class BBS {

@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 using System.Collections.Generic;
 using UnityEngine;
 using System.IO;
-using VFS;
+using static VFS;
 
 /// <summary>
 /// BBS service for <c>Market</c>.

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using static ANSI;
-using Extensions;
 using Newtonsoft.Json;
-using OEBIF;
-using KVideo;
+using static KVideo;
 using static UserLib;
-using UserFile;
-using VFS;
+using static UserFile;
+using static VFS;
 
 public partial class BBS : BBS.IConfigurable {
 	public partial class Page : Module, IConfigurable {
