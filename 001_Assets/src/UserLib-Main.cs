@@ -5,7 +5,7 @@ using System.Collections.Concurrent;
 using Newtonsoft.Json;
 
 using static VFS;
-using Interop;
+using static Interop;
 using static KVideo;
 using Task = System.Guid;
 

@@ -1,4 +1,4 @@
-using Interop;
+using static Interop;
 using static UnityEngine.Mathf;
 
 using static VFS;

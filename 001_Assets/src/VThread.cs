@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Loading = KSA.Loading;
 
 /// <summary>
 /// Virtual thread running inside a process

@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 using UnityEngine;
 using static VFS;
 
-public partial class BBS : IConfigurable
+public partial class BBS : BBS.IConfigurable
 {
     public partial class Server : Program
     {

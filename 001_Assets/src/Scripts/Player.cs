@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using Event = UEvent.Event;
 
 [JsonObject(MemberSerialization.OptIn)]
 public class Player : Character

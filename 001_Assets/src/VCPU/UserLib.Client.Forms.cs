@@ -49,7 +49,7 @@ public partial class UserLib : IForms {
 	// Input
 	bool IForms.ProcessInputField(InputEvent inputEvent, Rect fieldRect, string inputText, out InputResult inputResult)
 		{ return Internal.ProcessInputField(inputEvent, fieldRect, inputText, out inputResult); }
-	(bool handled, int dx, int dy) IForms.ProcessViewport(Viewport viewport, int scrollX, int scrollY)
+	(bool exit, int scrollX, int scrollY) IForms.ProcessViewport(Viewport viewport, int scrollX, int scrollY)
 		{ return Internal.ProcessViewport(viewport, scrollX, scrollY); }
 	bool IForms.ProcessSelect(InputEvent inputEvent, SelectAttributes selectAttributes, out SelectResult selectResults)
 		{ return Internal.ProcessSelect(inputEvent, selectAttributes, out selectResults); }

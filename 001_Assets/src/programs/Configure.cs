@@ -6,15 +6,10 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using static BBS;
-using ANSI = ANSIConsole.KANSIConsole;
-using Color16 = ANSIConsole.KANSIConsole.Color16;
-using Glyph16 = ANSIConsole.KANSIConsole.Glyph16;
+using ANSI = global::ANSI;
+using Color16 = global::Color16;
 using KeyModifierState = KInput.KeyModifierState;
 using KeyPressed = KInput.KeyPressed;
-using KVM = KEnv.KLoader.KVM;
-using MouseState = KInput.MouseState;
-using Resolution = KAssets.Resolution;
-using SecurityLevel = Ontology.SecurityLevel;
 using TextAttribute = KVideo.TextAttribute;
 
 public class Configure : Program {

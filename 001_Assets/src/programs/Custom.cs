@@ -1,16 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using UnityEngine;
-using ANSI = ANSIConsole.KANSIConsole;
-using Color16 = ANSIConsole.KANSIConsole.Color16;
-using Glyph16 = ANSIConsole.KANSIConsole.Glyph16;
-using KeyModifierState = KInput.KeyModifierState;
-using KeyPressed = KInput.KeyPressed;
-using KVM = KEnv.KLoader.KVM;
-using MouseState = KInput.MouseState;
-using Resolution = KAssets.Resolution;
-using SecurityLevel = Ontology.SecurityLevel;
-using TextAttribute = KVideo.TextAttribute;
 
 public class Custom : Program {
 	public Custom(VThread thread): base(thread) {}

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 [JsonObjectAttribute(MemberSerialization.OptIn)]
 public class Contract

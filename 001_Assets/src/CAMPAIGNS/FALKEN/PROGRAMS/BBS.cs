@@ -232,7 +232,7 @@ public partial class BBS : BBS.IConfigurable
             Menu(vthread);
         }
 
-        public override List<(string Description, string Value)> GetStatistics(int range = -1)
+        public override List<(string, string)> GetStatistics(int range = -1)
         {
             List<(string desc, string val)> stats = new List<(string desc, string val)>();
 

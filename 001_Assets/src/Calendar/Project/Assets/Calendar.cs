@@ -6,11 +6,8 @@ using System.Linq;
 using UnityEngine;
 using Newtonsoft.Json;
 using UnityEngine.SceneManagement;
-using VPath = VDrive.VPath;
 
 
-using Object = System.Object;
-using File = VDrive.File;
 using static UserLib;
 
 

@@ -2,7 +2,6 @@ using static KVideo;
 using Newtonsoft.Json;
 using System;
 using static VFS;
-using Console = KVideo.Console;
 
 public partial class BBS : BBS.IConfigurable {
     public partial class Service {

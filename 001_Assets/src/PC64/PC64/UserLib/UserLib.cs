@@ -104,7 +104,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         return true;
     }
 
-    (bool Handled, int ScrollY) IInternal.ProcessScroll(KInput.InputEvent inputEvent, Viewport viewport, int scrollY)
+    (bool, int) IInternal.ProcessScroll(KInput.InputEvent inputEvent, Viewport viewport, int scrollY)
     {
         KVideo video = VProcess.Video;
         int scrollB = scrollY;
@@ -124,7 +124,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         return (scrollB != scrollY, scrollB);
     }
 
-    (bool Handled, int ScrollX, int ScrollY) IInternal.ProcessViewport(Viewport viewport, int scrollX, int scrollY)
+    (bool exit, int scrollX, int scrollY) IInternal.ProcessViewport(Viewport viewport, int scrollX, int scrollY)
     {
         KVideo video = VProcess.Video;
         int scrollA = scrollX;

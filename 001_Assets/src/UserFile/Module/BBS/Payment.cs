@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 
 using Newtonsoft.Json;
+using static VFS;
 
 // Bulletin Board System (BBS)
 public partial class BBS {

@@ -4,7 +4,7 @@ using System.Runtime.ExceptionServices;
 
 public partial class UserLib : IBBS, IClientBBS, IServerBBS, IForms, IClientForms, IInput, IClientInput, IClientUserLib, IServerUserLib
 {
-  (BBS.Message msg, int showLines, int lines) IClientBBS.MessageEdit(BBS.Message message, BBS.MessageEditOptions options, Dictionary<string, object> tagAttributes) 
+  (BBS.Message, int, int) IClientBBS.MessageEdit(BBS.Message message, BBS.MessageEditOptions options, Dictionary<string, object> tagAttributes) 
   { 
     IBBS common = GetUserLib(KNetwork.ClientType.Client);
     IClientBBS specific = (IClientBBS)GetUserLib(KNetwork.ClientType.Client);
@@ -191,7 +191,7 @@ public partial class UserLib : IBBS, IClientBBS, IServerBBS, IForms, IClientForm
     return SendAction(KNetwork.ClientType.Server, common.IsModemConnection, specific.IsModemConnection); 
   }
 	
-  (BBS.Message msg, int showLines, int lines) IServerBBS.MessageEdit(BBS.Message message, BBS.MessageEditOptions options, Dictionary<string, object> tagAttributes) 
+  (BBS.Message, int, int) IServerBBS.MessageEdit(BBS.Message message, BBS.MessageEditOptions options, Dictionary<string, object> tagAttributes) 
   { 
     IBBS common = GetUserLib(KNetwork.ClientType.Server);
     IServerBBS specific = (IServerBBS)GetUserLib(KNetwork.ClientType.Server);
@@ -277,7 +277,7 @@ public partial class UserLib : IBBS, IClientBBS, IServerBBS, IForms, IClientForm
     SendAction(KNetwork.ClientType.Client, common.DrawViewport, specific.DrawViewport, viewport, scrollX, scrollY, text, dstName, dstIdx); 
   }
 
-  (bool redraw, int scrollX, int scrollY) IClientForms.ProcessViewport(Viewport viewport, int scrollX, int scrollY) 
+  (bool exit, int scrollX, int scrollY) IClientForms.ProcessViewport(Viewport viewport, int scrollX, int scrollY) 
   { 
     if (VProcess.UserLib.SendMirror) { VProcess.UserLib.Forms.ProcessViewport(viewport, scrollX, scrollY); }
     IForms common = GetUserLib(KNetwork.ClientType.Client);
@@ -287,9 +287,9 @@ public partial class UserLib : IBBS, IClientBBS, IServerBBS, IForms, IClientForm
 
   IClientInput IClientUserLib.Input { get { return AccessUserLib((IClientInput)this); } }
   KInput.MouseState IClientInput.MouseCurrent { get { IInput common = GetUserLib(KNetwork.ClientType.Client); IClientInput specific = (IClientInput)GetUserLib(KNetwork.ClientType.Client); return SendAction(KNetwork.ClientType.Client, () => common.MouseCurrent, () => specific.MouseCurrent); } }
-  Sys.SConcurrentQueue<Tuple<string, KInput.InputEvent>> IClientInput.ShortcutKeys { get { IInput common = GetUserLib(KNetwork.ClientType.Client); IClientInput specific = (IClientInput)GetUserLib(KNetwork.ClientType.Client); return SendAction(KNetwork.ClientType.Client, () => common.ShortcutKeys, () => specific.ShortcutKeys); } }
+  SConcurrentQueue<Tuple<string, KInput.InputEvent>> IClientInput.ShortcutKeys { get { IInput common = GetUserLib(KNetwork.ClientType.Client); IClientInput specific = (IClientInput)GetUserLib(KNetwork.ClientType.Client); return SendAction(KNetwork.ClientType.Client, () => common.ShortcutKeys, () => specific.ShortcutKeys); } }
   KInput.TagKeyboardMode IClientInput.TagKeyboardActive { get { IInput common = GetUserLib(KNetwork.ClientType.Client); IClientInput specific = (IClientInput)GetUserLib(KNetwork.ClientType.Client); return SendAction(KNetwork.ClientType.Client, () => common.TagKeyboardActive, () => specific.TagKeyboardActive); } set { IInput common = GetUserLib(KNetwork.ClientType.Client); IClientInput specific = (IClientInput)GetUserLib(KNetwork.ClientType.Client); SendAction(KNetwork.ClientType.Client, (KInput.TagKeyboardMode val) => common.TagKeyboardActive = val, (KInput.TagKeyboardMode val) => specific.TagKeyboardActive = val, value); } }
-  Sys.SConcurrentBag<Dialogue> IClientInput.TagKeyboardDialogue { get { IInput common = GetUserLib(KNetwork.ClientType.Client); IClientInput specific = (IClientInput)GetUserLib(KNetwork.ClientType.Client); return SendAction(KNetwork.ClientType.Client, () => common.TagKeyboardDialogue, () => specific.TagKeyboardDialogue); } }
+  SConcurrentBag<Dialogue> IClientInput.TagKeyboardDialogue { get { IInput common = GetUserLib(KNetwork.ClientType.Client); IClientInput specific = (IClientInput)GetUserLib(KNetwork.ClientType.Client); return SendAction(KNetwork.ClientType.Client, () => common.TagKeyboardDialogue, () => specific.TagKeyboardDialogue); } }
   KInput.TagKeyboardOptions IClientInput.TagKeyboardConfig { get { IInput common = GetUserLib(KNetwork.ClientType.Client); IClientInput specific = (IClientInput)GetUserLib(KNetwork.ClientType.Client); return SendAction(KNetwork.ClientType.Client, () => common.TagKeyboardConfig, () => specific.TagKeyboardConfig); } set { IInput common = GetUserLib(KNetwork.ClientType.Client); IClientInput specific = (IClientInput)GetUserLib(KNetwork.ClientType.Client); SendAction(KNetwork.ClientType.Client, (KInput.TagKeyboardOptions val) => common.TagKeyboardConfig = val, (KInput.TagKeyboardOptions val) => specific.TagKeyboardConfig = val, value); } }
   bool IClientInput.DupeFilterEnabled { get { IInput common = GetUserLib(KNetwork.ClientType.Client); IClientInput specific = (IClientInput)GetUserLib(KNetwork.ClientType.Client); return SendAction(KNetwork.ClientType.Client, () => common.DupeFilterEnabled, () => specific.DupeFilterEnabled); } set { IInput common = GetUserLib(KNetwork.ClientType.Client); IClientInput specific = (IClientInput)GetUserLib(KNetwork.ClientType.Client); SendAction(KNetwork.ClientType.Client, (bool val) => common.DupeFilterEnabled = val, (bool val) => specific.DupeFilterEnabled = val, value); } }
 

@@ -209,7 +209,7 @@ public partial class BBS : BBS.IConfigurable
         * NPC
         */
 
-        public override List<(float Weight, string Info)> TaskProbabilities(NPC npc)
+        public override List<(float, string)> TaskProbabilities(NPC npc)
         {
             List<(float, string)> results = new List<(float, string)>
             {
@@ -286,7 +286,7 @@ public partial class BBS : BBS.IConfigurable
         * statistics
         */
 
-        public override List<(string Name, string Value)> GetStatistics(int range = -1)
+        public override List<(string, string)> GetStatistics(int range = -1)
         {
             return new List<(string Name, string Value)>
             {

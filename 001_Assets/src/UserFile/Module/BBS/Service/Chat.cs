@@ -4,11 +4,12 @@ using System.Linq;
 using System.Collections.Generic;
 
 using Newtonsoft.Json;
+using static VFS;
 
 using UnityEngine;
 
-using ANSI = KVideo.ANSI;
-using Color16 = KVideo.Color16;
+using ANSI = global::ANSI;
+using Color16 = global::Color16;
 using TextAttribute = KVideo.TextAttribute;
 using BufferEndMode = KVideo.BufferEndMode;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using Newtonsoft.Json;
+using static VFS;
 
 // Bulletin Board System (BBS)
 public partial class BBS {

@@ -225,7 +225,7 @@ public partial class BBS
             Prices.TryRemove(name, out _);
         }
         
-        public override List<(string item, string value)> GetStatistics(int range = -1)
+        public override List<(string, string)> GetStatistics(int range = -1)
         {
             var stats = new List<(string item, string value)>();
 
@@ -561,7 +561,7 @@ public partial class BBS
             Menu(vthread);
         }
 
-        public override List<(string item, string value)> GetStatistics(int range = -1)
+        public override List<(string, string)> GetStatistics(int range = -1)
         {
             var stats = new List<(string item, string value)>();
 
