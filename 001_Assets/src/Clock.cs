@@ -249,9 +249,14 @@ public class Clock
         }
     }
 
-    // Waits until the game time has moved on by the given amount, or the handle is set.
+    // Waits until the game time has moved on by the given amount (forever if negative), or the handle is set.
     public bool Wait(EventWaitHandle waitHandle, TimeSpan amount)
     {
+        if (amount < TimeSpan.Zero)
+        {
+            return waitHandle.WaitOne();
+        }
+
         lock (_lock)
         {
             if (_instantThreads.Contains(Thread.CurrentThread.ManagedThreadId))

@@ -49,6 +49,7 @@ public class Color16
     public static Color16 NameToColor(string name) =>
         _colors.FirstOrDefault(x => x._name == name.ToLower()) ?? throw new ArgumentException($"Unknown colour '{name}'");
     public static Color16 InvertColor(Color16 color) => _colors[15 - color._idx];
+    public static KVideo.TextAttribute operator |(Color16 fore, Color16 back) => new KVideo.TextAttribute(fore, back);
 
     public override string ToString() => _name;
 

@@ -66,7 +66,7 @@ public class KModem : Kernel
 	{
 		get
 		{
-			BBS bbs = _context.Computer.VFS.GetNode("/System").GetFile("BBS").GetValue<BBS>();
+			BBS bbs = ((VFS.Directory)_context.Computer.VFS.GetNode("/System")).GetFile("BBS").GetValue<BBS>();
 			return bbs.BBSName;
 		}
 	}
@@ -75,7 +75,7 @@ public class KModem : Kernel
 	{
 		get
 		{
-			BBS bbs = _context.Computer.VFS.GetNode("/System").GetFile("BBS").GetValue<BBS>();
+			BBS bbs = ((VFS.Directory)_context.Computer.VFS.GetNode("/System")).GetFile("BBS").GetValue<BBS>();
 			return bbs.BBSType;
 		}
 	}

@@ -71,9 +71,9 @@ public class KNetwork : Kernel
     private static void ServerListen()
     {
         TcpListener server = new TcpListener(IPAddress.Any, Port);
-        server.Start();
         try
         {
+            server.Start();
             while (true)
             {
                 UGame.Log("Ready to accept clients", UGame.LogLevel.Debug);
@@ -87,6 +87,10 @@ public class KNetwork : Kernel
         catch(OperationCanceledException)
         {
             server.Stop();
+        }
+        catch (SocketException e)
+        {
+            UGame.Log(String.Format("Socket error {0}", e), UGame.LogLevel.Debug);
         }
     }
     public static void ServerConnect(VProcess vprocess, TcpClient server)
@@ -231,7 +235,7 @@ public class KNetwork : Kernel
 		return ReceiveMessage();
     }
 
-    public void RemoteSend(MethodInfo method, object[] values)
+    public void RemoteSend(MethodInfo method, params object[] values)
     {
         Thread.Sleep(Latency);
         PrepareValues(values);
@@ -246,7 +250,7 @@ public class KNetwork : Kernel
         Interop.NetworkDeserializeReturn(returned);
     }
 
-    public ValueType RemoteSend<ValueType>(MethodInfo method, object[] values)
+    public ValueType RemoteSend<ValueType>(MethodInfo method, params object[] values)
     {
         Thread.Sleep(Latency);
         PrepareValues(values);

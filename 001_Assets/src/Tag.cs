@@ -18,12 +18,12 @@ public class Tag : ICloneable {
 
 	[Newtonsoft.Json.JsonProperty(ObjectCreationHandling = Newtonsoft.Json.ObjectCreationHandling.Replace)]
 	private Dictionary<string, (string, object)> AttributesSerializer {
-		get { return Attributes.ToDictionary(x => x.Key, x => (VFileSystem.VFS.GetTypeName(x.Value.GetType()), x.Value)); }
+		get { return Attributes.ToDictionary(x => x.Key, x => (VFS.GetTypeName(x.Value.GetType()), x.Value)); }
 		set {
 			foreach(var key in value.Keys) {
 				var item = value[key].Item2;
 				Attributes[key] = ((item.GetType() != typeof(Newtonsoft.Json.Linq.JObject)) ? item :
-					((Newtonsoft.Json.Linq.JObject)item).ToObject(VFileSystem.VFS.GetNameType(value[key].Item1)));
+					((Newtonsoft.Json.Linq.JObject)item).ToObject(VFS.GetNameType(value[key].Item1)));
 				// Fix JValues
 				if(value[key].Item1 == "Raw.Int")
 					Attributes[key] = Convert.ToInt32(Attributes[key]);

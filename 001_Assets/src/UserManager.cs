@@ -23,13 +23,13 @@ public class UserManager : Program {
 	public void Main(){
 		var bbs = VProcess.Computer.BBS.Value;
 
-		UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X, callbackExit);
+		UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X, callbackExit, VThread.RelayType.None);
 		UserLib.Input.RegisterKeyboardCallback(VThread, false, false, KeyCode.F2, vthread => {
 			OpenHelp(Guid.Parse("6d8bdcf5-5bce-4619-b8a1-3f98879425d6"));
-		});
+		}, VThread.RelayType.None);
 		UserLib.Input.ShortcutKeys.Clear();
 		UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, InputEvent>("Exit Manager", new InputEvent(new KeyPressed(false, KeyCode.X, "x", new KeyModifierState(false, false, true)))));
-		UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, InputEvent>("View Help", new InputEvent(new KeyPressed(true, KeyCode.F2))));
+		UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, InputEvent>("View Help", new InputEvent(new KeyPressed(true, KeyCode.F2, "\0"))));
 
 		var users = new List<List<string>>();
 
@@ -87,7 +87,7 @@ public class UserManager : Program {
 
 			users = UserLib.Forms.SortTable(users, sortCol, true, true, 0, sortCol > 0);
 
-			userSelectAttrs = userSelectAttrs.Copy(target: users, selectRow: (userSelectAttrs.SelectRow > users.Count - 2 ? userSelectAttrs.SelectRow - 1 : userSelectAttrs.SelectRow));
+			userSelectAttrs = userSelectAttrs.Copy(table: users, selectRow: (userSelectAttrs.SelectRow > users.Count - 2 ? userSelectAttrs.SelectRow - 1 : userSelectAttrs.SelectRow));
 			var activeUser = userSelectAttrs.Empty ? null : bbs.Users[Guid.Parse(users[userSelectAttrs.SelectRow + 1][6])];
 
 			var categoryRect = new Rect(9, 7, 16, 1);
@@ -130,7 +130,7 @@ public class UserManager : Program {
 			}
 		
 			if(!isProcessed){
-				if(input.CheckRect(new KeyPressed(true), categoryRect)){
+				if(CheckRect(input, new KeyPressed(true, KeyCode.None, "\0"), categoryRect)){
 
 					var categorySelectResult = new SelectResult();
 					VProcess.StartMethod(vthread => categorySelectResult = UserLib.Forms.ShowSelectDialog(categorySelectAttrs, categoryButtons));
@@ -150,7 +150,7 @@ public class UserManager : Program {
 			}
 
 			if(!isProcessed){
-				int bsel = input.CheckButtons(buttons);
+				int bsel = CheckButtons(input, buttons);
 				if(bsel == 0)
 					VProcess.StartMethod(vthread => ViewUser(activeUser));
 				if(bsel == 1)
@@ -169,8 +169,8 @@ public class UserManager : Program {
 		UserLib.Forms.DrawStatus("Viewing User");
 
 		var header = TableColAttribute.GenList(new List<int> { 8, 50, 8, 8 }, new TextAttribute(Color16.LtYellow, Color16.Blue));
-		header[1] = header[1].Copy(colAttr: new TextAttribute(Color16.White, Color16.Blue));
-		header[3] = header[3].Copy(colAttr: new TextAttribute(Color16.White, Color16.Blue));
+		header[1] = header[1].Copy(attr: new TextAttribute(Color16.White, Color16.Blue));
+		header[3] = header[3].Copy(attr: new TextAttribute(Color16.White, Color16.Blue));
 
 		var display = new List<List<string>>();
 		display.Add(new List<string>() { "User:", user.Character.Username, "", "" });
@@ -182,13 +182,13 @@ public class UserManager : Program {
 		UserLib.Forms.PrintTable(display, new Rect(3, 7, 74, 10), header);
 
 		List<ButtonAttribute> buttons = new List<ButtonAttribute> {
-			new ButtonAttribute("Okay", 0)
+			new ButtonAttribute("Okay", 0, true, false)
 		};
 		UserLib.Video.RunLocked(() => { UserLib.Forms.DrawButtons(19, buttons, 8, 6, 0, true); });
 
 		while(true){
 			InputEvent inputEvt = UserLib.Input.GetInputEvent();
-			int selectBtn = inputEvt.CheckButtons(buttons);
+			int selectBtn = CheckButtons(inputEvt, buttons);
 			if(selectBtn == 0)
 				break;
 		}

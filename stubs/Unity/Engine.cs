@@ -100,6 +100,8 @@ namespace UnityEngine
         }
     }
 
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
     public class Texture : Object
     {
         public int width { get; protected set; }
@@ -165,6 +167,7 @@ namespace UnityEngine
 
     public class Collider : Component { public bool enabled { get; set; } = true; }
     public class BoxCollider : Collider { }
+    public class MeshCollider : Collider { }
 
     public class Light : Behaviour
     {
@@ -309,12 +312,15 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; }
+        public float spatialBlend { get; set; }
         public bool isPlaying { get; private set; }
+        bool _paused;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public AudioClip LastOneShot { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
+        public void Pause() { _paused = isPlaying; isPlaying = false; }
+        public void UnPause() { isPlaying |= _paused; _paused = false; }
         public void PlayOneShot(AudioClip c) => LastOneShot = c;
         public void PlayOneShot(AudioClip c, float volumeScale) => LastOneShot = c;
     }

@@ -240,6 +240,20 @@ namespace UnityEngine
         public void Rotate(Vector3 euler) => eulerAngles = eulerAngles + euler;
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void LookAt(Vector3 target) { }
+        // Rotations are Euler angles (see Quaternion): yaw turns about up, pitch about the transform's right.
+        public Vector3 right => new Vector3(Mathf.Cos(eulerAngles.y * Mathf.Deg2Rad), 0, -Mathf.Sin(eulerAngles.y * Mathf.Deg2Rad));
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            float a = angle * Mathf.Deg2Rad, c = Mathf.Cos(a), s = Mathf.Sin(a);
+            var v = position - point;
+            var k = axis * (1f / Mathf.Sqrt(axis.x * axis.x + axis.y * axis.y + axis.z * axis.z));
+            float dot = k.x * v.x + k.y * v.y + k.z * v.z;
+            var cross = new Vector3(k.y * v.z - k.z * v.y, k.z * v.x - k.x * v.z, k.x * v.y - k.y * v.x);
+            position = point + v * c + cross * s + k * (dot * (1 - c));
+            eulerAngles += (axis == right ? Vector3.right : axis) * angle;
+        }
+        public Vector3 InverseTransformPoint(Vector3 p) =>
+            new Vector3((p.x - position.x) / localScale.x, (p.y - position.y) / localScale.y, (p.z - position.z) / localScale.z);
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
     }
 

@@ -11,7 +11,7 @@ public class UComputerInput : MonoBehaviour
 		_shiftDown = false;
 		_ctrlDown = false;
 		_altDown = false;
-		_prevMouseEvent = new MouseState?(new MouseState(0, 0, new bool[3]));
+		_prevMouseEvent = new MouseState?(new MouseState(0, 0, new bool[3], 0, null));
 		_prevHover = new Tuple<int, int>(-1, -1);
 	}
 
@@ -245,7 +245,7 @@ public class UComputerInput : MonoBehaviour
 						downBtns[i] = Input.GetMouseButtonDown(i);
 					}
 
-					var currentState = new MouseState(px, py, btns, Input.mouseScrollDelta.y);
+					var currentState = new MouseState(px, py, btns, Input.mouseScrollDelta.y, null);
 					computer.GetProcess().Input.MouseCurrent = currentState;
 
 					if (Enumerable.Range(0, 3).Any(x => Input.GetMouseButtonDown(x) || Input.GetMouseButtonUp(x)) || currentState.Scroll != 0)

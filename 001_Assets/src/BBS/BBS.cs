@@ -34,7 +34,7 @@ public partial class BBS : BBS.IConfigurable
                         VThread, false, true, KeyCode.H, (vthread =>
                         {
                             CallbackHangup(vthread, ref expectedHangup);
-                        }));
+                        }), VThread.RelayType.None);
 
                     UserLib.SendMirror = false;
 
@@ -54,7 +54,7 @@ public partial class BBS : BBS.IConfigurable
                         if (bbs.LoginPage.Value.MenuOptions.ContainsKey('0'))
                         {
                             var thread = VProcess.StartModule(bbs.LoginPage.Value.MenuOptions['0'].Item1.Value, VThread);
-                            UserLib.Utils.Sleep();
+                            UserLib.Utils.Sleep(1000);
                         }
                         else
                         {

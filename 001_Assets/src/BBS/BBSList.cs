@@ -87,7 +87,7 @@ public partial class BBS
 				KeyCode.F2, (vthread =>
 				{
 					program.OpenHelp(Guid.Parse("69266acc-a274-4faa-89bf-e9d55d04c3c4"));
-				}));
+				}), VThread.RelayType.None);
 
 			userLib.Input.RegisterHoverCallback(
 				program.VThread, menuButtons[0].Rect,
@@ -95,7 +95,7 @@ public partial class BBS
 				{
 					userLib.Forms.DrawStatus("Show board on BBS list");
 				}),
-				(vthread => program.ResetStatus()));
+				(vthread => program.ResetStatus()), VThread.RelayType.Parent);
 			
 			userLib.Input.RegisterHoverCallback(
 				program.VThread, menuButtons[1].Rect, 
@@ -103,7 +103,7 @@ public partial class BBS
 				{
 					userLib.Forms.DrawStatus("Change sort column for BBS list");
 				}), 
-				(vthread => program.ResetStatus()));
+				(vthread => program.ResetStatus()), VThread.RelayType.Parent);
 		}
 
 		void BBS.IConfigurable.Draw(Program program, SConcurrentDictionary<string, object> values)
@@ -141,22 +141,22 @@ public partial class BBS
 					});
 				}
 
-				bbses = userLib.Forms.SortTable(bbses, sortCol);
+				bbses = userLib.Forms.SortTable(bbses, sortCol, true);
 
 				selectAttrs = selectAttrs.Copy(selectRow: Math.Min(selectAttrs.SelectRow, bbses.Count - 2));
 
 				activeBBS = Guid.Parse(bbses[selectAttrs.SelectRow + 1][4]);
-				selectAttrs = selectAttrs.Copy(rows: bbses);
+				selectAttrs = selectAttrs.Copy(table: bbses);
 
 				userLib.Forms.DrawSelect(selectAttrs);
 
 				menuButtons.Clear();
-				menuButtons.Add(new ButtonAttribute(Entries.Contains(activeBBS) ? "Hide" : "Show", 2));
-				menuButtons.Add(new ButtonAttribute("Sort"));
+				menuButtons.Add(new ButtonAttribute(Entries.Contains(activeBBS) ? "Hide" : "Show", 2, false, false));
+				menuButtons.Add(new ButtonAttribute("Sort", 0, false, false));
 
 				userLib.Video.RunLocked(() =>
 				{
-					userLib.Forms.DrawButtons(19, menuButtons, row: 4);
+					userLib.Forms.DrawButtons(19, menuButtons, 4);
 				});
 			}
 			finally

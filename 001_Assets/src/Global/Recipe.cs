@@ -374,7 +374,7 @@ public class Recipe
         return 0;
     }
 
-    public (Type, string, int) GetProduct()
+    public (Type type, string name, int quantity) GetProduct()
     {
         var products = new List<(Type, string, int)>();
         StrToProducts(Product, products);

@@ -150,7 +150,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
             if (text)
             {
-                Internal.DrawBox(new BoxAttributes(cols, rows, new KVideo.TextAttribute(Color16.White, Color16.Blue, KVideo.TextAttribute.TextVisibility.Solid), width: 1));
+                Internal.DrawBox(new BoxAttributes(cols, rows, new KVideo.TextAttribute(Color16.White, Color16.Blue, KVideo.TextAttribute.TextVisibility.Solid), 1));
 
                 video.AddStack(stackName, cols - 4, 1, false);
                 video.SetEndMode(KVideo.BufferEndMode.Expand, stackName);

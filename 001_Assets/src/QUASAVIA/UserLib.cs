@@ -198,10 +198,10 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
             if (boxAttributes.Cols > 1 && boxAttributes.Rows > 1)
             { //corners
-                vVideo.SetChar(boxAttributes.X, boxAttributes.Y, _borders[boxAttributes.BorderType, (int)BorderDirection.UL], boxAttributes.BorderAttr, stackName, layerIdx);
-                vVideo.SetChar(boxAttributes.X + boxAttributes.Cols - 1, boxAttributes.Y, _borders[boxAttributes.BorderType, (int)BorderDirection.UR], boxAttributes.BorderAttr, stackName, layerIdx);
-                vVideo.SetChar(boxAttributes.X, boxAttributes.Y + boxAttributes.Rows - 1, _borders[boxAttributes.BorderType, (int)BorderDirection.DL], boxAttributes.BorderAttr, stackName, layerIdx);
-                vVideo.SetChar(boxAttributes.X + boxAttributes.Cols - 1, boxAttributes.Y + boxAttributes.Rows - 1, _borders[boxAttributes.BorderType, (int)BorderDirection.DR], boxAttributes.BorderAttr, stackName, layerIdx);
+                vVideo.SetChar(boxAttributes.X, boxAttributes.Y, _borders[boxAttributes.BorderType, (int)BorderDirection.TL], boxAttributes.BorderAttr, stackName, layerIdx);
+                vVideo.SetChar(boxAttributes.X + boxAttributes.Cols - 1, boxAttributes.Y, _borders[boxAttributes.BorderType, (int)BorderDirection.TR], boxAttributes.BorderAttr, stackName, layerIdx);
+                vVideo.SetChar(boxAttributes.X, boxAttributes.Y + boxAttributes.Rows - 1, _borders[boxAttributes.BorderType, (int)BorderDirection.BL], boxAttributes.BorderAttr, stackName, layerIdx);
+                vVideo.SetChar(boxAttributes.X + boxAttributes.Cols - 1, boxAttributes.Y + boxAttributes.Rows - 1, _borders[boxAttributes.BorderType, (int)BorderDirection.BR], boxAttributes.BorderAttr, stackName, layerIdx);
             }
         }
 
@@ -425,7 +425,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                 Internal.PrintString(new string('\0', hLength), new KVideo.TextAttribute(boxAttributes.Attr.Fore, selectAttributes.HighlightColor, KVideo.TextAttribute.TextVisibility.Background), true, false, 0, false, scrollLayer, 1);
             }
 
-            Internal.DrawBox(new BoxAttributes(boxAttributes.Cols, selectAttributes.ScrollHeight, boxAttributes.Attr, 0, X: (int)boxAttributes.X, Y: selectAttributes.ScrollY), false);
+            Internal.DrawBox(new BoxAttributes(boxAttributes.Cols, selectAttributes.ScrollHeight, boxAttributes.Attr, 0, x: (int)boxAttributes.X, y: selectAttributes.ScrollY), false);
             Internal.DrawScroll(new Viewport(scrollLayer, new Rect(boxAttributes.X, selectAttributes.ScrollY, tableWidth, selectAttributes.ScrollHeight)), selectAttributes.ScrollHeight, selectAttributes.ScrollRow);
         });
     }

@@ -47,7 +47,7 @@ public partial class BBS : BBS.IConfigurable
 				//		(this situation occurs when the user tries to edit a message that has been cancelled)
 				if (hasTagKeyboard && message.Body.String == "")
 				{
-					userLib.Client.Video.Print("\n\n<<J:C>>Message cancelled\n\n", wrapNewlines: true, addBufferNewlines: true);
+					userLib.Client.Video.Print("\n\n<<J:C>>Message cancelled\n\n", true, true);
 					userLib.Server.BBS.DisplayContinue();
 					return false;
 				}
@@ -67,7 +67,7 @@ public partial class BBS : BBS.IConfigurable
 					options.Add('E');
 				}
 
-				userLib.Client.Video.Print("\n\n" + promptStr + "\n\n", wrapNewlines: true, addBufferNewlines: true);
+				userLib.Client.Video.Print("\n\n" + promptStr + "\n\n", true, true);
 				List<BBS.Destination> navigation = new List<BBS.Destination> { new BBS.Destination(ID, "(read|reply):.*", "R")
 																			, new BBS.Destination(ID, "write", "W")
 																			, new BBS.Destination(Guid.Empty, null, "X")};
@@ -86,21 +86,21 @@ public partial class BBS : BBS.IConfigurable
 				{
 					case 'S':
 						SendMessage(vthread, message);
-						userLib.Client.Video.Print("\n\n<<J:C>>Message sent!\n\n", wrapNewlines: true, addBufferNewlines: true);
+						userLib.Client.Video.Print("\n\n<<J:C>>Message sent!\n\n", true, true);
 						userLib.Server.BBS.DisplayContinue();
 						return true;
 					case 'C':
 						if (ConfirmPrompt(vthread, "\n\n<<J:C>>Are you sure you want to cancel this message?"))
 						{
-							userLib.Client.Video.Print("\n\n<<J:C>>Message cancelled\n\n", wrapNewlines: true, addBufferNewlines: true);
+							userLib.Client.Video.Print("\n\n<<J:C>>Message cancelled\n\n", true, true);
 							userLib.Server.BBS.DisplayContinue();
 							return false;
 						}
 						else
-							editMessageOptions = editMessageOptions.Copy(mode: global::BBS.MessageEditOptions.Mode.ReadNoScroll);
+							editMessageOptions = editMessageOptions.Copy(editMode: global::BBS.MessageEditOptions.Mode.ReadNoScroll);
 						break;
 					case 'E':
-						editMessageOptions = editMessageOptions.Copy(mode: global::BBS.MessageEditOptions.Mode.Write);
+						editMessageOptions = editMessageOptions.Copy(editMode: global::BBS.MessageEditOptions.Mode.Write);
 						break;
 				}
 			}
@@ -149,7 +149,7 @@ public partial class BBS : BBS.IConfigurable
 			{
 				if (optionIndex == -1)
 				{
-					userLib.Client.Video.Print(promptStr, wrapNewlines: true, addBufferNewlines: true);
+					userLib.Client.Video.Print(promptStr, true, true);
 
 					optionIndex = BBS.Value.DisplayPrompt( vthread
 													, options
@@ -164,7 +164,7 @@ public partial class BBS : BBS.IConfigurable
 				{
 					case 'S':
 						callEditMessage( message
-										, editMessageOptions.Copy(mode: global::BBS.MessageEditOptions.Mode.ReadScroll)
+										, editMessageOptions.Copy(editMode: global::BBS.MessageEditOptions.Mode.ReadScroll)
 										, new Dictionary<string, object>{{"descriptor", $"read:{message.ID}"}});
 						optionIndex = -1;
 						continue;
@@ -199,10 +199,10 @@ public partial class BBS : BBS.IConfigurable
 						if (ConfirmPrompt(vthread, "\n\n<<J:C>>Are you sure you want to delete this message?\n\n"))
 						{
 							Messages[userLib.Server.BBS.GetCurrentUserID()].Remove(message);
-							userLib.Client.Video.Print("<<J:C>>Message deleted!\n\n", wrapNewlines: true, addBufferNewlines: true);
+							userLib.Client.Video.Print("<<J:C>>Message deleted!\n\n", true, true);
 						}
 						else						
-							userLib.Client.Video.Print("<<J:C>>Message not deleted!\n\n", wrapNewlines: true, addBufferNewlines: true);
+							userLib.Client.Video.Print("<<J:C>>Message not deleted!\n\n", true, true);
 						userLib.Server.BBS.DisplayContinue();
 						break;
 				}
@@ -344,9 +344,9 @@ public partial class BBS : BBS.IConfigurable
 									, new UserFile.Text
 									{
 										String = dialogue.GetFullTextFinal(senderID, Guid.Empty, BBS.Value.Computer.ID),
-										Tags = new List<KSay.Tag>
+										Tags = new List<Tag>
 										{
-											new KSay.Tag("Dialogue", new Dictionary<string, object>
+											new Tag("Dialogue", new Dictionary<string, object>
 												{
 													{ "id", dialogueID }
 												})
@@ -418,7 +418,7 @@ public partial class BBS : BBS.IConfigurable
 				page = Math.Min(page, pageCount);
 
 				table = userLib.Forms.SortTable(table, colSortIndex, true, true, 0, colSortIndex == 4, null, false);
-				table = userLib.Forms.PageTable(table, page);
+				table = userLib.Forms.PageTable(table, page, true);
 
 				for (int i = 0; i < Math.Min(10, table.Count - 1); i++)
 				{
@@ -432,7 +432,7 @@ public partial class BBS : BBS.IConfigurable
 
 				if (table.Count < 2)
 				{
-					userLib.Client.Video.Print("<<J:C>><<A:ltyellow:black>>No Conversations", wrapNewlines: true, addBufferNewlines: true);
+					userLib.Client.Video.Print("<<J:C>><<A:ltyellow:black>>No Conversations", true, true);
 						
 				}
 				else
@@ -469,7 +469,7 @@ public partial class BBS : BBS.IConfigurable
 				}
 				promptStr += BBS.Value.GetMenuItemStr("X", "Exit");
 				promptStr += "\n\n";
-				userLib.Client.Video.Print(promptStr, wrapNewlines: true, addBufferNewlines: true);
+				userLib.Client.Video.Print(promptStr, true, true);
 
 				int optionIndex = BBS.Value.DisplayPrompt(vthread, options, "File Command", false, true, ": ", null);
 				switch (options[optionIndex])

@@ -31,10 +31,10 @@ public class Compiler : Program
 
     public void Main()
     {
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X/*A-x*/, callbackExit);
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X/*A-x*/, callbackExit, VThread.RelayType.None);
         UserLib.Input.RegisterKeyboardCallback(VThread, false, false, KeyCode.F2, (VThread vthread) => {
             OpenHelp(new Guid("547c1747-dc56-4068-a714-435cd19dd244"));
-        });
+        }, VThread.RelayType.None);
 
         UserLib.Input.ShortcutKeys.Clear();
         UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>("Exit Compiler", new KInput.InputEvent(new KInput.KeyPressed(false, KeyCode.X/*A-x*/, "x", new KInput.KeyModifierState(false, false, true)))));
@@ -270,8 +270,8 @@ public class Compiler : Program
 
         if (activeRecipe == null)
         {
-            UserLib.Forms.DrawViewport(viewport1);
-            UserLib.Forms.DrawViewport(viewport2);
+            UserLib.Forms.DrawViewport(viewport1, 0, 0);
+            UserLib.Forms.DrawViewport(viewport2, 0, 0);
         }
         else
         {
@@ -285,7 +285,7 @@ public class Compiler : Program
                 UserLib.Video.Print(ready ? "<<A:ltgreen:blue>>All Requirements Met" : "<<A:ltred:blue>>Missing Requirements", stackName: "compiler-desc");
             }
 
-            UserLib.Forms.DrawViewport(viewport1);
+            UserLib.Forms.DrawViewport(viewport1, 0, 0);
 
             if (UserFile.UserFiles.ContainsKey(activeRecipe.ID))
             {
@@ -293,7 +293,7 @@ public class Compiler : Program
                 UserLib.Video.Print(iconText ?? "", stackName: "compiler-icon");
             }
             
-            UserLib.Forms.DrawViewport(viewport2);
+            UserLib.Forms.DrawViewport(viewport2, 0, 0);
         }
     }    
 
@@ -340,7 +340,7 @@ public class Compiler : Program
         
         var buttons = ButtonAttribute.GenList(new List<string> { "OK" });
 
-        UserLib.Forms.ShowInfoDialog(Styles.InfoBoxAttributes.Copy(44, 16, title: $"Requirements: {activeRecipe.Name}", wrapMessage: true, noTextClip: true), "compiler-details", buttons, true);
+        UserLib.Forms.ShowInfoDialog(Styles.InfoBoxAttributes.Copy(44, 16, title: $"Requirements: {activeRecipe.Name}", centerX: true, centerY: true), "compiler-details", buttons, true);
     }
 
     private void BuildRecipe(Recipe activeRecipe)
@@ -381,7 +381,7 @@ public class Compiler : Program
                 options.Percent = (float)progress / (float)(activeRecipe.GetAdjustedTime(VProcess.Computer) * 1000);
                 options.Text = $"{Math.Round(options.Percent * 100d)}%";
             }
-        });
+        }, 0d, "");
 
         UserLib.Video.AddLayer(null, true);
         UserLib.Video.ClearText(new KVideo.TextAttribute(Color16.Black, Color16.Black, KVideo.TextAttribute.TextVisibility.Transparent));

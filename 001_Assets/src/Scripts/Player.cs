@@ -49,7 +49,7 @@ public class Player : Character
 					AbortText = tag.GetAttribute<string>("abort"),
 				};
 				Computer.GetProcess(terminal).Input.TagKeyboardActive = tag.GetAttribute<bool>("subject") ? KInput.TagKeyboardMode.Subject :
-				KInput.TagKeyboardMode.Recipient;
+				KInput.TagKeyboardMode.Basic;
 			}
 
 			if (tag.GetAttribute<string>("action") == "end")

@@ -19,7 +19,7 @@ public static class RNG
         return result;
     }
 
-    public static Type RandomElement<Type>(IEnumerable<Type> collection)
+    public static Type RandomElement<Type>(this IEnumerable<Type> collection)
     {
         List<Type> list = collection.ToList();
         if (list.Count == 0)

@@ -48,7 +48,8 @@ public class UGame : MonoBehaviour
     public enum GameModeType
     {
         Normal,
-        Server
+        Server,
+        Versus
     }
 
     public enum MaintenanceType
@@ -445,7 +446,7 @@ public class UGame : MonoBehaviour
 
         if (Input.GetKeyDown(MENU_KEY) && !Input.GetKey(KeyCode.LeftShift) && !Input.GetKey(KeyCode.RightShift))
         {
-            UUISceneRoot.Instance.MainMenuDialog.Show();
+            UUISceneRoot.Instance.MainMenuDialog.Show(true);
         }
 
         if (URoomSceneRoot.Instance.Computer.Computer.Character.Sleeping != Character.SleepType.Awake)
@@ -715,7 +716,7 @@ public class UGame : MonoBehaviour
 
                     try
                     {
-                        vfs.AddDirectory(line.Substring(0, line.Length - 1), enableWatchdog: false);
+                        vfs.AddDirectory(line.Substring(0, line.Length - 1), false);
                     }
                     catch (VFS.NodeExists)
                     {

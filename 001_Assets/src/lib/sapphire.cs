@@ -13,7 +13,7 @@ public class Sapphire : Program {
         if (VProcess.Computer.Hardware.ContainsKey("Special0") == false)
         {
             Post();
-            UserLib.Video.Print("<<S:ltgreen:black:1>><<P:0:12>><<J:C>>Please insert system disk when ready!", blockAccess: true);
+            UserLib.Video.Print("<<S:ltgreen:black:1>><<P:0:12>><<J:C>>Please insert system disk when ready!", textMode: true);
             UserLib.Utils.Sleep(-1);
         }
         else
@@ -22,7 +22,7 @@ public class Sapphire : Program {
             LoadBBS();
             UserLib.Input.RegisterKeyboardCallback(this.VThread, false, false, UnityEngine.KeyCode.F2, (vthread) => {
                 OpenHelp(System.Guid.Parse("aee3453a-ec82-4392-98b2-62d6cc5f5129"));
-            });
+            }, VThread.RelayType.None);
             Main();
         }           
     }
@@ -32,14 +32,14 @@ public class Sapphire : Program {
         Character character = this.VProcess.Computer.Character;
         UserLib.Audio.AddClip("boot");
         UserLib.Utils.Sleep(2000);
-        UserLib.Video.Print("<<S:ltgreen:black:1>><<P:0:0>>Synthetic BIOS v1.337\n", blockAccess: true);
-        UserLib.Video.Print("Copyright (C) 1980, Synthetic Dreams\n\n", blockAccess: true);
+        UserLib.Video.Print("<<S:ltgreen:black:1>><<P:0:0>>Synthetic BIOS v1.337\n", textMode: true);
+        UserLib.Video.Print("Copyright (C) 1980, Synthetic Dreams\n\n", textMode: true);
         UserLib.Utils.Sleep(3000);
         for (int pass = 0; pass < 2; pass ++)
         {
             for (int i = 0; i < 1025; i += 8)
             {
-                UserLib.Video.Print(string.Format("<<P:0:3>>Memory Testing: {0}K OK   ", i), blockAccess: true);
+                UserLib.Video.Print(string.Format("<<P:0:3>>Memory Testing: {0}K OK   ", i), textMode: true);
                 UserLib.Utils.Sleep(15);
             }
         }
@@ -63,51 +63,51 @@ public class Sapphire : Program {
             UserLib.Video.Print("<<P:0:2>><<A:white:blue>>Ç" + new string('Ä', 78) + "¶");
             UserLib.Video.Print("<<P:0:15>><<A:white:blue>>Ç" + new string('Ä', 78) + "¶");
             List<List<UserLib.ButtonAttribute>> allButtons = new List<List<UserLib.ButtonAttribute>>() {new List<UserLib.ButtonAttribute>(), new List<UserLib.ButtonAttribute>(), new List<UserLib.ButtonAttribute>()};
-            allButtons[0].Add(new UserLib.ButtonAttribute("Telecom Terminal"));
-            allButtons[0].Add(new UserLib.ButtonAttribute("File Manager"));
-            allButtons[0].Add(new UserLib.ButtonAttribute("Program Compiler"));
-            allButtons[1].Add(new UserLib.ButtonAttribute("BBS Statistics"));
-            allButtons[1].Add(new UserLib.ButtonAttribute("Event Calendar"));
-            allButtons[1].Add(new UserLib.ButtonAttribute("User Directory"));
-            allButtons[2].Add(new UserLib.ButtonAttribute("BBS Configuration", 4));
-            allButtons[2].Add(new UserLib.ButtonAttribute("Text Paint", 5));
-            allButtons[2].Add(new UserLib.ButtonAttribute("More Options"));
+            allButtons[0].Add(new UserLib.ButtonAttribute("Telecom Terminal", 0, false, false));
+            allButtons[0].Add(new UserLib.ButtonAttribute("File Manager", 0, false, false));
+            allButtons[0].Add(new UserLib.ButtonAttribute("Program Compiler", 0, false, false));
+            allButtons[1].Add(new UserLib.ButtonAttribute("BBS Statistics", 0, false, false));
+            allButtons[1].Add(new UserLib.ButtonAttribute("Event Calendar", 0, false, false));
+            allButtons[1].Add(new UserLib.ButtonAttribute("User Directory", 0, false, false));
+            allButtons[2].Add(new UserLib.ButtonAttribute("BBS Configuration", 4, false, false));
+            allButtons[2].Add(new UserLib.ButtonAttribute("Text Paint", 5, false, false));
+            allButtons[2].Add(new UserLib.ButtonAttribute("More Options", 0, false, false));
             UserLib.Forms.DrawButtons(17, allButtons[0], 4, 4, 18, false);
             UserLib.Forms.DrawButtons(19, allButtons[1], 4, 4, 18, false);
             UserLib.Forms.DrawButtons(21, allButtons[2], 4, 4, 18, false);
             UserLib.Input.RegisterHoverCallback(this.VThread, allButtons[0][0].Rect, (vthread) => {
                 HoverButtonCallback("Connect to boards and services");
-            }, (vthread) => ResetStatus());
+            }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             UserLib.Input.RegisterHoverCallback(this.VThread, allButtons[0][1].Rect, (vthread) => {
                 HoverButtonCallback("Manage files on your computer");
-            }, (vthread) => ResetStatus());
+            }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             UserLib.Input.RegisterHoverCallback(this.VThread, allButtons[0][2].Rect, (vthread) => {
                 HoverButtonCallback("Compile libraries and software");
-            }, (vthread) => ResetStatus());
+            }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             UserLib.Input.RegisterHoverCallback(this.VThread, allButtons[1][0].Rect, (vthread) => {
                 HoverButtonCallback("View your BBS statistics");
-            }, (vthread) => ResetStatus());
+            }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             UserLib.Input.RegisterHoverCallback(this.VThread, allButtons[1][1].Rect, (vthread) => {
                 HoverButtonCallback("View your upcoming events");
-            }, (vthread) => ResetStatus());
+            }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             UserLib.Input.RegisterHoverCallback(this.VThread, allButtons[1][2].Rect, (vthread) => {
                 HoverButtonCallback("Manage callers to your BBS");
-            }, (vthread) => ResetStatus());
+            }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             UserLib.Input.RegisterHoverCallback(this.VThread, allButtons[2][0].Rect, (vthread) => {
                 HoverButtonCallback("Configure BBS menus and options");
-            }, (vthread) => ResetStatus());
+            }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             UserLib.Input.RegisterHoverCallback(this.VThread, allButtons[2][1].Rect, (vthread) => {
                 HoverButtonCallback("Draw BBS screens and images");
-            }, (vthread) => ResetStatus());
+            }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             UserLib.Input.RegisterHoverCallback(this.VThread, allButtons[2][2].Rect, (vthread) => {
                 HoverButtonCallback("More options");
-            }, (vthread) => ResetStatus());
+            }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             for (int i = 0; i < 6; i ++)
             {
                 int terminal = i;
                 UserLib.Input.RegisterHoverCallback(this.VThread, new Rect(29, 7 + i, 21, 1), (vthread) => {
                     HoverCallerCallback(terminal);
-                }, (vthread) => ResetStatus());
+                }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             }
             ResetStatus(true);
             while (true)
@@ -174,7 +174,7 @@ public class Sapphire : Program {
                 try
                 {
                     VProcess.StartMethod((vthread) => {
-                        response = UserLib.Forms.ShowInputDialog(boxAttributes.Copy(height: height), message, echo, "", maxLength, false, ".+", false);
+                        response = UserLib.Forms.ShowInputDialog(boxAttributes.Copy(rows: height), message, echo, "", maxLength, false, ".+", false);
                     });
                     if (response != "") return response;
                     VProcess.StartMethod((vthread) => {
@@ -192,7 +192,7 @@ public class Sapphire : Program {
             return;
         }
         Character character = this.VProcess.Computer.Character;
-        if (character.IsFlagSet("tutorial") == false)
+        if (character.IsFlagSet("tutorial", -1) == false)
         {
             UserLib.Forms.DrawPrgTemplate("ConnectOS Setup", Color16.Gray, Color16.Blue, Color16.LtGray, true, false);
             DefaultStatus = UGame.LookupString("Sapphire.Setup.Status");
@@ -206,22 +206,22 @@ public class Sapphire : Program {
             DefaultStatus = UGame.LookupString("Sapphire.Setup.Status");
             PlayComplete();
             VProcess.StartMethod((vthread) => {
-                UserLib.Forms.ShowQuestionDialog(boxAttributes.Copy(60, 11, contentFloat: true, echoText: true), UGame.LookupString("Sapphire.Setup.6"), errorButtons, true);
+                UserLib.Forms.ShowQuestionDialog(boxAttributes.Copy(60, 11, centerX: true, centerY: true), UGame.LookupString("Sapphire.Setup.6"), errorButtons, true);
             });
             string customStr = UGame.LookupString("Sapphire.Setup.7", System.Guid.Parse("ce552796-01f1-4793-a6db-b7e693c7de0e"), this.VProcess.Computer.CharacterID);
             customStr = string.Join("\n<<P:3:-1>>", customStr.Split('\n'));
             VProcess.StartMethod((vthread) => {
-                UserLib.Forms.ShowQuestionDialog(boxAttributes.Copy(78, 16, y: 6, contentFloat: true), "<<P:3:7>>" + customStr, errorButtons, true);
+                UserLib.Forms.ShowQuestionDialog(boxAttributes.Copy(78, 16, y: 6, centerX: true), "<<P:3:7>>" + customStr, errorButtons, true);
             });
             VProcess.StartProgram(typeof(Terminal), new object[]{Character.Characters[System.Guid.Parse("ce552796-01f1-4793-a6db-b7e693c7de0e")].Computer.PhoneNumber});
         }
         UserLib.Forms.DrawPrgTemplate("", Color16.Gray, Color16.Blue, Color16.LtGray, false, false);
         DateTime startTime = Clock.Game.Time;
-        var progressOptions = new UserLib.ProgressOptions(Styles.ProgressBoxAttributes.Copy(height: 5, title: "Loading BBS"),
+        var progressOptions = new UserLib.ProgressOptions(Styles.ProgressBoxAttributes.Copy(rows: 5, title: "Loading BBS"),
         options => {
             options.Percent = (Clock.Game.Time - startTime).TotalSeconds;
             options.Text = string.Format("{0}%", Math.Round(options.Percent * 100));
-        });
+        }, 0d, "");
         VProcess.StartMethod((vthread) => {
             UserLib.Forms.ShowProgressDialog(progressOptions);
         });
@@ -241,7 +241,7 @@ public class Sapphire : Program {
         UserLib.Video.Print("<<K:1>><<P:1:1>>" + new string(' ', 78) + "<<C:1>>" + bbsName + "<<K:0>>");
         if (this.VProcess.Computer.BBS == null) return terminals;
         var bbs = this.VProcess.Computer.BBS.Value;
-        var mail = bbs.Modules.GetValueOrDefault("cc163290-c25a-470b-9de2-50bf41749261") as BBS.Mail;
+        var mail = bbs.Modules.GetValueOrDefault("cc163290-c25a-470b-9de2-50bf41749261", null) as BBS.Mail;
         var info = new List<List<string>>() { new List<string>() { "Today's Stats" }, new List<string>() { "Calls", bbs.GetTotalCalls().ToString() }, new List<string>() { "New users", bbs.GetNewCallers().ToString() },
             new List<string>() { "Unique callers", bbs.GetUniqueCallers().ToString() }, new List<string>() { "Usage (mins)", string.Format("{0:F0}", bbs.GetTotalTime().TotalMinutes) }, 
             new List<string>() { "Unread emails", string.Format("{0}", mail?.GetNumUnread(VProcess.Computer.CharacterID) ?? 0) }, new List<string>() { "Revenue", string.Format("${0}", bbs.GetTotalRevenue()) } };

@@ -6,8 +6,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using static BBS;
-using ANSI = global::ANSI;
-using Color16 = global::Color16;
+using static UserLib;
 using KeyModifierState = KInput.KeyModifierState;
 using KeyPressed = KInput.KeyPressed;
 using TextAttribute = KVideo.TextAttribute;
@@ -44,7 +43,7 @@ public class Configure : Program {
 		// initialize callbacks
 		foreach (var category in categories)
 			bbs.ConfigureCallbacks[category[0]].Value.Init(this, values);
-		UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X, CallbackExit, relayType: VThread.RelayType.None);
+		UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X, CallbackExit, relay: VThread.RelayType.None);
 		
 		// clear shortcuts
 		UserLib.Input.ShortcutKeys.Clear();
@@ -68,7 +67,7 @@ public class Configure : Program {
 				UserLib.Video.Print($"<<P:3:7>><<A:ltcyan:blue>>Show: <<A:white:black>>{new string('\0', 13)}<<A:gray:black>>\u001F");
 				UserLib.Video.Print($"<<P:{categoryField.X}:{categoryField.Y}>><<A:white:black>>{new string('\0', 13)}<<R:-13:0>><<T:{categoryField.Cols-1}>>" +
 					categories[categorySelectAttrs.SelectRow][0]);
-				UserLib.Forms.DrawBox(new BoxAttributes(76, 12, new TextAttribute(Color16.White, Color16.Blue, TextAttribute.TextVisibility.Solid), posX: 2, posY: 9));
+				UserLib.Forms.DrawBox(new BoxAttributes(76, 12, new TextAttribute(Color16.White, Color16.Blue, TextAttribute.TextVisibility.Solid), 0, x: 2, y: 9));
 				
 				// category's fields
 				bbs.ConfigureCallbacks[categories[categorySelectAttrs.SelectRow][0]].Value.Draw(this, values);
@@ -83,7 +82,7 @@ public class Configure : Program {
 			if (!breakLoop && UserLib.CheckRect(input, new KeyPressed(true, KeyCode.None, "\0"), categoryField)) {
 				SelectResult categorySelectResult = default(SelectResult);
 				
-				VProcess.StartMethod(() => {
+				VProcess.StartMethod(vthread => {
 					// view categories
 					categorySelectResult = UserLib.Forms.ShowSelectDialog(categorySelectAttrs, categoryButtons, true);
 				});
@@ -113,7 +112,7 @@ public class Configure : Program {
 	
 	private void ResetSelect(Rect categoryField) {
         DefaultStatus = "Configure BBS";
-        UserLib.Input.UnregisterHoverCallback(VThread);
+        UserLib.Input.UnregisterHoverCallback(VThread, null);
         UserLib.Input.RegisterHoverCallback(VThread, categoryField,
             vthread => {UserLib.Forms.DrawStatus("Select section to configure");},
             vthread => ResetStatus(false),

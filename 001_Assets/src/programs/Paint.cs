@@ -10,6 +10,7 @@ using static KInput;
 using static KVideo;
 using static UserFile;
 using static VFS;
+using File = System.IO.File;
 
 public class Paint : Program
 {
@@ -69,17 +70,17 @@ public class Paint : Program
     public void Main()
     {
         // Add keyboard shortcuts
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.C, CallbackClear); // Clear
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.T, CallbackToolDialog); // Select Tool
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.U, CallbackBrushDialog); // Select Brush
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.F, CallbackForeDialog); // Select Fore Color
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.B, CallbackBackDialog); // Select Back Color
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.E, CallbackEraseDialog); // Select Erase Color
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.S, CallbackSave); // Save file
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.R, CallbackLoad); // Load file
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.Z, CallbackUndo); // Undo
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X, CallbackQuit); // Quit
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, false, KeyCode.F2, (VThread vthread) => OpenHelp(new Guid("c123181a-5417-4415-a33f-b4ae3c2df743"))); // Open help
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.C, CallbackClear, VThread.RelayType.None); // Clear
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.T, CallbackToolDialog, VThread.RelayType.None); // Select Tool
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.U, CallbackBrushDialog, VThread.RelayType.None); // Select Brush
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.F, CallbackForeDialog, VThread.RelayType.None); // Select Fore Color
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.B, CallbackBackDialog, VThread.RelayType.None); // Select Back Color
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.E, CallbackEraseDialog, VThread.RelayType.None); // Select Erase Color
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.S, CallbackSave, VThread.RelayType.None); // Save file
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.R, CallbackLoad, VThread.RelayType.None); // Load file
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.Z, CallbackUndo, VThread.RelayType.None); // Undo
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X, CallbackQuit, VThread.RelayType.None); // Quit
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, false, KeyCode.F2, (VThread vthread) => OpenHelp(new Guid("c123181a-5417-4415-a33f-b4ae3c2df743")), VThread.RelayType.None); // Open help
 
         UserLib.Input.ShortcutKeys.Clear();
         UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, InputEvent>(
@@ -242,11 +243,11 @@ public class Paint : Program
                 cols: boxCols, 
                 rows: boxRows,
                 attr: _primaryAttr,
-                border: _boxBorder,
-                background: _primaryAttr,
-                left: boxLeft,
-                top: boxTop,
-                boxChar: _boxChar);
+                borderType: _boxBorder,
+                borderAttr: _primaryAttr,
+                x: boxLeft,
+                y: boxTop,
+                backChar: _boxChar);
 
             UserLib.Video.RunLocked(() => {
                 UserLib.Video.ClearText(new TextAttribute(Color16.White, Color16.Black, TextAttribute.TextVisibility.Transparent));
@@ -338,9 +339,9 @@ public class Paint : Program
                     cols: boxCols, 
                     rows: boxRows,
                     attr: new TextAttribute(Color16.White, Color16.Blue),
-                    border: 0,
-                    left: boxLeft,
-                    top: boxTop);
+                    borderType: 0,
+                    x: boxLeft,
+                    y: boxTop);
 
                 tag.Attributes["rect"] = boxAttributes.Rect;
                 ShowFields(true);
@@ -561,9 +562,9 @@ public class Paint : Program
                 {
                     var clipped = ClipSelection();
                     var boxAttr = new UserLib.BoxAttributes(clipped.Cols.Value, clipped.Rows.Value, attr: invertAttr,
-                        border: 0, left: clipped.X.Value, top: clipped.Y.Value);
+                        borderType: 0, x: clipped.X.Value, y: clipped.Y.Value);
 
-                    UserLib.Forms.DrawBox(boxAttr, layerName: "overlay", layerIdx: 2);
+                    UserLib.Forms.DrawBox(boxAttr, stackName: "overlay", layerIdx: 2);
                 }
             }, "overlay");
         }
@@ -589,9 +590,9 @@ public class Paint : Program
                     for(var col = 0; col < cursorRect.Cols; col++)
                     {
                         UserLib.Video.SetCursorPos(cursorRect.X.Value + col, cursorRect.Y.Value + row,
-                            layerName: "overlay", layerIdx: 3);
+                            stackName: "overlay", layerIdx: 3);
                         UserLib.Video.SetChar(attr: new TextAttribute(Color16.LtRed, Color16.Yellow),
-                            layerName: "overlay", layerIdx: 3);
+                            stackName: "overlay", layerIdx: 3);
                     }
                 }, "overlay"
             );
@@ -766,7 +767,7 @@ public class Paint : Program
         video.AddLayer(null, true);
         video.ClearText(new TextAttribute(Color16.White, Color16.Black, TextAttribute.TextVisibility.Transparent));
 
-        var dialogBoxAttr = Styles.LgSelectBoxAttributes.Copy(cols: 50, title: "Tool Options", center: true);
+        var dialogBoxAttr = Styles.LgSelectBoxAttributes.Copy(cols: 50, title: "Tool Options", centerX: true);
         var dialogButtons = UserLib.ButtonAttribute.GenList(new  List<string>{"Close"});
 
         // Draw base dialog box
@@ -1012,10 +1013,10 @@ public class Paint : Program
                     var curColor = fore ? curAttr.Fore : curAttr.Back;
                     var colorBoxAttr = new UserLib.BoxAttributes(cols: 6, rows: 3, 
                         attr: new TextAttribute(Color16.White, Color16.IdxToColor(colorIdx % 16)),
-                        border: 0, left: boxX, top: boxY);
+                        borderType: 0, x: boxX, y: boxY);
                     var selectAttr = new UserLib.BoxAttributes(cols: 8, rows: 5, 
                         attr: new TextAttribute(Styles.PaletteBoxAttributes.Attr.Back, Styles.PaletteBoxAttributes.Attr.Back),
-                        border: 2, left: boxX - 1, top: boxY - 1);
+                        borderType: 2, x: boxX - 1, y: boxY - 1);
                     
                     // Check display color for selection
                     if (colorIdx < 16 && UserLib.CheckRect(inputEvent, default(KeyPressed), colorBoxAttr.Rect)) 
@@ -1094,10 +1095,10 @@ public class Paint : Program
                     var boxY = dialogBoxAttr.Y + 3;
                     var selectAttr = new UserLib.BoxAttributes(cols: 17, rows: 8, 
                         attr: new TextAttribute(Styles.PaletteBoxAttributes.Attr.Back, Styles.PaletteBoxAttributes.Attr.Back),
-                        border: 2, left: boxX - 2, top: boxY - 1);
+                        borderType: 2, x: boxX - 2, y: boxY - 1);
                     var borderBoxAttr = new UserLib.BoxAttributes(cols: 13, rows: 6, 
                         attr: new TextAttribute(Color16.LtCyan, Color16.Blue),
-                        border: borderIdx % 4, left: boxX, top: boxY);
+                        borderType: borderIdx % 4, x: boxX, y: boxY);
                     
                     // Check display border for selection
                     if (borderIdx < 4 && UserLib.CheckRect(inputEvent, default(KeyPressed), borderBoxAttr.Rect)) 
@@ -1144,7 +1145,7 @@ public class Paint : Program
         // Draw dialog box
         video.AddLayer(null, true);
         video.ClearText(new TextAttribute(Color16.White, Color16.Black, TextAttribute.TextVisibility.Transparent));
-        var dialogBoxAttr = Styles.PaletteBoxAttributes.Copy(cols: 51, title: "Brush Hotkeys", center: true);
+        var dialogBoxAttr = Styles.PaletteBoxAttributes.Copy(cols: 51, title: "Brush Hotkeys", centerX: true);
         UserLib.Forms.DrawBox(dialogBoxAttr);
         var dialogButtons = UserLib.ButtonAttribute.GenList(new List<String>{"Load Preset", "Close"});
         UserLib.Forms.DrawButtons(dialogBoxAttr.Y + dialogBoxAttr.Rows - 3, dialogButtons, 8, 6, 0);
@@ -1168,14 +1169,14 @@ public class Paint : Program
                     var boxY = dialogBoxAttr.Y + 3 + (hotkeyIdx / 5) * 5;
                     var shortcutBoxAttr = new UserLib.BoxAttributes(cols: 7, rows: 3, 
                         attr: new TextAttribute(Color16.White, Color16.Black),
-                        border: 0, left: boxX, top: boxY, boxChar: _hotkeyChars[hotkeyIdx]);
+                        borderType: 0, x: boxX, y: boxY, backChar: _hotkeyChars[hotkeyIdx]);
                     
                     // Modify the selected hotkey
                     if (UserLib.CheckRect(inputEvent, default(KeyPressed), shortcutBoxAttr.Rect)) 
                     {
                         SelectChar(ref _hotkeyChars[hotkeyIdx], 
                             $"Hotkey {(hotkeyIdx + 1) % 10}");
-                        shortcutBoxAttr = shortcutBoxAttr.Copy(boxChar: _hotkeyChars[hotkeyIdx]);
+                        shortcutBoxAttr = shortcutBoxAttr.Copy(backChar: _hotkeyChars[hotkeyIdx]);
                     }
 
                     UserLib.Video.RunLocked(() => {
@@ -1209,7 +1210,7 @@ public class Paint : Program
 
         var selectAttributes = new UserLib.SelectAttributes(
             Styles.SmSelectBoxAttributes.Copy(title: "Select Tool"), 
-            rows, Color16.Blue, tableCols, selectedRow: toolList.IndexOf(_curTool));
+            rows, Color16.Blue, tableCols, selectRow: toolList.IndexOf(_curTool));
 
         var result = vthread.VProcess.UserLib.Forms.ShowSelectDialog(selectAttributes, listButtons);
         if (result.Confirmed) 
@@ -1246,8 +1247,8 @@ public class Paint : Program
         var activeCol = activeChar % 16;
         var selectAttributes = new UserLib.SelectAttributes(
             Styles.CharacterBoxAttributes.Copy(title: "Character Selection: " + title), 
-            rows, Color16.Blue, minTableCols, majTableCols, activeMajCol: 1, selectedRow: activeRow, selectedCol: activeCol,
-            charMode: true);
+            rows, Color16.Blue, minTableCols, majTableCols, headerMargin: 1, selectRow: activeRow, selectCol: activeCol,
+            colMode: true);
 
         var result = VProcess.UserLib.Forms.ShowSelectDialog(selectAttributes, listButtons);
         if (result.Confirmed) 
@@ -1276,7 +1277,7 @@ public class Paint : Program
 
         var selectAttributes = new UserLib.SelectAttributes(
             Styles.SmSelectBoxAttributes.Copy(title: "Select Field"), 
-            rows, Color16.Blue, tableCols, selectedRow: activeRow);
+            rows, Color16.Blue, tableCols, selectRow: activeRow);
 
         var result = vthread.VProcess.UserLib.Forms.ShowSelectDialog(selectAttributes, listButtons);
         if (result.Confirmed) 
@@ -1313,11 +1314,11 @@ public class Paint : Program
         {
             var fieldRect = (Rect)f.Attributes["rect"];
             var boxAttr = new UserLib.BoxAttributes(fieldRect.Cols.Value, fieldRect.Rows.Value, 
-                new TextAttribute(Color16.White, Color16.Blue), 0, left: fieldRect.X, top: fieldRect.Y);
-            UserLib.Forms.DrawBox(boxAttr, layerName: "overlay", layerIdx: 1);
+                new TextAttribute(Color16.White, Color16.Blue), 0, x: fieldRect.X, y: fieldRect.Y);
+            UserLib.Forms.DrawBox(boxAttr, stackName: "overlay", layerIdx: 1);
 
-            UserLib.Video.SetCursorPos(fieldRect.X.Value, fieldRect.Y.Value, layerName: "overlay", layerIdx: 1);
-            UserLib.Video.PrintString(TruncateTag(f, fieldRect.Cols.Value), attr: boxAttr.Attr, layerName: "overlay", layerIdx: 1);
+            UserLib.Video.SetCursorPos(fieldRect.X.Value, fieldRect.Y.Value, stackName: "overlay", layerIdx: 1);
+            UserLib.Video.PrintString(TruncateTag(f, fieldRect.Cols.Value), attr: boxAttr.Attr, stackName: "overlay", layerIdx: 1);
         }
     }
 
@@ -1396,7 +1397,7 @@ public class Paint : Program
     {
         ShowMouse(false);
         var path = UserLib.Forms.ShowFileDialog(Styles.LgSelectBoxAttributes.Copy(title: "Save File"),
-            "/Images", "OK", true, false);
+            "/Images", "OK", true, false, false);
 
         if (path != null)
         {
@@ -1414,7 +1415,7 @@ public class Paint : Program
     {
         ShowMouse(false);
         var path = UserLib.Forms.ShowFileDialog(Styles.LgSelectBoxAttributes.Copy(title: "Load File"),
-            "/Images");
+            "/Images", "OK", false, false, false);
 
         if (path != null)
         {

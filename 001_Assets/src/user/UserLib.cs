@@ -469,7 +469,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                         Color16 hBack = Color16.Black;
                         try { hBack = Color16.IdxToColor(int.Parse(param[2])); }
                         catch (FormatException) { hBack = Color16.NameToColor(param[2]); }
-                        KVideo.TextAttribute.TextVisibility hViz = KVideo.TextAttribute.TextVisibility.Hide;
+                        KVideo.TextAttribute.TextVisibility hViz = KVideo.TextAttribute.TextVisibility.Transparent;
                         if (param[3] == "1") hViz = KVideo.TextAttribute.TextVisibility.Solid;
                         KVideo.TextAttribute hAttr = new KVideo.TextAttribute(hFore, hBack, hViz);
                         for (x = 0; x < video.GetDims(stackName).Cols; x++)
@@ -482,7 +482,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                         hBack = Color16.Black;
                         try { hBack = Color16.IdxToColor(int.Parse(param[2])); }
                         catch (FormatException) { hBack = Color16.NameToColor(param[2]); }
-                        hViz = param[3] == "1" ? KVideo.TextAttribute.TextVisibility.Solid : KVideo.TextAttribute.TextVisibility.Hide;
+                        hViz = param[3] == "1" ? KVideo.TextAttribute.TextVisibility.Solid : KVideo.TextAttribute.TextVisibility.Transparent;
                         hAttr = new KVideo.TextAttribute(hFore, hBack, hViz);
                         video.ClearText(hAttr, stackName, layerIdx);
                         break;

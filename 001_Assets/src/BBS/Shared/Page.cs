@@ -11,7 +11,7 @@ public partial class BBS
     {
         bool IConfigurable.Process(Program program, SConcurrentDictionary<string, object> values, KInput.InputEvent inputEvent)
         {
-            Page removedPage;
+            object removedPage;
             UserLib userLib = program.UserLib;
             VProcess vProcess = program.VProcess;
             List<List<string>> pages = (List<List<string>>)values["pages"];

@@ -58,7 +58,7 @@ public class URoomInput : MonoBehaviour
         if (hit.collider != null)
         {
 			// Handle Clicks
-            if (ojCol.Contains(hit.collider))
+            if (ojCol.Contains(hit.collider as MeshCollider))
             {
                 ojFx.ForEach(x => x.enabled = true);
                 if (Input.GetMouseButtonDown(0))
@@ -68,7 +68,7 @@ public class URoomInput : MonoBehaviour
                 }
             }
 
-            if (bedCol.Contains(hit.collider))
+            if (bedCol.Contains(hit.collider as MeshCollider))
             {
                 bedFx.ForEach(x => x.enabled = true);
                 if (Input.GetMouseButtonDown(0))
@@ -83,7 +83,7 @@ public class URoomInput : MonoBehaviour
                 }
             }
 
-            if (doorCol.Contains(hit.collider) && URoomSceneRoot.Instance.Door.activeSelf)
+            if (doorCol.Contains(hit.collider as MeshCollider) && URoomSceneRoot.Instance.Door.activeSelf)
             {
                 doorFx.ForEach(x => x.enabled = true);
                 if (Input.GetMouseButtonDown(0))
@@ -125,7 +125,7 @@ public class URoomInput : MonoBehaviour
                 var pkgCol = pkgCols[i];
                 var pkgFx = pkgFxs[i];
 
-                if (pkgCol.Contains(hit.collider))
+                if (pkgCol.Contains(hit.collider as MeshCollider))
                 {
                     pkgFx.ForEach(x => x.enabled = true);
                     if (Input.GetMouseButtonDown(0))

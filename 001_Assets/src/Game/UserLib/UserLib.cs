@@ -28,10 +28,10 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                 if(events == InputEventType.Full && (ev.Mouse != null || ev.Keyboard != null && ev.Keyboard.Value.Special))
                     throw new InputException(output, ev);
 
-                if(events == InputEventType.Mouse && (ev.Mouse != null && ev.Mouse.Value.Buttons.Any(x => x) || ev.Keyboard != null && ev.Keyboard.Value.Code == KInput.Key.Enter))
+                if(events == InputEventType.Mouse && (ev.Mouse != null && ev.Mouse.Value.Buttons.Any(x => x) || ev.Keyboard != null && ev.Keyboard.Value.Code == UnityEngine.KeyCode.F1))
                     throw new InputException(output, ev);
 
-                if(events == InputEventType.Tags && (ev.Tag != null || ev.Keyboard != null && ev.Keyboard.Value.Code == KInput.Key.Enter))
+                if(events == InputEventType.Tags && (ev.Tag != null || ev.Keyboard != null && ev.Keyboard.Value.Code == UnityEngine.KeyCode.F1))
                     throw new InputException(output, ev);
 
                 if(ev.Keyboard == null || ev.Keyboard.Value.Special)
@@ -77,8 +77,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     void IClientInput.RemoveShortcutKey(string shortcut)
     {
-        IClientInput clientInput = GetUserLib<IClientInput>(KNetwork.ClientType.Client);
-        IInput remoteInput = GetUserLib<IInput>(KNetwork.ClientType.Client);
+        IClientInput clientInput = GetUserLib(KNetwork.ClientType.Client);
+        IInput remoteInput = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, remoteInput.RemoveShortcutKey, clientInput.RemoveShortcutKey, shortcut);
     }
@@ -95,8 +95,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IModem clientModem = GetUserLib<IModem>(KNetwork.ClientType.Client);
-            IClientModem modem = GetUserLib<IClientModem>(KNetwork.ClientType.Client);
+            IModem clientModem = GetUserLib(KNetwork.ClientType.Client);
+            IClientModem modem = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => clientModem.Speed, () => modem.Speed);
         }
@@ -106,8 +106,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IModem clientModem = GetUserLib<IModem>(KNetwork.ClientType.Client);
-            IClientModem modem = GetUserLib<IClientModem>(KNetwork.ClientType.Client);
+            IModem clientModem = GetUserLib(KNetwork.ClientType.Client);
+            IClientModem modem = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => clientModem.ConnectedSpeed, () => modem.ConnectedSpeed);
         }
@@ -115,16 +115,16 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     void IClientModem.Hangup()
     {
-        IModem clientModem = GetUserLib<IModem>(KNetwork.ClientType.Client);
-        IClientModem modem = GetUserLib<IClientModem>(KNetwork.ClientType.Client);
+        IModem clientModem = GetUserLib(KNetwork.ClientType.Client);
+        IClientModem modem = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, clientModem.Hangup, modem.Hangup);
     }
 
     TimeSpan IClientModem.GetTransferTime(int size)
     {
-        IModem clientModem = GetUserLib<IModem>(KNetwork.ClientType.Client);
-        IClientModem modem = GetUserLib<IClientModem>(KNetwork.ClientType.Client);
+        IModem clientModem = GetUserLib(KNetwork.ClientType.Client);
+        IClientModem modem = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, clientModem.GetTransferTime, modem.GetTransferTime, size);
     }
@@ -148,24 +148,24 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     bool IClientNetwork.DataConnectH(string hostname)
     {
-        INetwork network = GetUserLib<INetwork>(KNetwork.ClientType.Client);
-        IClientNetwork clientNetwork = GetUserLib<IClientNetwork>(KNetwork.ClientType.Client);
+        INetwork network = GetUserLib(KNetwork.ClientType.Client);
+        IClientNetwork clientNetwork = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, network.DataConnect, clientNetwork.DataConnectH, hostname);
     }
 
     string IClientNetwork.GetRemoteAddress()
     {
-        INetwork network = GetUserLib<INetwork>(KNetwork.ClientType.Client);
-        IClientNetwork clientNetwork = GetUserLib<IClientNetwork>(KNetwork.ClientType.Client);
+        INetwork network = GetUserLib(KNetwork.ClientType.Client);
+        IClientNetwork clientNetwork = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, network.GetRemoteAddress, clientNetwork.GetRemoteAddress);
     }
 
     double IClientNetwork.Ping()
     {
-        INetwork network = GetUserLib<INetwork>(KNetwork.ClientType.Client);
-        IClientNetwork clientNetwork = GetUserLib<IClientNetwork>(KNetwork.ClientType.Client);
+        INetwork network = GetUserLib(KNetwork.ClientType.Client);
+        IClientNetwork clientNetwork = GetUserLib(KNetwork.ClientType.Client);
 
         DateTime now = DateTime.Now;
         SendAction(KNetwork.ClientType.Client, network.Ping, clientNetwork.Ping);
@@ -175,8 +175,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     double IServerNetwork.Ping()
     {
-        INetwork network = GetUserLib<INetwork>(KNetwork.ClientType.Server);
-        IServerNetwork serverNetwork = GetUserLib<IServerNetwork>(KNetwork.ClientType.Server);
+        INetwork network = GetUserLib(KNetwork.ClientType.Server);
+        IServerNetwork serverNetwork = GetUserLib(KNetwork.ClientType.Server);
 
         DateTime now = DateTime.Now;
         SendAction(KNetwork.ClientType.Server, network.Ping, serverNetwork.Ping);
@@ -196,15 +196,15 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-            IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+            IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+            IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => remoteOwner.PhotoID, () => owner.PhotoID);
         }
         set
         {
-            IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-            IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+            IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+            IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
             SendAction<Guid>(KNetwork.ClientType.Client, val => remoteOwner.PhotoID = val, val => owner.PhotoID = val, value);
         }
@@ -214,8 +214,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-            IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+            IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+            IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => remoteOwner.ComputerID, () => owner.ComputerID);
         }
@@ -225,8 +225,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-            IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+            IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+            IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => remoteOwner.CharacterID, () => owner.CharacterID);
         }
@@ -236,8 +236,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-            IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+            IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+            IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => remoteOwner.RoomID, () => owner.RoomID);
         }
@@ -247,15 +247,15 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-            IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+            IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+            IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => remoteOwner.EnableAutoLogin, () => owner.EnableAutoLogin);
         }
         set
         {
-            IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-            IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+            IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+            IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
             SendAction<bool, bool>(KNetwork.ClientType.Client, val => remoteOwner.EnableAutoLogin = val, val => owner.EnableAutoLogin = val, value);
         }
@@ -265,8 +265,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-            IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+            IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+            IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => remoteOwner.DiskFree, () => owner.DiskFree);
         }
@@ -276,8 +276,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-            IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+            IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+            IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => remoteOwner.Sleeping, () => owner.Sleeping);
         }
@@ -285,48 +285,48 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     void IClientOwner.ProcessTag(Tag tag)
     {
-        IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-        IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+        IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+        IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, remoteOwner.ProcessTag, owner.ProcessTag, tag);
     }
 
     int IClientOwner.GetExperience(string name)
     {
-        IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-        IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+        IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+        IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, remoteOwner.GetExperience, owner.GetExperience, name);
     }
 
     bool IClientOwner.SetExperience(string name, int amount, bool relative)
     {
-        IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-        IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+        IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+        IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, remoteOwner.SetExperience, owner.SetExperience, name, amount, relative);
     }
 
     bool IClientOwner.IsFlagSet(string flag, int age)
     {
-        IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-        IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+        IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+        IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, remoteOwner.IsFlagSet, owner.IsFlagSet, flag, age);
     }
 
     void IClientOwner.SetFlag(string flag)
     {
-        IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-        IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+        IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+        IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, remoteOwner.SetFlag, owner.SetFlag, flag);
     }
 
     bool IClientOwner.ViewingTerminal()
     {
-        IOwner remoteOwner = GetUserLib<IOwner>(KNetwork.ClientType.Client);
-        IClientOwner owner = GetUserLib<IClientOwner>(KNetwork.ClientType.Client);
+        IOwner remoteOwner = GetUserLib(KNetwork.ClientType.Client);
+        IClientOwner owner = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, remoteOwner.ViewingTerminal, owner.ViewingTerminal);
     }
@@ -341,16 +341,16 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     ValueType IServerShared.GetProcessValue<ValueType>(string key)
     {
-        IShared remoteShared = GetUserLib<IShared>(KNetwork.ClientType.Data);
-        IServerShared shared = GetUserLib<IServerShared>(KNetwork.ClientType.Data);
+        IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
+        IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
         return SendAction(KNetwork.ClientType.Data, remoteShared.GetProcessValue<ValueType>, shared.GetProcessValue<ValueType>, key);
     }
 
     string IServerShared.GetComputerValue(string partition, string key)
     {
-        IShared remoteShared = GetUserLib<IShared>(KNetwork.ClientType.Data);
-        IServerShared shared = GetUserLib<IServerShared>(KNetwork.ClientType.Data);
+        IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
+        IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
         string result = SendAction(KNetwork.ClientType.Data, remoteShared.GetComputerValue, shared.GetComputerValue, partition, key);
         
@@ -359,72 +359,72 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     SConcurrentDictionary<string, string> IServerShared.GetComputerValues(string partition)
     {
-        IShared remoteShared = GetUserLib<IShared>(KNetwork.ClientType.Data);
-        IServerShared shared = GetUserLib<IServerShared>(KNetwork.ClientType.Data);
+        IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
+        IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
         return SendAction(KNetwork.ClientType.Data, remoteShared.GetComputerValues, shared.GetComputerValues, partition);
     }
 
     string[] IServerShared.GetComputerQueue(string partition, string key)
     {
-        IShared remoteShared = GetUserLib<IShared>(KNetwork.ClientType.Data);
-        IServerShared shared = GetUserLib<IServerShared>(KNetwork.ClientType.Data);
+        IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
+        IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
         return SendAction(KNetwork.ClientType.Data, remoteShared.GetComputerQueue, shared.GetComputerQueue, partition, key);
     }
 
     void IServerShared.SetProcessValue(string key, object value)
     {
-        IShared remoteShared = GetUserLib<IShared>(KNetwork.ClientType.Data);
-        IServerShared shared = GetUserLib<IServerShared>(KNetwork.ClientType.Data);
+        IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
+        IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
         SendAction(KNetwork.ClientType.Data, remoteShared.SetProcessValue, shared.SetProcessValue, key, value);
     }
 
     void IServerShared.SetComputerValue(string partition, string key, string value)
     {
-        IShared remoteShared = GetUserLib<IShared>(KNetwork.ClientType.Data);
-        IServerShared shared = GetUserLib<IServerShared>(KNetwork.ClientType.Data);
+        IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
+        IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
         SendAction(KNetwork.ClientType.Data, remoteShared.SetComputerValue, shared.SetComputerValue, partition, key, value);
     }
 
     void IServerShared.AddComputerQueue(string partition, string key, string value, int maxSize)
     {
-        IShared remoteShared = GetUserLib<IShared>(KNetwork.ClientType.Data);
-        IServerShared shared = GetUserLib<IServerShared>(KNetwork.ClientType.Data);
+        IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
+        IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
         SendAction(KNetwork.ClientType.Data, remoteShared.AddComputerQueue, shared.AddComputerQueue, partition, key, value, maxSize);
     }
 
     bool IServerShared.DelProcessValue(string key)
     {
-        IShared remoteShared = GetUserLib<IShared>(KNetwork.ClientType.Data);
-        IServerShared shared = GetUserLib<IServerShared>(KNetwork.ClientType.Data);
+        IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
+        IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
         return SendAction(KNetwork.ClientType.Data, remoteShared.DelProcessValue, shared.DelProcessValue, key);
     }
 
     bool IServerShared.DelComputerValue(string partition, string key)
     {
-        IShared remoteShared = GetUserLib<IShared>(KNetwork.ClientType.Data);
-        IServerShared shared = GetUserLib<IServerShared>(KNetwork.ClientType.Data);
+        IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
+        IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
         return SendAction(KNetwork.ClientType.Data, remoteShared.DelComputerValue, shared.DelComputerValue, partition, key);
     }
 
     void IServerShared.ComputerEnterLock(string partition, string key)
     {
-        IShared remoteShared = GetUserLib<IShared>(KNetwork.ClientType.Data);
-        IServerShared shared = GetUserLib<IServerShared>(KNetwork.ClientType.Data);
+        IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
+        IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
         SendAction(KNetwork.ClientType.Data, remoteShared.ComputerEnterLock, shared.ComputerEnterLock, partition, key);
     }
 
     void IServerShared.ComputerExitLock(string partition, string key)
     {
-        IShared remoteShared = GetUserLib<IShared>(KNetwork.ClientType.Data);
-        IServerShared shared = GetUserLib<IServerShared>(KNetwork.ClientType.Data);
+        IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
+        IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
         SendAction(KNetwork.ClientType.Data, remoteShared.ComputerExitLock, shared.ComputerExitLock, partition, key);
     }
@@ -439,8 +439,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     int IClientText.StringToLayer(string str, bool wrap, int? strPos, string stackName, int? layerIdx)
     {
-        IText remoteText = GetUserLib<IText>(KNetwork.ClientType.Client);
-        IClientText text = GetUserLib<IClientText>(KNetwork.ClientType.Client);
+        IText remoteText = GetUserLib(KNetwork.ClientType.Client);
+        IClientText text = GetUserLib(KNetwork.ClientType.Client);
 
         int result = SendAction(KNetwork.ClientType.Client, remoteText.StringToLayer, text.StringToLayer, str, wrap, strPos, stackName, layerIdx);
 
@@ -452,16 +452,16 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     string IClientText.LayerToString(string stackName, int? layerIdx)
     {
-        IText remoteText = GetUserLib<IText>(KNetwork.ClientType.Client);
-        IClientText text = GetUserLib<IClientText>(KNetwork.ClientType.Client);
+        IText remoteText = GetUserLib(KNetwork.ClientType.Client);
+        IClientText text = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, remoteText.LayerToString, text.LayerToString, stackName, layerIdx);
     }
 
     string IClientText.UserImageToString(Guid image)
     {
-        IText remoteText = GetUserLib<IText>(KNetwork.ClientType.Client);
-        IClientText text = GetUserLib<IClientText>(KNetwork.ClientType.Client);
+        IText remoteText = GetUserLib(KNetwork.ClientType.Client);
+        IClientText text = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, remoteText.UserImageToString, text.UserImageToString, image);
     }
@@ -486,112 +486,112 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     void IClientUtils.Log(string message, UGame.LogLevel level)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Client);
-        IClientUtils utils = GetUserLib<IClientUtils>(KNetwork.ClientType.Client);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Client);
+        IClientUtils utils = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, remoteUtils.Log, utils.Log, message, level);
     }
 
     void IClientUtils.Sleep(int amount)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Client);
-        IClientUtils utils = GetUserLib<IClientUtils>(KNetwork.ClientType.Client);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Client);
+        IClientUtils utils = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, remoteUtils.Sleep, utils.Sleep, amount);
     }
 
     bool IClientUtils.ReceiveFile(VFS.File file, TimeSpan time, bool progress)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Client);
-        IClientUtils utils = GetUserLib<IClientUtils>(KNetwork.ClientType.Client);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Client);
+        IClientUtils utils = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, remoteUtils.ReceiveFile, utils.ReceiveFile, file, time, progress);
     }
 
     VFS.File IClientUtils.SendFile(string path, TimeSpan time, bool progress)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Client);
-        IClientUtils utils = GetUserLib<IClientUtils>(KNetwork.ClientType.Client);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Client);
+        IClientUtils utils = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, remoteUtils.SendFile, utils.SendFile, path, time, progress);
     }
 
     bool IClientUtils.HasFile(VFS.File file)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Client);
-        IClientUtils utils = GetUserLib<IClientUtils>(KNetwork.ClientType.Client);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Client);
+        IClientUtils utils = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, remoteUtils.HasFile, utils.HasFile, file);
     }
 
     void IClientUtils.RegisterDebugCallback(string command, int args, Action<string[]> callback)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Client);
-        IClientUtils utils = GetUserLib<IClientUtils>(KNetwork.ClientType.Client);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Client);
+        IClientUtils utils = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, remoteUtils.RegisterDebugCallback, utils.RegisterDebugCallback, command, args, callback);
     }
 
     void IClientUtils.ClearDebugCallbacks()
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Client);
-        IClientUtils utils = GetUserLib<IClientUtils>(KNetwork.ClientType.Client);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Client);
+        IClientUtils utils = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, remoteUtils.ClearDebugCallbacks, utils.ClearDebugCallbacks);
     }
 
     void IClientUtils.StartInterop(Interop.InteropType type, Guid moduleID, string scriptName, bool client)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Client);
-        IClientUtils utils = GetUserLib<IClientUtils>(KNetwork.ClientType.Client);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Client);
+        IClientUtils utils = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, remoteUtils.StartInterop, utils.StartInterop, type, moduleID, scriptName, client);
     }
 
     Guid IClientUtils.RegisterInteropTask(string actionJSON, bool final, Guid task)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Client);
-        IClientUtils utils = GetUserLib<IClientUtils>(KNetwork.ClientType.Client);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Client);
+        IClientUtils utils = GetUserLib(KNetwork.ClientType.Client);
 
         return SendAction(KNetwork.ClientType.Client, remoteUtils.RegisterInteropTask, utils.RegisterInteropTask, actionJSON, final, task);
     }
 
     void IClientUtils.CancelInteropTask(Guid task)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Client);
-        IClientUtils utils = GetUserLib<IClientUtils>(KNetwork.ClientType.Client);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Client);
+        IClientUtils utils = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, remoteUtils.CancelInteropTask, utils.CancelInteropTask, task);
     }
 
     void IClientUtils.ResetInteropTask(Guid task)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Client);
-        IClientUtils utils = GetUserLib<IClientUtils>(KNetwork.ClientType.Client);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Client);
+        IClientUtils utils = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, remoteUtils.ResetInteropTask, utils.ResetInteropTask, task);
     }
 
     Guid IServerUtils.RegisterInteropTask(string actionJSON, bool final, Guid task)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Server);
-        IServerUtils utils = GetUserLib<IServerUtils>(KNetwork.ClientType.Server);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Server);
+        IServerUtils utils = GetUserLib(KNetwork.ClientType.Server);
 
         return SendAction(KNetwork.ClientType.Server, remoteUtils.RegisterInteropTask, utils.RegisterInteropTask, actionJSON, final, task);
     }
 
     void IServerUtils.CancelInteropTask(Guid task)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Server);
-        IServerUtils utils = GetUserLib<IServerUtils>(KNetwork.ClientType.Server);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Server);
+        IServerUtils utils = GetUserLib(KNetwork.ClientType.Server);
 
         SendAction(KNetwork.ClientType.Server, remoteUtils.CancelInteropTask, utils.CancelInteropTask, task);
     }
 
     void IServerUtils.ResetInteropTask(Guid task)
     {
-        IUtils remoteUtils = GetUserLib<IUtils>(KNetwork.ClientType.Server);
-        IServerUtils utils = GetUserLib<IServerUtils>(KNetwork.ClientType.Server);
+        IUtils remoteUtils = GetUserLib(KNetwork.ClientType.Server);
+        IServerUtils utils = GetUserLib(KNetwork.ClientType.Server);
 
         SendAction(KNetwork.ClientType.Server, remoteUtils.ResetInteropTask, utils.ResetInteropTask, task);
     }
@@ -609,15 +609,15 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IVideo remoteVideo = GetUserLib<IVideo>(KNetwork.ClientType.Client);
-            IClientVideo video = GetUserLib<IClientVideo>(KNetwork.ClientType.Client);
+            IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+            IClientVideo video = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => remoteVideo.ActiveStackName, () => video.ActiveStackName);
         }
         set
         {
-            IVideo remoteVideo = GetUserLib<IVideo>(KNetwork.ClientType.Client);
-            IClientVideo video = GetUserLib<IClientVideo>(KNetwork.ClientType.Client);
+            IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+            IClientVideo video = GetUserLib(KNetwork.ClientType.Client);
 
             SendAction<string>(KNetwork.ClientType.Client, val => remoteVideo.ActiveStackName = val, val => video.ActiveStackName = val, value);
 
@@ -630,15 +630,15 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IVideo remoteVideo = GetUserLib<IVideo>(KNetwork.ClientType.Client);
-            IClientVideo video = GetUserLib<IClientVideo>(KNetwork.ClientType.Client);
+            IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+            IClientVideo video = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => remoteVideo.ActiveLayerIdx, () => video.ActiveLayerIdx);
         }
         set
         {
-            IVideo remoteVideo = GetUserLib<IVideo>(KNetwork.ClientType.Client);
-            IClientVideo video = GetUserLib<IClientVideo>(KNetwork.ClientType.Client);
+            IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+            IClientVideo video = GetUserLib(KNetwork.ClientType.Client);
 
             SendAction<int, int>(KNetwork.ClientType.Client, val => remoteVideo.ActiveLayerIdx = val, val => video.ActiveLayerIdx = val, value);
 
@@ -651,8 +651,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IVideo remoteVideo = GetUserLib<IVideo>(KNetwork.ClientType.Client);
-            IClientVideo video = GetUserLib<IClientVideo>(KNetwork.ClientType.Client);
+            IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+            IClientVideo video = GetUserLib(KNetwork.ClientType.Client);
 
             return SendAction(KNetwork.ClientType.Client, () => remoteVideo.LastDraw, () => video.LastDraw);
         }
@@ -660,8 +660,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     void IClientVideo.AddStack(string name, int cols, int rows, bool activate)
     {
-        IVideo remoteVideo = GetUserLib<IVideo>(KNetwork.ClientType.Client);
-        IClientVideo video = GetUserLib<IClientVideo>(KNetwork.ClientType.Client);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = GetUserLib(KNetwork.ClientType.Client);
 
         SendAction(KNetwork.ClientType.Client, remoteVideo.AddStack, video.AddStack, name, cols, rows, activate);
 

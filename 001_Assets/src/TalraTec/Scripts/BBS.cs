@@ -237,7 +237,7 @@ public partial class BBS : BBS.IConfigurable
         // PROCESS CLICK OF SELECTED FIELD
         foreach (var fieldFunc in fieldFuncs.Keys)
         {
-            if (UserLib.CheckRect(inputEvent, new KInput.KeyPressed(true), fields[fieldFunc]))
+            if (UserLib.CheckRect(inputEvent, new KInput.KeyPressed(true, KeyCode.None, "\0"), fields[fieldFunc]))
             {
                 while (true)
                 {
@@ -283,7 +283,7 @@ public partial class BBS : BBS.IConfigurable
             // CHARGE FOR DAILY EXPENSES
             if (maintType == UGame.MaintenanceType.Normal)
             {
-                remInt = Computer.Character.Funds.Set(-20);
+                remInt = Computer.Character.Funds.Set(-20, true, true, 0);
                 Computer.Character.Focus.MaxValue -= (20 + remInt) * MAINT_DURATION_MINS; //15 minutes is maintenance period
 
                 // NOTIFY USER IF ARREARS

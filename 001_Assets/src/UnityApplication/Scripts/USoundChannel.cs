@@ -48,7 +48,7 @@ public class USoundChannel : MonoBehaviour
 
         try
         {
-            KAudio.KAudio audio = computer.GetProcess(Terminal).Audio;
+            KAudio audio = computer.GetProcess(Terminal).Audio;
 
             if (audio.Paused && _audioSource.isPlaying)
                 _audioSource.Pause();

@@ -191,7 +191,7 @@ public class UDebugCommand : InputField
       });
       methods["vfs.addresourcefile"] = Tuple.Create(false, () =>
       {
-        Resource.InstallResourceFile(Guid.Parse(commandArg), computer.VFS, version:int.Parse(commandArg2));
+        Resource.InstallResourceFile(Guid.Parse(commandArg), computer.VFS, true, int.Parse(commandArg2));
       });
       methods["vfs.adduserfile"] = Tuple.Create(false, () =>
       {
@@ -308,12 +308,12 @@ public class UDebugCommand : InputField
       methods["character.funds"] = Tuple.Create(false, () =>
       {
         if (commandArgsFull == null) UGame.Log(character.Funds.Get().ToString(), UGame.LogLevel.Debug);
-        else character.Funds.Set(Int32.Parse(commandArg), notify:true);
+        else character.SetFunds(Int32.Parse(commandArg), false, notify:true);
       });
       methods["character.focus"] = Tuple.Create(false, () =>
       {
         if (commandArgsFull == null) UGame.Log(character.Focus.Get().ToString(), UGame.LogLevel.Debug);
-        else character.Focus.Set(Int32.Parse(commandArg), notify:true);
+        else character.SetFocus(Int32.Parse(commandArg), false, notify:true);
       });
       methods["character.addentry"] = Tuple.Create(false, () =>
       {
@@ -380,7 +380,7 @@ public class UDebugCommand : InputField
         methods["character.exp." + id] = Tuple.Create(false, () =>
         {
           if (commandArgsFull == null) UGame.Log(character.GetExperience(id).ToString(), UGame.LogLevel.Debug);
-          else character.SetExperience(id, Int32.Parse(commandArg));
+          else character.SetExperience(id, Int32.Parse(commandArg), false);
         });
       }
 

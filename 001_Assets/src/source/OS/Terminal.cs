@@ -48,7 +48,7 @@ public class Terminal : Program
         var character = this.VThread.VProcess.Computer.Character;
 
         UserLib.Input.ShortcutKeys.Clear();
-        if (character.IsFlagSet("tutorial") || character.IsNPC())
+        if (character.IsFlagSet("tutorial", -1) || character.IsNPC())
         {
             UserLib.Input.RegisterKeyboardCallback(this.VThread, false, true, KeyCode.X, callbackQuit, VThread.RelayType.None);
             UserLib.Input.RegisterKeyboardCallback(this.VThread, false, true, KeyCode.H, callbackHangup, VThread.RelayType.None);
@@ -58,19 +58,19 @@ public class Terminal : Program
                 "Phone Directory", new KInput.InputEvent(
                     new KInput.KeyPressed?(new KInput.KeyPressed(
                         false, KeyCode.D, "d",
-                        new KInput.KeyModifierState(false, false, true))), (KInput.MouseState?)null, (KInput.JoyStickState?)null)));
+                        new KInput.KeyModifierState(false, false, true))), (KInput.MouseState?)null, (Tag)null)));
 
             UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>(
                 "Hangup Modem", new KInput.InputEvent(
                     new KInput.KeyPressed?(new KInput.KeyPressed(
                         false, KeyCode.H, "h",
-                        new KInput.KeyModifierState(false, false, true))), (KInput.MouseState?)null, (KInput.JoyStickState?)null)));
+                        new KInput.KeyModifierState(false, false, true))), (KInput.MouseState?)null, (Tag)null)));
 
             UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>(
                 "Exit Terminal", new KInput.InputEvent(
                     new KInput.KeyPressed?(new KInput.KeyPressed(
                         false, KeyCode.X, "q",
-                        new KInput.KeyModifierState(false, false, true))), (KInput.MouseState?)null, (KInput.JoyStickState?)null)));
+                        new KInput.KeyModifierState(false, false, true))), (KInput.MouseState?)null, (Tag)null)));
         }
 
         // Input handler for all programs should be specified before calling this function
@@ -81,7 +81,7 @@ public class Terminal : Program
         UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>(
             "View Help", new KInput.InputEvent(
                 new KInput.KeyPressed?(new KInput.KeyPressed(
-                    true, KeyCode.F4, "\0")), (KInput.MouseState?)null, (KInput.JoyStickState?)null)));
+                    true, KeyCode.F4, "\0")), (KInput.MouseState?)null, (Tag)null)));
 
         SetupScreen();
 
@@ -104,7 +104,7 @@ public class Terminal : Program
                 // Wait here for ATDT command...
                 while (_dialNumber == null)
                 {
-                    UserLib.Utils.Sleep();
+                    UserLib.Utils.Sleep(100);
                 }
 
                 // Take focus away from player,
@@ -159,7 +159,7 @@ public class Terminal : Program
             VProcess.SetIntDisabled(false);
 
             // forced dialogue for tutorial
-            if (character.IsPlayer() && !character.IsFlagSet("tutorial"))
+            if (character.IsPlayer() && !character.IsFlagSet("tutorial", -1))
             {
                 EndTutorial();
             }
@@ -207,7 +207,7 @@ public class Terminal : Program
         _dialNumber = null;
 
         // always move time in real mode during connect
-        if (!character.IsFlagSet("tutorial"))
+        if (!character.IsFlagSet("tutorial", -1))
         {
             Clock.Game.ActiveMode = Clock.Mode.Real;
         }
@@ -582,7 +582,7 @@ public class Terminal : Program
                                          UserLib.TableColAttribute.TextAlignment.Left);
 
         var selectAttributes = new UserLib.SelectAttributes(
-            Styles.LgSelectBoxAttributes.Copy(caption: "Phone Directory"),
+            Styles.LgSelectBoxAttributes.Copy(title: "Phone Directory"),
             choices,
             Color16.Blue,
             rows,

@@ -180,7 +180,7 @@ public abstract class Character
 
 	public bool SetFunds(int amount, bool relative, int realTime = 0, bool notify = false)
 	{
-		int amtSet = Funds.Set(amount, relative: relative, realTime: realTime);
+		int amtSet = Funds.Set(amount, false, relative: relative, realTime: realTime);
 		if (relative && amount < 0 && amtSet == 0)
 		{
 			if (IsPlayer() && notify)
@@ -192,7 +192,7 @@ public abstract class Character
 
 	public bool SetFocus(int amount, bool relative, int realTime = 0, bool notify = false)
 	{
-		int amtSet = Focus.Set(amount, relative: relative, realTime: realTime);
+		int amtSet = Focus.Set(amount, false, relative: relative, realTime: realTime);
 		if (relative && (amount < 0 && amtSet == 0 || (amount == 0 && Focus.Get() == 0)))
 		{
 			if (IsPlayer() && notify)
@@ -216,7 +216,7 @@ public abstract class Character
 
 		if (!Experience.ContainsKey(name))
 			Experience[name] = new Stat(0, int.MaxValue);
-		Experience[name].Set(amount, force: true, relative: relative);
+		Experience[name].Set(amount, partial: true, relative: relative, realTime: 0);
 		if (IsPlayer() && relative && amount > 0)
 			UGame.Instance.Notifications.Enqueue(($"Gained {amount} {name} exp", "beep1"));
 		return true;
@@ -429,7 +429,7 @@ public abstract class Character
 		if (Sleeping == SleepType.Deep)
 		{
 			Focus.MaxValue = DEFAULT_FOCUS;
-			Focus.Set(3, force: true, relative: true);
+			Focus.Set(3, partial: true, relative: true, realTime: 0);
 		}
 
 		// Create new token and start processing again

@@ -262,7 +262,7 @@ public partial class BBS : BBS.IConfigurable
             while (true)
             {
                 List<char> KEYS = new List<char> { 'X' };
-                var choices = Polls[ActivePoll].Choices.OrderBy(x => x.Value.order).Select(x => x.Key).ToList();
+                var choices = Polls[ActivePoll].Choices.OrderBy(x => x.Value.Count).Select(x => x.Key).ToList();
                 Guid selected = Votes.ContainsKey(ActivePoll) && Votes[ActivePoll].ContainsKey(characterID) ? Votes[ActivePoll][characterID].selected : Guid.Empty;
 
                 float wr = Votes.ContainsKey(ActivePoll) ? Votes[ActivePoll].Count() : 0;
@@ -283,7 +283,7 @@ public partial class BBS : BBS.IConfigurable
                             string numtext = percentage ? $"{wins}" : $"{((int)(percent * 100))}%";
                             string highlight = selected == choices[choiceIdx] ? "ltgreen" : "white";
 
-                            lib.Client.Video.Print($"<<P:18:{9 + choiceIdx}>><<A:{highlight}:black>>{Polls[ActivePoll].Choices[choices[choiceIdx]].text}");
+                            lib.Client.Video.Print($"<<P:18:{9 + choiceIdx}>><<A:{highlight}:black>>{Polls[ActivePoll].Choices[choices[choiceIdx]].Choice}");
 
                             lib.Client.Video.Print($"<<P:{45 + 1}:{9 + choiceIdx}>><<A:black:{choiceIdx + 1}>>{new string(' ', length)}");
                             lib.Client.Video.Print($"<<A:white:black>>{(length == 0 ? "" : " ")}{(numtext)}");
@@ -295,7 +295,7 @@ public partial class BBS : BBS.IConfigurable
                     {
                         if (choiceIdx < choices.Count)
                         {
-                            lib.Client.Video.Print($"<<P:18:{9 + choiceIdx}>>{BBS.Value.GetMenuItemStr(choiceIdx.ToString(), Polls[ActivePoll].Choices[choices[choiceIdx]].text, 2)}");
+                            lib.Client.Video.Print($"<<P:18:{9 + choiceIdx}>>{BBS.Value.GetMenuItemStr(choiceIdx.ToString(), Polls[ActivePoll].Choices[choices[choiceIdx]].Choice, 2)}");
                             KEYS.Add(choiceIdx.ToString()[0]);
                         }
                     }
@@ -341,7 +341,7 @@ public partial class BBS : BBS.IConfigurable
         public void AddVote(Guid characterID, int choiceIdx)
         {
             Votes.TryAdd(ActivePoll, new SConcurrentDictionary<Guid, (Guid selected, DateTime timestamp)>());
-            Votes[ActivePoll][characterID] = (Polls[ActivePoll].Choices.OrderBy(x => x.Value.order).Select(x => x.Key).ToList()[choiceIdx], Clock.Game.Time);
+            Votes[ActivePoll][characterID] = (Polls[ActivePoll].Choices.OrderBy(x => x.Value.Count).Select(x => x.Key).ToList()[choiceIdx], Clock.Game.Time);
         }
 
         private void ClearBox(VThread vthread)

@@ -36,17 +36,17 @@ public class Calendar : Program
 		BBS bbs = VProcess.Computer.BBS.Value;
 
         // ****** register common callbacks here ****
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X, callbackExit);
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X, callbackExit, VThread.RelayType.None);
         UserLib.Input.RegisterKeyboardCallback(VThread, false, false, KeyCode.F2, (VThread vthread) =>
         {
             OpenHelp(new Guid("69a9d279-9c42-4bb6-ad1d-75556246b438"));
-        });
+        }, VThread.RelayType.None);
 
 
         //** setup shortcut keys **
         UserLib.Input.ShortcutKeys.Clear();
         UserLib.Input.ShortcutKeys.Enqueue(Tuple.Create("Exit Events", new KInput.InputEvent(new KInput.KeyPressed(false, KeyCode.X, "x", new KInput.KeyModifierState(false, false, true)))));
-        UserLib.Input.ShortcutKeys.Enqueue(Tuple.Create("View Help", new KInput.InputEvent(new KInput.KeyPressed(true, KeyCode.F2))));
+        UserLib.Input.ShortcutKeys.Enqueue(Tuple.Create("View Help", new KInput.InputEvent(new KInput.KeyPressed(true, KeyCode.F2, "\0"))));
 
         List<List<string>> events = new List<List<string>>();
 
@@ -63,35 +63,35 @@ public class Calendar : Program
         UserLib.Forms.DrawPrgTemplate("Event Calendar",Color16.Gray,Color16.Blue,Color16.LtGray,true,true);
 
 		// Draw seperator lines
-		UserLib.Forms.DrawLineVert(29, 6, 21, ANSI.LineType.Single, Color16.LtGray | Color16.Blue, ANSI.LineType.Double, ANSI.LineType.Double);         // separator line
-		UserLib.Forms.DrawLineHoriz(1,  8, 29, ANSI.LineType.Single,  Color16.LtGray | Color16.Blue, ANSI.LineType.Double, ANSI.LineType.Single);	
+		UserLib.Forms.DrawLineVert(29, 6, 21, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.LtGray, Color16.Blue), ANSI.LineType.Double, ANSI.LineType.Double);         // separator line
+		UserLib.Forms.DrawLineHoriz(1,  8, 29, ANSI.LineType.Single,  new KVideo.TextAttribute(Color16.LtGray, Color16.Blue), ANSI.LineType.Double, ANSI.LineType.Single);	
 
         // Show text
-        UserLib.Video.Print("<<P:3:7>><<A:ltcyan:blue>>Show: <<A:white:black>>" + new string(' ', 18) + "<<A:gray:black>>" + ((char) Unicode.Character.Black_Down_Pointing_Triangle));
+        UserLib.Video.Print("<<P:3:7>><<A:ltcyan:blue>>Show: <<A:white:black>>" + new string(' ', 18) + "<<A:gray:black>>" + '\x1f');
 
         DefaultStatus = "Event Calendar";
 
         // Show select window
         List<TableColAttribute> columnAttributesHeader = new List<TableColAttribute>
         {
-            new TableColAttribute(6, Color16.White | Color16.Blue),
-            new TableColAttribute(20, Color16.White | Color16.Blue),
-            new TableColAttribute(0, Color16.White | Color16.Blue)
+            new TableColAttribute(6, new KVideo.TextAttribute(Color16.White, Color16.Blue)),
+            new TableColAttribute(20, new KVideo.TextAttribute(Color16.White, Color16.Blue)),
+            new TableColAttribute(0, new KVideo.TextAttribute(Color16.White, Color16.Blue))
         };
 
         List<TableColAttribute> columnAttributes = new List<TableColAttribute>
         {
-            new TableColAttribute(6, Color16.LtYellow | Color16.Blue),
-            new TableColAttribute(20, Color16.LtYellow | Color16.Blue),
-            new TableColAttribute(0, Color16.White | Color16.Blue)
+            new TableColAttribute(6, new KVideo.TextAttribute(Color16.LtYellow, Color16.Blue)),
+            new TableColAttribute(20, new KVideo.TextAttribute(Color16.LtYellow, Color16.Blue)),
+            new TableColAttribute(0, new KVideo.TextAttribute(Color16.White, Color16.Blue))
         };
 
-        var selectAttrs = new UserLib.SelectAttributes(new BoxAttributes(27, 12, Color16.White | Color16.Blue, 0, null, null, false, null, 3, 9), events, Color16.Cyan, columnAttributesHeader, columnAttributes);
+        var selectAttrs = new UserLib.SelectAttributes(new BoxAttributes(27, 12, new KVideo.TextAttribute(Color16.White, Color16.Blue), 0, null, null, false, null, 3, 9), events, Color16.Cyan, columnAttributesHeader, columnAttributes);
 
         List<TableColAttribute> columnAttributeHeader = new List<TableColAttribute>
         {
-            new TableColAttribute(15, Color16.White | Color16.Cyan),
-            new TableColAttribute(0, Color16.White | Color16.Cyan)
+            new TableColAttribute(15, new KVideo.TextAttribute(Color16.White, Color16.Cyan)),
+            new TableColAttribute(0, new KVideo.TextAttribute(Color16.White, Color16.Cyan))
         };
 
         List<UserLib.ButtonAttribute> categoryButtons = UserLib.ButtonAttribute.GenList(new List<string>() { "OK", "Cancel" });
@@ -151,7 +151,7 @@ public class Calendar : Program
 
             //**** Event processing ****
             if (!skip)
-                if (UserLib.CheckRect(inputEvent, new KInput.KeyPressed(true), rectCalendar, 0))
+                if (UserLib.CheckRect(inputEvent, new KInput.KeyPressed(true, KeyCode.None, "\0"), rectCalendar, 0))
                 {
                     UserLib.SelectResult categorySelectResult = new UserLib.SelectResult();
 
@@ -181,7 +181,7 @@ public class Calendar : Program
     void DrawDescription(List<List<string>> events, Event activeEvent, Rect descRect)
 	{
 		VFS vfs = VProcess.Computer.VFS;
-        UserLib.Video.Print("<<S:white:blue:1>><<P:0:0>>", streamId: "calendar-desc");
+        UserLib.Video.Print("<<S:white:blue:1>><<P:0:0>>", stackName: "calendar-desc");
 
         if (activeEvent == null)
         {
@@ -189,11 +189,11 @@ public class Calendar : Program
         }
 
         string time = activeEvent.Time.ToShortTimeString();
-        UserLib.Video.Print(activeEvent.Description + "\n\nTime: " + time + "\n", streamId: "calendar-desc");
+        UserLib.Video.Print(activeEvent.Description + "\n\nTime: " + time + "\n", stackName: "calendar-desc");
 
         var viewportDesc = new UserLib.Viewport("calendar-desc", descRect);
 
-        UserLib.Forms.DrawViewport(viewportDesc);
+        UserLib.Forms.DrawViewport(viewportDesc, 0, 0);
     }
 
 

@@ -33,7 +33,7 @@ public partial class BBS : BBS.IConfigurable {
 
                 // add an event for next payment
                 string body = "<<D:A:1>>" + GenerateInvoiceStr(character, 0, 0);
-                Event telephone_event = new Event(payDate, UGame.LookupString("BBS.Service.Telephone.EventTitle"), body);
+                Event telephone_event = new Event(payDate, UGame.LookupString("BBS.Service.Telephone.EventTitle"), body, null);
                 character.Events.Add(telephone_event);
             }
 

@@ -5,7 +5,7 @@ using static VFS;
 [JsonObject(MemberSerialization.OptIn)]
 public abstract class Resource : UserFile
 {
-    public static (bool valid, File nodeInstalled) InstallResourceFile(Guid recipeID, VFS vfs, bool perform, int? quantity = null, string path = null)
+    public static (bool valid, File file) InstallResourceFile(Guid recipeID, VFS vfs, bool perform, int? quantity = null, string path = null)
     {
         Recipe recipe = Recipe.Recipes[recipeID];
         (Type type, string name, int defaultQuantity) = recipe.GetProduct();
@@ -23,15 +23,15 @@ public abstract class Resource : UserFile
 
             if (type == typeof(Patch))
             {
-                return (true, parent.AddFile(name, new Patch(), recipe.Size, overrideExisting: true, quantity: quantity.Value));
+                return (true, parent.AddFile(name, new Patch(), recipe.Size, overwrite: true, licenses: quantity.Value));
             }
             else if (type == typeof(Library))
             {
-                return (true, parent.AddFile(name, new Library(), recipe.Size, overrideExisting: true, quantity: quantity.Value));
+                return (true, parent.AddFile(name, new Library(), recipe.Size, overwrite: true, licenses: quantity.Value));
             }
             else if (type == typeof(Source))
             {
-                return (true, parent.AddFile(name, new Source(), recipe.Size, overrideExisting: true, quantity: quantity.Value));
+                return (true, parent.AddFile(name, new Source(), recipe.Size, overwrite: true, licenses: quantity.Value));
             }
         }
 

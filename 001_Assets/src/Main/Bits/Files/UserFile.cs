@@ -77,7 +77,7 @@ public abstract class UserFile : ICloneable
         File file = UserFiles[fileID];
         path ??= GetProperties(file.Value.GetType()).path;
         Directory dir = (Directory) vfs.GetNode(path);
-        dir.AddFile(file.Name, ((UserFile) file.Value).Clone(), file.Size, overrideExisting: true, rawLicenses: file.RawLicenses);
+        dir.AddFile(file.Name, ((UserFile) file.Value).Clone(), file.Size, overwrite: true, licenses: file.RawLicenses);
 
         return file;
     }

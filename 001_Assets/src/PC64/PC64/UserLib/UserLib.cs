@@ -24,7 +24,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
             vid.RunLocked(() =>
             {
-                Internal.DrawBox(new BoxAttributes(80, 1, new KVideo.TextAttribute(Color16.Black, Color16.LtGray), px: 0, py: 24));
+                Internal.DrawBox(new BoxAttributes(80, 1, new KVideo.TextAttribute(Color16.Black, Color16.LtGray), 0, x: 0, y: 24));
                 Internal.DrawStatusTime();
                 vid.SetCursorPos(10, 24);
                 Internal.PrintString("³", null, true, false);
@@ -60,7 +60,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         InputResult.ResultType inputResultType = InputResult.ResultType.Enter;
         KInput.InputEvent? mouseEvent = null;
 
-        if (!inputEvent.CheckRect(new KInput.KeyPressed(true, KeyCode.None, "\0"), fieldRect))
+        if (!CheckRect(inputEvent, new KInput.KeyPressed(true, KeyCode.None, "\0"), fieldRect))
         {
             inputResult = default;
             return false;
@@ -109,12 +109,12 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         KVideo video = VProcess.Video;
         int scrollB = scrollY;
 
-        if ((inputEvent.Mouse != null && inputEvent.Mouse.Value.Scroll > 0f) || inputEvent.CheckRect(new KInput.KeyPressed(true, KeyCode.UpArrow, "\0"), new Rect(viewport.View.X + viewport.View.Cols + 1, viewport.View.Y, 1, 1)))
+        if ((inputEvent.Mouse != null && inputEvent.Mouse.Value.Scroll > 0f) || CheckRect(inputEvent, new KInput.KeyPressed(true, KeyCode.UpArrow, "\0"), new Rect(viewport.View.X + viewport.View.Cols + 1, viewport.View.Y, 1, 1)))
         {
             scrollB--;
         }
 
-        if ((inputEvent.Mouse != null && inputEvent.Mouse.Value.Scroll < 0f) || inputEvent.CheckRect(new KInput.KeyPressed(true, KeyCode.DownArrow, "\0"), new Rect(viewport.View.X + viewport.View.Cols + 1, viewport.View.Y + viewport.View.Rows - 1, 1, 1)))
+        if ((inputEvent.Mouse != null && inputEvent.Mouse.Value.Scroll < 0f) || CheckRect(inputEvent, new KInput.KeyPressed(true, KeyCode.DownArrow, "\0"), new Rect(viewport.View.X + viewport.View.Cols + 1, viewport.View.Y + viewport.View.Rows - 1, 1, 1)))
         {
             scrollB++;
         }
@@ -161,7 +161,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         bool handled = false;
         bool confirm = false;
 
-        if (inputEvent.CheckRect(new KInput.KeyPressed(true, KeyCode.None, "\0"), new Rect(boxAttributes.X, scrollY, boxAttributes.Cols - 2, Math.Min(scrollHeight, tableHeight))))
+        if (CheckRect(inputEvent, new KInput.KeyPressed(true, KeyCode.None, "\0"), new Rect(boxAttributes.X, scrollY, boxAttributes.Cols - 2, Math.Min(scrollHeight, tableHeight))))
         {
             int colIdx = boxAttributes.X;
             for (int idx = 0; idx < colAttrs.Count; idx++)
@@ -191,13 +191,13 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             handled = true;
         }
 
-        if ((inputEvent.Mouse != null && inputEvent.Mouse.Value.Scroll > 0f) || inputEvent.CheckRect(new KInput.KeyPressed(true, KeyCode.UpArrow, "\0"), new Rect(boxAttributes.X + boxAttributes.Cols - 1, scrollY, 1, 1)))
+        if ((inputEvent.Mouse != null && inputEvent.Mouse.Value.Scroll > 0f) || CheckRect(inputEvent, new KInput.KeyPressed(true, KeyCode.UpArrow, "\0"), new Rect(boxAttributes.X + boxAttributes.Cols - 1, scrollY, 1, 1)))
         { 
             selectRow--;
             handled = true;
         }
 
-        if ((inputEvent.Mouse != null && inputEvent.Mouse.Value.Scroll < 0f) || inputEvent.CheckRect(new KInput.KeyPressed(true, KeyCode.DownArrow, "\0"), new Rect(boxAttributes.X + boxAttributes.Cols - 1, scrollY + scrollHeight - 1, 1, 1)))
+        if ((inputEvent.Mouse != null && inputEvent.Mouse.Value.Scroll < 0f) || CheckRect(inputEvent, new KInput.KeyPressed(true, KeyCode.DownArrow, "\0"), new Rect(boxAttributes.X + boxAttributes.Cols - 1, scrollY + scrollHeight - 1, 1, 1)))
         { 
             selectRow++;
             handled = true;
@@ -218,13 +218,13 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             KVideo video = VProcess.Video;
         
             // draw the black background
-            BoxAttributes DesktopAttributes = new BoxAttributes(80, 24, attr: new KVideo.TextAttribute(desktopColor, Color16.Black), patternChar: (char) 176);
+            BoxAttributes DesktopAttributes = new BoxAttributes(80, 24, attr: new KVideo.TextAttribute(desktopColor, Color16.Black), 0, backChar: (char) 176);
             Internal.DrawBox(DesktopAttributes);
 
             // draw the top background box
             if (drawTitle)
             {
-                BoxAttributes TopBoxAttributes = new BoxAttributes(78, 3, attr: new KVideo.TextAttribute(foreColor, backColor), borderType: 2, doit: true, px: 1, py: 1);
+                BoxAttributes TopBoxAttributes = new BoxAttributes(78, 3, attr: new KVideo.TextAttribute(foreColor, backColor), borderType: 2, shadow: true, x: 1, y: 1);
                 Internal.DrawBox(TopBoxAttributes);
                 Internal.DrawEmboss(1, 1, 78, 3, new KVideo.TextAttribute(Color16.Black, backColor));
 
@@ -235,7 +235,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             // draw the middle box
             if (drawMain)
             {
-                BoxAttributes MiddleBoxAttributes = new BoxAttributes(78, 16, attr: new KVideo.TextAttribute(foreColor, backColor), borderType: 1, doit: true, px: 1, py: 6);
+                BoxAttributes MiddleBoxAttributes = new BoxAttributes(78, 16, attr: new KVideo.TextAttribute(foreColor, backColor), borderType: 1, shadow: true, x: 1, y: 6);
                 Internal.DrawBox(MiddleBoxAttributes);
             }
 
@@ -265,7 +265,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                 {
                     KInput.InputEvent inputEvent = Internal.GetInputEvent();
 
-                    int buttonPressed = inputEvent.CheckButtons(buttons);
+                    int buttonPressed = CheckButtons(inputEvent, buttons);
 
                     if (buttonPressed > -1)
                     {
@@ -304,7 +304,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
             int inputCols = Math.Min((int)max + 1, boxAttributes.Cols - 4);
             int inputX = boxAttributes.X + boxAttributes.Cols / 2 - inputCols / 2;
-            Internal.DrawBox(new BoxAttributes(inputCols, 1, attr: new KVideo.TextAttribute(Color16.White, Color16.Black), px: inputX, py: boxAttributes.Y + boxAttributes.Rows - 5));
+            Internal.DrawBox(new BoxAttributes(inputCols, 1, attr: new KVideo.TextAttribute(Color16.White, Color16.Black), 0, x: inputX, y: boxAttributes.Y + boxAttributes.Rows - 5));
 
             string inputText = initial;
 
@@ -329,7 +329,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
                         if (inputException.InputEvent.Mouse != null)
                         {
-                            int buttonPressed = inputException.InputEvent.CheckButtons(buttons);
+                            int buttonPressed = CheckButtons(inputException.InputEvent, buttons);
                             if (buttonPressed == 0)
                             {
                                 inputText = inputException.Message;
@@ -381,7 +381,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                     (bool Handled, int ScrollY) scrollResult = Internal.ProcessScroll(inputEvent, viewport, scrollY);
                     scrollY = scrollResult.ScrollY;
 
-                    int buttonPressed = inputEvent.CheckButtons(buttons);
+                    int buttonPressed = CheckButtons(inputEvent, buttons);
 
                     if (buttonPressed > -1)
                     {
@@ -438,7 +438,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             {
                 while (true)
                 {
-                    BoxAttributes selectBoxAttributes = boxAttributes.Copy(cols: boxAttributes.Cols - 2, rows: selectRows, px: boxAttributes.X + 2, py: selectY);
+                    BoxAttributes selectBoxAttributes = boxAttributes.Copy(cols: boxAttributes.Cols - 2, rows: selectRows, x: boxAttributes.X + 2, y: selectY);
                     SelectAttributes drawAttributes = selectAttributes.Copy(selectBoxAttributes);
                     Internal.DrawSelect(drawAttributes);
 
@@ -493,7 +493,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
                     if (!handled)
                     {
-                        int buttonPressed = inputEvent.CheckButtons(buttons);
+                        int buttonPressed = CheckButtons(inputEvent, buttons);
                         if (buttonPressed > -1)
                         {
                             return new SelectResult(selectAttributes, buttons[buttonPressed].Enter, buttonPressed, inputText);

@@ -63,7 +63,7 @@ public partial class BBS {
 		}
 		private bool BuyDay(Guid character) {
 			Character characterInstance = Character.Characters[character];
-			if (!characterInstance.SetFunds(-Cost, silent: true)) {
+			if (!characterInstance.SetFunds(-Cost, true)) {
 				return false;
 			}
 			Payments.Add(character);

@@ -130,7 +130,7 @@ partial class BBS
 					page = Math.Min(page, pageMax);
 
 					tableData = UserLib.Forms.SortTable(tableData, 5, true, true, 1, false, sort, sort != 2);
-					tableData = UserLib.Forms.PageTable(tableData, page);
+					tableData = UserLib.Forms.PageTable(tableData, page, true);
 					
 					// Options
 					for (int i = 0; i < Math.Min(10, tableData.Count - 1); i++)
@@ -237,7 +237,7 @@ partial class BBS
 					UserLib.Client.Video.Print($"<<A:ltcyan:black>>Contract:<<A:white:black>> {contract.Title} ({contract.Offeror})\n\n", true, true, "contracts-desc");
 					UserLib.Client.Video.Print(contract.Description + "\n\n\n", true, true, "contracts-desc");
 
-					UserLib.Client.Forms.DrawViewport(new UserLib.Viewport("contracts-desc", new Rect(2, 2, 76, 22)));
+					UserLib.Client.Forms.DrawViewport(new UserLib.Viewport("contracts-desc", new Rect(2, 2, 76, 22)), 0, 0);
 					int row = UserLib.Client.Video.GetDims("contracts-desc").Rows;
 					UserLib.Client.Video.Print($"<<A:ltyellow:black>><<P:10:{row}>>General Information<<P:46:{row}>>Required Experience\n");
 					UserLib.Client.Video.Print($"<<A:white:black>><<P:10:{row+1}>>{new string('Ä', 25)}<<P:46:{row+1}>>{new string('Ä', 25)}\n");
@@ -295,7 +295,7 @@ partial class BBS
 							}
 							break;
 						case 'W':
-							if (!player.SetFocus(0))
+							if (!player.SetFocus(0, true))
 							{
 								break;
 							}

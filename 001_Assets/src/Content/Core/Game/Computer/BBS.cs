@@ -65,7 +65,7 @@ public partial class BBS : BBS.IConfigurable
                     new Destination(ID, "write", "W"),
                     new Destination(Guid.Empty, null, "X"),
                 };
-                int result = BBS.Value.DisplayPrompt(vthread, validCommands, navigation: new Dictionary<string, object> {
+                int result = BBS.Value.DisplayPrompt(vthread, validCommands, "Graffiti Wall", true, tagAttributes: new Dictionary<string, object> {
                     { "navigation", navigation }
                 });
 
@@ -129,7 +129,7 @@ public partial class BBS : BBS.IConfigurable
                 List<Destination> navigation = new List<Destination> {
                     new Destination(Guid.Empty, null, "S"),
                 };
-                int result = BBS.Value.DisplayPrompt(vthread, validCommands, navigation: new Dictionary<string, object> {
+                int result = BBS.Value.DisplayPrompt(vthread, validCommands, "Graffiti Wall", true, tagAttributes: new Dictionary<string, object> {
                     { "navigation", navigation }
                 });
                 if (validCommands[result] == 'D')
@@ -279,7 +279,7 @@ public partial class BBS : BBS.IConfigurable
             }
 
             //process actions attached to message
-            ProcessActions(vthread, message);
+            ProcessActions(vthread, message, true);
         }
 
         /*******************************************************************
@@ -414,10 +414,10 @@ public partial class BBS : BBS.IConfigurable
                 }
 
                 //display messages
-                messages = lib.Forms.PageTable(messages, pagenum);
+                messages = lib.Forms.PageTable(messages, pagenum, true);
                 for (int i = 0; i < Math.Min(10, messages.Count - 1); i++)
                 {
-                    messages[i + 1][0] = BBS.Value.GetMenuItemStr(i.ToString());
+                    messages[i + 1][0] = BBS.Value.GetMenuItemStr(i.ToString(), "");
                     messages[i + 1][3] = messages[i + 1][4];
 
                     validCommands.Add(i.ToString()[0]);
@@ -430,8 +430,8 @@ public partial class BBS : BBS.IConfigurable
                 }
                 else
                 {
-                    lib.Client.Forms.DrawLineHoriz(5, 3, 76, textAttributes: new KVideo.TextAttribute(Color16.Yellow, Color16.Black, KVideo.TextAttribute.TextVisibility.Solid));
-                    lib.Client.Forms.PrintTable(messages, new Rect(1, 2, 78, 12), colsBody: colsBody, colsHeading: colsHeading, heading: 1);
+                    lib.Client.Forms.DrawLineHoriz(5, 3, 76, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.Yellow, Color16.Black, KVideo.TextAttribute.TextVisibility.Solid));
+                    lib.Client.Forms.PrintTable(messages, new Rect(1, 2, 78, 12), colsBody, colsHeading, 1);
                 }
 
                 string prompt = $"\n\n <<A:ltcyan:black>>Viewing:<<A:white:black>> {bucketStr[bucket]}";
@@ -538,7 +538,7 @@ public partial class BBS : BBS.IConfigurable
                 }
                 catch (UserLib.InputException ex)
                 {
-                    if (ex.InputEvent.Keyboard != null && ex.InputEvent.Keyboard.Value.Code == KInput.KeyCode.ESCAPE)
+                    if (ex.InputEvent.Keyboard != null && ex.InputEvent.Keyboard.Value.Code == UnityEngine.KeyCode.Escape)
                     {
                         lib.Client.Video.Print("\n\n<<A:white:black>><<J:C>>Message canceled!\n\n", true);
                         lib.Server.BBS.DisplayContinue();

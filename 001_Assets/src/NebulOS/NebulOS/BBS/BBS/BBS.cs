@@ -9,7 +9,7 @@ using UnityEngine;
 
 public partial class BBS : BBS.IConfigurable
 {
-    public Computer Computer { get; }
+    public Computer Computer { get => Computer.Computers[_computerID]; }
 
     public void SendPromptTag(VThread vthread, string tagType = "Prompt", Dictionary<string, object> attributes = null)
 	{
@@ -470,7 +470,7 @@ public partial class BBS : BBS.IConfigurable
                 expectedHangup = false;
 
                 UserLib.Input.ShortcutKeys.Clear();
-                UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>("Back to Console", new KInput.InputEvent(new KInput.KeyPressed(false, KeyCode.Alpha0, "0", new KInput.KeyModifierState(alt: true)))));
+                UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>("Back to Console", new KInput.InputEvent(new KInput.KeyPressed(false, KeyCode.Alpha0, "0", new KInput.KeyModifierState(false, false, true)))));
 
                 UserLib.Video.ClearText(new KVideo.TextAttribute(Color16.White, Color16.Black, KVideo.TextAttribute.TextVisibility.Solid));
                 UserLib.Forms.DrawBox(Styles.BBSLineStatusBoxAttributes);
@@ -482,7 +482,7 @@ public partial class BBS : BBS.IConfigurable
                     while (!VProcess.Modem.Enabled)
                     {
                         UserLib.Video.Print("<<K:1>><<E:0>><<J:C>>  NO LINE CONNECTED  <<K:0>>", true);
-                        UserLib.Utils.Sleep();
+                        UserLib.Utils.Sleep(1000);
                         Disconnect();
                     }
 
@@ -496,7 +496,7 @@ public partial class BBS : BBS.IConfigurable
                     UserLib.Video.Print("<<K:1>><<E:0>><<J:C>>   INCOMING CALL   <<K:0>>", true);
 
                     UGame.Log("BBS Server: Incoming call", UGame.LogLevel.Debug);
-                    UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>("Hangup Call", new KInput.InputEvent(new KInput.KeyPressed(false, KeyCode.H, "h", new KInput.KeyModifierState(alt: true)))));
+                    UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>("Hangup Call", new KInput.InputEvent(new KInput.KeyPressed(false, KeyCode.H, "h", new KInput.KeyModifierState(false, false, true)))));
 
                     if (bbs.Ringer && VProcess.Terminal >= 0)
                     {
@@ -556,7 +556,7 @@ public partial class BBS : BBS.IConfigurable
                             {
                                 UserLib.Client.Video.ClearText(new KVideo.TextAttribute(Color16.White, Color16.Black, KVideo.TextAttribute.TextVisibility.Solid));
                                 UserLib.Client.Video.SetCursorPos(0, 0);
-                                UserLib.Client.Video.PrintString("No starting page configured, hanging up!", processNewLine: true, scroll: true);
+                                UserLib.Client.Video.PrintString("No starting page configured, hanging up!");
                                 UserLib.Client.Video.PrintString("\n\n");
                             }
 

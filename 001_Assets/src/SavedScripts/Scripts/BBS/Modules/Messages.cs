@@ -38,7 +38,7 @@ public partial class BBS {
 
                 // Copy options and update each time it loops in case
                 // the subject changed
-                editOptions = editOptions.Copy(subject: messages[0].Subject);
+                editOptions = editOptions.Copy(subjectOverride: messages[0].Subject);
                 // Do the reading
 
                 var message = messages[curIndex];
@@ -46,7 +46,7 @@ public partial class BBS {
                     new Dictionary<string, object> { 
                         {"descriptor", $"read:{message.ID}"}
                     }).Item3;
-                editOptions = editOptions.Copy(mode: MessageEditOptions.Mode.ReadNoScroll);
+                editOptions = editOptions.Copy(editMode: MessageEditOptions.Mode.ReadNoScroll);
 
                 // Set message to read
                 MessagesSeen.TryAdd(currentUserID, 
@@ -89,8 +89,8 @@ public partial class BBS {
 
                 // Since this is still in read-scroll mode, use client screen
                 int option = BBS.Value.DisplayPrompt(vthread, options,
-                    "Select Option", false, true, invalidInputMessage: ": ",
-                    passOpts: new Dictionary<string, object> { 
+                    "Select Option", false, true, ": ",
+                    new Dictionary<string, object> { 
                         {"navigation", navigation }
                     });
                 switch(options[option]) {
@@ -116,7 +116,7 @@ public partial class BBS {
                         break;
                     // Scroll
                     case 'S':
-                        editOptions = editOptions.Copy(mode: MessageEditOptions.Mode.ReadScroll);
+                        editOptions = editOptions.Copy(editMode: MessageEditOptions.Mode.ReadScroll);
                         break;
                     default:
                         editOptions.ScrollY = 0;
@@ -145,7 +145,7 @@ public partial class BBS {
             var message = new Message(vthread.VProcess.Computer.ID, userLib.Server.BBS.GetCurrentUserID());
             var usesTags = Character.Characters[userLib.Client.Owner.CharacterID].UsesTagKeyboard(message.Recipient);
 
-            var editOptions = new MessageEditOptions(subject: replySource?.Subject);
+            var editOptions = new MessageEditOptions(MessageEditOptions.Mode.Write, subjectOverride: replySource?.Subject);
 
             // State for display
             var options = new List<char> { 'P', 'C' };
@@ -192,8 +192,8 @@ public partial class BBS {
                     new Behavior("1", new List<string>{"S"})
                 };
                 int option = BBS.Value.DisplayPrompt(vthread, options,
-                    "Select Option", false, true, invalidInputMessage: ": ",
-                    passOpts: new Dictionary<string, object> { 
+                    "Select Option", false, true, ": ",
+                    new Dictionary<string, object> { 
                         {"navigation", navigation },
                         {"behavior", behaviors }
                     });
@@ -211,11 +211,11 @@ public partial class BBS {
                             return false;
                         }
                         else { // Back to reading mode
-                            editOptions = editOptions.Copy(mode: MessageEditOptions.Mode.ReadNoScroll);
+                            editOptions = editOptions.Copy(editMode: MessageEditOptions.Mode.ReadNoScroll);
                         }
                         break;
                     case 'E':
-                        editOptions = editOptions.Copy(mode: MessageEditOptions.Mode.Write);
+                        editOptions = editOptions.Copy(editMode: MessageEditOptions.Mode.Write);
                         break;
                 }
             }

@@ -8,8 +8,6 @@ using static VFS;
 
 using UnityEngine;
 
-using ANSI = global::ANSI;
-using Color16 = global::Color16;
 using TextAttribute = KVideo.TextAttribute;
 using BufferEndMode = KVideo.BufferEndMode;
 
@@ -100,7 +98,7 @@ public partial class BBS {
 						dialoguesProbs.Select(x => x.Item2).ToList()
 					));
 					dialogue = dialoguesProbs[dialogueIdx].Item1;
-					dialogue.ExecuteActions(character.ID, characterId.Value, BBS.Value.Computer.ID);
+					dialogue.ExecuteActions(character.ID, characterId.Value, BBS.Value.Computer.ID, true);
 					dialogue.ExecuteActions(character.ID, characterId.Value, BBS.Value.Computer.ID, false);
 					AddConversation(character.ID, characterId.Value, dialogue);
 					foreach (var @char in character.SimulateString(
@@ -137,7 +135,7 @@ public partial class BBS {
 						var input = userLib.Client.Input.GetInputEvent(-1);
 						if (input.Tag != null && input.Tag.IsTypeOf("Dialogue")) {
 							dialogue = Dialogue.Dialogues[input.Tag.GetAttribute<string>("id")];
-							dialogue.ExecuteActions(characterId.Value, character.ID, BBS.Value.Computer.ID);
+							dialogue.ExecuteActions(characterId.Value, character.ID, BBS.Value.Computer.ID, true);
 							dialogue.ExecuteActions(characterId.Value, character.ID, BBS.Value.Computer.ID, false);
 							AddConversation(characterId.Value, character.ID, dialogue);
 							playerStr += "\n\n";

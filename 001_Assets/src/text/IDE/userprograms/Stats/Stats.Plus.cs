@@ -31,10 +31,10 @@ public class Stats : Program
         var bbs = VProcess.Computer.BBS.Value;
 
         // Callback for exit
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X, callbackExit);
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, true, KeyCode.X, callbackExit, VThread.RelayType.None);
 
         // Callback for "F2"
-        UserLib.Input.RegisterKeyboardCallback(VThread, false, false, KeyCode.F2, vthread => OpenHelp(Guid.Parse("8053d88e-89dc-47b3-9be2-a1a27f7a9e91")));
+        UserLib.Input.RegisterKeyboardCallback(VThread, false, false, KeyCode.F2, vthread => OpenHelp(Guid.Parse("8053d88e-89dc-47b3-9be2-a1a27f7a9e91")), VThread.RelayType.None);
 
         // Display shortcuts
         UserLib.Input.ShortcutKeys.Clear();
@@ -75,8 +75,8 @@ public class Stats : Program
         var categoryButtons = ButtonAttribute.GenList(new List<string>() { "OK", "Cancel" });
 
         // Set up table select attributes
-        var categorySelectAttrs = new SelectAttributes(Styles.SmSelectBoxAttributes.Copy(title: "Select Range"), tableData: categoryTuples,
-                tableColor: Color16.Blue, colAttrs: dateCols);
+        var categorySelectAttrs = new SelectAttributes(Styles.SmSelectBoxAttributes.Copy(title: "Select Range"), table: categoryTuples,
+                highlightColor: Color16.Blue, colAttrs: dateCols);
 
         // Main menu
         while (true)
@@ -103,11 +103,11 @@ public class Stats : Program
             }
 
             // Set up column attributes for stats panel
-            var userCols = TableColAttribute.GenList(new List<int>() { -1, -2, -1, 8 }, colors: new TextAttribute(Color16.LtYellow, Color16.Blue, TextAttribute.TextVisibility.Solid));
+            var userCols = TableColAttribute.GenList(new List<int>() { -1, -2, -1, 8 }, attr: new TextAttribute(Color16.LtYellow, Color16.Blue, TextAttribute.TextVisibility.Solid));
 
             // Highlight labels
-            userCols[1] = userCols[1].Copy(colors: new TextAttribute(Color16.White, Color16.Blue, TextAttribute.TextVisibility.Solid));
-            userCols[3] = userCols[3].Copy(colors: new TextAttribute(Color16.White, Color16.Blue, TextAttribute.TextVisibility.Solid));
+            userCols[1] = userCols[1].Copy(attr: new TextAttribute(Color16.White, Color16.Blue, TextAttribute.TextVisibility.Solid));
+            userCols[3] = userCols[3].Copy(attr: new TextAttribute(Color16.White, Color16.Blue, TextAttribute.TextVisibility.Solid));
 
             // Draw table
             UserLib.Forms.PrintTable(tableData, new Rect(3, 9, 74, 10), userCols, null, 0, true, null, null);

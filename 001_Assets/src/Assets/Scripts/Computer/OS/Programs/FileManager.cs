@@ -28,13 +28,15 @@ public class FileManager : Program
             false,
             true,
             KeyCode.X,
-            callbackExit);
+            callbackExit,
+            VThread.RelayType.None);
         UserLib.Input.RegisterKeyboardCallback(
             VThread,
             false,
             false,
             KeyCode.F2,
-            vthread => OpenHelp(Guid.Parse("20a56c56-ad48-4518-bf82-734c586ba280")));
+            vthread => OpenHelp(Guid.Parse("20a56c56-ad48-4518-bf82-734c586ba280")),
+            VThread.RelayType.None);
 
         UserLib.Input.ShortcutKeys.Clear();
         UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>(
@@ -56,10 +58,10 @@ public class FileManager : Program
 
         UserLib.Forms.DrawPrgTemplate("File Manager", Color16.Gray, Color16.Blue, Color16.LtGray, true, true);
 
-        UserLib.Forms.DrawLineHoriz(1, 17, 78, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.LtGray, Color16.Blue), outsideLeft: ANSI.LineType.Double, outsideRight: ANSI.LineType.Double);
-        UserLib.Forms.DrawLineHoriz(1, 8, 78, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.LtGray, Color16.Blue), outsideLeft: ANSI.LineType.Double, outsideRight: ANSI.LineType.Double);
-        UserLib.Forms.DrawLineVert(31, 6, 8, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.LtGray, Color16.Blue), outsideTop: ANSI.LineType.Double, outsideBottom: ANSI.LineType.Single);
-        UserLib.Forms.DrawLineVert(55, 6, 8, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.LtGray, Color16.Blue), outsideTop: ANSI.LineType.Double, outsideBottom: ANSI.LineType.Single);
+        UserLib.Forms.DrawLineHoriz(1, 17, 78, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.LtGray, Color16.Blue), startType: ANSI.LineType.Double, endType: ANSI.LineType.Double);
+        UserLib.Forms.DrawLineHoriz(1, 8, 78, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.LtGray, Color16.Blue), startType: ANSI.LineType.Double, endType: ANSI.LineType.Double);
+        UserLib.Forms.DrawLineVert(31, 6, 8, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.LtGray, Color16.Blue), startType: ANSI.LineType.Double, endType: ANSI.LineType.Single);
+        UserLib.Forms.DrawLineVert(55, 6, 8, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.LtGray, Color16.Blue), startType: ANSI.LineType.Double, endType: ANSI.LineType.Single);
 
         UserLib.Video.Print($"<<P:3:7>><<A:ltcyan:blue>>Directory: <<A:white:black>>{new string('\0', 15)}<<A:gray:black>>\x1f<<P:33:7>><<A:ltcyan:blue>>Dir Usage:<<P:57:7>>Space Free:");
 
@@ -67,7 +69,7 @@ public class FileManager : Program
         int activeButton = 0;
 
         var attrs = new UserLib.SelectAttributes(
-            new UserLib.BoxAttributes(76, 8, new KVideo.TextAttribute(Color16.White, Color16.Blue), textOffsetX: 3, textOffsetY: 9),
+            new UserLib.BoxAttributes(76, 8, new KVideo.TextAttribute(Color16.White, Color16.Blue), 0, x: 3, y: 9),
             files,
             Color16.Cyan,
             UserLib.TableColAttribute.GenList(new List<int> { 33, 11, 10, 13, 7, 0 },
@@ -82,7 +84,7 @@ public class FileManager : Program
         };
         var directoryButtons = UserLib.ButtonAttribute.GenList(new List<string> { "OK", "Cancel" });
         var directorySelectAttrs = new UserLib.SelectAttributes(
-            Styles.SmSelectBoxAttributes.Copy(null, null, null, null, null, null, null, "Select Directory", confirmOnEnter: false),
+            Styles.SmSelectBoxAttributes.Copy(null, null, null, null, null, null, null, "Select Directory", centerX: false),
             directories,
             Color16.Blue,
             directorySelectColAttrs,
@@ -112,7 +114,7 @@ public class FileManager : Program
                     file.File.Name
                 });
             }
-            files = UserLib.Forms.SortTable(files, sortCol, true, true, rightAlignCol0: 0, reverseSort: sortCol > 1, cutoffCol: 0);
+            files = UserLib.Forms.SortTable(files, sortCol, true, sortCol < 2, 0, false, 0);
 
             attrs = attrs.Copy(null, files,
                 selectRow: attrs.SelectRow > files.Count - 2 ? attrs.SelectRow - 1 : attrs.SelectRow);
@@ -147,7 +149,9 @@ public class FileManager : Program
                         ),
                     new UserLib.ButtonAttribute(
                         " Sort ",
-                        2
+                        2,
+                        false,
+                        false
                         ),
                     new UserLib.ButtonAttribute(
                         " More ¯",
@@ -173,7 +177,7 @@ public class FileManager : Program
                         !GetDeleteStatus(selectedFile, false)),
                     new UserLib.ButtonAttribute(
                         " Sort ",
-                        2),
+                        2, false, false),
                     new UserLib.ButtonAttribute(
                         " More ¯",
                         1,
@@ -187,7 +191,7 @@ public class FileManager : Program
             UserLib.Video.RunLocked(() =>
             {
                 // buttons last so they appear to be on top (with their own box)
-                UserLib.Forms.DrawBox(new UserLib.BoxAttributes(76, 2, new KVideo.TextAttribute(Color16.White, Color16.Blue), textOffsetX: 2, textOffsetY: 19));
+                UserLib.Forms.DrawBox(new UserLib.BoxAttributes(76, 2, new KVideo.TextAttribute(Color16.White, Color16.Blue), 0, x: 2, y: 19));
                 UserLib.Forms.DrawButtons(19, buttons[activeButton], 8, 4);
             });
             UserLib.Input.RegisterHoverCallback(VThread, dirDisp, vthread => UserLib.Forms.DrawStatus("Select directory to display"), vthread => ResetStatus(false), VThread.RelayType.Parent);
@@ -286,7 +290,7 @@ public class FileManager : Program
             {
                 try
                 {
-                    string licensesString = UserLib.Forms.ShowInputDialog(Styles.InputBoxAttributes, $"Number of licenses (1-{file.Licenses})", valueVerifyRegex: "^[0-9]*$");
+                    string licensesString = UserLib.Forms.ShowInputDialog(Styles.InputBoxAttributes, $"Number of licenses (1-{file.Licenses})", filter: "^[0-9]*$");
                     if (licensesString == null) return;
                     
                     int.TryParse(licensesString, out licenses);
@@ -311,7 +315,7 @@ public class FileManager : Program
             "Delete " + fileString + "?";
         var buttons = UserLib.ButtonAttribute.GenList(new List<string> { "OK", "Cancel" });
         if(UserLib.Forms.ShowQuestionDialog(
-            Styles.ConfirmBoxAttributes.Copy(60, null, confirmOnEnter: true),
+            Styles.ConfirmBoxAttributes.Copy(60, null, centerX: true),
             confirmString,
             buttons) == 0)
         {
@@ -334,7 +338,7 @@ public class FileManager : Program
         {
             try
             {
-                name = UserLib.Forms.ShowInputDialog(Styles.InputBoxAttributes, "File name", defaultValue: name, valueVerifyRegex: "^[^/]*$");
+                name = UserLib.Forms.ShowInputDialog(Styles.InputBoxAttributes, "File name", initial: name, filter: "^[^/]*$");
                 if (name == null) return;
                 if (name == "")
                 {

@@ -75,7 +75,7 @@ public partial class BBS
 							if ( selBg == currentBg && selSymbol == currentSymbol )
 							{
 								var keyIndex = RNG.RandomElement( contract.ExpRequired.Keys );
-								serverEmployer.SetExperience( keyIndex, (int)(contract.ExpRequired[keyIndex] * 0.01) );
+								serverEmployer.SetExperience( keyIndex, (int)(contract.ExpRequired[keyIndex] * 0.01), true );
 							}
 							else
 							{
@@ -119,10 +119,10 @@ public partial class BBS
 					Clock.Game.FastRange = (5d, 120d);
 				}
 
-				serverEmployer.SetFunds( contract.Funds );
+				serverEmployer.SetFunds( contract.Funds, true );
 				foreach ( var key in contract.ExpRequired.Keys )
 				{
-					serverEmployer.SetExperience( key, (int)(contract.ExpRequired[key] * 0.1) );
+					serverEmployer.SetExperience( key, (int)(contract.ExpRequired[key] * 0.1), true );
 				}
 
 				// Build if upgrade type contract
@@ -131,7 +131,7 @@ public partial class BBS
 					Recipe.Recipes[contract.RecipeID].Build( serverEmployer.Computer );
 				}
 
-				Contracts.Contract dummyContract;
+				Contract dummyContract;
 				_available.TryRemove( contract.ID, out dummyContract );
 
 				if ( !_completed.ContainsKey( serverEmployer.ID ) )
@@ -206,8 +206,8 @@ public partial class BBS
 				sh.Client.Video.Print( $"<<A:ltyellow:black>><<P:10:5>>Contract Statistics<<P:46:5>>Experience Rankings" );
 				sh.Client.Video.Print( $"<<A:white:black>><<P:10:6>>" + new string( 'Ä', 25 ) + "<<P:46:6>>" + new string( 'Ä', 25 ) );
 
-				sh.Client.Forms.PrintTable( verticalTableLeft, new Rect( 10, 7, 39, 12 ), tableColsLeft, verticalalign: 0, overflow: true );
-				sh.Client.Forms.PrintTable( verticalTable, new Rect( 46, 7, 39, 12 ), tableCols, verticalalign: 0, overflow: true );
+				sh.Client.Forms.PrintTable( verticalTableLeft, new Rect( 10, 7, 39, 12 ), tableColsLeft );
+				sh.Client.Forms.PrintTable( verticalTable, new Rect( 46, 7, 39, 12 ), tableCols );
 
 				string exitOption = $"<<P:0:{13}>><<J:C>>" + BBS.Value.GetMenuItemStr( "X", "Exit", 1 ) + "\n\n";
 

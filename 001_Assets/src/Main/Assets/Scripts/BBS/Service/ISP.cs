@@ -31,7 +31,7 @@ public partial class BBS
 				sh.Client.Video.Print( $"<<S:ltgreen:black:1>><<P:0:0>><<C:1>>You have reached " + BBS.Value.BBSName + "<<C:0>>\n\n\n" );
 
 				sh.Client.Video.Print( $"Detecting your phone number from ANI...  " ); sh.Client.Utils.Sleep( 2000 );
-				sh.Client.Video.Print( $"{global::Computer.Computers[sh.Client.Owner.ComputerID].PhoneNumber}\n\n" );
+				sh.Client.Video.Print( $"{(global::Computer.Computers[sh.Client.Owner.ComputerID].PhoneNumber)}\n\n" );
 
 				sh.Client.Video.Print( $"Please wait while we verify your account standing...  " ); sh.Client.Utils.Sleep( 2000 );
 				sh.Client.Video.Print( $"Account verified!\n\n" );

@@ -42,10 +42,10 @@ public partial class BBS
 				string path;
 
 				path = Path.Combine( UGame.DataPath, $"Resources/Static", $"HardwareDescriptions.txt" );
-				File.WriteAllText( path, JsonConvert.SerializeObject( Descriptions ) );
+				System.IO.File.WriteAllText( path, JsonConvert.SerializeObject( Descriptions ) );
 
 				path = Path.Combine( UGame.DataPath, $"Resources/Static", $"HardwarePrices.txt" );
-				File.WriteAllText( path, JsonConvert.SerializeObject( PricesBase ) );
+				System.IO.File.WriteAllText( path, JsonConvert.SerializeObject( PricesBase ) );
 			}
 
 			/// <summary>

@@ -92,9 +92,9 @@ public partial class BBS : BBS.IConfigurable {
 				var specialPages = new List<string> { "Main Menu", "Login", "Logout" };
 
 				menuSelectAttrs = menuSelectAttrs.Copy (
-					body: null, 
+					boxAttributes: null, 
 					table: null,
-					selectFgAttr: menuMode == 0 ? Color16.Cyan : Color16.Gray,
+					highlightColor: menuMode == 0 ? Color16.Cyan : Color16.Gray,
                     selectRow: Math.Min (menuSelectAttrs.SelectRow, pages.Count-2)
                 );              
 				activePage = pageFiles [menuSelectAttrs.SelectRow].Value;
@@ -109,9 +109,9 @@ public partial class BBS : BBS.IConfigurable {
 					var module = moduleIDs [i].Value;
 					if (module.Hidden) { continue; }
 					var pageOptions = activePage.GetOption (module);
-					var moduleKey = pageOptions == null ? "ÿ" : (activePage.Type != PageType.Page && !BBS.Value.ExpertMode) ? "Auto" : pageOptions.Item1 + (pageOptions.Item2 ? "*" : "");
+					var moduleKey = pageOptions == null ? "ÿ" : (activePage.Type != PageType.Menu && !BBS.Value.ExpertMode) ? "Auto" : pageOptions.Item1 + (pageOptions.Item2 ? "*" : "");
 					var type = module.GetType() == typeof (Page) ? "Page" : "Module";
-					if (!(pageOptions == null && activePage.Type != PageType.Page) || BBS.Value.ExpertMode) {
+					if (!(pageOptions == null && activePage.Type != PageType.Menu) || BBS.Value.ExpertMode) {
 						modules.Add (new List <string> {
 							module.Name,
 							type,
@@ -132,24 +132,24 @@ public partial class BBS : BBS.IConfigurable {
 				activeModule = moduleIDs [int.Parse (modules [moduleSelectAttrs.SelectRow+1][3])].Value;
 				var activeOptions = activePage.GetOption (activeModule);
 				moduleSelectAttrs = moduleSelectAttrs.Copy (
-					body: null,
+					boxAttributes: null,
 					table: modules,
-					selectFgAttr: menuMode == 0 ? Color16.Blue : Color16.Cyan
+					highlightColor: menuMode == 0 ? Color16.Blue : Color16.Cyan
 				);
 				var inMenu = specialPages.Contains (activePage.Name);
 				var imageValid = activePage.Type != PageType.Logout || BBS.Value.Modules.ContainsKey ("ac47f2bb-837d-4442-8d3a-e0790abeb383");
 				userLib.Forms.DrawSelect (moduleSelectAttrs);
 				menuButtons.Clear();
 				if (menuMode == 0) {
-					menuButtons.Add (new ButtonAttribute ("Add", 0));
-					menuButtons.Add (new ButtonAttribute ("Delete ", 0, disabled: inMenu));
-					menuButtons.Add (new ButtonAttribute ("Rename", 0, disabled: inMenu));
-					menuButtons.Add (new ButtonAttribute ("Image", 0, disabled: !imageValid));
+					menuButtons.Add (new ButtonAttribute ("Add", 0, false, false));
+					menuButtons.Add (new ButtonAttribute ("Delete ", 0, false, false, disabled: inMenu));
+					menuButtons.Add (new ButtonAttribute ("Rename", 0, false, false, disabled: inMenu));
+					menuButtons.Add (new ButtonAttribute ("Image", 0, false, false, disabled: !imageValid));
 				} else {
-					menuButtons.Add (new ButtonAttribute ("Set Key", 1, disabled: activePage.Type != PageType.Page && !BBS.Value.ExpertMode));
-					menuButtons.Add (new ButtonAttribute ("Disable", 1, disabled: (activePage.Type != PageType.Page && !BBS.Value.ExpertMode) || activeOptions == null));
-					menuButtons.Add (new ButtonAttribute (activeOptions == null ? "Hide" : activeOptions.Item2 ? "Show" : "Hide", 2, disabled: activePage.Type != PageType.Page || activeOptions == null));
-					menuButtons.Add (new ButtonAttribute ("Sort", 0));
+					menuButtons.Add (new ButtonAttribute ("Set Key", 1, false, false, disabled: activePage.Type != PageType.Menu && !BBS.Value.ExpertMode));
+					menuButtons.Add (new ButtonAttribute ("Disable", 1, false, false, disabled: (activePage.Type != PageType.Menu && !BBS.Value.ExpertMode) || activeOptions == null));
+					menuButtons.Add (new ButtonAttribute (activeOptions == null ? "Hide" : activeOptions.Item2 ? "Show" : "Hide", 2, false, false, disabled: activePage.Type != PageType.Menu || activeOptions == null));
+					menuButtons.Add (new ButtonAttribute ("Sort", 0, false, false));
 				}
 
 				userLib.Video.RunLocked (() => { userLib.Forms.DrawButtons (19, menuButtons, 4, 4, 10, true); });

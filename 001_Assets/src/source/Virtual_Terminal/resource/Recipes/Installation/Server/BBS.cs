@@ -36,14 +36,14 @@ public partial class BBS
 
             List<int> colWidths = new List<int> { 6, 20, 14, 14, 5 };
             List<UserLib.TableColAttribute> headerTextTableColAttributes =
-                UserLib.TableColAttribute.GenList(colWidths, new KVideo.TextAttribute(Color16.LtYellow), UserLib.TableColAttribute.TextAlignment.Left);
+                UserLib.TableColAttribute.GenList(colWidths, new KVideo.TextAttribute(Color16.LtYellow, Color16.Black), UserLib.TableColAttribute.TextAlignment.Left);
             List<UserLib.TableColAttribute> callerTextTableColAttributes = new List<UserLib.TableColAttribute>()
             {
-                new UserLib.TableColAttribute(6, new KVideo.TextAttribute(Color16.LtGray), UserLib.TableColAttribute.TextAlignment.Left),
-                new UserLib.TableColAttribute(20, new KVideo.TextAttribute(Color16.LtCyan), UserLib.TableColAttribute.TextAlignment.Left),
-                new UserLib.TableColAttribute(14, new KVideo.TextAttribute(Color16.LtGreen), UserLib.TableColAttribute.TextAlignment.Left),
-                new UserLib.TableColAttribute(14, new KVideo.TextAttribute(Color16.White), UserLib.TableColAttribute.TextAlignment.Left),
-                new UserLib.TableColAttribute(5, new KVideo.TextAttribute(Color16.LtRed), UserLib.TableColAttribute.TextAlignment.Left),
+                new UserLib.TableColAttribute(6, new KVideo.TextAttribute(Color16.LtGray, Color16.Black), UserLib.TableColAttribute.TextAlignment.Left),
+                new UserLib.TableColAttribute(20, new KVideo.TextAttribute(Color16.LtCyan, Color16.Black), UserLib.TableColAttribute.TextAlignment.Left),
+                new UserLib.TableColAttribute(14, new KVideo.TextAttribute(Color16.LtGreen, Color16.Black), UserLib.TableColAttribute.TextAlignment.Left),
+                new UserLib.TableColAttribute(14, new KVideo.TextAttribute(Color16.White, Color16.Black), UserLib.TableColAttribute.TextAlignment.Left),
+                new UserLib.TableColAttribute(5, new KVideo.TextAttribute(Color16.LtRed, Color16.Black), UserLib.TableColAttribute.TextAlignment.Left),
             };
 
             List<List<string>> calls = new List<List<string>>();
@@ -97,7 +97,7 @@ public partial class BBS
         public string ScriptName { get; private set; }
 
         public External(VFS.FileHandle<global::BBS> bbs, Guid id, string scriptName) : base(bbs, id,
-            supportsChat: true, scriptName)
+            createDir: true, scriptName)
         {
             ScriptName = scriptName;
         }
@@ -169,7 +169,7 @@ public partial class BBS
                 .text);
         }
 
-        public Files(VFS.FileHandle<global::BBS> bbs, Guid id) : base(bbs, id, supportsChat: true, scriptName: null)
+        public Files(VFS.FileHandle<global::BBS> bbs, Guid id) : base(bbs, id, true, null)
         {
             InitProperties();
             VFS vfsBBS = Computer.Computers[BBS.Value._computerID].VFS;
@@ -260,7 +260,7 @@ public partial class BBS
 
             List<int> colWidths = new List<int> { 4, 40, 12, 12, 7, 0 };
             List<UserLib.TableColAttribute> headerTextTableColAttributes =
-                UserLib.TableColAttribute.GenList(colWidths, new KVideo.TextAttribute(Color16.LtYellow), UserLib.TableColAttribute.TextAlignment.Left);
+                UserLib.TableColAttribute.GenList(colWidths, new KVideo.TextAttribute(Color16.LtYellow, Color16.Black), UserLib.TableColAttribute.TextAlignment.Left);
 
             List<int> fileColWidths = new List<int> { 4, 40, 12, 12, 7, 0 };
             List<UserLib.TableColAttribute> fileTextTableColAttributes =
@@ -308,7 +308,7 @@ public partial class BBS
                 page = Math.Min(page, maxPages);
 
                 // Sort options
-                displayTable = userLib.Forms.SortTable(displayTable, order: sort_mode, sortHeader: true, descending: true);
+                displayTable = userLib.Forms.SortTable(displayTable, sort_mode, true, false);
                 // Handle page offset
                 displayTable = userLib.Forms.PageTable(displayTable, page, true);
 
@@ -325,7 +325,7 @@ public partial class BBS
                 }
                 else
                 {
-                    userLib.Client.Forms.DrawLineHoriz(5, 3, 76, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.Yellow));
+                    userLib.Client.Forms.DrawLineHoriz(5, 3, 76, ANSI.LineType.Single, new KVideo.TextAttribute(Color16.Yellow, Color16.Black));
 
                     // Display the file table
                     userLib.Client.Forms.PrintTable(displayTable, new Rect(1, 2, 78, 12), fileTextTableColAttributes, headerTextTableColAttributes, 1);
@@ -448,7 +448,7 @@ public partial class BBS
             }
 
             // See if we can afford it. If so, remove the funds from their account.
-            if (!characterID.SetFunds(chgAmount: (-1)*licensePrice*licensesRequested, overdraft: true, accountID: 0, suppressMessages:false))
+            if (!characterID.SetFunds((-1)*licensePrice*licensesRequested, true, 0, true))
             {
                 cancelDownload("Insufficient funds");
                 return;
@@ -457,7 +457,7 @@ public partial class BBS
             // Check that transfer time is good
             if (transferTime > BBS.Value.GetTimeRemaining(vthread))
             {
-                characterID.SetFunds(licensePrice * licensesRequested, overdraft: true, accountID: 0, suppressMessages: false);
+                characterID.SetFunds(licensePrice * licensesRequested, true);
                 cancelDownload("Not enough daily time remaining");
                 return;
             }
@@ -466,11 +466,11 @@ public partial class BBS
             try
             {
                 if(file.Licensed)
-                    fileDirBBS.DeleteNode(file.Name, numLicenses: licensesRequested);
+                    fileDirBBS.DeleteNode(file.Name, licensesRequested);
             } 
             catch (VFS.InsufficientLicenses)
             {
-                characterID.SetFunds(licensePrice*licensesRequested, overdraft: true, accountID: 0, suppressMessages: false);
+                characterID.SetFunds(licensePrice*licensesRequested, true);
                 cancelDownload("Requested license count no longer available, please try again");
                 return;
             }
@@ -488,7 +488,7 @@ public partial class BBS
                 vthread.VProcess.SetIntDisabled(true);
                 if (success)
                 {
-                    BBS.Value.Computer.Character.SetFunds(licensePrice * licensesRequested, overdraft: true, accountID: 0, suppressMessages: false);
+                    BBS.Value.Computer.Character.SetFunds(licensePrice * licensesRequested, true);
                     BBS.Value.RegisterRevenue(characterID.ID, licensePrice * licensesRequested, RevenueType.FileSale);
                     History.Enqueue((timestamm: Clock.Game.Time, caller: characterID.ID, file: remoteCopy.GetIndependentCopy(true)));
                 }
@@ -499,7 +499,7 @@ public partial class BBS
                         fileDirBBS.AddFile(file.Name, remoteCopy.Value, remoteCopy.Size, false, remoteCopy.RawLicenses);
                     
                     // Refund the payment
-                    characterID.SetFunds(licensePrice * licensesRequested, overdraft: true, accountID: 0, suppressMessages: false);
+                    characterID.SetFunds(licensePrice * licensesRequested, true);
                 }
 
                 vthread.VProcess.SetIntDisabled(false);
@@ -538,7 +538,7 @@ public partial class BBS
         public SConcurrentBag<Message> Messages { get; private set; }
 
         public Graffiti(VFS.FileHandle<global::BBS> bbs, Guid id) : base(
-            bbs, id, supportsChat: true, scriptName: null)
+            bbs, id, true, null)
         {
             InitProperties();
         }
@@ -582,7 +582,7 @@ public partial class BBS
 
         public void AddPost(Guid senderID, KInput.InputString inputString)
         {
-            Message message = new Message(senderID: senderID, recipientID: default, replyID: default, subjectTopic: "", text: new UserFile.Text()
+            Message message = new Message(BBS.Value.Computer.ID, senderID, default, "", new UserFile.Text()
             {
                 String = inputString.String,
                 Tags = inputString.Tags
@@ -597,7 +597,7 @@ public partial class BBS
                 {
                     Dialogue dialogue = Dialogue.Dialogues[tag.GetAttribute<string>("id")];
 
-                    dialogue.ExecuteActions(senderID: senderID, recipientID: Guid.Empty, bbsID: this.BBS.Value.Computer.ID);
+                    dialogue.ExecuteActions(senderID, Guid.Empty, this.BBS.Value.Computer.ID, true);
                 }
             }
         }
@@ -606,15 +606,15 @@ public partial class BBS
         {
             Dialogue convo = Dialogue.Dialogues[dialogueID.ToString()];
             KInput.InputString text = new KInput.InputString(
-                convo.GetFullTextFinal(commID: senderID, objectID: default, bbsID: this.BBS.Value.Computer.ID),
+                convo.GetFullTextFinal(senderID, default, this.BBS.Value.Computer.ID),
                 tags: new List<Tag>()
                 {
-                    new Tag(type: "Dialogue", argString: new Dictionary<string, object>()
+                    new Tag("Dialogue", new Dictionary<string, object>()
                     {
                         { "id", dialogueID.ToString() }
                     })
                 },
-                expand: false);
+                escaped: false);
 
             this.AddPost(senderID, text);
         }
