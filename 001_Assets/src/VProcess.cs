@@ -63,6 +63,7 @@ public class VProcess
 
 		var program = (Program) Activator.CreateInstance(programType, runParams.ToArray());
 		childThread.Executable = program;
+		Threads.Push(childThread);
 		childThread.Start(() =>
 		{
 			try
@@ -80,8 +81,6 @@ public class VProcess
 				CleanThread(childThread);
 			}
 		});
-		
-		Threads.Push(childThread);
 
 		IRQ(parentThread);
 		return childThread;
@@ -278,7 +277,7 @@ public class VProcess
 		}
 		catch (Exception e)
 		{
-			vthread.ParentThread.Exception = e;
+			vthread.ParentThread?.Exception = e;
 		}
 		
 		Threads.TryPop(out var old);

@@ -98,7 +98,7 @@ public class VThread
 	public void Start(Action action)
 	{
 		Action = action;
-		Thread = new Thread(() => action());
+		Thread = new Thread(() => { try { action(); } catch (Exception e) { Debug.LogException(e); } }); // as Unity: logged, the game goes on
 		Thread.Start();
 	}
 }

@@ -190,16 +190,25 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Transform transform { get; }
+        public RaycastHit(Collider collider, Vector3 point) { this.collider = collider; this.point = point; }
+        public Transform transform => collider?.transform;
         public Collider collider { get; }
         public Vector3 point { get; }
     }
 
     public static class Physics
     {
-        // Nothing is rendered, so a ray hits nothing.
-        public static bool Raycast(Ray ray, out RaycastHit hit) { hit = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) { hit = default; return false; }
+        // Nothing is rendered: a ray hits the collider the host says the mouse is over (at MousePoint), if it is live.
+        public static Collider MouseOver { get; set; }
+        public static Vector3 MousePoint { get; set; }
+        public static bool Raycast(Ray ray, out RaycastHit hit) => Raycast(ray, out hit, float.MaxValue);
+        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
+        {
+            var c = MouseOver;
+            bool live = c != null && c.enabled && c.gameObject.activeInHierarchy;
+            hit = live ? new RaycastHit(c, MousePoint) : default;
+            return live;
+        }
     }
 
     public class Camera : Behaviour

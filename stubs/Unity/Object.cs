@@ -73,7 +73,7 @@ namespace UnityEngine
         }
 
         public bool activeSelf => _active;
-        public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => _active && (transform?.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
         {

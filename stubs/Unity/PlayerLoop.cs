@@ -19,8 +19,13 @@ namespace UnityEngine
             {
                 var m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 if (m == null) continue;
-                var r = m.Invoke(c, null);
-                if (r is IEnumerator e && c is MonoBehaviour mb) mb.StartCoroutine(e);
+                // As in Unity, an exception in a message is logged and the loop goes on.
+                try
+                {
+                    var r = m.Invoke(c, null);
+                    if (r is IEnumerator e && c is MonoBehaviour mb) mb.StartCoroutine(e);
+                }
+                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); }
                 return;
             }
         }
@@ -58,17 +63,34 @@ namespace UnityEngine
                 var live = GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g._components)
                     .OfType<MonoBehaviour>().Where(m => m.isActiveAndEnabled && !m._destroyed).ToList();
                 foreach (var mb in live.Where(m => !m._started)) { mb._started = true; Call(mb, "Start"); }
+                MouseMessages();
                 foreach (var mb in live.Where(m => m.isActiveAndEnabled)) Call(mb, "Update");
                 foreach (var mb in GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g._components).OfType<MonoBehaviour>().ToList())
                     foreach (var co in mb._coroutines.ToList())
                     {
-                        co.Step();
+                        try { co.Step(); }
+                        catch (Exception ex) { Debug.LogException(ex); mb._coroutines.Remove(co); }
                         if (co.Done) mb._coroutines.Remove(co);
                     }
                 foreach (var mb in live.Where(m => m.isActiveAndEnabled)) Call(mb, "LateUpdate");
                 Input.EndFrame();
                 FrameCount++;
             }
+        }
+
+        // OnMouseEnter/Exit/Down go to the behaviours on the collider under the mouse.
+        static Collider _over;
+        static void MouseMessages()
+        {
+            Physics.Raycast(default, out var hit);
+            if (hit.collider != _over)
+            {
+                if (_over != null) foreach (var mb in _over.GetComponents<MonoBehaviour>()) Call(mb, "OnMouseExit");
+                _over = hit.collider;
+                if (_over != null) foreach (var mb in _over.GetComponents<MonoBehaviour>()) Call(mb, "OnMouseEnter");
+            }
+            if (_over != null && Input.GetMouseButtonDown(0))
+                foreach (var mb in _over.GetComponents<MonoBehaviour>()) Call(mb, "OnMouseDown");
         }
 
         // Removes every object: a fresh engine, as when the player starts again.

@@ -16,6 +16,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         string sortChar = asc ? " \x1E" : " \x1F";
 
         if (col2 == null) col2 = col;
+        Func<string, long> Num = s => long.TryParse(new string(s.Where(char.IsDigit).ToArray()), out var n) ? n : 0;
 
         if (header)
         {
@@ -41,19 +42,19 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             {
                 result = table.Skip(i)
                 .OrderBy(x => x[col], StringComparer.OrdinalIgnoreCase)
-                .ThenBy(x => long.Parse(x[(int)col2]));
+                .ThenBy(x => Num(x[(int)col2]));
             }
             if (numeric && !numeric2)
             {
                 result = table.Skip(i)
-                .OrderBy(x => long.Parse(x[col]))
+                .OrderBy(x => Num(x[col]))
                 .ThenBy(x => x[(int)col2], StringComparer.OrdinalIgnoreCase);
             }
             if (numeric && numeric2)
             {
                 result = table.Skip(i)
-                .OrderBy(x => long.Parse(x[col]))
-                .ThenBy(x => long.Parse(x[(int)col2]));
+                .OrderBy(x => Num(x[col]))
+                .ThenBy(x => Num(x[(int)col2]));
             }
         }
         else
@@ -68,19 +69,19 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             {
                 result = table.Skip(i)
                 .OrderByDescending(x => x[col], StringComparer.OrdinalIgnoreCase)
-                .ThenByDescending(x => long.Parse(x[(int)col2]));
+                .ThenByDescending(x => Num(x[(int)col2]));
             }
             if (numeric && !numeric2)
             {
                 result = table.Skip(i)
-                .OrderByDescending(x => long.Parse(x[col]))
+                .OrderByDescending(x => Num(x[col]))
                 .ThenByDescending(x => x[(int)col2], StringComparer.OrdinalIgnoreCase);
             }
             if (numeric && numeric2)
             {
                 result = table.Skip(i)
-                .OrderByDescending(x => long.Parse(x[col]))
-                .ThenByDescending(x => long.Parse(x[(int)col2]));
+                .OrderByDescending(x => Num(x[col]))
+                .ThenByDescending(x => Num(x[(int)col2]));
             }
         }
 
@@ -267,6 +268,12 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
         vVideo.RunLocked(() =>
         {
+            var attr = new KVideo.TextAttribute(buttonAttr.Disabled ? Color16.Gray : Color16.Black, Color16.Green);
+            vVideo.SetCursorPos(buttonAttr.X.Value, buttonAttr.Y.Value);
+            Internal.PrintString(new string(' ', buttonAttr.Cols.Value), attr, true);
+            vVideo.SetCursorPos(buttonAttr.X.Value + (buttonAttr.Cols.Value - buttonAttr.Text.Length) / 2, buttonAttr.Y.Value);
+            Internal.PrintString(buttonAttr.Text, attr, true);
+            if (!buttonAttr.Disabled) vVideo.SetChar(buttonAttr.X.Value + (buttonAttr.Cols.Value - buttonAttr.Text.Length) / 2 + buttonAttr.KeyPos, buttonAttr.Y.Value, null, new KVideo.TextAttribute(Color16.LtYellow, Color16.Green));
         });
 
         vVideo.SetCursorPos(buttonAttr.X.Value + buttonAttr.Cols.Value, buttonAttr.Y.Value, null, null);

@@ -61,7 +61,7 @@ public partial class UserLib : IShared {
 				video.RunLocked(() => {
 					// Clear Bar
 					video.SetCursorPos(options.BoxAttributes.X + 2, options.BoxAttributes.Y + 2);
-					Internal.PrintString(new string('\xFFFF', barWidth),
+					Internal.PrintString(new string('\0', barWidth),
 						new TextAttribute(
 							Color16.White,
 							Color16.Black,
@@ -69,7 +69,7 @@ public partial class UserLib : IShared {
 					
 					// Set Bar
 					video.SetCursorPos(options.BoxAttributes.X + 2, options.BoxAttributes.Y + 2);
-					Internal.PrintString(new string('\xFFFF', (int)Math.Min(barWidth, percent * barWidth)),
+					Internal.PrintString(new string('\0', (int)Math.Min(barWidth, percent * barWidth)),
 						new TextAttribute(
 							Color16.White,
 							Color16.Green,

@@ -1415,7 +1415,7 @@ public class Paint : Program
     {
         ShowMouse(false);
         var path = UserLib.Forms.ShowFileDialog(Styles.LgSelectBoxAttributes.Copy(title: "Load File"),
-            "/Images", "OK", false, false, false);
+            "/Images", "OK", false, true, false);
 
         if (path != null)
         {

@@ -128,7 +128,7 @@ public abstract class Character
 	// Takes a character and record template and populates it with data
 	public Character(Guid computerID, bool register=true)
 	{
-		ID = Guid.NewGuid();
+		ID = IsPlayer() ? Player.PlayerID : Guid.NewGuid();
 		ComputerID = computerID;
 
 		InitProperties();

@@ -114,7 +114,7 @@ public class FileManager : Program
                     file.File.Name
                 });
             }
-            files = UserLib.Forms.SortTable(files, sortCol, true, sortCol < 2, 0, false, 0);
+            files = UserLib.Forms.SortTable(files, sortCol, true, true, 0, sortCol > 1, 0);
 
             attrs = attrs.Copy(null, files,
                 selectRow: attrs.SelectRow > files.Count - 2 ? attrs.SelectRow - 1 : attrs.SelectRow);
