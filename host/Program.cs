@@ -16,6 +16,7 @@ static class Program
 {
     static readonly List<KeyCode> _release = new List<KeyCode>();
     static bool _ctrl, _panel;
+    static int _width;
     static string _last;
     static Encoding _cp437;
 
@@ -169,6 +170,7 @@ static class Program
     static void Draw()
     {
         var lines = new List<string>();
+        _width = Math.Max(20, Console.WindowWidth - 1);
         var room = URoomSceneRoot.Instance;
         var ui = UUISceneRoot.Instance;
         if (UGame.Instance.GameReady && room.ComputerCameraActive)
@@ -197,8 +199,7 @@ static class Program
         Walk(ui.transform, 0, lines);
         if (_ctrl) lines.Add("(Ctrl held)");
 
-        int width = Math.Max(20, Console.WindowWidth - 1);
-        var frame = "\x1b[H" + string.Concat(lines.Select(l => (l.Length > width ? l.Substring(0, width) : l) + "\x1b[K\n")) + "\x1b[J";
+        var frame = "\x1b[H" + string.Concat(lines.Select(l => (l.Length > _width ? l.Substring(0, _width) : l) + "\x1b[K\n")) + "\x1b[J";
         if (frame == _last) return;
         Console.Write(frame);
         _last = frame;
@@ -228,7 +229,11 @@ static class Program
                 Flush();
                 lines.AddRange(item.Split('\n').TakeLast(12));
             }
-            else if (item != "") line.Add(item);
+            else if (item != "")
+            {
+                if (depth * 2 + string.Join("  ", line.Append(item)).Length > _width) Flush();
+                line.Add(item);
+            }
         }
         Flush();
     }

@@ -273,8 +273,10 @@ public class Interop
         PropertyInfo property = library.GetProperty(name);
         if ((string)command["Command"] == "propget")
             return property.GetValue(_process.UserLib);
-        property.SetValue(_process.UserLib, ToValue(values[0], property.PropertyType));
-        return null;
+        // An assignment's value, as the setter's caller expects
+        object value = ToValue(values[0], property.PropertyType);
+        property.SetValue(_process.UserLib, value);
+        return value;
     }
 
     // Instances of supported types arrive as their ID

@@ -138,7 +138,7 @@ public class KModem : Kernel
 
 		// Find the best result from receiving a connection on all remote modems
 		ConnectResult result = ConnectResult.NoAnswer;
-		foreach (KModem remoteModem in Directory[remoteComputer.ID].Values)
+		foreach (KModem remoteModem in Directory.GetValueOrDefault(remoteComputer.ID, new SConcurrentDictionary<int, KModem>()).Values)
 		{
 			ConnectResult reply = remoteModem.ReceiveConnect(this, session, true);
 			result = (ConnectResult)Math.Min((int)reply, (int)result);

@@ -80,6 +80,12 @@ public class KNetwork : Kernel
                 Task<TcpClient> serverTask = server.AcceptTcpClientAsync();
                 serverTask.Wait(_serverCancel.Token);
                 TcpClient client = serverTask.Result;
+                // Nobody answers while the player's computer is off
+                if (Computer.PlayerComputer()?.On != true)
+                {
+                    client.Close();
+                    continue;
+                }
                 Action<VProcess> callback = (VProcess vprocess) => { ServerConnect(vprocess, client); };
                 VProcess process = Computer.PlayerComputer().StartProcess(typeof(BBS.Server), null, callback);
             }

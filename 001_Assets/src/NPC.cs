@@ -124,10 +124,17 @@ public class NPC : Character
 		else if (tag.IsTypeOf("Conversation"))
 			Converse(tag);
 		else if (tag.IsTypeOf("Selection"))
-			SendString(Computer, Navigate(tag), false);
+		{
+			// With nowhere to go from here, it hangs up
+			string keys = Navigate(tag);
+			if (keys == "")
+				Computer.GetProcess().Modem.Hangup();
+			else
+				SendString(Computer, keys, false);
+		}
 	}
 
-	// Writes a dialogue drawn from those offered, then leaves a message editor
+	// Writes a dialogue drawn from those offered (which does its task), then leaves a message editor
 	void Converse(Tag tag)
 	{
 		if (tag.GetAttribute<string>("action") != "active")
@@ -144,6 +151,8 @@ public class NPC : Character
 				SendString(Computer, dialogue.GetSubjectFinal(ID, recipient, computerID) + "\n", true);
 			SendString(Computer, dialogue.GetFullTextFinal(ID, recipient, computerID), true);
 			SendTag(Computer, new Tag("Dialogue", new Dictionary<string, object> { { "id", dialogue.ID } }));
+			if (_task != null)
+				_task.Reached = true;
 		}
 		if (tag.Attributes.ContainsKey("subject"))
 			SendKey(Computer, KeyCode.F1);

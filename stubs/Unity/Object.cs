@@ -11,7 +11,7 @@ namespace UnityEngine
     public class Object
     {
         internal bool _destroyed;
-        public string name { get; set; }
+        public virtual string name { get; set; }
 
         public static bool operator ==(Object a, Object b)
         {
@@ -181,6 +181,8 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+        // A component's name is its object's name.
+        public override string name { get => gameObject?.name ?? base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 

@@ -2,8 +2,11 @@
 // the splash and title are skipped to the main menu. Tick() runs one frame; keys, clicks and the debug console go
 // in through the stand-in's Input as the host feeds them; Screen() reads a terminal as 25 lines of 80 characters.
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Threading;
 using UnityEngine;
 
@@ -12,9 +15,14 @@ public static class Harness
     static Harness()
     {
         Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "deathbbs-tests-" + Guid.NewGuid().ToString("N"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Application.persistentDataPath, true); } catch (IOException) { } };
+        UnityEngine.Debug.Sink = m => { lock (Log) Log.AppendLine(m); };
         Scenes.Build();
         Until(() => { Click(null); return UI.CurrentScreen == UUISceneRoot.ScreenType.Game; });
     }
+
+    // Everything the game logged.
+    public static readonly StringBuilder Log = new StringBuilder();
 
     public static UGame Game => UGame.Instance;
     public static UUISceneRoot UI => UUISceneRoot.Instance;
@@ -22,17 +30,24 @@ public static class Harness
     // The player's computer, as the room shows it.
     public static Computer Computer => URoomSceneRoot.Instance.Computer.Computer;
 
-    // A fresh world: the running game stops, every object is forgotten, and a new game starts as the New game
-    // dialog starts it (dialogs and title hidden, the room shown). The computer view is off.
+    // A fresh world: the running game stops, every object, notification and pending clock event is forgotten,
+    // the clock is back at its start, and a new game starts as the New game dialog starts it (dialogs and title
+    // hidden, the room shown). The computer view is off.
     public static void NewGame(string name = "Test", UGame.GameModeType mode = UGame.GameModeType.Normal)
     {
         foreach (var dialog in UI.GetComponentsInChildren<UDialog>()) dialog.Show(false, true);
         UI.Title.gameObject.SetActive(false);
         Game.StopGame();
+        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        lock (typeof(Clock).GetField("_lock", flags).GetValue(Clock.Game))
+            ((IList)typeof(Clock).GetField("_events", flags).GetValue(Clock.Game)).Clear();
+        Clock.Game.SetTime(new DateTime(1995, 1, 2, 8, 0, 0));
+        Clock.Game.ActiveMode = Clock.Mode.Auto;
         global::Computer.Computers.Clear();
         Character.Characters.Clear();
         global::Room.Rooms.Clear();
         VFS.VFSes.Clear();
+        Game.Notifications.Clear();
         Game.NewGame(name, mode);
         Room.ActivateRoom(true);
         Tick();
@@ -75,15 +90,22 @@ public static class Harness
         Tick();
     }
 
-    // A left click with the mouse over the target's collider (or over nothing).
-    public static void Click(Component target)
+    // A left click with the mouse over the collider of the target (a GameObject or Component), or over nothing.
+    public static void Click(UnityEngine.Object target)
     {
-        Physics.MouseOver = target as Collider ?? target?.GetComponentInChildren<Collider>(true);
+        Physics.MouseOver = ((target as Component)?.gameObject ?? target as GameObject)?.GetComponentInChildren<Collider>(true);
         Input.SetMouseButton(0, true);
         Tick();
         Input.SetMouseButton(0, false);
-        Physics.MouseOver = null;
         Tick();
+        Physics.MouseOver = null;
+    }
+
+    // A left click on the computer screen at a character cell (in the computer view).
+    public static void ClickScreen(int col, int row)
+    {
+        Physics.MousePoint = new Vector3((col * 8 + 19) / 670f - 0.5f, 0.5f - (row * 16 + 23) / 430f, 0);
+        Click(Room.Computer.Screen);
     }
 
     // Shows the computer view, as Tab does.
@@ -102,7 +124,7 @@ public static class Harness
     public static bool WaitScreen(string text, int? terminal = null, double seconds = 10) =>
         Until(() => Screen(terminal).Contains(text), seconds);
 
-    // Types a line into the debug console (F12 opens it) and returns what the panel printed for it.
+    // Types a line into the debug console (F12 opens and closes it); returns what the panel printed for it.
     public static string Debug(string command)
     {
         var panel = UI.DebugPanel;
@@ -110,8 +132,8 @@ public static class Harness
         panel.DebugCommandField.ActivateInputField();
         var before = panel.OutputField.text;
         Type(command + "\n");
-        Tick();
         var after = panel.OutputField.text;
+        Keys(KeyCode.F12);
         return after.StartsWith(before) ? after.Substring(before.Length) : after;
     }
 }

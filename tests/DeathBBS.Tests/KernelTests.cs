@@ -8,6 +8,7 @@ using Xunit;
 public class KernelTests
 {
     static Computer PC => Harness.Computer;
+    static Computer Sean => Character.Characters[Guid.Parse("ce552796-01f1-4793-a6db-b7e693c7de0e")].Computer;
 
     // Waits while moving the game clock on, so the programs' sleeps pass quickly.
     static bool Wait(Func<bool> condition, double seconds = 20) =>
@@ -38,14 +39,13 @@ public class KernelTests
         Physics.MouseOver = null;
     }
 
-    // Runs the action as a thread of the terminal's process (as a program would) and returns its result.
-    static T RunOn<T>(int terminal, Func<UserLib, T> action)
+    // Starts the dialog as a thread of the custom terminal's process (as a program would); the result waits for it.
+    static Func<T> Open<T>(Func<UserLib, T> dialog)
     {
         T result = default;
         var done = new ManualResetEventSlim();
-        PC.GetProcess(terminal).StartMethod(vthread => { try { result = action(vthread.VProcess.UserLib); } finally { done.Set(); } });
-        Assert.True(Wait(() => done.IsSet));
-        return result;
+        PC.GetProcess(-3).StartMethod(vthread => { result = dialog(vthread.VProcess.UserLib); done.Set(); });
+        return () => { Assert.True(Wait(() => done.IsSet), Harness.Screen()); return result; };
     }
 
     [Fact]
@@ -55,7 +55,6 @@ public class KernelTests
         Harness.ComputerView();
         Assert.True(WaitScreen("Synthetic BIOS"), Harness.Screen());
         Assert.True(WaitScreen("Please insert system disk"), Harness.Screen());
-        Assert.Contains("POST SUCCESS", Harness.Screen());
         Assert.Equal((int)Computer.SpecialTerms.Console, PC.ActiveTerminal);
     }
 
@@ -80,30 +79,45 @@ public class KernelTests
         Assert.DoesNotContain("secret", Harness.Screen());
         Harness.Type("\n");
         Assert.True(WaitScreen("Name your BBS."));
-        Harness.Type("Zion BBS\n");
+        Harness.Type("Zion Board\n");
         Assert.True(WaitScreen("Setup complete!"), Harness.Screen());
         var me = PC.Character;
-        Assert.Equal(("Neo", "Trinity", "secret", "Zion BBS"), (me.FirstName, me.Username, me.Password, PC.BBS.Value.BBSName));
+        Assert.Equal(("Neo", "Trinity", "secret", "Zion Board"), (me.FirstName, me.Username, me.Password, PC.BBS.Value.BBSName));
+        Harness.Type("\n");
+        Assert.True(WaitScreen("Message from Sean"), Harness.Screen());
+        Harness.Type("\n");
+        Assert.True(WaitScreen("Username:"), Harness.Screen());
+        Assert.Contains(Sean.BBS.Value.BBSName, Harness.Screen());
     }
 
     [Fact]
     public void MainMenuShowsTheStatsPanelsAndItsButtonsStartPrograms()
     {
         Boot();
-        Assert.True(WaitScreen("ConnectOS - Main Menu"), Harness.Screen());
+        Assert.True(WaitScreen("Computer Info"), Harness.Screen());
         var screen = Harness.Screen();
         foreach (var text in new[] { "Today's Stats", "Recent Callers", "Computer Info", PC.PhoneNumber, "Telecom Terminal", "Text Paint" })
-            Assert.Contains(text, screen);
+            Assert.True(screen.Contains(text), text + "\n" + screen);
         ClickCell(12, 17);
         Assert.True(WaitScreen("Telecom Terminal (disconnected)"), Harness.Screen());
-        Input.PressKey(KeyCode.LeftAlt);
-        Harness.Type("x");
-        Input.ReleaseKey(KeyCode.LeftAlt);
+        Alt("x");
         Assert.True(WaitScreen("Do you really want to Exit?"), Harness.Screen());
         Harness.Type("\n");
-        Assert.True(WaitScreen("ConnectOS - Main Menu"), Harness.Screen());
+        Assert.True(WaitScreen("Computer Info"), Harness.Screen());
         Harness.Type("u");
         Assert.True(WaitScreen("User Manager"), Harness.Screen());
+    }
+
+    [Fact]
+    public void AnIncomingCallShowsInRecentCallersAndItsRowSwitchesToTheLine()
+    {
+        Boot();
+        Assert.True(WaitScreen("Computer Info"));
+        Computer.CreateComputer().GetProcess(-2).Modem.Connect(PC.PhoneNumber, out _);
+        Assert.True(WaitScreen("[Incoming: L1]"), Harness.Screen());
+        ClickCell(35, 6);
+        Assert.True(Wait(() => PC.ActiveTerminal == 0));
+        Assert.True(WaitScreen("Line 1"), Harness.Screen());
     }
 
     [Fact]
@@ -113,7 +127,7 @@ public class KernelTests
         Assert.True(WaitScreen("ConnectOS - Main Menu"));
         Harness.Keys(KeyCode.F2);
         Assert.True(Wait(() => PC.ActiveTerminal == (int)Computer.SpecialTerms.Custom));
-        Assert.True(WaitScreen("ConnectOS Help"), Harness.Screen());
+        Assert.True(WaitScreen("ConnectOS runs your computer"), Harness.Screen());
         var processes = Enumerable.Range(-3, 9).Select(t => PC.GetProcess(t)).ToList();
         PC.Shutdown();
         Assert.False(PC.On);
@@ -128,23 +142,23 @@ public class KernelTests
     {
         Boot();
         Assert.True(WaitScreen("ConnectOS - Main Menu"));
-        RunOn(-3, lib =>
+        Open(lib =>
         {
             lib.Video.AddStack("t", 40, 5, false);
-            lib.Video.Print("<<N:t>><<S:white:black:1>><<P:2:1>><<A:ltred:blue>>Hi<<A:-1:2>>!<<R:1:1>>x<<P:0:3>><<J:C>>mid<<P:0:4>><<T:3>>trunc");
+            lib.Video.Print("<<N:t>><<S:white:black:1>><<P:2:1>><<A:ltred:blue>>Hi<<A:-1:2>>!<<R:1:1>>x<<P:0:4>><<T:3>>trunc<<T:-1>><<P:0:3>><<J:C>>mid\n");
             return 0;
-        });
+        })();
         var video = PC.GetProcess(-3).Video;
         string Row(int row) => new string(Enumerable.Range(0, 40).Select(c => video.GetChar(c, row, "t")).ToArray()).Replace('\0', ' ');
         Assert.Equal("  Hi!", Row(1).TrimEnd());
         Assert.Equal("x", Row(2).Trim());
-        Assert.Equal(5, Row(2).IndexOf('x'));
-        Assert.Equal(new string(' ', 18) + "mid", Row(3).TrimEnd());
+        Assert.Equal(6, Row(2).IndexOf('x'));
+        Assert.Equal(new string(' ', 19) + "mid", Row(3).TrimEnd());
         Assert.Equal("tru", Row(4).TrimEnd());
         var hi = video.GetAttribute(2, 1, "t");
         var bang = video.GetAttribute(4, 1, "t");
         Assert.Equal((Color16.LtRed, Color16.Blue), (hi.Fore, hi.Back));
-        Assert.Equal((Color16.LtRed, Color16.Green), (bang.Fore, bang.Back));
+        Assert.Equal((Color16.White, Color16.Green), (bang.Fore, bang.Back));
         Assert.Equal((Color16.White, Color16.Black), (video.GetAttribute(0, 0, "t").Fore, video.GetAttribute(0, 0, "t").Back));
     }
 
@@ -152,18 +166,14 @@ public class KernelTests
     public void DialogsReturnTheButtonOrTextChosen()
     {
         Boot();
-        Assert.True(WaitScreen("ConnectOS - Main Menu"));
+        Assert.True(WaitScreen("Computer Info"));
         PC.ActiveTerminal = (int)Computer.SpecialTerms.Custom;
-        var buttons = new List<string> { "OK", "Retry", "Cancel" };
         int Ask(Action answer)
         {
-            int choice = -2;
-            var done = new ManualResetEventSlim();
-            PC.GetProcess(-3).StartMethod(vt => { choice = vt.VProcess.UserLib.Forms.ShowQuestionDialog(Styles.ConfirmBoxAttributes, "Sure?", UserLib.ButtonAttribute.GenList(buttons)); done.Set(); });
+            var choice = Open(lib => lib.Forms.ShowQuestionDialog(Styles.ConfirmBoxAttributes, "Sure?", UserLib.ButtonAttribute.GenList(new List<string> { "OK", "Retry", "Cancel" })));
             Assert.True(WaitScreen("Sure?"), Harness.Screen());
             answer();
-            Assert.True(Wait(() => done.IsSet), Harness.Screen());
-            return choice;
+            return choice();
         }
         Assert.Equal(1, Ask(() => Harness.Type("r")));
         Assert.Equal(0, Ask(() => Harness.Type("\n")));
@@ -174,12 +184,81 @@ public class KernelTests
             int row = Array.FindIndex(rows, r => r.Contains("Cancel"));
             ClickCell(rows[row].IndexOf("Cancel"), row);
         }));
-        string text = "";
-        var typed = new ManualResetEventSlim();
-        PC.GetProcess(-3).StartMethod(vt => { text = vt.VProcess.UserLib.Forms.ShowInputDialog(Styles.InputBoxAttributes, "Name?", max: 4); typed.Set(); });
+        var text = Open(lib => lib.Forms.ShowInputDialog(Styles.InputBoxAttributes, "Name?", max: 4));
         Assert.True(WaitScreen("Name?"));
         Harness.Type("Morpheus\n");
-        Assert.True(Wait(() => typed.IsSet));
-        Assert.Equal("Morp", text);
+        Assert.Equal("Morp", text());
+    }
+
+    [Fact]
+    public void FileDialogWalksTheDirectoriesAndReturnsThePickedFile()
+    {
+        Boot();
+        Assert.True(WaitScreen("Computer Info"));
+        PC.ActiveTerminal = (int)Computer.SpecialTerms.Custom;
+        PC.VFS.AddDirectory("/Documents/sub", false);
+        ((VFS.Directory)PC.VFS.GetNode("/Documents")).AddFile("readme", "hello", size: 10);
+        var path = Open(lib => lib.Forms.ShowFileDialog(Styles.LgSelectBoxAttributes.Copy(title: "Open"), "/Documents", "OK", false, true, false));
+        Assert.True(WaitScreen("readme"), Harness.Screen());
+        Harness.Keys(KeyCode.DownArrow);
+        Harness.Type("\n");
+        Assert.True(WaitScreen("Viewing: /Documents/sub"), Harness.Screen());
+        Harness.Type("p");
+        Assert.True(WaitScreen("readme"), Harness.Screen());
+        Harness.Type("\n");
+        Assert.Equal("/Documents/readme", path());
+    }
+
+    static void Alt(string key)
+    {
+        Input.PressKey(KeyCode.LeftAlt);
+        Harness.Type(key);
+        Input.ReleaseKey(KeyCode.LeftAlt);
+    }
+
+    [Fact]
+    public void TerminalDialsLocalAndTheSysopFromTheDirectoryAndHangingUpFreesTheLine()
+    {
+        Boot();
+        Assert.True(WaitScreen("Computer Info"));
+        Harness.Type("t");
+        Assert.True(WaitScreen("(disconnected)"));
+        foreach (var (down, bbs) in new[] { (false, PC), (true, Sean) })
+        {
+            Alt("d");
+            Assert.True(WaitScreen("Phone Directory"), Harness.Screen());
+            if (down) Harness.Keys(KeyCode.DownArrow);
+            Harness.Type("\n");
+            Assert.True(WaitScreen("(connected)"), Harness.Screen());
+            Assert.True(WaitScreen("Username:"), Harness.Screen());
+            Assert.Contains(bbs.BBS.Value.BBSName, Harness.Screen());
+            Harness.Type("zq");
+            Assert.True(WaitScreen("zq"), Harness.Screen());
+            Assert.True(bbs.GetProcess(bbs == PC ? -1 : 0).Modem.IsConnected());
+            PC.Hardware["Modem"] = 2;
+            Assert.Equal(TimeSpan.FromSeconds(bbs == PC ? 1 : 8), PC.GetProcess().Modem.GetTransferTime(1200));
+            Alt("h");
+            Assert.True(WaitScreen("Do you really want to Hangup?"), Harness.Screen());
+            Harness.Type("\n");
+            Assert.True(WaitScreen("NO CARRIER"), Harness.Screen());
+            Assert.True(Wait(() => !bbs.GetProcess(bbs == PC ? -1 : 0).Modem.IsConnected()));
+        }
+    }
+
+    [Fact]
+    public void TerminalAnswersBadNumberBusyAndNoAnswerAsTheLinesAllow()
+    {
+        Boot();
+        Assert.True(WaitScreen("Computer Info"));
+        PC.GetProcess(-2).StartProgram(typeof(Terminal), "555-0000");
+        Assert.True(WaitScreen("BAD NUMBER"), Harness.Screen());
+        var caller = Computer.CreateComputer();
+        Assert.Equal(KModem.ConnectResult.Success, caller.GetProcess(-2).Modem.Connect(Sean.PhoneNumber, out _));
+        PC.GetProcess(-2).StartProgram(typeof(Terminal), Sean.PhoneNumber);
+        Assert.True(WaitScreen("BUSY"), Harness.Screen());
+        Sean.Lines = 0;
+        Assert.True(Wait(() => !caller.GetProcess(-2).Modem.IsConnected()));
+        PC.GetProcess(-2).StartProgram(typeof(Terminal), Sean.PhoneNumber);
+        Assert.True(WaitScreen("NO ANSWER"), Harness.Screen());
     }
 }

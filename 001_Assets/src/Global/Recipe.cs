@@ -322,7 +322,7 @@ public class Recipe
     public void SetProgress(Computer computer, int amount)
     {
         var path = $"/System/Recipes";
-        ((VFS.Directory)computer.VFS.GetNode(path)).AddFile(ID.ToString(), amount);
+        ((VFS.Directory)computer.VFS.GetNode(path)).AddFile(ID.ToString(), amount, overwrite: true);
     }
 
     public List<(Guid, int, int)> GetAvailRequirements(Computer computer)

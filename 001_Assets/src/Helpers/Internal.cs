@@ -58,6 +58,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                 List<List<string>> entries = ((VFS.Directory)vfs.GetNode(path)).GetChildListing();
                 string pathDisplay = path == "" ? "/" : path;
                 video.ClearText(boxAttributes.Attr, stackName);
+                video.SetCursorPos(0, 0, stackName);
                 Internal.PrintString("\n Viewing: ", new KVideo.TextAttribute(Color16.Black, boxAttributes.Attr.Back, KVideo.TextAttribute.TextVisibility.Solid), true, false, 0, false, stackName);
                 Internal.PrintString(pathDisplay, null, true, false, 0, false, stackName);
 

@@ -65,8 +65,8 @@ public class Compiler : Program
 
         const int widthTypes = 30;
 
-        UserLib.Client.Video.AddStack("compiler-desc", 30, 25);
-        UserLib.Client.Video.AddStack("compiler-icon", 14, 25);
+        UserLib.Client.Video.AddStack("compiler-desc", 30, 25, false);
+        UserLib.Client.Video.AddStack("compiler-icon", 14, 25, false);
 
         UserLib.Forms.DrawPrgTemplate("Program Compiler", Color16.Gray, Color16.Blue, Color16.LtGray, true, true);
         UserLib.Forms.DrawLineHoriz(1, 17, 78, LineType.Single, new KVideo.TextAttribute(Color16.LtGray, Color16.Blue), LineType.Double, LineType.Double);
@@ -318,7 +318,7 @@ public class Compiler : Program
 
     private void ShowDetails(Recipe activeRecipe)
     {
-        UserLib.Video.AddStack("compiler-details", 48, 10);
+        UserLib.Video.AddStack("compiler-details", 48, 10, false);
 
         UserLib.Video.Print("<<S:black:cyan:1>><<P:0:0>>Files:\n", stackName: "compiler-details");
 

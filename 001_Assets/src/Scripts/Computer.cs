@@ -250,7 +250,7 @@ public class Computer
 		}
 	}
 
-	[JsonProperty(Order = 2, ObjectCreationHandling = ObjectCreationHandling.Reuse)]
+	[JsonProperty(Order = 2, ObjectCreationHandling = ObjectCreationHandling.Replace)]
 	private Dictionary<string, (object, string)> VFSDataSerializer
 	{
 		get

@@ -261,7 +261,7 @@ public class UGame : MonoBehaviour
             //This helps prevent the VThreadWatchdog from shutting us down when our maintenance takes over 10 seconds
             MaintActive = true;
             // Online players get disconnected
-            foreach (var comp in Computer.Computers.Values)
+            foreach (var comp in Computer.Computers.Values.Where(x => x.On))
             {
                 Action<VThread> action = vthread =>
                 {
@@ -272,7 +272,7 @@ public class UGame : MonoBehaviour
                 };
 
                 comp.ActiveTerminal = -3;
-                comp.Shutdown();
+                comp.Shutdown(false);
                 comp.GetProcess(-3).Owner.PhotoID = default(Guid);
                 comp.GetProcess(-3).StartMethod(action);
             }

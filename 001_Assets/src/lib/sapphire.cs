@@ -105,7 +105,7 @@ public class Sapphire : Program {
             for (int i = 0; i < 6; i ++)
             {
                 int terminal = i;
-                UserLib.Input.RegisterHoverCallback(this.VThread, new Rect(29, 7 + i, 21, 1), (vthread) => {
+                UserLib.Input.RegisterHoverCallback(this.VThread, new Rect(29, 6 + i, 21, 1), (vthread) => {
                     HoverCallerCallback(terminal);
                 }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             }
@@ -144,7 +144,7 @@ public class Sapphire : Program {
                     }
                     for (int i = 0; i < terminals.Count; i ++)
                     {
-                        if (UserLib.CheckRect(inputEvent, default(KInput.KeyPressed), new Rect(29, 7 + i, 21, 1)))
+                        if (UserLib.CheckRect(inputEvent, default(KInput.KeyPressed), new Rect(29, 6 + i, 21, 1)))
                         {
                             this.VProcess.Computer.ActiveTerminal = terminals[i];
                             resul = 0;

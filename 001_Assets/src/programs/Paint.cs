@@ -257,7 +257,7 @@ public class Paint : Program
             lastMouse = curMouse;
         }
 
-        UserLib.Video.DelLayer();
+        UserLib.Video.DelLayer(flatten: true);
     }
 
     private void TextTool(int startButton)
@@ -292,7 +292,7 @@ public class Paint : Program
             break;
         }
 
-        UserLib.Video.DelLayer();
+        UserLib.Video.DelLayer(flatten: true);
     }
 
     private void FieldTool(int startButton)
@@ -487,7 +487,7 @@ public class Paint : Program
 
                 lastMouse = curMouse;
             }
-            UserLib.Video.DelLayer();
+            UserLib.Video.DelLayer(flatten: true);
         }
     }
 

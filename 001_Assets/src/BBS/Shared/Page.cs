@@ -479,7 +479,7 @@ public partial class BBS
             }
 
             List<Tag> tags = new List<Tag>(value.Tags);
-            List<char> menu = new List<char>(Enumerable.Select(Enumerable.OrderBy(MenuOptions, x => x.Key.ToString(), StringComparer.OrdinalIgnoreCase), x => x.Key));
+            List<char> menu = new List<char>(Enumerable.Select(Enumerable.OrderBy(MenuOptions.Where(x => !x.Value.Item2), x => x.Key.ToString(), StringComparer.OrdinalIgnoreCase), x => x.Key));
             List<Guid> bbsComputers = new List<Guid>(Enumerable.OrderBy(computers, x => global::Computer.Computers[x].BBS.Value.BBSName, StringComparer.OrdinalIgnoreCase));
             int menuIndex = 0;
             int bbsIndex = 0;

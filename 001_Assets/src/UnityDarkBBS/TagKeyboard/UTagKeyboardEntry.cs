@@ -78,7 +78,7 @@ public class UTagKeyboardEntry : MonoBehaviour, IPointerEnterHandler, IPointerEx
                     { "id", _dialogue.ID },
                 });
 
-            input.PutInputEvent(new KInput.InputEvent(tag: tag));
+            input.PutInputEvent(new KInput.InputEvent(tag: tag, Simulated: true));
         }).Start();
     }
 }

@@ -128,7 +128,7 @@ public abstract class Character
 	// Takes a character and record template and populates it with data
 	public Character(Guid computerID, bool register=true)
 	{
-		ID = IsPlayer() ? Player.PlayerID : Guid.NewGuid();
+		ID = IsPlayer() && !Characters.ContainsKey(Player.PlayerID) ? Player.PlayerID : Guid.NewGuid();
 		ComputerID = computerID;
 
 		InitProperties();
@@ -364,7 +364,7 @@ public abstract class Character
 		}
 
 		computer.GetProcess().Input.PutInputEvent(new KInput.InputEvent(
-			new KInput.KeyPressed(chr == "\0", code, chr, new KInput.KeyModifierState(shift, ctrl, alt))), false);
+			new KInput.KeyPressed(chr == "\0", code, chr, new KInput.KeyModifierState(shift, ctrl, alt)), Simulated: true), false);
 	}
 
 	public void SendString(Computer computer, string str, bool simulate)

@@ -41,9 +41,9 @@ public partial class BBS {
 			}
 			Destination back = mapping
 				.Where(x => x.ModuleID == Guid.Empty && x.Descriptor == null)
-				.First();
-			mapping.Remove(back);
-			mapping.Add(back);
+				.FirstOrDefault();
+			if (mapping.Remove(back))
+				mapping.Add(back);
 			return mapping;
 		}
 	}

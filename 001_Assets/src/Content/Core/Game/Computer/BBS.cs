@@ -394,22 +394,22 @@ public partial class BBS : BBS.IConfigurable
                     new Destination(ID, "write", "W"),
                     new Destination(Guid.Empty, null, "X"),
                 };
-                for (int i = 0; i < messagesSorted.Count; i++)
+                for (int i = 0; i < messages.Count - 1; i++)
                 {
                     //add to beginning so more specific rules come first
                     if (i < pagenum * 10)
                     {
                         //paginate before
-                        navigation.Insert(0, new Destination(ID, $"(read|reply):{messagesSorted[i].ID}", "P"));
+                        navigation.Insert(0, new Destination(ID, $"(read|reply):{messagesSorted[int.Parse(messages[i + 1][5])].ID}", "P"));
                     }
                     else if (i >= (pagenum + 1) * 10)
                     {
                         //paginate after
-                        navigation.Insert(0, new Destination(ID, $"(read|reply):{messagesSorted[i].ID}", "N"));
+                        navigation.Insert(0, new Destination(ID, $"(read|reply):{messagesSorted[int.Parse(messages[i + 1][5])].ID}", "N"));
                     }
                     else
                     {
-                        navigation.Insert(0, new Destination(ID, $"(read|reply):{messagesSorted[i].ID}", $"0{i % 10}"));
+                        navigation.Insert(0, new Destination(ID, $"(read|reply):{messagesSorted[int.Parse(messages[i + 1][5])].ID}", $"{i % 10}"));
                     }
                 }
 

@@ -80,8 +80,9 @@ public partial class BBS : BBS.IConfigurable
         public Guid CharacterID { get; private set; }
         [JsonProperty]
         public bool Locked { get; set; }
-        [JsonProperty]
         public ConcurrentStack<DateTime> LoginHistory { get; private set; }
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
+        private List<DateTime> LoginHistorySerializer { get => LoginHistory.Reverse().ToList(); set => LoginHistory = new ConcurrentStack<DateTime>(value); }
         [JsonProperty]
         public TimeSpan TimeRemaining { get; set; }
         public Character Character { get => Character.Characters[CharacterID]; }

@@ -145,7 +145,7 @@ public partial class BBS {
             var message = new Message(vthread.VProcess.Computer.ID, userLib.Server.BBS.GetCurrentUserID());
             var usesTags = Character.Characters[userLib.Client.Owner.CharacterID].UsesTagKeyboard(message.Recipient);
 
-            var editOptions = new MessageEditOptions(MessageEditOptions.Mode.Write, subjectOverride: replySource?.Subject);
+            var editOptions = new MessageEditOptions(MessageEditOptions.Mode.Write, false, subjectOverride: replySource?.Subject);
 
             // State for display
             var options = new List<char> { 'P', 'C' };

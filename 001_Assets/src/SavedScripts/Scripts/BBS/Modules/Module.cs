@@ -192,7 +192,7 @@ public partial class BBS {
         // then displays the background image
         protected void ShowScreen(VThread vthread, string title, Guid image) {
             var userLib = vthread.VProcess.UserLib;
-            userLib.Video.AddStack("module_screen", 80, 24);
+            userLib.Video.AddStack("module_screen", 80, 24, false);
             userLib.Video.SetLayer((KVideo.Layer)UserFile.UserFiles[image].GetValue<UserFile.Image>().Layer.Clone(), "module_screen");
             userLib.Video.Print("<<P:0:0>><<L:black:gray:1>><<P:0:0>>²±°<<P:77:0>>°±²", true, false, "module_screen");
             userLib.Video.Print("<<P:0:0>><<J:C>><<A:black:gray>>" + title + "\n\n", true, false, "module_screen");

@@ -72,7 +72,7 @@ public partial class BBS {
 					"<<J:R>> \u001F " + userLib.Server.BBS.GetCurrentUserName() + " \u001F \u00CD",
 					true, true
 				);
-				userLib.Client.Video.AddStack("chat-sysop", 80, 11);
+				userLib.Client.Video.AddStack("chat-sysop", 80, 11, false);
 				userLib.Client.Video.SetEndMode(BufferEndMode.Expand, "chat-sysop");
 				UserLib.Viewport viewport = new UserLib.Viewport("chat-sysop", new Rect(0, 1, 80, 11));
 				userLib.Client.Video.Print(
@@ -80,7 +80,7 @@ public partial class BBS {
 					true, true
 				);
 				string sysopStr = "";
-				userLib.Client.Video.AddStack("chat-player", 80, 10);
+				userLib.Client.Video.AddStack("chat-player", 80, 10, false);
 				userLib.Client.Video.SetEndMode(BufferEndMode.Expand, "chat-player");
 				UserLib.Viewport viewport2 = new UserLib.Viewport("chat-player", new Rect(0, 13, 80, 10));
 				userLib.Client.Video.Print(

@@ -30,7 +30,7 @@ public partial class BBS
 			/// <summary>
 			/// Saved porportional price for hardware in the form of {"HardwareName", ...(# of components)}
 			/// </summary>
-			public SConcurrentDictionary<string, List<double>> PricesRate { get; private set; }
+			[JsonProperty] public SConcurrentDictionary<string, List<double>> PricesRate { get; private set; }
 
 			public override bool NetworkCompatible { get => false; }
 
