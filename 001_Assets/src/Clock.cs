@@ -95,12 +95,13 @@ public class Clock
         }
     }
 
+    // A stopped game's events stop with it.
     public bool Enabled
     {
         get { return _enabled; }
         set
         {
-            Change(() => _enabled = value);
+            Change(() => { _enabled = value; if (!value) _events.Clear(); });
             if (value) StartEvents();
         }
     }

@@ -236,11 +236,12 @@ public class ModulesTests
     public void PaymentSellsDayAccessAtLogin()
     {
         int funds = 0;
-        var payment = (BBS.Payment)Call(PaymentID, 'Y', "Sean", "nightowl", m => { ((BBS.Payment)m).Cost = 10; funds = Sean.Funds.Get(); });
+        var payment = (BBS.Payment)Call(PaymentID, 'Y', "Sean", "nightowl", m => { m.BBS.Value.Cost = 10; funds = Sean.Funds.Get(); });
         At("Purchase? (Y/N)", "y");
         At("Press any key", " ");
         See("Main Menu [");
         Assert.Equal(funds - 10, Sean.Funds.Get());
+        Assert.Equal(BBS.RevenueType.Login, payment.BBS.Value.RevenueHistory.First().Type);
         payment.Maintenance(UGame.MaintenanceType.Normal);
         Assert.False(payment.CharacterPaid(Sean.ID));
         Assert.True(payment.CharacterPaid(Player.ID));
@@ -249,7 +250,7 @@ public class ModulesTests
     [Fact]
     public void PaymentRefusesACallerWithoutFunds()
     {
-        Call(PaymentID, 'Y', "Sean", "nightowl", m => { ((BBS.Payment)m).Cost = 10; Sean.SetFunds(5, false); });
+        Call(PaymentID, 'Y', "Sean", "nightowl", m => { m.BBS.Value.Cost = 10; Sean.SetFunds(5, false); });
         At("Purchase? (Y/N)", "y");
         See("Insufficient funds!");
         Assert.False(Harness.WaitScreen("Main Menu [", null, 2));

@@ -490,7 +490,7 @@ public partial class BBS
                 {
                     foreach (Tag tag in value.Tags)
                     {
-                        if (tag.IsTypeOf("BBSName"))
+                        if (row == 0 && col == 0 && tag.IsTypeOf("BBSName"))
                         {
                             tags.Add(new Tag("Text", new Dictionary<string, object>
                             {
@@ -509,7 +509,7 @@ public partial class BBS
                             }));
                         }
 
-                        if (tag.IsTypeOf("PageName"))
+                        if (row == 0 && col == 0 && tag.IsTypeOf("PageName"))
                         {
                             tags.Add(new Tag("Text", new Dictionary<string, object>
                             {

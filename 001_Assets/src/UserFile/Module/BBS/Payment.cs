@@ -34,7 +34,7 @@ public partial class BBS {
 				return true;
 			}
 			ShowTitle(vthread, BBS.Value.BBSName);
-			userLib.Client.Video.Print($"<<P:0:7>><<J:C>>Cost for current day access: ${Cost}\n\n");
+			userLib.Client.Video.Print($"<<P:0:7>><<J:C>>Cost for current day access: ${BBS.Value.Cost}\n\n");
 			if (ConfirmPrompt(vthread, "<<J:C>>Purchase? (Y/N)\n\n")) {
 				if (BuyDay(userLib.BBS.GetCurrentUserID())) {
 					userLib.Client.Video.Print("<<J:C>>Day access purchased!\n\n");
@@ -55,7 +55,7 @@ public partial class BBS {
 		public bool CharacterPaid(Guid character) {
 			if (
 				BBS.Value.GetSysopID() == character ||
-				Cost == 0
+				BBS.Value.Cost == 0
 			) {
 				return true;
 			}
@@ -63,9 +63,11 @@ public partial class BBS {
 		}
 		private bool BuyDay(Guid character) {
 			Character characterInstance = Character.Characters[character];
-			if (!characterInstance.SetFunds(-Cost, true)) {
+			if (!characterInstance.SetFunds(-BBS.Value.Cost, true)) {
 				return false;
 			}
+			BBS.Value.Computer.Character.SetFunds(BBS.Value.Cost, true);
+			BBS.Value.RegisterRevenue(character, BBS.Value.Cost, RevenueType.Login);
 			Payments.Add(character);
 			return true;
 		}
