@@ -1,5 +1,6 @@
 // The host: Unity's part of the game, in a terminal. It builds the scenes, runs the player loop, feeds the typed
-// keys to Input, and redraws the texts of the active UI and, in the computer view, the active terminal's screen.
+// keys (one a frame, as a keyboard gives them) and the terminal's mouse to Input, and redraws the texts of the
+// active UI and, in the computer view, the active terminal's screen.
 // `host [--data DIR]`: DIR holds the saves, Settings.dat and Player.log.
 using System;
 using System.Collections.Generic;
@@ -15,8 +16,9 @@ using UnityEngine.UI;
 static class Program
 {
     static readonly List<KeyCode> _release = new List<KeyCode>();
-    static bool _ctrl, _panel;
-    static int _width;
+    static readonly List<ConsoleKeyInfo> _pending = new List<ConsoleKeyInfo>();
+    static bool _ctrl, _panel, _keyClick;
+    static int _width, _mx, _my;
     static string _last;
     static Encoding _cp437;
 
@@ -29,7 +31,7 @@ static class Program
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         _cp437 = Encoding.GetEncoding(437);
         Console.TreatControlCAsInput = true;
-        Console.Write("\x1b[?1049h\x1b[?25l");
+        Console.Write("\x1b[?1049h\x1b[?25l\x1b[?1003h\x1b[?1006h");
         try
         {
             Scenes.Build();
@@ -38,9 +40,10 @@ static class Program
             {
                 _release.ForEach(Input.ReleaseKey);
                 _release.Clear();
-                Input.SetMouseButton(0, false);
-                Physics.MouseOver = null;
-                while (Console.KeyAvailable && Feed(Console.ReadKey(true))) { }
+                if (_keyClick) Input.SetMouseButton(0, _keyClick = false);
+                Pointer();
+                while (Console.KeyAvailable) _pending.Add(Console.ReadKey(true));
+                while (_pending.Count > 0 && Next()) { }
                 PlayerLoop.Tick();
                 FocusDebugPanel();
                 if (DateTime.Now >= nextDraw)
@@ -53,13 +56,47 @@ static class Program
         }
         finally
         {
-            Console.Write("\x1b[?25h\x1b[?1049l");
+            Console.Write("\x1b[?1006l\x1b[?1003l\x1b[?25h\x1b[?1049l");
         }
         Environment.Exit(0);
     }
 
-    // One key from the terminal; true when more keys may go into the same frame (plain typing).
-    static bool Feed(ConsoleKeyInfo k)
+    // The next key or mouse report from the terminal (SGR: ESC [ < button ; x ; y M, or m when released);
+    // true when the next one may go into the same frame (the mouse only moved).
+    static bool Next()
+    {
+        var text = new string(_pending.Select(k => k.KeyChar).ToArray());
+        if (!text.StartsWith("\x1b[<"))
+        {
+            var k = _pending[0];
+            _pending.RemoveAt(0);
+            Feed(k);
+            return false;
+        }
+        int end = text.IndexOfAny(new[] { 'M', 'm' });
+        if (end < 0) return false;
+        _pending.RemoveRange(0, end + 1);
+        var n = text.Substring(3, end - 3).Split(';').Select(int.Parse).ToArray();
+        (_mx, _my) = (n[1], n[2]);
+        Pointer();
+        if ((n[0] & 64) != 0) Input.mouseScrollDelta = new Vector2(0, (n[0] & 1) == 0 ? 1 : -1);
+        else if ((n[0] & 32) != 0) return (n[0] & 3) == 3;
+        else if ((n[0] & 3) != 3) Input.SetMouseButton(new[] { 0, 2, 1 }[n[0] & 3], text[end] == 'M');
+        return false;
+    }
+
+    // The mouse in the computer view is over the drawn screen and its frame (the monitor's edge), at the point of
+    // the screen that UComputerInput turns back into the cell; elsewhere over nothing (a click leaves the computer).
+    static void Pointer()
+    {
+        int col = _mx - 2, row = _my - 2;
+        bool over = UGame.Instance.GameReady && URoomSceneRoot.Instance.ComputerCameraActive && col >= -1 && col <= 80 && row >= -1 && row <= 25;
+        Physics.MouseOver = over ? URoomSceneRoot.Instance.Computer.Screen.GetComponent<Collider>() : null;
+        Physics.MousePoint = new Vector3((col * 8 + 19) / 670f - 0.5f, 0.5f - (row * 16 + 23) / 430f, 0);
+    }
+
+    // One key from the terminal.
+    static void Feed(ConsoleKeyInfo k)
     {
         var ui = UUISceneRoot.Instance;
         var room = URoomSceneRoot.Instance;
@@ -67,19 +104,19 @@ static class Program
         if (ctrl && k.Key == ConsoleKey.C)
         {
             UGame.Instance.Quit();
-            return false;
+            return;
         }
         if (k.Key == ConsoleKey.F10)
         {
             // Holds Ctrl down (fast-forward) until pressed again: a terminal reports no key releases.
             _ctrl = !_ctrl;
             if (_ctrl) Input.PressKey(KeyCode.LeftControl); else Input.ReleaseKey(KeyCode.LeftControl);
-            return false;
+            return;
         }
         if (ui.CurrentScreen == UUISceneRoot.ScreenType.Splash || ui.CurrentScreen == UUISceneRoot.ScreenType.Title)
         {
-            Input.SetMouseButton(0, true);
-            return false;
+            Input.SetMouseButton(0, _keyClick = true);
+            return;
         }
         if (UGame.Instance.GameReady && !ui.UIActive && !alt && !ctrl)
         {
@@ -91,8 +128,8 @@ static class Program
             if (target != null)
             {
                 Physics.MouseOver = target;
-                Input.SetMouseButton(0, true);
-                return false;
+                Input.SetMouseButton(0, _keyClick = true);
+                return;
             }
         }
 
@@ -107,7 +144,6 @@ static class Program
         if (key == KeyCode.Backspace) c = '\b';
         if (key == KeyCode.Delete) c = '\x7f';
         if (c >= ' ' || c == '\n' || c == '\b') Input.TypeText(c.ToString());
-        return printable && !alt && !ctrl && key != KeyCode.Space;
     }
 
     static void Press(KeyCode key)

@@ -2,10 +2,8 @@
 // the splash and title are skipped to the main menu. Tick() runs one frame; keys, clicks and the debug console go
 // in through the stand-in's Input as the host feeds them; Screen() reads a terminal as 25 lines of 80 characters.
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using UnityEngine;
@@ -38,9 +36,6 @@ public static class Harness
         foreach (var dialog in UI.GetComponentsInChildren<UDialog>()) dialog.Show(false, true);
         UI.Title.gameObject.SetActive(false);
         Game.StopGame();
-        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-        lock (typeof(Clock).GetField("_lock", flags).GetValue(Clock.Game))
-            ((IList)typeof(Clock).GetField("_events", flags).GetValue(Clock.Game)).Clear();
         Clock.Game.SetTime(new DateTime(1995, 1, 2, 8, 0, 0));
         Clock.Game.ActiveMode = Clock.Mode.Auto;
         global::Computer.Computers.Clear();
@@ -80,13 +75,17 @@ public static class Harness
         Tick();
     }
 
-    // Types the text as the keyboard does; a "\n" also presses Return.
+    // Types the text as the keyboard does, a key a frame; a "\n" also presses Return.
     public static void Type(string text)
     {
-        Input.TypeText(text);
-        if (text.Contains('\n')) Input.PressKey(KeyCode.Return);
-        Tick();
-        Input.ReleaseKey(KeyCode.Return);
+        foreach (char c in text)
+        {
+            Input.TypeText(c.ToString());
+            if (c == '\n') Input.PressKey(KeyCode.Return);
+            Tick();
+            Input.ReleaseKey(KeyCode.Return);
+            Thread.Sleep(5);
+        }
         Tick();
     }
 

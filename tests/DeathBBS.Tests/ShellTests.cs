@@ -178,10 +178,10 @@ public class ShellTests
         Assert.True(Harness.WaitScreen("Welcome"));
         Harness.Type("\n");
         Assert.True(Harness.WaitScreen("first name"));
-        Harness.Type("Zed");
+        Harness.Type("Anna");
         GUIUtility.systemCopyBuffer = "Amy";
         Harness.Keys(KeyCode.LeftControl, KeyCode.V);
-        Assert.True(Harness.WaitScreen("ZedAmy"));
+        Assert.True(Harness.WaitScreen("AnnaAmy"), Harness.Screen());
 
         Harness.Keys(KeyCode.LeftAlt, KeyCode.Alpha1);
         Assert.Equal(0, Harness.Computer.ActiveTerminal);
