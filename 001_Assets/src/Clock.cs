@@ -91,17 +91,18 @@ public class Clock
         set
         {
             Change(() => _paused = value);
-            if (value) PauseHandle.Reset(); else PauseHandle.Set();
+            if (_paused && _enabled) PauseHandle.Reset(); else PauseHandle.Set();
         }
     }
 
-    // A stopped game's events stop with it.
+    // A stopped game's events stop with it, and its pause holds no thread (so computers can shut down).
     public bool Enabled
     {
         get { return _enabled; }
         set
         {
             Change(() => { _enabled = value; if (!value) _events.Clear(); });
+            if (_paused && _enabled) PauseHandle.Reset(); else PauseHandle.Set();
             if (value) StartEvents();
         }
     }

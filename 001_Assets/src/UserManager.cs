@@ -48,7 +48,7 @@ public class UserManager : Program {
 		UserLib.Forms.DrawLineHoriz(1, 8, 78, LineType.Single, new TextAttribute(Color16.LtGray, Color16.Blue), LineType.Double, LineType.Double);
 		UserLib.Forms.DrawLineVert(26, 6, 8, LineType.Single, new TextAttribute(Color16.LtGray, Color16.Blue), LineType.Double, LineType.Single);
 		UserLib.Forms.DrawLineVert(61, 6, 8, LineType.Single, new TextAttribute(Color16.LtGray, Color16.Blue), LineType.Double, LineType.Single);
-		UserLib.Video.Print($"<<P:3:7>><<A:ltcyan:blue>>Show: <<A:white:black>>{new string(' ', 15)}<<A:gray:black>>▼" +
+		UserLib.Video.Print($"<<P:3:7>><<A:ltcyan:blue>>Show: <<A:white:black>>{new string(' ', 15)}<<A:gray:black>>\u001F" +
 		                    $"<<P:28:7>><<A:ltcyan:blue>>Search: <<A:white:black>>{new string(' ', 24)}" +
 		                    $"<<P:63:7>><<A:ltcyan:blue>>Users: 0/0");
 

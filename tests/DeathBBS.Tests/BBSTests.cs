@@ -254,7 +254,7 @@ public class BBSTests
         Clock.Game.AddSeconds(Bbs.TimeDay * 60 + 60);
         Wait("Time expired, call back tomorrow!");
         Wait("NO CARRIER");
-        Assert.Equal(TimeSpan.Zero, Bbs.Users[guest.ID].TimeRemaining);
+        Assert.True(Harness.Until(() => Bbs.Users[guest.ID].TimeRemaining == TimeSpan.Zero));
 
         var funds = Computer.Character.Funds.Get();
         Bbs.Maintenance(UGame.MaintenanceType.Normal);

@@ -135,6 +135,13 @@ public class KernelTests
         Assert.All(processes, p => Assert.Empty(p.Threads));
         PC.Startup();
         Assert.True(WaitScreen("ConnectOS - Main Menu"), Harness.Screen());
+        // Stopping the game from a dialog, which pauses the clock, ends them too
+        processes = Enumerable.Range(-3, 9).Select(t => PC.GetProcess(t)).ToList();
+        Clock.Game.Paused = true;
+        Harness.Game.StopGame();
+        var left = processes.Sum(p => p.Threads.Count);
+        Clock.Game.Paused = false;
+        Assert.Equal(0, left);
     }
 
     [Fact]

@@ -336,4 +336,18 @@ public class ShellTests
         computer.Shutdown();
         Assert.True(Harness.Until(() => screen.GetPixels().All(x => x.a == 0)));
     }
+
+    // Every character on the screen has a glyph in the 256-glyph font, or the screen stops refreshing.
+    [Fact]
+    public void UserManagerScreenDrawsInTheFont()
+    {
+        Harness.NewGame();
+        Harness.Computer.Hardware["Special0"] = 0;
+        Harness.Computer.Character.SetFlag("tutorial");
+        Harness.ComputerView();
+        Assert.True(Harness.Until(() => { Clock.Game.AddSeconds(0.5); return Harness.Screen().Contains("Computer Info"); }, 20));
+        Harness.Type("u");
+        Assert.True(Harness.WaitScreen("User Manager"));
+        Harness.Computer.GetProcess().Video.DrawText();
+    }
 }

@@ -46,7 +46,7 @@ public partial class BBS
 				sh.Client.Video.Print( $"\nConnected\n" );
 				sh.SendMirror = false;
 				sh.Client.Network.DataConnectH( destination );
-				sh.Client.Utils.StartInterop( Interop.InteropType.Network );
+				sh.Client.Utils.StartInterop( Interop.InteropType.Network, default, null, false );
 				sh.Utils.StartInterop( Interop.InteropType.Network, ID, null, true );
 				sh.SendMirror = true;
 			}
