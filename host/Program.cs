@@ -291,7 +291,7 @@ static class Program
         return "";
     }
 
-    // The screen's characters are CP437 codes (below 32, the symbols of the VGA font).
+    // The screen's characters are CP437 codes (below 32, the symbols of the VGA font; a line break kept in a cell is blank).
     static string Glyphs(string s) =>
-        new string(s.Select(c => c < ' ' ? " ☺☻♥♦♣♠•◘○◙♂♀♪♫☼►◄↕‼¶§▬↨↑↓→←∟↔▲▼"[c] : c >= 0x80 && c <= 0xff ? _cp437.GetString(new[] { (byte)c })[0] : c).ToArray());
+        new string(s.Select(c => c < ' ' ? " ☺☻♥♦♣♠•◘○ ♂♀♪♫☼►◄↕‼¶§▬↨↑↓→←∟↔▲▼"[c] : c >= 0x80 && c <= 0xff ? _cp437.GetString(new[] { (byte)c })[0] : c).ToArray());
 }
