@@ -92,7 +92,7 @@ static class Program
         int col = _mx - 2, row = _my - 2;
         bool over = UGame.Instance.GameReady && URoomSceneRoot.Instance.ComputerCameraActive && col >= -1 && col <= 80 && row >= -1 && row <= 25;
         Physics.MouseOver = over ? URoomSceneRoot.Instance.Computer.Screen.GetComponent<Collider>() : null;
-        Physics.MousePoint = new Vector3((col * 8 + 19) / 670f - 0.5f, 0.5f - (row * 16 + 23) / 430f, 0);
+        Physics.MousePoint = Scenes.ScreenPoint(col, row);
     }
 
     // One key from the terminal.

@@ -33,6 +33,10 @@ public static class Scenes
         return Enumerable.Range(0, 25).Select(row => new string(text, row * 80, 80).Replace('\0', ' ')).ToArray();
     }
 
+    // The point of the computer's screen that UComputerInput turns back into the cell (col, row): the cell's centre.
+    public static Vector3 ScreenPoint(int col, int row) => new Vector3(
+        (col * 8 + UScreen.SCREEN_MARGIN + 4f) / UScreen.TOTAL_WIDTH - 0.5f, 0.5f - (row * 16 + UScreen.SCREEN_MARGIN + 8f) / UScreen.TOTAL_HEIGHT, 0);
+
     static GameObject BuildRoom()
     {
         var go = Obj("RoomScene", null, false);

@@ -88,11 +88,7 @@ public class Clock
     public bool Paused
     {
         get { return _paused; }
-        set
-        {
-            Change(() => _paused = value);
-            if (_paused && _enabled) PauseHandle.Reset(); else PauseHandle.Set();
-        }
+        set { Change(() => _paused = value); }
     }
 
     // A stopped game's events stop with it, and its pause holds no thread (so computers can shut down).
@@ -102,14 +98,13 @@ public class Clock
         set
         {
             Change(() => { _enabled = value; if (!value) _events.Clear(); });
-            if (_paused && _enabled) PauseHandle.Reset(); else PauseHandle.Set();
             if (value) StartEvents();
         }
     }
 
     private bool Running => _enabled && !_paused;
 
-    // Re-bases the running time, then applies a change that may alter the speed.
+    // Re-bases the running time, then applies a change that may alter the speed or the pause.
     private void Change(Action change)
     {
         lock (_lock)
@@ -119,6 +114,7 @@ public class Clock
             change();
             var fast = _mode == Mode.Fast || (_mode == Mode.Auto && _fastForward);
             _speed = fast ? _fastRange.Item1 + (_fastRange.Item2 - _fastRange.Item1) * (_mode == Mode.Fast ? 1 : _fastPercent) : 1;
+            if (_paused && _enabled) PauseHandle.Reset(); else PauseHandle.Set();
             Monitor.PulseAll(_lock);
         }
     }

@@ -103,7 +103,7 @@ public static class Harness
     // A left click on the computer screen at a character cell (in the computer view).
     public static void ClickScreen(int col, int row)
     {
-        Physics.MousePoint = new Vector3((col * 8 + 19) / 670f - 0.5f, 0.5f - (row * 16 + 23) / 430f, 0);
+        Physics.MousePoint = Scenes.ScreenPoint(col, row);
         Click(Room.Computer.Screen);
     }
 
