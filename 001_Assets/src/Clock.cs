@@ -34,10 +34,14 @@ public class Clock
     private (double, double) _fastRange;
     private Thread _eventThread;
 
+    // Where a new game's time begins.
+    public DateTime Start { get; }
+
     public ManualResetEvent PauseHandle { get; } = new ManualResetEvent(true);
 
     public Clock(DateTime start)
     {
+        Start = start;
         _baseTime = start;
         _baseReal = DateTime.Now;
         _mode = Mode.Auto;

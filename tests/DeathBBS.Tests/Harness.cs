@@ -29,14 +29,13 @@ public static class Harness
     public static Computer Computer => URoomSceneRoot.Instance.Computer.Computer;
 
     // A fresh world: the running game stops, every object, notification and pending clock event is forgotten,
-    // the clock is back at its start, and a new game starts as the New game dialog starts it (dialogs and title
-    // hidden, the room shown). The computer view is off.
+    // and a new game starts as the New game dialog starts it (dialogs and title hidden, the room shown).
+    // The computer view is off.
     public static void NewGame(string name = "Test", UGame.GameModeType mode = UGame.GameModeType.Normal)
     {
         foreach (var dialog in UI.GetComponentsInChildren<UDialog>()) dialog.Show(false, true);
         UI.Title.gameObject.SetActive(false);
         Game.StopGame();
-        Clock.Game.SetTime(new DateTime(1995, 1, 2, 8, 0, 0));
         Clock.Game.ActiveMode = Clock.Mode.Auto;
         global::Computer.Computers.Clear();
         Character.Characters.Clear();

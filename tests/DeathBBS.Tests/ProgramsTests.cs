@@ -199,4 +199,24 @@ public class ProgramsTests
         Wait(() => Harness.UI.FundsAmount.text.Contains("compiled")); // the notification
     }
 
+    [Fact]
+    public void CompilerListScrolledThenFilteredIsStillDrawn()
+    {
+        var computer = Menu();
+        Resource.InstallResourceFile(Guid.Parse("823e7713-b0a6-4065-a50f-28d44e27d154"), computer.VFS, true); // BBSKit
+        Resource.InstallResourceFile(Guid.Parse("ed8ed9d5-20d3-4c6b-b08c-7a05ddfa723a"), computer.VFS, true); // NetKit
+        Harness.Type("p");
+        Click("Type:", 7);
+        Wait("Select Type");
+        Harness.Keys(KeyCode.DownArrow);
+        Harness.Type("\n");
+        Wait("BBS List");
+        Wait(() => { Harness.Keys(KeyCode.DownArrow); return Harness.Screen().Contains("Voting"); }); // the last of ten modules
+        Click("Show:", 7);
+        Click("Missing dependencies");
+        Harness.Type("\n"); // three modules
+        Wait(() => Harness.Screen().Contains("Graffiti") && Harness.Screen().Contains("Payment"));
+        Assert.Contains("Program Compiler", Harness.Screen());
+    }
+
 }

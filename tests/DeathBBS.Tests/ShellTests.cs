@@ -46,6 +46,7 @@ public class ShellTests
         Assert.True(Harness.Until(() => !UI.NewGameDialog.gameObject.activeSelf && UGame.State.Name == "Dialog"));
         Assert.Equal(UGame.GameModeType.Server, UGame.State.Mode);
         var first = UGame.State.ID;
+        Clock.Game.AddSeconds(3.5 * 86400); // Thursday night
 
         UI.NewGameDialog.Show(true, true);
         Harness.Type("Dialog");
@@ -54,6 +55,8 @@ public class ShellTests
         UI.QuestionDialog.ButtonClickYes();
         Assert.True(Harness.Until(() => UGame.State.ID != first && !UI.NewGameDialog.gameObject.activeSelf));
         Assert.Single(Harness.Game.AvailGames(), x => x.Name == "Dialog");
+        Harness.Tick();
+        Assert.Equal(("Mon", "8"), (UI.ClockDay.text, UI.ClockHour.text)); // a second new game starts at the clock's start
     }
 
     [Fact]

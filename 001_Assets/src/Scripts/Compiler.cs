@@ -197,7 +197,7 @@ public class Compiler : Program
                     if (result.Confirmed)
                     {
                         if (categorySelectAttrs.SelectRow != result.SelectAttributes.SelectRow)
-                            typeSelectAttrs = typeSelectAttrs.Copy(selectRow: 0);
+                            typeSelectAttrs = typeSelectAttrs.Copy(scrollRow: 0, selectRow: 0);
 
                         categorySelectAttrs = result.SelectAttributes;
                     }
@@ -221,7 +221,7 @@ public class Compiler : Program
                     if (result.Confirmed)
                     {
                         if (statusSelectAttrs.SelectRow != result.SelectAttributes.SelectRow)
-                            typeSelectAttrs = typeSelectAttrs.Copy(selectRow: 0);
+                            typeSelectAttrs = typeSelectAttrs.Copy(scrollRow: 0, selectRow: 0);
 
                         statusSelectAttrs = result.SelectAttributes;
                     }

@@ -166,6 +166,7 @@ public class UGame : MonoBehaviour
     {
         StopGame();
         State = new GameState(name, mode);
+        Clock.Game.SetTime(Clock.Game.Start);
         Clock.Game.Enabled = true;
         ImportStartingObjects();
         ProcessMaintenance(MaintenanceType.New);
