@@ -118,7 +118,7 @@ public class UserManager : Program {
 			if(!isProcessed){
 				isProcessed = UserLib.Forms.ProcessInputField(input, queryRect, g, out var queryResult);
 				if(isProcessed && g != queryResult.Text)
-					userSelectAttrs = userSelectAttrs.Copy(selectRow: 0);
+					userSelectAttrs = userSelectAttrs.Copy(scrollRow: 0, selectRow: 0);
 
 				if(queryResult.Type == global::UserLib.InputResult.ResultType.Enter)
 					g = queryResult.Text;
@@ -136,7 +136,7 @@ public class UserManager : Program {
 					VProcess.StartMethod(vthread => categorySelectResult = UserLib.Forms.ShowSelectDialog(categorySelectAttrs, categoryButtons));
 					if(categorySelectResult.Confirmed){
 						if(categorySelectAttrs.SelectRow != categorySelectResult.SelectAttributes.SelectRow)
-							userSelectAttrs = userSelectAttrs.Copy(selectRow: 0);
+							userSelectAttrs = userSelectAttrs.Copy(scrollRow: 0, selectRow: 0);
 						categorySelectAttrs = categorySelectResult.SelectAttributes;
 					}
 
