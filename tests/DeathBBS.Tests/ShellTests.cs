@@ -98,6 +98,16 @@ public class ShellTests
         dialog.SensitivitySlider.value = 3;
         dialog.ButtonClickCancel();
         Assert.Equal(7f, UGame.Settings.MouseSensitivity);
+
+        var resolutions = Screen.resolutions; // a display whose modes are all outside the list's aspect range
+        Screen.resolutions = new[] { new Resolution { width = 1024, height = 768 } };
+        try
+        {
+            dialog.Show(true, true);
+            dialog.ButtonClickSave();
+            Assert.True(Harness.Until(() => !dialog.gameObject.activeSelf));
+        }
+        finally { Screen.resolutions = resolutions; }
         UI.MainMenuDialog.Show(false, true);
     }
 

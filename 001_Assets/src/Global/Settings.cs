@@ -22,7 +22,7 @@ public class Settings
     public int DisplayResolutionIdx { get; set; }
 
     public FullScreenMode DisplayMode => GetDisplayModes()[DisplayModeIdx].Item2;
-    public Resolution DisplayResolution => GetResolutions()[DisplayResolutionIdx];
+    public Resolution DisplayResolution => DisplayResolutionIdx < GetResolutions().Count ? GetResolutions()[DisplayResolutionIdx] : Screen.currentResolution;
 
     public float BackgroundVolume
     {
