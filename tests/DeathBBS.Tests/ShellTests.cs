@@ -162,6 +162,10 @@ public class ShellTests
         Harness.Game.Notifications.Enqueue(("Hello there", null));
         Assert.True(Harness.Until(() => UI.FundsAmount.text.Contains("Hello")));
         Assert.True(Harness.Until(() => UI.FundsAmount.text == "$     1234"));
+        var character = Harness.Computer.Character;
+        new Thread(() => character.SetFunds(2234, false, 1000)).Start(); // counts up over a second, read meanwhile
+        Assert.True(Harness.Until(() => character.Funds.Get() is > 1234 and < 2234, 3));
+        Assert.True(Harness.Until(() => UI.FundsAmount.text == "$     2234"));
     }
 
     [Fact]

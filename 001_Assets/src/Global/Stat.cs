@@ -82,7 +82,7 @@ public class Stat
                 for (int i = 0; i < realTime; i += 100)
                 {
                     _value += (int)(delta * (100d/realTime));
-                    Thread.Sleep(100);
+                    Monitor.Wait(_lock, 100);
                 }
                 _value = cutoff;
                 return delta;
