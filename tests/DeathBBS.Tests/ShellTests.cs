@@ -269,13 +269,15 @@ public class ShellTests
         var computer = Harness.Computer;
         computer.Hardware["Special0"] = 0;
         Harness.ComputerView();
-        computer.ActiveTerminal = -3;
         var dialogue = Dialogue.Dialogues.Values.Where(x => x.ShortText != null).OrderBy(x => x.FullText.Values.First().Length).First();
-        Player.GetPlayer().ProcessTag(new Tag("Conversation", new Dictionary<string, object>
+        var tag = new Tag("Conversation", new Dictionary<string, object>
         {
             ["write"] = true, ["action"] = "active", ["title"] = "Reply",
             ["dialogue"] = new List<(Dialogue, float)> { (dialogue, 1f) },
-        }), -3);
+        });
+        Player.GetPlayer().ProcessTag(tag, -3); // twice, while another terminal is active
+        Player.GetPlayer().ProcessTag(tag, -3);
+        computer.ActiveTerminal = -3;
         Assert.True(Harness.Until(() => UI.TagKeyboard.gameObject.activeSelf));
         Assert.Equal("Reply", UI.TagKeyboard.Title.text);
         var entry = UI.TagKeyboard.Entries.GetComponentsInChildren<UTagKeyboardEntry>().Single();

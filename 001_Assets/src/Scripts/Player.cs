@@ -39,7 +39,7 @@ public class Player : Character
 			if (tag.GetAttribute<string>("action") == "active" && UsesTagKeyboard(tag.GetAttribute<Guid>("recipient")))
 			{
 				var dialogue = tag.GetAttribute<System.Collections.Generic.List<(Dialogue, float)>>("dialogue");
-				Computer.GetProcess().Input.TagKeyboardDialogue.Clear();
+				Computer.GetProcess(terminal).Input.TagKeyboardDialogue.Clear();
 				foreach (var d in dialogue) Computer.GetProcess(terminal).Input.TagKeyboardDialogue.Add(d.Item1);
 				Computer.GetProcess(terminal).Input.TagKeyboardConfig = new KInput.TagKeyboardOptions
 				{
