@@ -351,6 +351,9 @@ public class ShellTests
         computer.GetProcess(-2).Audio.Clips.Enqueue("ring");
         var channel = Harness.Room.Computer.GetComponentsInChildren<AudioSource>().Single(x => x.name == "SoundChannel-2");
         Assert.True(Harness.Until(() => channel.LastOneShot?.name == "ring"));
+        var sequence = computer.GetProcess(-2).Audio.AddVoices(new List<KAudio.Voice> { new KAudio.Voice(440, 50, plays: 2), new KAudio.Voice(0, 50) }, -1);
+        Assert.True(Harness.Until(() => sequence.Current == 1) && Harness.Until(() => sequence.Current == 0));
+        Assert.Equal(2, sequence.Voices[0].Remaining); // each round plays the first voice twice again
 
         computer.Shutdown();
         Assert.True(Harness.Until(() => screen.GetPixels().All(x => x.a == 0)));

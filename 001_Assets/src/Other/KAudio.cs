@@ -109,6 +109,7 @@ public class KAudio : Kernel
 						{
 							seq.Current = 0;
 							voice = seq.Voices[seq.Current];
+							voice.Remaining = voice.Plays;
 							if (seq.Plays >= 0)
 							{
 								seq.Plays--;

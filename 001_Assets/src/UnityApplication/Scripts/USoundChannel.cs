@@ -117,7 +117,7 @@ public class USoundChannel : MonoBehaviour
                 {
                     if (maxSample == null)
                     {
-                        data[i] = 0;
+                        // A silent voice adds nothing to what the buffer already holds
                     }
                     else
                     {
