@@ -32,9 +32,9 @@ public static class RNG
     {
         List<Type> result = new List<Type>();
 
-        if (collection.Count() == 0 || !replace && count >= collection.Count())
+        if (collection.Count() == 0 || !replace && count >= collection.Distinct().Count())
         {
-            return collection.ToList();
+            return collection.Distinct().ToList();
         }
 
         for (int i = 0; i < count; i++)
