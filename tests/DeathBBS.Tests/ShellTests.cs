@@ -116,6 +116,11 @@ public class ShellTests
     {
         Harness.NewGame();
         Assert.Contains("game.save", Harness.Debug("help"));
+        string[] got = null;
+        UDebugCommand.RegisterCallback(null, "echo", 1, x => got = x);
+        UnityEngine.Object.Destroy(new GameObject().AddComponent<UDebugCommand>().gameObject); // a second console keeps it
+        Harness.Debug("program.echo hi");
+        Assert.Equal(new[] { "hi" }, got);
         Harness.Debug("computer.ram 2");
         Assert.True(Harness.Until(() => Harness.Computer.Hardware["RAM"] == 2));
         Harness.Debug("character.funds 777");

@@ -132,6 +132,7 @@ public class UDebugPanel : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
 
     public void ClearLog()
     {
+        _messages.Clear();
         OutputField.text = "";
         _autoScroll = true;
     }

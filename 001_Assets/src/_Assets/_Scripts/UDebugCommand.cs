@@ -12,7 +12,7 @@ using UnityEngine.UI;
 /// <summary>Debug command outputs. Useful for all the otherwise inaccessible settings.</summary>
 public class UDebugCommand : InputField
 {
-  private static SConcurrentDictionary<Tuple<string, int>, Tuple<VThread, Boolean, Action<String[]>>> _callbacks;
+  private static SConcurrentDictionary<Tuple<string, int>, Tuple<VThread, Boolean, Action<String[]>>> _callbacks = new SConcurrentDictionary<Tuple<String, Int32>, Tuple<VThread, Boolean, Action<String[]>>>();
   private UDebugPanel _panel;
   private List<String> _history;
   private Int32 _historyPos;
@@ -37,7 +37,6 @@ public class UDebugCommand : InputField
     _historyPos = 0;
     _activeRecipe = null;
     _cwd = "/";
-    _callbacks = new SConcurrentDictionary<Tuple<String, Int32>, Tuple<VThread, Boolean, Action<String[]>>>();
 
     onEndEdit.AddListener(OnEndEdit);
   }
@@ -154,15 +153,15 @@ public class UDebugCommand : InputField
       });
       methods["rm"] = Tuple.Create(false, () =>
       {
-        computer.VFS.DeleteNode(PreparePath(commandArgsFull));
+        if (commandArgsFull != null) computer.VFS.DeleteNode(PreparePath(commandArgsFull));
       });
       methods["purge"] = Tuple.Create(false, () =>
       {
-        computer.VFS.PurgeDirectory(PreparePath(commandArgsFull));
+        if (commandArgsFull != null) computer.VFS.PurgeDirectory(PreparePath(commandArgsFull));
       });
       methods["mkdir"] = Tuple.Create(false, () =>
       {
-        computer.VFS.AddDirectory(PreparePath(commandArgsFull));
+        if (commandArgsFull != null) computer.VFS.AddDirectory(PreparePath(commandArgsFull));
       });
 
       methods["vfs.exportfile"] = Tuple.Create(false, () =>
@@ -644,7 +643,7 @@ public class UDebugCommand : InputField
 
         if (methods[commandFunc].Item1)
         {
-          new System.Threading.Thread(() => methods[commandFunc].Item2()).Start();
+          new System.Threading.Thread(methods[commandFunc].Item2.Invoke).Start();
         }
         else
         {
