@@ -268,4 +268,13 @@ public class KernelTests
         PC.GetProcess(-2).StartProgram(typeof(Terminal), Sean.PhoneNumber);
         Assert.True(WaitScreen("NO ANSWER"), Harness.Screen());
     }
+
+    [Fact]
+    public void AComputerWithoutServerLinesTakesFewerModemsAndHasNoneActive()
+    {
+        Harness.NewGame();
+        var computer = Computer.CreateComputer();
+        computer.Modems = 2;
+        Assert.False(computer.ModemsActive);
+    }
 }

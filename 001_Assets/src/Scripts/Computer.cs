@@ -149,7 +149,7 @@ public class Computer
 				for (int i = _modems - 1; i >= value; i--) // >= 1 in for loop  -> don't disconnect custom app terminal
 				{
 					_modems = i;
-					if (_processes != null)
+					if (_processes?.ContainsKey(i) == true)
 					{
 						_processes[i].GetActiveThread().Exception = new KModem.LineDeleted();
 						_processes[i].IRQ();
@@ -161,7 +161,7 @@ public class Computer
 				for (int i = _modems; i < value; i++)
 				{
 					_modems = i+1;
-					if (_processes != null)
+					if (_processes?.ContainsKey(i) == true)
 					{
 						_processes[i].IRQ();
 					}
@@ -207,7 +207,7 @@ public class Computer
 		{
 			for (int i = -2; i < 6; i++)
 			{
-				if (GetProcess(i).Modem.IsConnected())
+				if (_processes?.ContainsKey(i) == true && GetProcess(i).Modem.IsConnected())
 				{
 					return true;
 				}
