@@ -92,9 +92,7 @@ public class KModem : Kernel
     public static void ConnectLine(KModem modem, int terminal)
     {
         Guid computerID = modem._context.Computer.ID;
-        if (!Directory.ContainsKey(computerID))
-            Directory[computerID] = new SConcurrentDictionary<int, KModem>();
-        Directory[computerID][terminal] = modem;
+        Directory.GetOrAdd(computerID, _ => new SConcurrentDictionary<int, KModem>())[terminal] = modem;
     }
     public static void DisconnectLine(Guid computerID, int terminal)
     {
@@ -174,11 +172,14 @@ public class KModem : Kernel
     }
 	public void SendRemoteCancel()
 	{
+        KModem remoteModem;
         lock (this)
         {
             if (_remoteModem == null) throw new ModemDisconnected();
-            _remoteModem.ReceiveRemoteCancel(this);
+            remoteModem = _remoteModem;
         }
+        // The remote's lock is taken after ours is released: both ends may cancel at once
+        remoteModem.ReceiveRemoteCancel(this);
     }
 	public UserLib GetRemoteUserLib()
 	{

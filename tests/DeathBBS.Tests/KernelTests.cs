@@ -270,6 +270,25 @@ public class KernelTests
     }
 
     [Fact]
+    public void ConnectedModemsCancellingEachOtherAtOnceBothGetThrough()
+    {
+        Boot();
+        Assert.True(WaitScreen("Computer Info"));
+        var modem = Computer.CreateComputer().GetProcess(-2).Modem;
+        Assert.Equal(KModem.ConnectResult.Success, modem.Connect(PC.PhoneNumber, out var line));
+        var both = System.Threading.Tasks.Task.Run(() =>
+        {
+            lock (line) // the line is in its own cancel when the caller sends one
+            {
+                System.Threading.Tasks.Task.Run(modem.SendRemoteCancel);
+                Thread.Sleep(500);
+                line.SendRemoteCancel();
+            }
+        });
+        Assert.True(both.Wait(10000));
+    }
+
+    [Fact]
     public void AComputerWithoutServerLinesTakesFewerModemsAndHasNoneActive()
     {
         Harness.NewGame();
