@@ -257,16 +257,21 @@ public class KernelTests
     {
         Boot();
         Assert.True(WaitScreen("Computer Info"));
+        // A terminal given a number hangs up and leaves when the call fails
+        void Left() => Assert.True(Wait(() => !PC.GetProcess(-2).Threads.Any(t => t.Executable is Terminal)), Harness.Screen());
         PC.GetProcess(-2).StartProgram(typeof(Terminal), "555-0000");
         Assert.True(WaitScreen("BAD NUMBER"), Harness.Screen());
+        Left();
         var caller = Computer.CreateComputer();
         Assert.Equal(KModem.ConnectResult.Success, caller.GetProcess(-2).Modem.Connect(Sean.PhoneNumber, out _));
         PC.GetProcess(-2).StartProgram(typeof(Terminal), Sean.PhoneNumber);
         Assert.True(WaitScreen("BUSY"), Harness.Screen());
+        Left();
         Sean.Lines = 0;
         Assert.True(Wait(() => !caller.GetProcess(-2).Modem.IsConnected()));
         PC.GetProcess(-2).StartProgram(typeof(Terminal), Sean.PhoneNumber);
         Assert.True(WaitScreen("NO ANSWER"), Harness.Screen());
+        Left();
     }
 
     [Fact]

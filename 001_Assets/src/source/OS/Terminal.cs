@@ -113,7 +113,7 @@ public class Terminal : Program
                 if (character.IsPlayer() && !character.SetFocus(-1, true, 0, true))
                 {
                     _dialNumber = null;
-                    continue;
+                    throw new RequestHangup();
                 }
 
                 SetupScreen();
@@ -122,7 +122,7 @@ public class Terminal : Program
                 ReportConnectResult(result);
                 if (result != KModem.ConnectResult.Success)
                 {
-                    continue;
+                    throw new RequestHangup();
                 }
                 UpdateStatus("connected");
 
@@ -500,7 +500,7 @@ public class Terminal : Program
                     break;
                 }
             }
-            catch
+            catch (Exception e) when (!(e is VProcess.ThreadTerminated))
             {
             }
 
