@@ -108,6 +108,10 @@ public class ProgramsTests
         var computer = Menu();
         Click("Text Paint");
         Wait("[Draw]");
+        Harness.Type("s");
+        Wait("[Selection]");
+        Mouse(5, 5, true); // a click that selects nothing
+        Mouse(5, 5, false);
         Harness.Type("b");
         Wait("[Box]");
         Mouse(5, 5, true);

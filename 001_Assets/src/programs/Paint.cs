@@ -692,6 +692,8 @@ public class Paint : Program
     // Transfer the selection to the clipboard
     private void CopySelection()
     {
+        if (_selectionRect.X == null) return;
+
         _clipboardChars = new Char[_selectionRect.Rows.Value * _selectionRect.Cols.Value];
         _clipboardAttrs = new TextAttribute[_selectionRect.Rows.Value * _selectionRect.Cols.Value];
         for (var row = 0; row < _selectionRect.Rows; row++)
