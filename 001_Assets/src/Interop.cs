@@ -221,6 +221,7 @@ public class Interop
         if (answer["Exception"] != null)
         {
             Type type = System.Type.GetType((string)answer["Exception"]);
+            type = typeof(Exception).IsAssignableFrom(type) ? type : null;
             string message = (string)answer["Message"];
             if (type?.GetConstructor(new[] { typeof(string) }) != null)
                 throw (Exception)Activator.CreateInstance(type, message);

@@ -91,6 +91,16 @@ public class NetTests
         }
     }
 
+    // A remote exception is raised as its own type only when it names an exception
+    [Fact]
+    public void AnswersRaiseTheRemoteExceptionOrItsMessage()
+    {
+        var interop = new Interop(Interop.InteropType.Network, null, Guid.Empty, null);
+        Assert.Throws<KModem.ModemDisconnected>(() => interop.NetworkDeserializeReturn("{\"Exception\":\"KModem+ModemDisconnected\",\"Message\":\"\"}"));
+        var e = Assert.Throws<Exception>(() => interop.NetworkDeserializeReturn("{\"Exception\":\"System.Object\",\"Message\":\"Line busy\"}"));
+        Assert.Equal("Line busy", e.Message);
+    }
+
     [Fact]
     public void DoorScriptPrintsToTheCallerAndReadsAKey()
     {
