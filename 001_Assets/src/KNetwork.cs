@@ -94,8 +94,9 @@ public class KNetwork : Kernel
         {
             server.Stop();
         }
-        catch (SocketException e)
+        catch (Exception e) when (e is SocketException || e.InnerException is SocketException)
         {
+            server.Stop();
             UGame.Log(String.Format("Socket error {0}", e), UGame.LogLevel.Debug);
         }
     }
@@ -139,6 +140,7 @@ public class KNetwork : Kernel
     {
         try
         {
+            Client?.Close();
             Client = new TcpClient();
             Client.Connect(hostname, Port);
             Type = ClientType.Client;
@@ -146,6 +148,7 @@ public class KNetwork : Kernel
         }
         catch (SocketException e)
         {
+            Client.Close();
             UGame.Log(String.Format("Socket error {0}", e), UGame.LogLevel.Debug);
             return false;
         }
@@ -163,13 +166,16 @@ public class KNetwork : Kernel
     {
         try
         {
+            Client?.Close();
             Client = new TcpClient();
             Client.Connect(hostname, Port);
             Type = ClientType.Data;
+            _buffer = "";
             UGame.Log("Data connection established from computer " + _context.Computer.PhoneNumber + " to " + hostname, UGame.LogLevel.Debug);
         }
         catch (SocketException e)
         {
+            Client.Close();
             UGame.Log(String.Format("Socket error {0}", e), UGame.LogLevel.Debug);
             return false;
         }
