@@ -102,17 +102,18 @@ public class Sapphire : Program {
             UserLib.Input.RegisterHoverCallback(this.VThread, allButtons[2][2].Rect, (vthread) => {
                 HoverButtonCallback("More options");
             }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
+            var terminals = new List<int>();
             for (int i = 0; i < 6; i ++)
             {
-                int terminal = i;
+                int row = i;
                 UserLib.Input.RegisterHoverCallback(this.VThread, new Rect(29, 6 + i, 21, 1), (vthread) => {
-                    HoverCallerCallback(terminal);
+                    if (row < terminals.Count) HoverCallerCallback(terminals[row]);
                 }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             }
             ResetStatus(true);
             while (true)
             {
-                var terminals = RefreshStats();
+                terminals = RefreshStats();
                 if (VProcess.Computer.Character.IsNPC() && UUISceneRoot.Instance.DebugPanel?.Computer1?.Computer != VProcess.Computer)
                 {
                     VProcess.StartProgram(typeof(Terminal), new object[] { null });

@@ -185,6 +185,7 @@ public class Calendar : Program
 
         if (activeEvent == null)
         {
+            UserLib.Forms.DrawViewport(new UserLib.Viewport("calendar-desc", descRect), 0, 0);
             return;
         }
 
