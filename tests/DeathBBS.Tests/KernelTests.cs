@@ -257,15 +257,48 @@ public class KernelTests
     {
         Boot();
         Assert.True(WaitScreen("Computer Info"));
+        // A terminal given a number hangs up and leaves when the call fails
+        void Left() => Assert.True(Wait(() => !PC.GetProcess(-2).Threads.Any(t => t.Executable is Terminal)), Harness.Screen());
         PC.GetProcess(-2).StartProgram(typeof(Terminal), "555-0000");
         Assert.True(WaitScreen("BAD NUMBER"), Harness.Screen());
+        Left();
         var caller = Computer.CreateComputer();
         Assert.Equal(KModem.ConnectResult.Success, caller.GetProcess(-2).Modem.Connect(Sean.PhoneNumber, out _));
         PC.GetProcess(-2).StartProgram(typeof(Terminal), Sean.PhoneNumber);
         Assert.True(WaitScreen("BUSY"), Harness.Screen());
+        Left();
         Sean.Lines = 0;
         Assert.True(Wait(() => !caller.GetProcess(-2).Modem.IsConnected()));
         PC.GetProcess(-2).StartProgram(typeof(Terminal), Sean.PhoneNumber);
         Assert.True(WaitScreen("NO ANSWER"), Harness.Screen());
+        Left();
+    }
+
+    [Fact]
+    public void ConnectedModemsCancellingEachOtherAtOnceBothGetThrough()
+    {
+        Boot();
+        Assert.True(WaitScreen("Computer Info"));
+        var modem = Computer.CreateComputer().GetProcess(-2).Modem;
+        Assert.Equal(KModem.ConnectResult.Success, modem.Connect(PC.PhoneNumber, out var line));
+        var both = System.Threading.Tasks.Task.Run(() =>
+        {
+            lock (line) // the line is in its own cancel when the caller sends one
+            {
+                System.Threading.Tasks.Task.Run(modem.SendRemoteCancel);
+                Thread.Sleep(500);
+                line.SendRemoteCancel();
+            }
+        });
+        Assert.True(both.Wait(10000));
+    }
+
+    [Fact]
+    public void AComputerWithoutServerLinesTakesFewerModemsAndHasNoneActive()
+    {
+        Harness.NewGame();
+        var computer = Computer.CreateComputer();
+        computer.Modems = 2;
+        Assert.False(computer.ModemsActive);
     }
 }
