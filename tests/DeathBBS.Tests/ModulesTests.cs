@@ -293,6 +293,27 @@ public class ModulesTests
         Assert.Matches($@"Completed:\s+1\s.*\n.*Awarded:\s+\${row.Groups[2].Value}", Harness.Screen());
     }
 
+    // The maintenance tops up the offer with the lowest contracts and keeps the one already claimed
+    [Fact]
+    public void ContractClaimOutlastsTheMaintenance()
+    {
+        const string door = "783b3a78-1da0-58e0-ae0c-6bb6080e8510";
+        var contracts = Call(ContractsID, 'J');
+        var all = Contract.Contracts;
+        Contract.Contracts = new SConcurrentDictionary<string, Contract> { [door] = all[door] };
+        try { contracts.Maintenance(UGame.MaintenanceType.New); } finally { Contract.Contracts = all; }
+        At("Main Menu [", "j");
+        At("Select Option", "a");
+        At("Fix a Door Game", "0");
+        At("[C] Claim", "c");
+        At("(Y/N)", "y");
+        At("[W] Perform Work", "x");
+        contracts.Maintenance(UGame.MaintenanceType.Normal);
+        At("Select Contract", "f");
+        See("In-Progress");
+        Assert.Contains("Fix a Door Game", Harness.Screen());
+    }
+
     [Fact]
     public void MarketPurchaseShipsThePackage()
     {

@@ -35,7 +35,7 @@ partial class BBS
 
 				RNG.RandomElements(qualified,(2-reqLevel.Count())).ForEach(x => _available[x.ID] = x.GetInstance());
 
-                IEnumerable<Contract> unqualified = Contract.Contracts.Where(x => !x.Value.RecipeContract).Select(x => x.Value);
+                IEnumerable<Contract> unqualified = Contract.Contracts.Where(x => !x.Value.RecipeContract && !_available.ContainsKey(x.Value.ID)).Select(x => x.Value);
                 unqualified.OrderBy(x => x.ExpRequired.Sum(a => a.Value)).Take(2 - _available.Count).ToList().ForEach(x => _available[x.ID] = x.GetInstance());
 
 				unqualified = Contract.Contracts.Where(x => !x.Value.RecipeContract && !_available.ContainsKey(x.Value.ID)).Select(x => x.Value); // Basically all other contracts
