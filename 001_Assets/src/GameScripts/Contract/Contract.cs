@@ -111,6 +111,7 @@ public class Contract
         Funds = funds;
 
         InitProperties();
+        _offeror = offeror;
     }
 
     [JsonConstructor]
