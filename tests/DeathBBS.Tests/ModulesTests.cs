@@ -343,6 +343,20 @@ public class ModulesTests
     }
 
     [Fact]
+    public void TelephoneChargesCallerIdUpFrontForTheDaysLeft()
+    {
+        Call(TelephoneID, 'T');
+        int funds = Player.Funds.Get();
+        At("Main Menu [", "t");
+        See("Activate Caller ID");
+        int upFront = int.Parse(Regex.Match(Harness.Screen(), @"Activate Caller ID \(\$(\d+) up-front").Groups[1].Value);
+        At("Select Option", "c");
+        At("(Y/N)", "y");
+        Assert.True(Harness.Until(() => Harness.Computer.CallerID));
+        Assert.Equal(funds - upFront, Player.Funds.Get());
+    }
+
+    [Fact]
     public void TelephoneChargesTheWeekOnTuesdayAndCutsWhatIsNotPaid()
     {
         Harness.NewGame();

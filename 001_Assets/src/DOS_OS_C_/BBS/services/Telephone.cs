@@ -164,7 +164,7 @@ public partial class BBS : BBS.IConfigurable {
                                 DelLine(vthread);
                                 break;
                             case 'C':
-                                UpdateCallerID(vthread);
+                                UpdateCallerID(vthread, next_telco);
                                 break;
                         }
                     } finally {
@@ -194,18 +194,18 @@ public partial class BBS : BBS.IConfigurable {
                 if (character.Computer.Lines == 0) return;
                 if (ConfirmPrompt(vthread, "\n\n<<P:0:-1>>" + "<<J:C>>Are you sure you want to remove a line? (Y/N)")) {
                     character.Computer.Lines--;
-                    UGame.Instance.Notifications.Enqueue(($"Line {character.Computer.Lines} removed", "beep1"));
+                    UGame.Instance.Notifications.Enqueue(($"Line {character.Computer.Lines + 1} removed", "beep1"));
                 }
             }
 
-            void UpdateCallerID(VThread vthread) {
+            void UpdateCallerID(VThread vthread, int cost) {
                 UserLib UserLib = vthread.VProcess.UserLib;
 
                 Character character = Character.Characters[UserLib.BBS.GetCurrentUserID()];
 
                 string input = (character.Computer.CallerID ? "deactivate" : "activate");
                 if (ConfirmPrompt(vthread, "\n\n<<P:0:-1>>" + $"<<J:C>>Are you sure you want to {input} Caller ID? (Y/N)")) {
-                    if (!character.Computer.CallerID && !ProcessTransaction(vthread, CALLERID_COST)) return;
+                    if (!character.Computer.CallerID && !ProcessTransaction(vthread, cost)) return;
 
                     character.Computer.CallerID = !character.Computer.CallerID;
                     UGame.Instance.Notifications.Enqueue(("Caller ID " + input + "d", "beep1"));
