@@ -189,6 +189,34 @@ public class BBSTests
         Wait("Games Zone [");
     }
 
+    // A listing with no phone directory entries, and a Login screen with no item, show empty tables
+    [Fact]
+    public void ConfigureShowsEmptyTables()
+    {
+        Start();
+        Assert.True(BBS.Module.RecipeCallback(Computer, true, Guid.Parse(BBS.BBSList.RECIPE_GUID), 1));
+        Computer.Character.PhoneDirectory.Clear();
+        Bbs.GetPage("Login").MenuOptions.Clear();
+        Harness.Type("c");
+        Wait("BBS Name:");
+        Click(10, 7);
+        Wait("Select Section");
+        Key(KeyCode.UpArrow);
+        Harness.Type("\n");
+        Wait("Configure BBS Listing");
+
+        Click(10, 7);
+        Wait("Select Section");
+        Key(KeyCode.DownArrow);
+        Key(KeyCode.DownArrow);
+        Harness.Type("\n");
+        Wait("Configure Screens");
+        Key(KeyCode.UpArrow);
+        Key(KeyCode.UpArrow);
+        Key(KeyCode.DownArrow);
+        Wait("Hangup");
+    }
+
     [Fact]
     public void StatsShowTheSessionsByRangeAlsoAfterSaving()
     {

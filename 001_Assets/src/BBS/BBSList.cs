@@ -143,15 +143,15 @@ public partial class BBS
 
 				bbses = userLib.Forms.SortTable(bbses, sortCol, true);
 
-				selectAttrs = selectAttrs.Copy(selectRow: Math.Min(selectAttrs.SelectRow, bbses.Count - 2));
+				selectAttrs = selectAttrs.Copy(selectRow: Math.Max(0, Math.Min(selectAttrs.SelectRow, bbses.Count - 2)));
 
-				activeBBS = Guid.Parse(bbses[selectAttrs.SelectRow + 1][4]);
+				activeBBS = bbses.Count > 1 ? Guid.Parse(bbses[selectAttrs.SelectRow + 1][4]) : new Guid();
 				selectAttrs = selectAttrs.Copy(table: bbses);
 
 				userLib.Forms.DrawSelect(selectAttrs);
 
 				menuButtons.Clear();
-				menuButtons.Add(new ButtonAttribute(Entries.Contains(activeBBS) ? "Hide" : "Show", 2, false, false));
+				menuButtons.Add(new ButtonAttribute(Entries.Contains(activeBBS) ? "Hide" : "Show", 2, false, false, disabled: bbses.Count < 2));
 				menuButtons.Add(new ButtonAttribute("Sort", 0, false, false));
 
 				userLib.Video.RunLocked(() =>

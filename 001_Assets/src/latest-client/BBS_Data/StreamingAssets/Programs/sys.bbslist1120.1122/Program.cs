@@ -30,13 +30,13 @@ public partial class BBS : BBS.IConfigurable {
 			); 
 			var moduleCols = new List <TableColAttribute> () {
 				new TableColAttribute (25, new TextAttribute (Color16.White,  Color16.Blue, TextAttribute.TextVisibility.Solid), TableColAttribute.TextAlignment.Left),
-				new TableColAttribute (MAINT_DURATION_MINS, new TextAttribute (Color16.White,  Color16.Blue, TextAttribute.TextVisibility.Solid), TableColAttribute.TextAlignment.Left),
+				new TableColAttribute (15, new TextAttribute (Color16.White,  Color16.Blue, TextAttribute.TextVisibility.Solid), TableColAttribute.TextAlignment.Left),
 				new TableColAttribute (10, new TextAttribute (Color16.White,  Color16.Blue, TextAttribute.TextVisibility.Solid), TableColAttribute.TextAlignment.Left),
 				new TableColAttribute (0, new TextAttribute (Color16.White,  Color16.Blue, TextAttribute.TextVisibility.Solid), TableColAttribute.TextAlignment.Left),
 			};
 			var moduleSortCols = new List <TableColAttribute> () {
 				new TableColAttribute (25, new TextAttribute (Color16.LtYellow,  Color16.Blue, TextAttribute.TextVisibility.Solid), TableColAttribute.TextAlignment.Left),
-				new TableColAttribute (MAINT_DURATION_MINS, new TextAttribute (Color16.LtYellow,  Color16.Blue, TextAttribute.TextVisibility.Solid), TableColAttribute.TextAlignment.Left),
+				new TableColAttribute (15, new TextAttribute (Color16.LtYellow,  Color16.Blue, TextAttribute.TextVisibility.Solid), TableColAttribute.TextAlignment.Left),
 				new TableColAttribute (10, new TextAttribute (Color16.LtYellow,  Color16.Blue, TextAttribute.TextVisibility.Solid), TableColAttribute.TextAlignment.Left),
 				new TableColAttribute (0, new TextAttribute (Color16.LtYellow,  Color16.Blue, TextAttribute.TextVisibility.Solid), TableColAttribute.TextAlignment.Left),
 			};
@@ -127,9 +127,9 @@ public partial class BBS : BBS.IConfigurable {
 				foreach (var x in modules) { x [2] = x [2] == "ÿ" ? "None" : x [2]; }
 
 				moduleSelectAttrs = moduleSelectAttrs.Copy (
-                    selectRow: Math.Min (moduleSelectAttrs.SelectRow, modules.Count-2)
+                    selectRow: Math.Max (0, Math.Min (moduleSelectAttrs.SelectRow, modules.Count-2))
                 );
-				activeModule = moduleIDs [int.Parse (modules [moduleSelectAttrs.SelectRow+1][3])].Value;
+				activeModule = modules.Count > 1 ? moduleIDs [int.Parse (modules [moduleSelectAttrs.SelectRow+1][3])].Value : null;
 				var activeOptions = activePage.GetOption (activeModule);
 				moduleSelectAttrs = moduleSelectAttrs.Copy (
 					boxAttributes: null,
