@@ -149,7 +149,6 @@ public partial class BBS : BBS.IConfigurable {
                     if (ConfirmPrompt(vthread, "\n\n<<J:C>>Are you sure you wish to buy this item? (Y/N)")) {
                         if (!character.SetFunds(-1 * GetPrice(category, item), true)) {
                             UserLib.Client.Video.Print("\n<<L:ltred:black:1>><<J:C>>Insufficient funds, transaction canceled!\n\n");
-                            UserLib.Server.BBS.DisplayContinue();
                             return false;
                         }
 
