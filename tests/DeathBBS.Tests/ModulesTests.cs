@@ -293,6 +293,27 @@ public class ModulesTests
         Assert.Matches($@"Completed:\s+1\s.*\n.*Awarded:\s+\${row.Groups[2].Value}", Harness.Screen());
     }
 
+    // The maintenance tops up the offer with the lowest contracts and keeps the one already claimed
+    [Fact]
+    public void ContractClaimOutlastsTheMaintenance()
+    {
+        const string door = "783b3a78-1da0-58e0-ae0c-6bb6080e8510";
+        var contracts = Call(ContractsID, 'J');
+        var all = Contract.Contracts;
+        Contract.Contracts = new SConcurrentDictionary<string, Contract> { [door] = all[door] };
+        try { contracts.Maintenance(UGame.MaintenanceType.New); } finally { Contract.Contracts = all; }
+        At("Main Menu [", "j");
+        At("Select Option", "a");
+        At("Fix a Door Game", "0");
+        At("[C] Claim", "c");
+        At("(Y/N)", "y");
+        At("[W] Perform Work", "x");
+        contracts.Maintenance(UGame.MaintenanceType.Normal);
+        At("Select Contract", "f");
+        See("In-Progress");
+        Assert.Contains("Fix a Door Game", Harness.Screen());
+    }
+
     [Fact]
     public void MarketPurchaseShipsThePackage()
     {
@@ -319,6 +340,20 @@ public class ModulesTests
         At("(Y/N)", "y");
         Assert.True(Harness.Until(() => Harness.Computer.Lines == 2));
         See("Incoming Lines: 2");
+    }
+
+    [Fact]
+    public void TelephoneChargesCallerIdUpFrontForTheDaysLeft()
+    {
+        Call(TelephoneID, 'T');
+        int funds = Player.Funds.Get();
+        At("Main Menu [", "t");
+        See("Activate Caller ID");
+        int upFront = int.Parse(Regex.Match(Harness.Screen(), @"Activate Caller ID \(\$(\d+) up-front").Groups[1].Value);
+        At("Select Option", "c");
+        At("(Y/N)", "y");
+        Assert.True(Harness.Until(() => Harness.Computer.CallerID));
+        Assert.Equal(funds - upFront, Player.Funds.Get());
     }
 
     [Fact]
