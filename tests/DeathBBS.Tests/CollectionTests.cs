@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 public class CollectionTests
@@ -34,6 +35,32 @@ public class CollectionTests
         queue.Remove(1);
         Assert.Equal(new[] { "a", "c" }, queue.ToArray());
         Assert.Throws<IndexOutOfRangeException>(() => queue.Get(5));
+    }
+
+    // Remove runs on one thread while another adds, a burst at a time: nothing added is lost or reordered.
+    [Fact]
+    public void RemoveKeepsItemsAddedMeanwhile()
+    {
+        var bag = new SConcurrentBag<int>(Enumerable.Repeat(-1, 100));
+        var queue = new SConcurrentQueue<int>(Enumerable.Repeat(-1, 100));
+        var adder = new Thread(() =>
+        {
+            for (int i = 0; i < 2000; i++)
+            {
+                bag.Add(i);
+                queue.Enqueue(i);
+                if (i % 20 == 0) Thread.Sleep(1);
+            }
+        });
+        adder.Start();
+        for (int r = 0; r < 99 && adder.IsAlive; r++)
+        {
+            bag.Remove(-2);
+            queue.Remove(0);
+        }
+        adder.Join();
+        Assert.Equal(Enumerable.Range(0, 2000), bag.Where(x => x >= 0).OrderBy(x => x));
+        Assert.Equal(Enumerable.Range(0, 2000), queue.Where(x => x >= 0));
     }
 
     [Fact]

@@ -52,17 +52,29 @@ public class SConcurrentBag<TValue> : ConcurrentBag<TValue>
     }
 
     /// <summary>
+    /// Adds a value to this bag.
+    /// </summary>
+    /// <param name="value">The value.</param>
+    public new void Add(TValue value)
+    {
+        lock (_lock) base.Add(value);
+    }
+
+    /// <summary>
     /// Removes a value from this bag.
     /// </summary>
     /// <param name="value">The value.</param>
     public new void Remove(TValue value)
     {
-        var objects = new List<TValue>(this);
-        Clear();
-
-        foreach (var v in objects)
+        lock (_lock)
         {
-            if (!Equals(v, value)) base.Add(v);
+            var objects = new List<TValue>(this);
+            Clear();
+
+            foreach (var v in objects)
+            {
+                if (!Equals(v, value)) base.Add(v);
+            }
         }
     }
 

@@ -10,6 +10,11 @@ using System.Collections.Generic;
 [Serializable]
 public class SConcurrentQueue<TValue> : ConcurrentQueue<TValue>
 {
+    /// <summary>
+    /// The object lock.
+    /// </summary>
+    private object _lock = new object();
+
 	/// <summary>
 	/// Initializes a new instance of the <see cref="SConcurrentQueue{TValue}"/> class.
 	/// </summary>
@@ -35,19 +40,31 @@ public class SConcurrentQueue<TValue> : ConcurrentQueue<TValue>
     }
 
     /// <summary>
+    /// Adds an item to the end of this queue.
+    /// </summary>
+    /// <param name="item">The item.</param>
+    public new void Enqueue(TValue item)
+    {
+        lock (_lock) base.Enqueue(item);
+    }
+
+    /// <summary>
     /// Removes an item at the specified position.
     /// </summary>
     /// <param name="position">The position.</param>
     /// <exception cref="System.IndexOutOfRangeException">The positions must exist in the bag.</exception>
     public void Remove(int position)
     {
-        var list = new List<TValue>(this);
-        if (position < 0 || position >= list.Count)
-            throw new IndexOutOfRangeException();
+        lock (_lock)
+        {
+            var list = new List<TValue>(this);
+            if (position < 0 || position >= list.Count)
+                throw new IndexOutOfRangeException();
 
-        Clear();
-        list.RemoveAt(position);
-        foreach (var item in list) Enqueue(item);
+            Clear();
+            list.RemoveAt(position);
+            foreach (var item in list) Enqueue(item);
+        }
     }
 
     /// <summary>
