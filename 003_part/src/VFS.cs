@@ -591,7 +591,7 @@ public partial class VFS {
         if(ValidPath(newPath))
             throw new VFS.NodeExists();
         File ofile = (File) GetNode(oldPath);
-        object tmp = ((ICloneable) ofile.Value).Clone();
+        object tmp = ofile.Value.GetType().IsValueType ? ofile.Value : ((ICloneable) ofile.Value).Clone();
         ndir.AddFile(nname, tmp, ofile.Size, licenses: ofile.Licensed ? 1 : FILE_UNLICENSED);
     }
     public void MoveNode(string oldPath, string newPath, int licenses=1) {
@@ -699,13 +699,15 @@ public partial class VFS {
         } else {
             string ppath = String.Join("/", parts.GetRange(0, parts.Count - 1));
             Directory dirParent = ppath == "/" ? Root : (Directory) GetNode(ppath);
+            if(parts.Last() == "")
+                throw new NodeExists(path);
             dirParent.AddDirectory(parts.Last());
         }
     }
     public void PurgeDirectory(string path) {
         Directory dirParent = (Directory) GetNode(path);
         foreach(Node cnode in dirParent.Children.Values)
-            dirParent.DeleteNode(cnode.Name);
+            dirParent.DeleteNode(cnode.Name, licenses: cnode.IsFile() ? ((File) cnode).Licenses : 1);
     }
 }
 
@@ -732,7 +734,7 @@ public partial class VFS {
         foreach(Node tnode in targetDir.Children.Values) {
             if(tnode.IsFile()) {
                 File tfile = (File) tnode;
-                object tmp = ((ICloneable) tfile.Value).Clone();
+                object tmp = tfile.Value.GetType().IsValueType ? tfile.Value : ((ICloneable) tfile.Value).Clone();
                 thisDir.AddFile(tfile.Name, tmp, tfile.Size, licenses: tfile.RawLicenses);
             } else {
                 MergeVFS(vfs, ((Directory) tnode).Path);

@@ -89,6 +89,24 @@ public class VFSTests
     }
 
     [Fact]
+    public void CopyMergeAndPurgeFilesOfAnyValue()
+    {
+        var vfs = NewVFS();
+        vfs.Root.AddFile("n", 5);
+        vfs.CopyFile("/n", "/m");
+        Assert.Equal(5, vfs.Root.GetFile("m").Value);
+
+        var target = NewVFS();
+        target.MergeVFS(vfs);
+        Assert.Equal(new[] { "m", "n" }, target.Root.Children.Keys.OrderBy(x => x));
+
+        vfs.AddDirectory("/d");
+        ((VFS.Directory)vfs.GetNode("/d")).AddFile("p", "x", licenses: 2);
+        vfs.PurgeDirectory("/d");
+        Assert.Empty(((VFS.Directory)vfs.GetNode("/d")).Children);
+    }
+
+    [Fact]
     public void DirectoryDictionaryListsOnlyFiles()
     {
         var vfs = NewVFS();
