@@ -142,6 +142,8 @@ using Directory = System.IO.Directory;
         public File AddFile(string name, object value, int size=DEFAULT_FILE_SIZE, bool overwrite=false, int licenses=FILE_UNLICENSED) {
             lock(Lock) { // Append File to children or throw error if node exists
                 if(Children.ContainsKey(name)) {
+                    if(!Children[name].IsFile())
+                        throw new NodeExists(name);
                     File cFile = (File) Children[name];
                     if(!cFile.Licensed && licenses != FILE_UNLICENSED)
                         throw new System.ArgumentException("Cannot add license to unlicensed file");
@@ -616,6 +618,7 @@ public partial class VFS {
                                 onode.Active = true;
                             } else {
                                 odir.Children[oname] = onode; // Undo source deletion
+                                onode.Active = true;
                                 throw new NodeExists(nname);
                             }
                         } else {
