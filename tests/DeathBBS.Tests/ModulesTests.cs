@@ -107,6 +107,20 @@ public class ModulesTests
     }
 
     [Fact]
+    public void MailPagesOnlyTheMessagesTheFilterShows()
+    {
+        Call(MailID, 'M', setup: m =>
+        {
+            var sent = ((BBS.Mail)m).Messages[Player.ID] = new SConcurrentBag<BBS.Message>();
+            for (int i = 0; i < 11; i++) sent.Add(new BBS.Message(Harness.Computer.ID, Player.ID, Sean.ID, "Sent " + i));
+        });
+        At("Main Menu [", "m");
+        See("No Messages");
+        See("Select Message");
+        Assert.DoesNotContain("[N] Next", Harness.Screen());
+    }
+
+    [Fact]
     public void MessagesTopicIsPostedAndItsThreadRead()
     {
         var board = (BBS.Messages)Call(MessagesID, 'B');

@@ -344,8 +344,6 @@ public partial class BBS : BBS.IConfigurable
                 SConcurrentBag<Message> messagesRaw = GetMessages(lib.Server.BBS.GetCurrentUserID());
                 List<Message> messagesSorted = new List<Message>(messagesRaw);
                 List<char> validCommands = new List<char> { 'X', 'W', 'S', 'F' };
-                int maxPages = Math.Max(0, (messagesRaw.Count - 1) / 10);
-                pagenum = Math.Min(pagenum, maxPages);
 
                 messages.Clear();
                 messages.Add(new List<string> { "", "From", "Subject", "Age", "", "" });
@@ -385,6 +383,8 @@ public partial class BBS : BBS.IConfigurable
 
                     messages.Add(new List<string> { "", from, subject, $"{ms}", age, $"{i}" });
                 }
+                int maxPages = Math.Max(0, (messages.Count - 2) / 10);
+                pagenum = Math.Min(pagenum, maxPages);
                 messages = lib.Forms.SortTable(messages, sorting, true, true, new int?(0), sorting == 3, sorting == 3 ? 1 : 3, sorting != 3);
 
                 //navigation metadata
