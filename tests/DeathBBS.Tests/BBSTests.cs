@@ -12,9 +12,9 @@ public class BBSTests
     static Character guest;
 
     // A new game whose player has set up the computer (Sysop/secret), at the ConnectOS main menu; Sean calls in.
-    static void Start()
+    static void Start(UGame.GameModeType mode = UGame.GameModeType.Normal)
     {
-        Harness.NewGame();
+        Harness.NewGame(mode: mode);
         UPreferences.RealisticPrint = false;
         var sysop = Computer.Character;
         sysop.SetFlag("tutorial");
@@ -29,9 +29,9 @@ public class BBSTests
 
     // Starts a game and dials the number ("Local": the own BBS) from the Terminal's phone directory; returns the BBS
     // that shows its login. Other areas' tests call in through it.
-    public static BBS CallLocal(string number = "Local")
+    public static BBS CallLocal(string number = "Local", UGame.GameModeType mode = UGame.GameModeType.Normal)
     {
-        Start();
+        Start(mode);
         Dial(number);
         return KModem.GetComputer(number == "Local" ? Computer.PhoneNumber : number).BBS.Value;
     }

@@ -28,9 +28,10 @@ public class ModulesTests
 
     // The player's BBS with the module installed by its recipe and on the main menu, a caller logged in by a Local call;
     // Sean's AI stays off (it calls boards from 9:00, and its dialing sets the clock's mode)
-    static BBS.Module Call(string recipe, char key, string user = "Sysop", string password = "secret", Action<BBS.Module> setup = null)
+    static BBS.Module Call(string recipe, char key, string user = "Sysop", string password = "secret", Action<BBS.Module> setup = null,
+        UGame.GameModeType mode = UGame.GameModeType.Normal)
     {
-        var bbs = BBSTests.CallLocal();
+        var bbs = BBSTests.CallLocal(mode: mode);
         ((NPC)Sean).Enabled = false;
         var module = Install(bbs, recipe, key);
         setup?.Invoke(module);
@@ -133,6 +134,32 @@ public class ModulesTests
         At("Hello all", "0");
         See("Any good boards");
         Assert.Equal("MsgHi", board.Conversations.Single().Single().Dialogues.Single().ID);
+    }
+
+    // Typed, in Server mode: the editor shows no recipient line, so the subject is on row 1 and the body from row 3
+    [Fact]
+    public void MessagesTopicIsTypedWithClicksAndNotPostedEmpty()
+    {
+        var board = (BBS.Messages)Call(MessagesID, 'B', mode: UGame.GameModeType.Server);
+        At("Main Menu [", "b");
+        At("[C] Create Topic", "c");
+        At("Subject:", "Topic\n");
+        Harness.Keys(KeyCode.F1);
+        At("[E] Edit", "p");
+        Harness.Until(() => false, 1);
+        Assert.Empty(board.Conversations);
+        At("[E] Edit", "e");
+        Harness.Type("\nline1\nline2");
+        Harness.ClickScreen(2, 3);
+        Harness.Type("X");
+        See("liXne1");
+        Harness.ClickScreen(12, 1);
+        Harness.Type("Y\n");
+        See("TopicY");
+        Harness.Keys(KeyCode.F1);
+        At("[P] Post", "p");
+        At("Message posted", " ");
+        Assert.Equal("TopicY", board.Conversations.Single().Single().Subject);
     }
 
     [Fact]

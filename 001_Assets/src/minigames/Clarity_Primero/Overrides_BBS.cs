@@ -274,7 +274,7 @@ public partial class BBS
 			// Zone for editing the subject if required
 			try
 			{
-				if (subjectEdit || UserLib.CheckRect (inputEvent, new KeyPressed (true, KeyCode.None, "\0"), new Rect (0, 2, 80, 1), 0) &&
+				if (subjectEdit || UserLib.CheckRect (inputEvent, new KeyPressed (true, KeyCode.None, "\0"), new Rect (0, options.ShowRecipient ? 2 : 1, 80, 1), 0) &&
 					subjectClickable)
 				{
 					subjectEdit = false;
@@ -318,13 +318,13 @@ public partial class BBS
 				continue;
 
 			// Editing
-			if (inputEvent.Mouse != null && inputEvent.Mouse.Value.Buttons[0] && inputEvent.Mouse.Value.Y > 3)
+			if (inputEvent.Mouse != null && inputEvent.Mouse.Value.Buttons[0] && inputEvent.Mouse.Value.Y >= rect.Y)
 			{
-				int clickRow = offsetY + inputEvent.Mouse.Value.Y - 4;
+				int clickRow = offsetY + inputEvent.Mouse.Value.Y - (int)rect.Y;
 
 				// Place cursor in editing box as buffer may change
 				int clickCol = clickRow < viewRows ? (offsetX + inputEvent.Mouse.Value.X) : 79;
-				int clickY = clickRow < viewRows ? (offsetY + inputEvent.Mouse.Value.Y - 4) : (viewRows - 1);
+				int clickY = clickRow < viewRows ? (offsetY + inputEvent.Mouse.Value.Y - (int)rect.Y) : (viewRows - 1);
 				userLib.Client.Video.SetCursorPos (clickCol, clickY, "message-edit");
 				cursorIndex = userLib.Client.Text.StringToLayer (message.Body.String, true, null, "message-edit");
 			}

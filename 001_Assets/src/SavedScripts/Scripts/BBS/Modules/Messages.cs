@@ -147,9 +147,6 @@ public partial class BBS {
 
             var editOptions = new MessageEditOptions(MessageEditOptions.Mode.Write, false, subjectOverride: replySource?.Subject);
 
-            // State for display
-            var options = new List<char> { 'P', 'C' };
-
             var dialogueProbs = GetDialogueProbs(message.Sender, message.Recipient, parent);
 
             var dialogueDescriptor = parent == "StartMessages" ? "write" : "reply:" + parent;
@@ -171,9 +168,11 @@ public partial class BBS {
 
                 // Print prompt thing
                 var continueStr = "<<J:C>>";
+                var options = new List<char> { 'C' };
 
                 if(message.Body.String != "") { // Can't post an empty message
                     continueStr += BBS.Value.GetMenuItemStr("P", "Post") + "     ";
+                    options.Add('P');
                 }
                 continueStr += BBS.Value.GetMenuItemStr("C", "Cancel") + "     ";
                 if(!usesTags) { // Don't allow editing if input was via tags
