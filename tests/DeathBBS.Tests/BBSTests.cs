@@ -143,6 +143,13 @@ public class BBSTests
         Wait("Main Menu [");
         Harness.Type("x");
         Wait("NO CARRIER");
+
+        // a caller's way to a module on a sub-page is the sub-page's key, then the module's
+        var games = Bbs.AddPage("Games", BBS.Page.PageType.Menu);
+        menu.SetOption(games, 'G');
+        var callers = Bbs.GetModule(Guid.Parse("797290b8-4e96-43c3-99fe-4f0c2d35365e"));
+        games.SetOption(callers, 'K');
+        Assert.Contains(menu.GenNavigation(), x => x.ModuleID == callers.ID && x.Keys == "GK");
     }
 
     [Fact]

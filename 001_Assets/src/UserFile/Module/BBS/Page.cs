@@ -27,7 +27,7 @@ public partial class BBS {
 					if (!visited.Contains(page)) {
 						List<Destination> results = page.GenNavigation(visited);
 						foreach (Destination result in results) {
-							result.Keys = key.ToString();
+							result.Keys = key + result.Keys;
 							mapping.Add(result);
 						}
 					}
