@@ -16,7 +16,6 @@ public partial class BBS : BBS.IConfigurable
 		{
 
 			UserLib userLib = vthread.VProcess.UserLib;
-			List<char> options = new List<char>{'S', 'C'};
 
 			bool hasTagKeyboard = Character.Characters[userLib.Client.Owner.CharacterID].UsesTagKeyboard(message.Recipient);
 			string initialMessageBodyString = message.Body.String;
@@ -53,10 +52,12 @@ public partial class BBS : BBS.IConfigurable
 				}
 
 				string promptStr = "<<J:C>>";
+				List<char> options = new List<char>{'C'};
 				if (initialMessageBodyString != message.Body.String)
 				{
 					promptStr += BBS.Value.GetMenuItemStr("S", "Send");
 					promptStr += "     ";
+					options.Add('S');
 				}
 				promptStr += BBS.Value.GetMenuItemStr("C", "Cancel");
 				promptStr += "     ";
@@ -480,7 +481,7 @@ public partial class BBS : BBS.IConfigurable
 						WriteMessage(vthread, null, null);
 						break;
 					case 'S':
-						colSortIndex = Math.Max(1, (colSortIndex + 1) % (tableColsNoHighlight.Count - 1));
+						colSortIndex = Math.Max(1, (colSortIndex + 1) % (tableColsNoHighlight.Count - 2));
 						break;
 					case 'F':
 						currentLabel = (currentLabel+1)%tableLabels.Count;

@@ -376,7 +376,7 @@ public partial class BBS : BBS.IConfigurable
                         continue;
                     }
 
-                    int ms = (int)(Clock.Game.Time - message.Timestamp).TotalMilliseconds;
+                    long ms = (long)(Clock.Game.Time - message.Timestamp).TotalMilliseconds;
                     string age = ReadStr(vthread, Clock.GetAgeStr(Clock.Game.Time - message.Timestamp), message);
                     string from = ReadStr(vthread, lib.Server.BBS.GetUserName(message.Sender), message);
                     string subject = ReadStr(vthread, message.Subject, message);
