@@ -12,9 +12,9 @@ public class BBSTests
     static Character guest;
 
     // A new game whose player has set up the computer (Sysop/secret), at the ConnectOS main menu; Sean calls in.
-    static void Start()
+    static void Start(UGame.GameModeType mode = UGame.GameModeType.Normal)
     {
-        Harness.NewGame();
+        Harness.NewGame(mode: mode);
         UPreferences.RealisticPrint = false;
         var sysop = Computer.Character;
         sysop.SetFlag("tutorial");
@@ -29,9 +29,9 @@ public class BBSTests
 
     // Starts a game and dials the number ("Local": the own BBS) from the Terminal's phone directory; returns the BBS
     // that shows its login. Other areas' tests call in through it.
-    public static BBS CallLocal(string number = "Local")
+    public static BBS CallLocal(string number = "Local", UGame.GameModeType mode = UGame.GameModeType.Normal)
     {
-        Start();
+        Start(mode);
         Dial(number);
         return KModem.GetComputer(number == "Local" ? Computer.PhoneNumber : number).BBS.Value;
     }
@@ -143,6 +143,13 @@ public class BBSTests
         Wait("Main Menu [");
         Harness.Type("x");
         Wait("NO CARRIER");
+
+        // a caller's way to a module on a sub-page is the sub-page's key, then the module's
+        var games = Bbs.AddPage("Games", BBS.Page.PageType.Menu);
+        menu.SetOption(games, 'G');
+        var callers = Bbs.GetModule(Guid.Parse("797290b8-4e96-43c3-99fe-4f0c2d35365e"));
+        games.SetOption(callers, 'K');
+        Assert.Contains(menu.GenNavigation(), x => x.ModuleID == callers.ID && x.Keys == "GK");
     }
 
     [Fact]
