@@ -168,6 +168,7 @@ public partial class BBS {
 
                 // Print prompt thing
                 var continueStr = "<<J:C>>";
+                // State for display
                 var options = new List<char> { 'C' };
 
                 if(message.Body.String != "") { // Can't post an empty message
