@@ -170,6 +170,37 @@ public class KernelTests
     }
 
     [Fact]
+    public void LayersFlattenIntoTheOneBelowAndConvertToAnsAndBack()
+    {
+        Boot();
+        Assert.True(WaitScreen("ConnectOS - Main Menu"));
+        var video = PC.GetProcess(-3).Video;
+        var clear = new KVideo.TextAttribute(Color16.White, Color16.Black, KVideo.TextAttribute.TextVisibility.Transparent);
+        var (ans, text) = Open(lib =>
+        {
+            lib.Video.AddStack("f", 4, 3, false);
+            lib.Video.AddLayer("f", false);
+            lib.Video.AddLayer("f", false);
+            lib.Video.ClearText(clear, "f", 1);
+            lib.Video.ClearText(clear, "f", 2);
+            lib.Video.Print("<<N:f>><<A:white:black>><<I:0>>abcdefghijkl<<I:1>><<P:1:0>>B<<I:2>><<P:2:0>>C");
+            lib.Video.DelLayer("f", 2, true);
+            var end = new Tag("End", new Dictionary<string, object> { ["rect"] = new Rect(2, 1, 1, 1) });
+            return (lib.Video.LayerToANS(new List<Tag> { end }, "f", 0), lib.Video.ANSToFormatString(System.Text.Encoding.ASCII.GetBytes("\x1b[2JHello\x1b[Cworld")));
+        })();
+        // Layer 2 is merged into layer 1 alone, which stays clear where neither drew
+        Assert.Equal(2, video.GetLayerCount("f"));
+        Assert.Equal("\0BC\0", new string(Enumerable.Range(0, 4).Select(c => video.GetChar(c, 0, "f", 1)).ToArray()));
+        video.FlattenLayers(new List<string> { "f" }, out var flat, out _, out _);
+        Assert.Equal("aBCd", new string(flat, 0, 4));
+        // The ANS export ends at the End tag's cell, as the format-string export does
+        Assert.Equal("abcdef", System.Text.RegularExpressions.Regex.Replace(ans, "\x1b\\[[0-9;]*[A-Za-z]", ""));
+        // Text after a sequence the import does not draw is kept
+        Open(lib => { lib.Video.AddStack("g", 20, 1, false); lib.Video.Print("<<N:g>>" + text); return 0; })();
+        Assert.Equal("Hello world", new string(Enumerable.Range(0, 11).Select(c => video.GetChar(c, 0, "g")).ToArray()).Replace('\0', ' '));
+    }
+
+    [Fact]
     public void DialogsReturnTheButtonOrTextChosen()
     {
         Boot();

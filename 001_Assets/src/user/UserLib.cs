@@ -119,10 +119,10 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         }
 
         // Output to replicant
-        for (int y = 0; y < area.Y; y++)
+        for (int y = 0; y <= area.Y && y < dimensions.Rows; y++)
         {
             output += $"{code}{y + 1};1H";
-            for (int x = 0; x < (y < area.Y - 1 ? dimensions.Cols : area.X); x++)
+            for (int x = 0; x < (y < area.Y ? dimensions.Cols : area.X); x++)
             {
                 char chr = video.GetChar(x, y, stackName, layerIdx);
                 Tuple<int, int> pos = new Tuple<int, int>(x, y);
@@ -211,7 +211,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         bool bright = false;
         foreach (Match instruction in matches)
         {
-            string text = "";
+            string text = Regex.Match(instruction.Groups[1].ToString(), @"^[0-9;?]*[@-~](.*)$", RegexOptions.Singleline).Groups[1].ToString();
             Match match;
 
             // Advanced coloring
@@ -273,10 +273,10 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             }
 
             // Cursor forward by column
-            match = Regex.Match(instruction.Groups[1].ToString(), @"^([0-9]+)C(.*)$", RegexOptions.Singleline);
+            match = Regex.Match(instruction.Groups[1].ToString(), @"^([0-9]*)C(.*)$", RegexOptions.Singleline);
             if (match.Success)
             {
-                int cols = int.Parse(match.Groups[1].ToString());
+                int cols = match.Groups[1].Length == 0 ? 1 : int.Parse(match.Groups[1].ToString());
                 output += $"<<R:{cols}:0>>";
                 text = match.Groups[2].ToString();
             }

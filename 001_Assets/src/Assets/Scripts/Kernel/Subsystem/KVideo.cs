@@ -831,7 +831,7 @@ public class KVideo : Kernel
 
             try
             {
-                for (int i = 0; i < ((topIdx == null) ? stack.Layers.Count : topIdx.Value); i++)
+                for (int i = bottomIdx; i < ((topIdx == null) ? stack.Layers.Count : topIdx.Value); i++)
                 {
                     for (int row = 0; row < dims.Rows; row++)
                     {
@@ -876,7 +876,10 @@ public class KVideo : Kernel
                             {
                                 flatAttrs[row * dims.Cols + col] = attr;
                             }
-                            flatAttrs[row * dims.Cols + col].Visibility = TextAttribute.TextVisibility.Solid;
+                            if (attr.Visibility != TextAttribute.TextVisibility.Transparent)
+                            {
+                                flatAttrs[row * dims.Cols + col].Visibility = TextAttribute.TextVisibility.Solid;
+                            }
                         }
                     }
                     if (stack.Layers[i].CursorEnabled)
