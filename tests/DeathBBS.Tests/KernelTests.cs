@@ -167,6 +167,10 @@ public class KernelTests
         Assert.Equal((Color16.LtRed, Color16.Blue), (hi.Fore, hi.Back));
         Assert.Equal((Color16.White, Color16.Green), (bang.Fore, bang.Back));
         Assert.Equal((Color16.White, Color16.Black), (video.GetAttribute(0, 0, "t").Fore, video.GetAttribute(0, 0, "t").Back));
+        // Centring and the left margin of a new line move the cursor of the stack printed to
+        Open(lib => { lib.Video.AddStack("u", 40, 3, false); lib.Video.Print("<<N:u>><<M:3>>ab\ncd<<P:0:2>><<C:1>>ef"); return 0; })();
+        string RowU(int row) => new string(Enumerable.Range(0, 40).Select(c => video.GetChar(c, row, "u")).ToArray()).Replace('\0', ' ');
+        Assert.Equal(("   cd", 19), (RowU(1).TrimEnd(), RowU(2).IndexOf("ef")));
     }
 
     [Fact]
@@ -281,6 +285,33 @@ public class KernelTests
             Assert.True(WaitScreen("NO CARRIER"), Harness.Screen());
             Assert.True(Wait(() => !bbs.GetProcess(bbs == PC ? -1 : 0).Modem.IsConnected()));
         }
+    }
+
+    [Fact]
+    public void TheLineMirrorsWhatItPrintsToTheCallerAtTheSameMargin()
+    {
+        Boot();
+        Assert.True(WaitScreen("Computer Info"));
+        Harness.Type("t");
+        Assert.True(WaitScreen("(disconnected)"));
+        Alt("d");
+        Assert.True(WaitScreen("Phone Directory"), Harness.Screen());
+        Harness.Type("\n");
+        Assert.True(WaitScreen("Username:"), Harness.Screen());
+        Harness.Type("y");
+        Assert.True(WaitScreen("Username: y"), Harness.Screen());
+        var done = new ManualResetEventSlim();
+        PC.GetProcess(-1).StartMethod(vthread =>
+        {
+            vthread.VProcess.UserLib.Client.Video.SetCursorPos(0, 20);
+            vthread.VProcess.UserLib.Client.Video.PrintString("ab\ncd", left: 4);
+            done.Set();
+        });
+        // The caller's terminal runs the print once the key that the login waits for comes in
+        Harness.Type("z");
+        Assert.True(Wait(() => done.IsSet), Harness.Screen());
+        Assert.Equal(4, Harness.Screen().Split('\n')[21].IndexOf("cd"));
+        Assert.Equal(4, Harness.Screen(-1).Split('\n')[21].IndexOf("cd"));
     }
 
     [Fact]

@@ -343,7 +343,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             if (center && line.Length > 0)
             {
                 int col = (video.GetDims(stackName).Cols / 2) - (line.Length / 2);
-                video.SetCursorPos(new KVideo.Coordinates(col, video.GetCursorPos(stackName, layerIdx).Row));
+                video.SetCursorPos(new KVideo.Coordinates(col, video.GetCursorPos(stackName, layerIdx).Row), stackName, layerIdx);
             }
 
             // Echo words
@@ -365,7 +365,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             if (l < lines.Count() - 1)
             {
                 Internal.PrintChar('\n', attr, textMode, allowRealistic, stackName, layerIdx);
-                video.SetCursorPos(new KVideo.Coordinates(left, video.GetCursorPos(stackName, layerIdx).Row));
+                video.SetCursorPos(new KVideo.Coordinates(left, video.GetCursorPos(stackName, layerIdx).Row), stackName, layerIdx);
             }
         }
     }

@@ -138,7 +138,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         SendAction(KNetwork.ClientType.Client, val.PrintString, valC.PrintString, str, attr, textMode, center, left, allowRealistic, stackName, layerIdx);
         if (this.VProcess.UserLib.SendMirror)
         {
-            this.VProcess.UserLib.Video.PrintString(str, attr, textMode, center, 0, false, stackName, layerIdx);
+            this.VProcess.UserLib.Video.PrintString(str, attr, textMode, center, left, false, stackName, layerIdx);
         }
     }
     void IClientVideo.Print(string str, bool textMode, bool allowRealistic, string stackName, int? layerIdx)
