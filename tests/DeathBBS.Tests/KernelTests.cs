@@ -230,6 +230,11 @@ public class KernelTests
         Assert.True(WaitScreen("Name?"));
         Harness.Type("Morpheus\n");
         Assert.Equal("Morp", text());
+        var typed = Open(lib => lib.Input.GetInput(null, null, 4));
+        Harness.Type("\bab\bcdef\n");
+        Assert.Equal("acde", typed());
+        // A progress callback that reaches exactly 100% ends the dialog
+        Assert.True(Open(lib => lib.Forms.ShowProgressDialog(new UserLib.ProgressOptions(Styles.ProgressBoxAttributes, o => o.Percent = 1.0, 0d, "")))());
     }
 
     [Fact]

@@ -582,7 +582,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                     }
                     else if (chr == '\b')
                     {
-                        if (str.Length > 0)
+                        if (str?.Length > 0)
                         {
                             if (echo != "")
                             {
@@ -594,7 +594,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                     }
                     else
                     {
-                        if (max.HasValue && str.Length >= max)
+                        if (max.HasValue && str?.Length >= max)
                         {
                             continue;
                         }

@@ -47,7 +47,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                         return output;
                     if(key == '\b')
                     {
-                        if(output.Length > 0)
+                        if(output?.Length > 0)
                         {
                             if(echo != "")
                                 VProcess.UserLib.Client.Video.PrintString('\b'.ToString(), attr, true);
@@ -56,7 +56,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                     }
                     else
                     {
-                        if(max.HasValue && output.Length >= max.Value)
+                        if(max.HasValue && output?.Length >= max.Value)
                             continue;
                         if(regex != null && !regex.IsMatch(output + key))
                             continue;
