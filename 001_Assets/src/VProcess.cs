@@ -172,7 +172,8 @@ public class VProcess
 
 	public VThread GetRootThread()
 	{
-		return Threads.ToArray()[0];
+		VThread[] threads = Threads.ToArray();
+		return threads[threads.Length - 1];
 	}
 
 	public void AddCoThread()
@@ -277,7 +278,10 @@ public class VProcess
 		}
 		catch (Exception e)
 		{
-			vthread.ParentThread?.Exception = e;
+			if (vthread.ParentThread != null)
+			{
+				vthread.ParentThread.Exception = e;
+			}
 		}
 		
 		Threads.TryPop(out var old);

@@ -205,6 +205,25 @@ public class KernelTests
     }
 
     [Fact]
+    public void AProcessKeepsItsRootThreadAndInsertsShortcutsAtAnyPlace()
+    {
+        Boot();
+        Assert.True(WaitScreen("ConnectOS - Main Menu"));
+        var root = Open(lib => lib.VProcess.GetRootThread())();
+        Assert.Null(root.ParentThread);
+        KInput.InputEvent Key(KeyCode code) => new KInput.InputEvent(new KInput.KeyPressed(false, code, "\0", new KInput.KeyModifierState(false, false, false)));
+        var names = Open(lib =>
+        {
+            lib.Input.ShortcutKeys.Clear();
+            lib.Input.InsertShortcut(0, Tuple.Create("Help", Key(KeyCode.F2)));
+            lib.Input.InsertShortcut(0, Tuple.Create("Exit", Key(KeyCode.F1)));
+            lib.Input.InsertShortcut(2, Tuple.Create("Save", Key(KeyCode.F3)));
+            return string.Join(",", lib.Input.ShortcutKeys.Select(s => s.Item1));
+        })();
+        Assert.Equal("Exit,Help,Save", names);
+    }
+
+    [Fact]
     public void DialogsReturnTheButtonOrTextChosen()
     {
         Boot();

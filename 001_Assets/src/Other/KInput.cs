@@ -362,6 +362,8 @@ public class KInput : Kernel
 				ShortcutKeys.Enqueue(shortcut);
 			ShortcutKeys.Enqueue(shortcutsOrig[i]);
 		}
+		if (position >= shortcutsOrig.Count)
+			ShortcutKeys.Enqueue(shortcut);
 	}
 	
 	// Keyboard/Mouse callbacks
