@@ -435,5 +435,6 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             Internal.DrawBox(new BoxAttributes(boxAttributes.Cols, selectAttributes.ScrollHeight, boxAttributes.Attr, 0, x: (int)boxAttributes.X, y: selectAttributes.ScrollY), false);
             Internal.DrawScroll(new Viewport(scrollLayer, new Rect(boxAttributes.X, selectAttributes.ScrollY, tableWidth, selectAttributes.ScrollHeight)), selectAttributes.ScrollHeight, selectAttributes.ScrollRow);
         });
+        vVideo.DelStack(scrollLayer);
     }
 }
