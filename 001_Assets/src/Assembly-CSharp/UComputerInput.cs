@@ -127,7 +127,7 @@ public class UComputerInput : MonoBehaviour
 			_shiftDown = true;
 		}
 
-		if (Input.GetKeyUp(KeyCode.LeftShift) || Input.GetKeyUp(KeyCode.RightShift))
+		if (!Input.GetKey(KeyCode.LeftShift) && !Input.GetKey(KeyCode.RightShift))
 		{
 			_shiftDown = false;
 		}
@@ -137,7 +137,7 @@ public class UComputerInput : MonoBehaviour
 			_ctrlDown = true;
 		}
 
-		if (Input.GetKeyUp(KeyCode.LeftControl) || Input.GetKeyUp(KeyCode.RightControl))
+		if (!Input.GetKey(KeyCode.LeftControl) && !Input.GetKey(KeyCode.RightControl))
 		{
 			_ctrlDown = false;
 		}
@@ -147,7 +147,7 @@ public class UComputerInput : MonoBehaviour
 			_altDown = true;
 		}
 
-		if (Input.GetKeyUp(KeyCode.LeftAlt) || Input.GetKeyUp(KeyCode.RightAlt))
+		if (!Input.GetKey(KeyCode.LeftAlt) && !Input.GetKey(KeyCode.RightAlt))
 		{
 			_altDown = false;
 		}

@@ -208,7 +208,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
         if (boxAttributes.Title != null)
         {
-            int start = stackDims.Cols / 2 - boxAttributes.Title.Length / 2;
+            int start = boxAttributes.X + boxAttributes.Cols / 2 - boxAttributes.Title.Length / 2;
             vVideo.SetChar(start - 2, boxAttributes.Y, _titles[boxAttributes.BorderType, 0], null, stackName, layerIdx);
             vVideo.SetChar(start - 1, boxAttributes.Y, '\0', null, stackName, layerIdx);
             vVideo.SetChar(start + boxAttributes.Title.Length, boxAttributes.Y, '\0', null, stackName, layerIdx);

@@ -451,10 +451,10 @@ public class KVideo : Kernel
                         stack.Layers[layerIdx.Value].TextBuffer[i] = stack.Layers[layerIdx.Value].TextBuffer[j];
                         stack.Layers[layerIdx.Value].TextAttrs[i] = stack.Layers[layerIdx.Value].TextAttrs[j];
                     }
-                    for (int i = endPos - numCharsToScroll; i < endPos; i++)
+                    for (int i = Math.Max(0, endPos - numCharsToScroll); i < endPos; i++)
                     {
                         stack.Layers[layerIdx.Value].TextBuffer[i] = '\0';
-                        stack.Layers[layerIdx.Value].TextAttrs[i] = stack.Layers[layerIdx.Value].TextAttrs[endPos - numCharsToScroll - 1];
+                        stack.Layers[layerIdx.Value].TextAttrs[i] = stack.Layers[layerIdx.Value].TextAttrs[Math.Max(0, endPos - numCharsToScroll - 1)];
                     }
                     stack.Layers[layerIdx.Value].CursorPosition = pos - numCharsToScroll;
                 }
