@@ -167,6 +167,60 @@ public class KernelTests
         Assert.Equal((Color16.LtRed, Color16.Blue), (hi.Fore, hi.Back));
         Assert.Equal((Color16.White, Color16.Green), (bang.Fore, bang.Back));
         Assert.Equal((Color16.White, Color16.Black), (video.GetAttribute(0, 0, "t").Fore, video.GetAttribute(0, 0, "t").Back));
+        // Centring and the left margin of a new line move the cursor of the stack printed to
+        Open(lib => { lib.Video.AddStack("u", 40, 3, false); lib.Video.Print("<<N:u>><<M:3>>ab\ncd<<P:0:2>><<C:1>>ef"); return 0; })();
+        string RowU(int row) => new string(Enumerable.Range(0, 40).Select(c => video.GetChar(c, row, "u")).ToArray()).Replace('\0', ' ');
+        Assert.Equal(("   cd", 19), (RowU(1).TrimEnd(), RowU(2).IndexOf("ef")));
+    }
+
+    [Fact]
+    public void LayersFlattenIntoTheOneBelowAndConvertToAnsAndBack()
+    {
+        Boot();
+        Assert.True(WaitScreen("ConnectOS - Main Menu"));
+        var video = PC.GetProcess(-3).Video;
+        var clear = new KVideo.TextAttribute(Color16.White, Color16.Black, KVideo.TextAttribute.TextVisibility.Transparent);
+        var (ans, text) = Open(lib =>
+        {
+            lib.Video.AddStack("f", 4, 3, false);
+            lib.Video.AddLayer("f", false);
+            lib.Video.AddLayer("f", false);
+            lib.Video.ClearText(clear, "f", 1);
+            lib.Video.ClearText(clear, "f", 2);
+            lib.Video.Print("<<N:f>><<A:white:black>><<I:0>>abcdefghijkl<<I:1>><<P:1:0>>B<<I:2>><<P:2:0>>C");
+            lib.Video.DelLayer("f", 2, true);
+            var end = new Tag("End", new Dictionary<string, object> { ["rect"] = new Rect(2, 1, 1, 1) });
+            return (lib.Video.LayerToANS(new List<Tag> { end }, "f", 0), lib.Video.ANSToFormatString(System.Text.Encoding.ASCII.GetBytes("\x1b[2JHello\x1b[Cworld")));
+        })();
+        // Layer 2 is merged into layer 1 alone, which stays clear where neither drew
+        Assert.Equal(2, video.GetLayerCount("f"));
+        Assert.Equal("\0BC\0", new string(Enumerable.Range(0, 4).Select(c => video.GetChar(c, 0, "f", 1)).ToArray()));
+        video.FlattenLayers(new List<string> { "f" }, out var flat, out _, out _);
+        Assert.Equal("aBCd", new string(flat, 0, 4));
+        // The ANS export ends at the End tag's cell, as the format-string export does
+        Assert.Equal("abcdef", System.Text.RegularExpressions.Regex.Replace(ans, "\x1b\\[[0-9;]*[A-Za-z]", ""));
+        // Text after a sequence the import does not draw is kept
+        Open(lib => { lib.Video.AddStack("g", 20, 1, false); lib.Video.Print("<<N:g>>" + text); return 0; })();
+        Assert.Equal("Hello world", new string(Enumerable.Range(0, 11).Select(c => video.GetChar(c, 0, "g")).ToArray()).Replace('\0', ' '));
+    }
+
+    [Fact]
+    public void AProcessKeepsItsRootThreadAndInsertsShortcutsAtAnyPlace()
+    {
+        Boot();
+        Assert.True(WaitScreen("ConnectOS - Main Menu"));
+        var root = Open(lib => lib.VProcess.GetRootThread())();
+        Assert.Null(root.ParentThread);
+        KInput.InputEvent Key(KeyCode code) => new KInput.InputEvent(new KInput.KeyPressed(false, code, "\0", new KInput.KeyModifierState(false, false, false)));
+        var names = Open(lib =>
+        {
+            lib.Input.ShortcutKeys.Clear();
+            lib.Input.InsertShortcut(0, Tuple.Create("Help", Key(KeyCode.F2)));
+            lib.Input.InsertShortcut(0, Tuple.Create("Exit", Key(KeyCode.F1)));
+            lib.Input.InsertShortcut(2, Tuple.Create("Save", Key(KeyCode.F3)));
+            return string.Join(",", lib.Input.ShortcutKeys.Select(s => s.Item1));
+        })();
+        Assert.Equal("Exit,Help,Save", names);
     }
 
     [Fact]
@@ -195,6 +249,11 @@ public class KernelTests
         Assert.True(WaitScreen("Name?"));
         Harness.Type("Morpheus\n");
         Assert.Equal("Morp", text());
+        var typed = Open(lib => lib.Input.GetInput(null, null, 4));
+        Harness.Type("\bab\bcdef\n");
+        Assert.Equal("acde", typed());
+        // A progress callback that reaches exactly 100% ends the dialog
+        Assert.True(Open(lib => lib.Forms.ShowProgressDialog(new UserLib.ProgressOptions(Styles.ProgressBoxAttributes, o => o.Percent = 1.0, 0d, "")))());
     }
 
     [Fact]
@@ -250,6 +309,33 @@ public class KernelTests
             Assert.True(WaitScreen("NO CARRIER"), Harness.Screen());
             Assert.True(Wait(() => !bbs.GetProcess(bbs == PC ? -1 : 0).Modem.IsConnected()));
         }
+    }
+
+    [Fact]
+    public void TheLineMirrorsWhatItPrintsToTheCallerAtTheSameMargin()
+    {
+        Boot();
+        Assert.True(WaitScreen("Computer Info"));
+        Harness.Type("t");
+        Assert.True(WaitScreen("(disconnected)"));
+        Alt("d");
+        Assert.True(WaitScreen("Phone Directory"), Harness.Screen());
+        Harness.Type("\n");
+        Assert.True(WaitScreen("Username:"), Harness.Screen());
+        Harness.Type("y");
+        Assert.True(WaitScreen("Username: y"), Harness.Screen());
+        var done = new ManualResetEventSlim();
+        PC.GetProcess(-1).StartMethod(vthread =>
+        {
+            vthread.VProcess.UserLib.Client.Video.SetCursorPos(0, 20);
+            vthread.VProcess.UserLib.Client.Video.PrintString("ab\ncd", left: 4);
+            done.Set();
+        });
+        // The caller's terminal runs the print once the key that the login waits for comes in
+        Harness.Type("z");
+        Assert.True(Wait(() => done.IsSet), Harness.Screen());
+        Assert.Equal(4, Harness.Screen().Split('\n')[21].IndexOf("cd"));
+        Assert.Equal(4, Harness.Screen(-1).Split('\n')[21].IndexOf("cd"));
     }
 
     [Fact]

@@ -208,7 +208,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
         if (boxAttributes.Title != null)
         {
-            int start = stackDims.Cols / 2 - boxAttributes.Title.Length / 2;
+            int start = boxAttributes.X + boxAttributes.Cols / 2 - boxAttributes.Title.Length / 2;
             vVideo.SetChar(start - 2, boxAttributes.Y, _titles[boxAttributes.BorderType, 0], null, stackName, layerIdx);
             vVideo.SetChar(start - 1, boxAttributes.Y, '\0', null, stackName, layerIdx);
             vVideo.SetChar(start + boxAttributes.Title.Length, boxAttributes.Y, '\0', null, stackName, layerIdx);
@@ -435,5 +435,6 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             Internal.DrawBox(new BoxAttributes(boxAttributes.Cols, selectAttributes.ScrollHeight, boxAttributes.Attr, 0, x: (int)boxAttributes.X, y: selectAttributes.ScrollY), false);
             Internal.DrawScroll(new Viewport(scrollLayer, new Rect(boxAttributes.X, selectAttributes.ScrollY, tableWidth, selectAttributes.ScrollHeight)), selectAttributes.ScrollHeight, selectAttributes.ScrollRow);
         });
+        vVideo.DelStack(scrollLayer);
     }
 }

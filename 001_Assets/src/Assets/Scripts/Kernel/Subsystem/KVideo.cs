@@ -451,10 +451,10 @@ public class KVideo : Kernel
                         stack.Layers[layerIdx.Value].TextBuffer[i] = stack.Layers[layerIdx.Value].TextBuffer[j];
                         stack.Layers[layerIdx.Value].TextAttrs[i] = stack.Layers[layerIdx.Value].TextAttrs[j];
                     }
-                    for (int i = endPos - numCharsToScroll; i < endPos; i++)
+                    for (int i = Math.Max(0, endPos - numCharsToScroll); i < endPos; i++)
                     {
                         stack.Layers[layerIdx.Value].TextBuffer[i] = '\0';
-                        stack.Layers[layerIdx.Value].TextAttrs[i] = stack.Layers[layerIdx.Value].TextAttrs[endPos - numCharsToScroll - 1];
+                        stack.Layers[layerIdx.Value].TextAttrs[i] = stack.Layers[layerIdx.Value].TextAttrs[Math.Max(0, endPos - numCharsToScroll - 1)];
                     }
                     stack.Layers[layerIdx.Value].CursorPosition = pos - numCharsToScroll;
                 }
@@ -831,7 +831,7 @@ public class KVideo : Kernel
 
             try
             {
-                for (int i = 0; i < ((topIdx == null) ? stack.Layers.Count : topIdx.Value); i++)
+                for (int i = bottomIdx; i < ((topIdx == null) ? stack.Layers.Count : topIdx.Value); i++)
                 {
                     for (int row = 0; row < dims.Rows; row++)
                     {
@@ -876,7 +876,10 @@ public class KVideo : Kernel
                             {
                                 flatAttrs[row * dims.Cols + col] = attr;
                             }
-                            flatAttrs[row * dims.Cols + col].Visibility = TextAttribute.TextVisibility.Solid;
+                            if (attr.Visibility != TextAttribute.TextVisibility.Transparent)
+                            {
+                                flatAttrs[row * dims.Cols + col].Visibility = TextAttribute.TextVisibility.Solid;
+                            }
                         }
                     }
                     if (stack.Layers[i].CursorEnabled)
