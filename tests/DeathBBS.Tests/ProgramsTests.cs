@@ -40,6 +40,8 @@ public class ProgramsTests
 
     static void Alt(string key)
     {
+        // An Alt key goes to the newest thread that takes keys; wait until that is the one holding it (not a passing export or dialog).
+        Wait(() => Harness.Computer.GetProcess().Threads.First(t => t.RelayCallbacks == VThread.RelayType.None).KeyboardCallbacks.Keys.Any(c => c.Item2 && c.Item3 == (KeyCode)key[0]));
         Input.PressKey(KeyCode.LeftAlt);
         Harness.Type(key);
         Input.ReleaseKey(KeyCode.LeftAlt);
