@@ -343,21 +343,25 @@ public class KernelTests
     {
         Boot();
         Assert.True(WaitScreen("Computer Info"));
-        // A terminal given a number hangs up and leaves when the call fails
-        void Left() => Assert.True(Wait(() => !PC.GetProcess(-2).Threads.Any(t => t.Executable is Terminal)), Harness.Screen());
-        PC.GetProcess(-2).StartProgram(typeof(Terminal), "555-0000");
-        Assert.True(WaitScreen("BAD NUMBER"), Harness.Screen());
-        Left();
+        // The player's Terminal shows each answer, dialled as its directory dials, and hangs up after it
+        var terminal = (Terminal)PC.GetProcess(-2).StartProgram(typeof(Terminal), new object[] { null }).Executable;
+        Assert.True(Wait(() => terminal.DefaultStatus == "Telecom Terminal (disconnected)"));
+        void Dial(string number, string answer)
+        {
+            terminal.DialNumber(number);
+            Assert.True(WaitScreen(answer), Harness.Screen());
+            Assert.True(WaitScreen("NO CARRIER"), Harness.Screen());
+        }
+        Dial("555-0000", "BAD NUMBER");
         var caller = Computer.CreateComputer();
         Assert.Equal(KModem.ConnectResult.Success, caller.GetProcess(-2).Modem.Connect(Sean.PhoneNumber, out _));
-        PC.GetProcess(-2).StartProgram(typeof(Terminal), Sean.PhoneNumber);
-        Assert.True(WaitScreen("BUSY"), Harness.Screen());
-        Left();
+        Dial(Sean.PhoneNumber, "BUSY");
         Sean.Lines = 0;
         Assert.True(Wait(() => !caller.GetProcess(-2).Modem.IsConnected()));
+        Dial(Sean.PhoneNumber, "NO ANSWER");
+        // A terminal given a number leaves when the call fails
         PC.GetProcess(-2).StartProgram(typeof(Terminal), Sean.PhoneNumber);
-        Assert.True(WaitScreen("NO ANSWER"), Harness.Screen());
-        Left();
+        Assert.True(Wait(() => PC.GetProcess(-2).Threads.Count(t => t.Executable is Terminal) == 1), Harness.Screen());
     }
 
     [Fact]
