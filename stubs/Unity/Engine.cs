@@ -13,16 +13,16 @@ namespace UnityEngine
     public static class Application
     {
         static string _dataPath;
-        // Unity's Assets folder: here 001_Assets, found above the program's folder unless the host sets it.
+        // Unity's Assets folder, found above the program's folder unless the host sets it.
         public static string dataPath
         {
             get
             {
                 if (_dataPath != null) return _dataPath;
                 for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-                    if (System.IO.Directory.Exists(Path.Combine(dir.FullName, "001_Assets")))
-                        return _dataPath = Path.Combine(dir.FullName, "001_Assets");
-                return _dataPath = Path.Combine(System.IO.Directory.GetCurrentDirectory(), "001_Assets");
+                    if (System.IO.Directory.Exists(Path.Combine(dir.FullName, "Assets")))
+                        return _dataPath = Path.Combine(dir.FullName, "Assets");
+                return _dataPath = Path.Combine(System.IO.Directory.GetCurrentDirectory(), "Assets");
             }
             set => _dataPath = value;
         }
