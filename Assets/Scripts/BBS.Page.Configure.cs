@@ -103,10 +103,10 @@ public partial class BBS : BBS.IConfigurable {
 				// Modules items
 				modules.Clear (); 
 				modules.Add (new List <string> { "Item", "Type", "Key", "" });
-				var moduleIDs = new List <IFileHandleVariant <Module>> (BBS.Value.Modules.OrderBy(x => x.Value.ID));
-				moduleIDs.AddRange (BBS.Value.Pages.OrderBy(x => x.Value.ID).Where (x => x.Value.Type != PageType.Login));
-				for (var i = 0; i < moduleIDs.Count; i++) {
-					var module = moduleIDs [i].Value;
+				var moduleFiles = new List <IFileHandleVariant <Module>> (BBS.Value.Modules.OrderBy(x => x.Value.ID));
+				moduleFiles.AddRange (BBS.Value.Pages.OrderBy(x => x.Value.ID).Where (x => x.Value.Type != PageType.Login));
+				for (var i = 0; i < moduleFiles.Count; i++) {
+					var module = moduleFiles [i].Value;
 					if (module.Hidden) { continue; }
 					var pageOptions = activePage.GetOption (module);
 					var moduleKey = pageOptions == null ? "ÿ" : (activePage.Type != PageType.Menu && !BBS.Value.ExpertMode) ? "Auto" : pageOptions.Item1 + (pageOptions.Item2 ? "*" : "");
@@ -129,21 +129,21 @@ public partial class BBS : BBS.IConfigurable {
 				moduleSelectAttrs = moduleSelectAttrs.Copy (
                     selectRow: Math.Max (0, Math.Min (moduleSelectAttrs.SelectRow, modules.Count-2))
                 );
-				activeModule = modules.Count > 1 ? moduleIDs [int.Parse (modules [moduleSelectAttrs.SelectRow+1][3])].Value : null;
+				activeModule = modules.Count > 1 ? moduleFiles [int.Parse (modules [moduleSelectAttrs.SelectRow+1][3])].Value : null;
 				var activeOptions = activePage.GetOption (activeModule);
 				moduleSelectAttrs = moduleSelectAttrs.Copy (
 					boxAttributes: null,
 					table: modules,
 					highlightColor: menuMode == 0 ? Color16.Blue : Color16.Cyan
 				);
-				var inMenu = specialPages.Contains (activePage.Name);
+				var isSpecialPage = specialPages.Contains (activePage.Name);
 				var imageValid = activePage.Type != PageType.Logout || BBS.Value.Modules.ContainsKey ("ac47f2bb-837d-4442-8d3a-e0790abeb383");
 				userLib.Forms.DrawSelect (moduleSelectAttrs);
 				menuButtons.Clear();
 				if (menuMode == 0) {
 					menuButtons.Add (new ButtonAttribute ("Add", 0, false, false));
-					menuButtons.Add (new ButtonAttribute ("Delete ", 0, false, false, disabled: inMenu));
-					menuButtons.Add (new ButtonAttribute ("Rename", 0, false, false, disabled: inMenu));
+					menuButtons.Add (new ButtonAttribute ("Delete ", 0, false, false, disabled: isSpecialPage));
+					menuButtons.Add (new ButtonAttribute ("Rename", 0, false, false, disabled: isSpecialPage));
 					menuButtons.Add (new ButtonAttribute ("Image", 0, false, false, disabled: !imageValid));
 				} else {
 					menuButtons.Add (new ButtonAttribute ("Set Key", 1, false, false, disabled: activePage.Type != PageType.Menu && !BBS.Value.ExpertMode));

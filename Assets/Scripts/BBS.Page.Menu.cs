@@ -50,9 +50,9 @@ public partial class BBS
                 {
                     if ((i + menuMode) % 2 == 0)
                     {
-                        UserLib.SelectResult selectResult;
-                        bool menuSelected = userLib.Forms.ProcessSelect(inputEvent, menuSelectAttrs, out selectResult);
-                        menuSelectAttrs = selectResult.SelectAttributes;
+                        UserLib.SelectResult menuSelectResult;
+                        bool menuSelected = userLib.Forms.ProcessSelect(inputEvent, menuSelectAttrs, out menuSelectResult);
+                        menuSelectAttrs = menuSelectResult.SelectAttributes;
 
                         if (menuSelected)
                         {
@@ -63,9 +63,9 @@ public partial class BBS
 
                     if ((i + menuMode) % 2 == 1)
                     {
-                        UserLib.SelectResult selectResult2;
-                        bool moduleSelected = userLib.Forms.ProcessSelect(inputEvent, moduleSelectAttrs, out selectResult2);
-                        moduleSelectAttrs = selectResult2.SelectAttributes;
+                        UserLib.SelectResult moduleSelectResult;
+                        bool moduleSelected = userLib.Forms.ProcessSelect(inputEvent, moduleSelectAttrs, out moduleSelectResult);
+                        moduleSelectAttrs = moduleSelectResult.SelectAttributes;
 
                         if (moduleSelected)
                         {
@@ -183,7 +183,7 @@ public partial class BBS
 
                     if (menuMode == 0 && buttonPressed == 3)
                     {
-                        UserLib.SelectResult selectResult3 = default(UserLib.SelectResult);
+                        UserLib.SelectResult imageSelectResult = default(UserLib.SelectResult);
                         List<UserLib.ButtonAttribute> buttons = UserLib.ButtonAttribute.GenList
                         (
                             new List<string>
@@ -192,8 +192,8 @@ public partial class BBS
                                 "Cancel"
                             }
                         );
-                        List<List<string>> list = new List<List<string>>();
-                        list.Add(new List<string>
+                        List<List<string>> imageRows = new List<List<string>>();
+                        imageRows.Add(new List<string>
                         {
                             "Default"
                         });
@@ -203,7 +203,7 @@ public partial class BBS
                         for (int j = 0; j < images.Count; j++)
                         {
                             FileHandle<UserFile.Image> image = images[j];
-                            list.Add(new List<string>
+                            imageRows.Add(new List<string>
                             {
                                 image.Name
                             });
@@ -214,25 +214,25 @@ public partial class BBS
                             }
                         }
 
-                        UserLib.SelectAttributes selectAttrs = new UserLib.SelectAttributes(Styles.SmSelectBoxAttributes.Copy(null, null, null, null, null, null, null, "Select Image", null, null, null, false, false), list, Color16.Blue, UserLib.TableColAttribute.GenList(new List<int>
+                        UserLib.SelectAttributes selectAttrs = new UserLib.SelectAttributes(Styles.SmSelectBoxAttributes.Copy(null, null, null, null, null, null, null, "Select Image", null, null, null, false, false), imageRows, Color16.Blue, UserLib.TableColAttribute.GenList(new List<int>
                         {
                             36
                         }, new KVideo.TextAttribute?(new KVideo.TextAttribute(Color16.White, Color16.Cyan, KVideo.TextAttribute.TextVisibility.Solid)), UserLib.TableColAttribute.TextAlignment.Left), null, 1, 0, selectedIndex, 0, false);
 
                         vProcess.StartMethod(delegate (VThread vthread)
                         {
-                            selectResult3 = userLib.Forms.ShowSelectDialog(selectAttrs, buttons, true, null, -1, null);
+                            imageSelectResult = userLib.Forms.ShowSelectDialog(selectAttrs, buttons, true, null, -1, null);
                         }, null, VThread.RelayType.None);
 
-                        if (selectResult3.Confirmed)
+                        if (imageSelectResult.Confirmed)
                         {
-                            if (selectResult3.SelectAttributes.SelectRow == 0)
+                            if (imageSelectResult.SelectAttributes.SelectRow == 0)
                             {
                                 activePage.Image = null;
                             }
                             else
                             {
-                                activePage.Image = images[selectResult3.SelectAttributes.SelectRow - 1];
+                                activePage.Image = images[imageSelectResult.SelectAttributes.SelectRow - 1];
                             }
                         }
                     }
@@ -295,11 +295,11 @@ public partial class BBS
 
                     if (menuMode == 1 && buttonPressed == 2)
                     {
-                        Tuple<char, bool> option2 = activePage.GetOption(activeModule);
+                        Tuple<char, bool> option = activePage.GetOption(activeModule);
 
-                        if (option2 != null)
+                        if (option != null)
                         {
-                            activePage.SetOption(activeModule, null, !option2.Item2);
+                            activePage.SetOption(activeModule, null, !option.Item2);
                         }
                     }
 
@@ -444,31 +444,31 @@ public partial class BBS
         {
             UserLib userLib = vthread.VProcess.UserLib;
             var virtualFileSystem = vthread.VProcess.Computer.VFS;
-            bool boolServerBBS = BBS.Value.Modules.ContainsKey("ac47f2bb-837d-4442-8d3a-e0790abeb383");
-            SConcurrentBag<Guid> computers = boolServerBBS ? ((BBSList)BBS.Value.Modules["ac47f2bb-837d-4442-8d3a-e0790abeb383"].Value).Entries : new SConcurrentBag<Guid>();
-            UserFile.Image value = Image?.Value;
+            bool hasBBSList = BBS.Value.Modules.ContainsKey("ac47f2bb-837d-4442-8d3a-e0790abeb383");
+            SConcurrentBag<Guid> computers = hasBBSList ? ((BBSList)BBS.Value.Modules["ac47f2bb-837d-4442-8d3a-e0790abeb383"].Value).Entries : new SConcurrentBag<Guid>();
+            UserFile.Image image = Image?.Value;
 
-            if (value == null)
+            if (image == null)
             {
                 if (Type == PageType.Menu)
                 {
-                    value = UserFile.UserFiles[new Guid("1fb2ec14-eea6-4e59-b8d9-a2edb217e686")].GetValue<UserFile.Image>();
+                    image = UserFile.UserFiles[new Guid("1fb2ec14-eea6-4e59-b8d9-a2edb217e686")].GetValue<UserFile.Image>();
                 }
 
                 if (Type == PageType.Login)
                 {
-                    value = UserFile.UserFiles[new Guid("0d934a35-9c36-43e7-bd61-613a3649906e")].GetValue<UserFile.Image>();
+                    image = UserFile.UserFiles[new Guid("0d934a35-9c36-43e7-bd61-613a3649906e")].GetValue<UserFile.Image>();
                 }
 
                 if (Type == PageType.Logout)
                 {
-                    if (!boolServerBBS)
+                    if (!hasBBSList)
                     {
-                        value = UserFile.UserFiles[new Guid("21d41d25-00b7-407a-b9ea-b40fd3290798")].GetValue<UserFile.Image>();
+                        image = UserFile.UserFiles[new Guid("21d41d25-00b7-407a-b9ea-b40fd3290798")].GetValue<UserFile.Image>();
                     }
                     else
                     {
-                        value = UserFile.UserFiles[new Guid("89d558b9-37d3-4974-b111-2dbd7aaf12e6")].GetValue<UserFile.Image>();
+                        image = UserFile.UserFiles[new Guid("89d558b9-37d3-4974-b111-2dbd7aaf12e6")].GetValue<UserFile.Image>();
                     }
                 }
 
@@ -478,17 +478,17 @@ public partial class BBS
                 }
             }
 
-            List<Tag> tags = new List<Tag>(value.Tags);
+            List<Tag> tags = new List<Tag>(image.Tags);
             List<char> menu = new List<char>(Enumerable.Select(Enumerable.OrderBy(MenuOptions.Where(x => !x.Value.Item2), x => x.Key.ToString(), StringComparer.OrdinalIgnoreCase), x => x.Key));
             List<Guid> bbsComputers = new List<Guid>(Enumerable.OrderBy(computers, x => global::Computer.Computers[x].BBS.Value.BBSName, StringComparer.OrdinalIgnoreCase));
             int menuIndex = 0;
             int bbsIndex = 0;
 
-            for (int row = 0; row < value.Layer.Dimensions.Rows; row++)
+            for (int row = 0; row < image.Layer.Dimensions.Rows; row++)
             {
-                for (int col = 0; col < value.Layer.Dimensions.Cols; col++)
+                for (int col = 0; col < image.Layer.Dimensions.Cols; col++)
                 {
-                    foreach (Tag tag in value.Tags)
+                    foreach (Tag tag in image.Tags)
                     {
                         if (row == 0 && col == 0 && tag.IsTypeOf("BBSName"))
                         {
@@ -534,7 +534,7 @@ public partial class BBS
 
                             if (col == rect.X && row >= rect.Y && row < rect.Y + rect.Rows)
                             {
-                                Rect rect2 = new Rect(col, row, rect.Cols, 1);
+                                Rect itemRect = new Rect(col, row, rect.Cols, 1);
                                 string text = string.Format("[{0}] {1}", menu[menuIndex], MenuOptions[menu[menuIndex]].Item1.Value.Name);
                                 Tag item = new Tag("MenuItem", new Dictionary<string, object>
                                 {
@@ -544,7 +544,7 @@ public partial class BBS
                                     },
                                     {
                                         "rect",
-                                        rect2
+                                        itemRect
                                     },
                                     {
                                         "key",
@@ -558,14 +558,14 @@ public partial class BBS
 
                         if (bbsIndex < bbsComputers.Count && tag.IsTypeOf("BBSBlock"))
                         {
-                            Rect rect3 = (Rect)tag.Attributes["rect"];
+                            Rect bbsRect = (Rect)tag.Attributes["rect"];
 
-                            if (col == rect3.X && row >= rect3.Y && row < rect3.Y + rect3.Rows)
+                            if (col == bbsRect.X && row >= bbsRect.Y && row < bbsRect.Y + bbsRect.Rows)
                             {
-                                Rect rect4 = new Rect(col, row, rect3.Cols, 1);
+                                Rect entryRect = new Rect(col, row, bbsRect.Cols, 1);
                                 Computer computer = global::Computer.Computers[bbsComputers[bbsIndex]];
                                 BBS remoteBBS = computer.BBS.Value;
-                                string content = remoteBBS.GetListingStr(rect3.Cols.Value);
+                                string content = remoteBBS.GetListingStr(bbsRect.Cols.Value);
                                 tags.Add(new Tag("Text", new Dictionary<string, object>
                                 {
                                     {
@@ -574,7 +574,7 @@ public partial class BBS
                                     },
                                     {
                                         "rect",
-                                        rect4
+                                        entryRect
                                     }
                                 }));
                                 tags.Add(new Tag("Execute", new Dictionary<string, object>
@@ -603,16 +603,16 @@ public partial class BBS
                 }
             }
 
-            foreach (Tag tag2 in tags)
+            foreach (Tag tag in tags)
             {
-                if (tag2.IsTypeOf("Text"))
+                if (tag.IsTypeOf("Text"))
                 {
-                    userLib.Client.Owner.ProcessTag(tag2);
+                    userLib.Client.Owner.ProcessTag(tag);
                 }
             }
 
             userLib.Client.Video.SetEndMode(KVideo.BufferEndMode.Overwrite, null);
-            userLib.Client.Video.Print("<<S:white:black:1>>" + value.GetContents(vthread.VProcess, tags, userLib.Client.Owner.CharacterID).Data, true, true, null, null);
+            userLib.Client.Video.Print("<<S:white:black:1>>" + image.GetContents(vthread.VProcess, tags, userLib.Client.Owner.CharacterID).Data, true, true, null, null);
         }
     }
 }
