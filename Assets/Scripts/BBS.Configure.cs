@@ -278,16 +278,16 @@ public partial class BBS : BBS.IConfigurable
 
         if (Computer.Character.IsPlayer())
         {
-            int remInt;
+            int fundsChange;
 
             // CHARGE FOR DAILY EXPENSES
             if (maintType == UGame.MaintenanceType.Normal)
             {
-                remInt = Computer.Character.Funds.Set(-20, true, true, 0);
-                Computer.Character.Focus.MaxValue -= (20 + remInt) * MAINT_DURATION_MINS; //15 minutes is maintenance period
+                fundsChange = Computer.Character.Funds.Set(-20, true, true, 0);
+                Computer.Character.Focus.MaxValue -= (20 + fundsChange) * MAINT_DURATION_MINS; //15 minutes is maintenance period
 
                 // NOTIFY USER IF ARREARS
-                if (-20 != remInt)
+                if (-20 != fundsChange)
                 {
                     UGame.Instance.Notifications.Enqueue(new ValueTuple<string, string>("Can't pay daily expenses", "beep2"));
                 }
@@ -442,8 +442,8 @@ public partial class BBS : BBS.IConfigurable
 
     public Module GetModule(Guid moduleID)
     {
-        Modules.TryGet(moduleID.ToString(), out object obj);
-        return (Module)obj;
+        Modules.TryGet(moduleID.ToString(), out object module);
+        return (Module)module;
     }
 
     public Guid GetModuleID(Module module)

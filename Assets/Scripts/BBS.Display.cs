@@ -28,8 +28,8 @@ public partial class BBS
 			return TimeSpan.Zero;
 
 		TimeSpan totalTime = Clock.Game.Time - SessionHistory.Last ().Login;
-		int daysOfDisk = (int)totalTime.TotalDays + 1;
-		float daysOfRange = range == -1 ? daysOfDisk : range == 0 ? 1 : Math.Min (range, daysOfDisk);
+		int days = (int)totalTime.TotalDays + 1;
+		float daysOfRange = range == -1 ? days : range == 0 ? 1 : Math.Min (range, days);
 
 		totalTime = GetTotalTime (range);
 		return new TimeSpan (0, 0, (int)(totalTime.TotalSeconds / daysOfRange));
@@ -99,19 +99,19 @@ public partial class BBS
 		string mainColor = "<<A:ltmagenta:black>>";
 		string timeColor = "<<A:ltcyan:black>>";
 
-		string color = center ? "<<J:C>>" : "<<M:-1>>";
-		color += mainColor + prompt;
+		string text = center ? "<<J:C>>" : "<<M:-1>>";
+		text += mainColor + prompt;
 
 		if (time)
 		{
 			TimeSpan remaining = GetTimeRemaining (vthread);
-			color += mainColor + " [";
-			color += string.Format ("{0}{1:00}:{2:00}:{3:00}", timeColor, (int)remaining.TotalHours, remaining.Minutes, remaining.Seconds);
-			color += mainColor + "]";
+			text += mainColor + " [";
+			text += string.Format ("{0}{1:00}:{2:00}:{3:00}", timeColor, (int)remaining.TotalHours, remaining.Minutes, remaining.Seconds);
+			text += mainColor + "]";
 		}
 
-		color += mainColor + trailer;
-		userLib.Client.Video.Print (color);
+		text += mainColor + trailer;
+		userLib.Client.Video.Print (text);
 		SendPromptTag (vthread, "Selection", tagAttributes);
 
 		while (true)
