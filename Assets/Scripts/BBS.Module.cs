@@ -213,8 +213,7 @@ public partial class BBS {
 
         // Shows a simple yes/no confirmation prompt
         protected bool ConfirmPrompt(VThread vthread, string message) {
-            int option = BBS.Value.DisplayPrompt(vthread, new List<char> { 'N', 'Y' }, message, false, false, "");
-            return option == 1;
+            return BBS.Value.DisplayPrompt(vthread, new List<char> { 'N', 'Y' }, message, false, false, "") == 1;
         }
 
         private bool CheckCompatibility(VThread vthread) {

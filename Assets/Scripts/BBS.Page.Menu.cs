@@ -217,7 +217,7 @@ public partial class BBS
                         UserLib.SelectAttributes selectAttrs = new UserLib.SelectAttributes(Styles.SmSelectBoxAttributes.Copy(null, null, null, null, null, null, null, "Select Image", null, null, null, false, false), imageRows, Color16.Blue, UserLib.TableColAttribute.GenList(new List<int>
                         {
                             36
-                        }, new KVideo.TextAttribute?(new KVideo.TextAttribute(Color16.White, Color16.Cyan, KVideo.TextAttribute.TextVisibility.Solid)), UserLib.TableColAttribute.TextAlignment.Left), null, 1, 0, selectedIndex, 0, false);
+                        }, new KVideo.TextAttribute(Color16.White, Color16.Cyan, KVideo.TextAttribute.TextVisibility.Solid), UserLib.TableColAttribute.TextAlignment.Left), null, 1, 0, selectedIndex, 0, false);
 
                         vProcess.StartMethod(delegate (VThread vthread)
                         {
@@ -349,7 +349,7 @@ public partial class BBS
 
             if (!hidden.HasValue)
             {
-                hidden = new bool?(option != null && option.Item2);
+                hidden = option != null && option.Item2;
             }
 
             if (!key.HasValue)
@@ -359,7 +359,7 @@ public partial class BBS
                     return false;
                 }
 
-                key = new char?(option.Item1);
+                key = option.Item1;
             }
 
             if (MenuOptions.ContainsKey(key.Value) && MenuOptions[key.Value].Item1.Value != module)

@@ -244,8 +244,7 @@ public partial class BBS : BBS.IConfigurable
         public static void ImportTriggers()
         {
             TextAsset data = (TextAsset)Resources.Load("Static/PromptTriggers");
-            List<BBS.PromptTrigger> temp = JsonConvert.DeserializeObject<List<BBS.PromptTrigger>>(data.text);
-            PromptTriggers = temp.OrderBy(x => x.Order).ToList();
+            PromptTriggers = JsonConvert.DeserializeObject<List<BBS.PromptTrigger>>(data.text).OrderBy(x => x.Order).ToList();
         }
 
         public PromptTrigger(Guid characterID, Guid computerID, Guid moduleID, string descriptor, string action, int order)
