@@ -189,7 +189,7 @@ public partial class BBS : BBS.IConfigurable
             var costSelectAttrs = new UserLib.SelectAttributes(Styles.SmSelectBoxAttributes.Copy(title: "Set Caller Cost"), costTable, Color16.Blue, costCols, null, 1, 0, Cost, 0, false);
             var costSelectResult = new UserLib.SelectResult { SelectAttributes = costSelectAttrs };
 
-            if (Modules.ContainsKey("f828e1bf-dbd8-4a97-821e-23493f331e41"))
+            if (Modules.ContainsKey(Payment.RECIPE_GUID))
             {
                 for (var i = 1; i <= 3; i++)
                 {

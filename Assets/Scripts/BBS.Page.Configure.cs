@@ -137,7 +137,7 @@ public partial class BBS : BBS.IConfigurable {
 					highlightColor: menuMode == 0 ? Color16.Blue : Color16.Cyan
 				);
 				var isSpecialPage = specialPages.Contains (activePage.Name);
-				var imageValid = activePage.Type != PageType.Logout || BBS.Value.Modules.ContainsKey ("ac47f2bb-837d-4442-8d3a-e0790abeb383");
+				var imageValid = activePage.Type != PageType.Logout || BBS.Value.Modules.ContainsKey (BBSList.RECIPE_GUID);
 				userLib.Forms.DrawSelect (moduleSelectAttrs);
 				menuButtons.Clear();
 				if (menuMode == 0) {

@@ -444,8 +444,8 @@ public partial class BBS
         {
             UserLib userLib = vthread.VProcess.UserLib;
             var virtualFileSystem = vthread.VProcess.Computer.VFS;
-            bool hasBBSList = BBS.Value.Modules.ContainsKey("ac47f2bb-837d-4442-8d3a-e0790abeb383");
-            SConcurrentBag<Guid> computers = hasBBSList ? ((BBSList)BBS.Value.Modules["ac47f2bb-837d-4442-8d3a-e0790abeb383"].Value).Entries : new SConcurrentBag<Guid>();
+            bool hasBBSList = BBS.Value.Modules.ContainsKey(BBSList.RECIPE_GUID);
+            SConcurrentBag<Guid> computers = hasBBSList ? ((BBSList)BBS.Value.Modules[BBSList.RECIPE_GUID].Value).Entries : new SConcurrentBag<Guid>();
             UserFile.Image image = Image?.Value;
 
             if (image == null)
