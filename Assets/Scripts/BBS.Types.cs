@@ -360,9 +360,9 @@ public partial class BBS : BBS.IConfigurable
             InitProperties();
         }
 
-        public bool ContainsDialogue(string ID)
+        public bool ContainsDialogue(string id)
         {
-            return Dialogues.Where(x => x.ID == ID).Any();
+            return Dialogues.Where(x => x.ID == id).Any();
         }
 
         private void InitProperties()
