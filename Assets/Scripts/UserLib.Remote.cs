@@ -12,9 +12,9 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 {
     void IClientVideo.DelStack(string stackName)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.DelStack, valC.DelStack, stackName);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.DelStack, video.DelStack, stackName);
         if (this.VProcess.UserLib.SendMirror)
         {
             this.VProcess.UserLib.Video.DelStack(stackName);
@@ -22,9 +22,9 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     }
     void IClientVideo.AddLayer(string stackName, bool activate)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.AddLayer, valC.AddLayer, stackName, activate);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.AddLayer, video.AddLayer, stackName, activate);
         if (this.VProcess.UserLib.SendMirror)
         {
             this.VProcess.UserLib.Video.AddLayer(stackName, activate);
@@ -32,9 +32,9 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     }
     bool IClientVideo.DelLayer(string stackName, int? layerIdx, bool flatten)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        var toReturn = SendAction(KNetwork.ClientType.Client, val.DelLayer, valC.DelLayer, stackName, layerIdx, flatten);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        var toReturn = SendAction(KNetwork.ClientType.Client, remoteVideo.DelLayer, video.DelLayer, stackName, layerIdx, flatten);
         if (this.VProcess.UserLib.SendMirror)
         {
             this.VProcess.UserLib.Video.DelLayer(stackName, layerIdx, flatten);
@@ -43,27 +43,27 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     }
     void IClientVideo.EnterLock(string stackName)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.EnterLock, valC.EnterLock, stackName);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.EnterLock, video.EnterLock, stackName);
     }
     void IClientVideo.ExitLock(string stackName)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.ExitLock, valC.ExitLock, stackName);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.ExitLock, video.ExitLock, stackName);
     }
     KVideo.Dimensions IClientVideo.GetDims(string stackName)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        return SendAction(KNetwork.ClientType.Client, val.GetDims, valC.GetDims, stackName);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        return SendAction(KNetwork.ClientType.Client, remoteVideo.GetDims, video.GetDims, stackName);
     }
     void IClientVideo.ClearText(KVideo.TextAttribute attr, string stackName, int? layerIdx)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.ClearText, valC.ClearText, attr, stackName, layerIdx);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.ClearText, video.ClearText, attr, stackName, layerIdx);
         if (this.VProcess.UserLib.SendMirror)
         {
             this.VProcess.UserLib.Video.ClearText(attr, stackName, layerIdx);
@@ -71,9 +71,9 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     }
     void IClientVideo.SetCursorEnabled(bool enabled, string stackName, int? layerIdx)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.SetCursorEnabled, valC.SetCursorEnabled, enabled, stackName, layerIdx);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.SetCursorEnabled, video.SetCursorEnabled, enabled, stackName, layerIdx);
         if (this.VProcess.UserLib.SendMirror)
         {
             this.VProcess.UserLib.Video.SetCursorEnabled(enabled, stackName, layerIdx);
@@ -81,9 +81,9 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     }
     void IClientVideo.SetEndMode(KVideo.BufferEndMode endMode, string stackName)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.SetEndMode, valC.SetEndMode, endMode, stackName);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.SetEndMode, video.SetEndMode, endMode, stackName);
         if (this.VProcess.UserLib.SendMirror)
         {
             this.VProcess.UserLib.Video.SetEndMode(endMode, stackName);
@@ -91,9 +91,9 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     }
     void IClientVideo.SetLinearCursorPos(int pos, string stackName, int? layerIdx)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.SetLinearCursorPos, valC.SetLinearCursorPos, pos, stackName, layerIdx);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.SetLinearCursorPos, video.SetLinearCursorPos, pos, stackName, layerIdx);
         if (this.VProcess.UserLib.SendMirror)
         {
             this.VProcess.UserLib.Video.SetLinearCursorPos(pos, stackName, layerIdx);
@@ -101,9 +101,9 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     }
     void IClientVideo.SetCursorPos(int col, int row, string stackName, int? layerIdx)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.SetCursorPos, valC.SetCursorPos, col, row, stackName, layerIdx);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.SetCursorPos, video.SetCursorPos, col, row, stackName, layerIdx);
         if (this.VProcess.UserLib.SendMirror)
         {
             this.VProcess.UserLib.Video.SetCursorPos(col, row, stackName, layerIdx);
@@ -111,21 +111,21 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     }
     int IClientVideo.GetLinearCursorPos(string stackName, int? layerIdx)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        return SendAction(KNetwork.ClientType.Client, val.GetLinearCursorPos, valC.GetLinearCursorPos, stackName, layerIdx);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        return SendAction(KNetwork.ClientType.Client, remoteVideo.GetLinearCursorPos, video.GetLinearCursorPos, stackName, layerIdx);
     }
     KVideo.Coordinates IClientVideo.GetCursorPos(string stackName, int? layerIdx)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        return SendAction(KNetwork.ClientType.Client, val.GetCursorPos, valC.GetCursorPos, stackName, layerIdx);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        return SendAction(KNetwork.ClientType.Client, remoteVideo.GetCursorPos, video.GetCursorPos, stackName, layerIdx);
     }
     void IClientVideo.PrintChar(char chr, KVideo.TextAttribute? attr, bool textMode, bool allowRealistic, string stackName, int? layerIdx)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.PrintChar, valC.PrintChar, chr, attr, textMode, allowRealistic, stackName, layerIdx);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.PrintChar, video.PrintChar, chr, attr, textMode, allowRealistic, stackName, layerIdx);
         if (this.VProcess.UserLib.SendMirror)
         {
             this.VProcess.UserLib.Video.PrintChar(chr, attr, textMode, false, stackName, layerIdx);
@@ -133,9 +133,9 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     }
     void IClientVideo.PrintString(string str, KVideo.TextAttribute? attr, bool textMode, bool center, int left, bool allowRealistic, string stackName, int? layerIdx)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.PrintString, valC.PrintString, str, attr, textMode, center, left, allowRealistic, stackName, layerIdx);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.PrintString, video.PrintString, str, attr, textMode, center, left, allowRealistic, stackName, layerIdx);
         if (this.VProcess.UserLib.SendMirror)
         {
             this.VProcess.UserLib.Video.PrintString(str, attr, textMode, center, left, false, stackName, layerIdx);
@@ -143,9 +143,9 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     }
     void IClientVideo.Print(string str, bool textMode, bool allowRealistic, string stackName, int? layerIdx)
     {
-        IVideo val = GetUserLib(KNetwork.ClientType.Client);
-        IClientVideo valC = this.GetUserLib(KNetwork.ClientType.Client);
-        SendAction(KNetwork.ClientType.Client, val.Print, valC.Print, str, textMode, allowRealistic, stackName, layerIdx);
+        IVideo remoteVideo = GetUserLib(KNetwork.ClientType.Client);
+        IClientVideo video = this.GetUserLib(KNetwork.ClientType.Client);
+        SendAction(KNetwork.ClientType.Client, remoteVideo.Print, video.Print, str, textMode, allowRealistic, stackName, layerIdx);
         if (this.VProcess.UserLib.SendMirror)
         {
             this.VProcess.UserLib.Video.Print(str, textMode, false, stackName, layerIdx);
