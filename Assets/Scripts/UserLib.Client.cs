@@ -95,10 +95,10 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IModem clientModem = GetUserLib(KNetwork.ClientType.Client);
+            IModem remoteModem = GetUserLib(KNetwork.ClientType.Client);
             IClientModem modem = GetUserLib(KNetwork.ClientType.Client);
 
-            return SendAction(KNetwork.ClientType.Client, () => clientModem.Speed, () => modem.Speed);
+            return SendAction(KNetwork.ClientType.Client, () => remoteModem.Speed, () => modem.Speed);
         }
     }
 
@@ -106,27 +106,27 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     {
         get
         {
-            IModem clientModem = GetUserLib(KNetwork.ClientType.Client);
+            IModem remoteModem = GetUserLib(KNetwork.ClientType.Client);
             IClientModem modem = GetUserLib(KNetwork.ClientType.Client);
 
-            return SendAction(KNetwork.ClientType.Client, () => clientModem.ConnectedSpeed, () => modem.ConnectedSpeed);
+            return SendAction(KNetwork.ClientType.Client, () => remoteModem.ConnectedSpeed, () => modem.ConnectedSpeed);
         }
     }
 
     void IClientModem.Hangup()
     {
-        IModem clientModem = GetUserLib(KNetwork.ClientType.Client);
+        IModem remoteModem = GetUserLib(KNetwork.ClientType.Client);
         IClientModem modem = GetUserLib(KNetwork.ClientType.Client);
 
-        SendAction(KNetwork.ClientType.Client, clientModem.Hangup, modem.Hangup);
+        SendAction(KNetwork.ClientType.Client, remoteModem.Hangup, modem.Hangup);
     }
 
     TimeSpan IClientModem.GetTransferTime(int size)
     {
-        IModem clientModem = GetUserLib(KNetwork.ClientType.Client);
+        IModem remoteModem = GetUserLib(KNetwork.ClientType.Client);
         IClientModem modem = GetUserLib(KNetwork.ClientType.Client);
 
-        return SendAction(KNetwork.ClientType.Client, clientModem.GetTransferTime, modem.GetTransferTime, size);
+        return SendAction(KNetwork.ClientType.Client, remoteModem.GetTransferTime, modem.GetTransferTime, size);
     }
 
 
