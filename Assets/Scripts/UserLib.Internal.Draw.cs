@@ -432,7 +432,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                 Internal.PrintString(new string('\0', hLength), new KVideo.TextAttribute(boxAttributes.Attr.Fore, selectAttributes.HighlightColor, KVideo.TextAttribute.TextVisibility.Background), true, false, 0, false, scrollLayer, 1);
             }
 
-            Internal.DrawBox(new BoxAttributes(boxAttributes.Cols, selectAttributes.ScrollHeight, boxAttributes.Attr, 0, x: (int)boxAttributes.X, y: selectAttributes.ScrollY), false);
+            Internal.DrawBox(new BoxAttributes(boxAttributes.Cols, selectAttributes.ScrollHeight, boxAttributes.Attr, 0, x: boxAttributes.X, y: selectAttributes.ScrollY), false);
             Internal.DrawScroll(new Viewport(scrollLayer, new Rect(boxAttributes.X, selectAttributes.ScrollY, tableWidth, selectAttributes.ScrollHeight)), selectAttributes.ScrollHeight, selectAttributes.ScrollRow);
         });
         vVideo.DelStack(scrollLayer);

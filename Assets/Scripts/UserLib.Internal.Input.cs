@@ -363,7 +363,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         }
 
         VFS.Directory dir = (VFS.Directory)vfs.GetNode(dirPath);
-        dir.AddFile(VFS.GetPathChild(((VFS.Node)file).Name), ((ICloneable)file.Value).Clone(), file.Size, true, file.RawLicenses);
+        dir.AddFile(VFS.GetPathChild(file.Name), ((ICloneable)file.Value).Clone(), file.Size, true, file.RawLicenses);
         return true;
     }
 
@@ -418,7 +418,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
         try
         {
-            vfs.GetNode($"{dirPath}/{((VFS.Node)file).Name}");
+            vfs.GetNode($"{dirPath}/{file.Name}");
         }
         catch (VFS.NodeMissing)
         {

@@ -31,7 +31,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                 {
                     string addedText = (string)tag.Attributes["text"];
                     Rect rect = (Rect)tag.Attributes["rect"];
-                    string alignment = (string)tag.GetAttribute<string>("align");
+                    string alignment = tag.GetAttribute<string>("align");
 
                     // Get real length of text, add to dictionary
                     int actualLength = Math.Min(addedText.Length, rect.Cols.Value);
