@@ -101,14 +101,14 @@ public partial class UserLib : IShared {
 		
 		// Estimated Width
 		List<int> colWidths = Enumerable.Range(0, colAttrs.Count)
-			.Select(x => (colAttrs[x].Cols == -1 && table.Count > 0)
+			.Select(x => (colAttrs[x].Cols == TableColAttribute.COL_WIDTH_AUTO && table.Count > 0)
 				? table.Max(y => y[x].Length)
 				: colAttrs[x].Cols)
 			.ToList();
 		
 		// Expand fill columns to the remaining rect width
 		Enumerable.Range(0, colWidths.Count).ToList()
-			.ForEach(x => colWidths[x] = (colWidths[x] == -2)
+			.ForEach(x => colWidths[x] = (colWidths[x] == TableColAttribute.COL_WIDTH_REMAINING)
 				? (int)rect.Cols - colWidths.Where(y => y > 0).Sum()
 				: colWidths[x]);
 		
