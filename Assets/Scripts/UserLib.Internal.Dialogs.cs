@@ -107,28 +107,28 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     (bool, int) IInternal.ProcessScroll(KInput.InputEvent inputEvent, Viewport viewport, int scrollY)
     {
         KVideo video = VProcess.Video;
-        int scrollB = scrollY;
+        int newScrollY = scrollY;
 
         if ((inputEvent.Mouse != null && inputEvent.Mouse.Value.Scroll > 0f) || CheckRect(inputEvent, new KInput.KeyPressed(true, KeyCode.UpArrow, "\0"), new Rect(viewport.View.X + viewport.View.Cols + 1, viewport.View.Y, 1, 1)))
         {
-            scrollB--;
+            newScrollY--;
         }
 
         if ((inputEvent.Mouse != null && inputEvent.Mouse.Value.Scroll < 0f) || CheckRect(inputEvent, new KInput.KeyPressed(true, KeyCode.DownArrow, "\0"), new Rect(viewport.View.X + viewport.View.Cols + 1, viewport.View.Y + viewport.View.Rows - 1, 1, 1)))
         {
-            scrollB++;
+            newScrollY++;
         }
 
-        scrollB = Math.Max(0, Math.Min(scrollB, video.GetDims(viewport.StackName).Rows - viewport.View.Rows.Value));
+        newScrollY = Math.Max(0, Math.Min(newScrollY, video.GetDims(viewport.StackName).Rows - viewport.View.Rows.Value));
 
-        return (scrollB != scrollY, scrollB);
+        return (newScrollY != scrollY, newScrollY);
     }
 
     (bool exit, int scrollX, int scrollY) IInternal.ProcessViewport(Viewport viewport, int scrollX, int scrollY)
     {
         KVideo video = VProcess.Video;
-        int scrollA = scrollX;
-        int scrollB = scrollY;
+        int newScrollX = scrollX;
+        int newScrollY = scrollY;
         string name = viewport.StackName;
         KVideo.Dimensions dims = video.GetDims(name);
         int cursorPosX = video.GetCursorPos(name).Col;
@@ -136,16 +136,16 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
         if (video.GetCursorEnabled(name) == true)
         {
-            scrollA = Math.Min(scrollA, cursorPosX);
-            scrollA = Math.Max(scrollA + viewport.View.Cols.Value, cursorPosX + 1) - viewport.View.Cols.Value;
-            scrollB = Math.Min(scrollB, cursorPosY);
-            scrollB = Math.Max(scrollB + viewport.View.Rows.Value, cursorPosY + 1) - viewport.View.Rows.Value;
+            newScrollX = Math.Min(newScrollX, cursorPosX);
+            newScrollX = Math.Max(newScrollX + viewport.View.Cols.Value, cursorPosX + 1) - viewport.View.Cols.Value;
+            newScrollY = Math.Min(newScrollY, cursorPosY);
+            newScrollY = Math.Max(newScrollY + viewport.View.Rows.Value, cursorPosY + 1) - viewport.View.Rows.Value;
         }
 
-        scrollA = Math.Max(0, Math.Min(dims.Cols - viewport.View.Cols.Value, scrollA));
-        scrollB = Math.Max(0, Math.Min(dims.Rows - viewport.View.Rows.Value, scrollB));
+        newScrollX = Math.Max(0, Math.Min(dims.Cols - viewport.View.Cols.Value, newScrollX));
+        newScrollY = Math.Max(0, Math.Min(dims.Rows - viewport.View.Rows.Value, newScrollY));
 
-        return (scrollA != scrollX || scrollB != scrollY, scrollA, scrollB);
+        return (newScrollX != scrollX || newScrollY != scrollY, newScrollX, newScrollY);
     }
 
     bool IInternal.ProcessSelect(KInput.InputEvent inputEvent, SelectAttributes selectAttributes, out SelectResult selectResult) 
@@ -163,15 +163,15 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
         if (CheckRect(inputEvent, new KInput.KeyPressed(true, KeyCode.None, "\0"), new Rect(boxAttributes.X, scrollY, boxAttributes.Cols - 2, Math.Min(scrollHeight, tableHeight))))
         {
-            int colIdx = boxAttributes.X;
+            int colX = boxAttributes.X;
             for (int idx = 0; idx < colAttrs.Count; idx++)
             {
-                if (inputEvent.Mouse.Value.X >= colIdx && inputEvent.Mouse.Value.X < colIdx + colAttrs[idx].Cols)
+                if (inputEvent.Mouse.Value.X >= colX && inputEvent.Mouse.Value.X < colX + colAttrs[idx].Cols)
                 {
                     selectCol = idx;
                     break;
                 }
-                colIdx += colAttrs[idx].Cols;
+                colX += colAttrs[idx].Cols;
             }
 
             selectRow = inputEvent.Mouse.Value.Y - scrollY + selectAttributes.ScrollRow;

@@ -115,7 +115,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     void IInternal.DrawLine(int x1, int y1, int x2, int y2, char chr, KVideo.TextAttribute attr, char? startChr, char? endChr)
     {
-        KVideo dVideo = VProcess.Video;
+        KVideo video = VProcess.Video;
 
         if (startChr == null) startChr = chr;
         if (endChr == null) endChr = chr;
@@ -132,7 +132,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             if (x == x1 && y == y1) realChr = (char)startChr;
             if (x == x2 && y == y2) realChr = (char)endChr;
 
-            dVideo.SetCursorPos(x, y);
+            video.SetCursorPos(x, y);
             Internal.PrintChar(realChr, attr);
 
             steps++;
@@ -365,9 +365,9 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                 for (int i = 0; i < Math.Min((int)viewport.View.Cols, srcDims.Cols); i++)
                 {
                     int idx = ((scrollY + j) * srcDims.Cols + i + scrollX);
-                    char curPut = text && buffer[idx] == '\n' ? '\0' : buffer[idx];
+                    char chr = text && buffer[idx] == '\n' ? '\0' : buffer[idx];
                     vVideo.SetCursorPos((int)viewport.View.X + i, (int)viewport.View.Y + j, dstName, dstIdx);
-                    vVideo.SetChar(curPut, attrs[idx], dstName, dstIdx);
+                    vVideo.SetChar(chr, attrs[idx], dstName, dstIdx);
                 }
             }
         });
@@ -403,16 +403,16 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
         vVideo.RunLocked(() =>
         {
-            int colStart = 0;
+            int firstRow = 0;
 
             if (headerAttrs != null)
             {
-                colStart = 1;
+                firstRow = 1;
 
                 var dimenX = Internal.PrintTable(table.GetRange(0, 1), new Rect(boxAttributes.X, boxAttributes.Y, tableWidth, 1), headerAttrs, null);
             }
 
-            if (!selectAttributes.Empty) Internal.PrintTable(table.GetRange(colStart, tableHeight), new Rect(0, 0, tableWidth, tableHeight), colAttrs, null, 0, true, scrollLayer, 0);
+            if (!selectAttributes.Empty) Internal.PrintTable(table.GetRange(firstRow, tableHeight), new Rect(0, 0, tableWidth, tableHeight), colAttrs, null, 0, true, scrollLayer, 0);
 
             vVideo.ClearText(new KVideo.TextAttribute(Color16.Black, Color16.Black, KVideo.TextAttribute.TextVisibility.Transparent), scrollLayer, 1);
 

@@ -502,8 +502,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                             video.ExitLock(stackName);
                         break;
                     case "m": // Set left indent
-                        int _left = int.Parse(param[1]);
-                        left = (_left == -1) ? cursorPos.Col : _left;
+                        int indent = int.Parse(param[1]);
+                        left = (indent == -1) ? cursorPos.Col : indent;
                         break;
                     case "t": // Terminate print string after value
                         int trunc = int.Parse(param[1]);

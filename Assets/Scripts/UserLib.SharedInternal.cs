@@ -153,13 +153,13 @@ public partial class UserLib : IShared {
 	}
 	
 	static int GetFormatStrLen(string str) {
-		int len = 0;
+		int tagsLength = 0;
 		MatchCollection matches = System.Text.RegularExpressions.Regex.Matches(str, @"\<\<.*?\>\>");
 		foreach(System.Text.RegularExpressions.Match match in matches)
 		{
-			len += match.Length;
+			tagsLength += match.Length;
 		}
-		return str.Length - len;
+		return str.Length - tagsLength;
 	}
 		
 	// Normal additions to IInternal
