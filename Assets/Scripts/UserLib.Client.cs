@@ -352,9 +352,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         IShared remoteShared = GetUserLib(KNetwork.ClientType.Data);
         IServerShared shared = GetUserLib(KNetwork.ClientType.Data);
 
-        string result = SendAction(KNetwork.ClientType.Data, remoteShared.GetComputerValue, shared.GetComputerValue, partition, key);
-        
-        return result;
+        return SendAction(KNetwork.ClientType.Data, remoteShared.GetComputerValue, shared.GetComputerValue, partition, key);
     }
 
     SConcurrentDictionary<string, string> IServerShared.GetComputerValues(string partition)

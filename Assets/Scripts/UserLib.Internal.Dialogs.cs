@@ -50,8 +50,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
      void IInternal.DrawStatusTime()
     {
-        KVideo videoController = VProcess.Video;
-        Internal.Print("<<N:overlay>><<I:" + "0" + ">><<P:" + "1" + ":" + "24" + ">><<K:" + "1" + ">>" + Clock.Game.Time.ToString("hh:mm tt") + "<<K:0>><<N:" + videoController.ActiveStackName + ">>");
+        Internal.Print("<<N:overlay>><<I:" + "0" + ">><<P:" + "1" + ":" + "24" + ">><<K:" + "1" + ">>" + Clock.Game.Time.ToString("hh:mm tt") + "<<K:0>><<N:" + VProcess.Video.ActiveStackName + ">>");
     }
 
     bool IInternal.ProcessInputField(KInput.InputEvent inputEvent, Rect fieldRect, string inputText, out InputResult inputResult)
@@ -218,14 +217,12 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             KVideo video = VProcess.Video;
         
             // draw the black background
-            BoxAttributes DesktopAttributes = new BoxAttributes(80, 24, attr: new KVideo.TextAttribute(desktopColor, Color16.Black), 0, backChar: (char) 176);
-            Internal.DrawBox(DesktopAttributes);
+            Internal.DrawBox(new BoxAttributes(80, 24, attr: new KVideo.TextAttribute(desktopColor, Color16.Black), 0, backChar: (char) 176));
 
             // draw the top background box
             if (drawTitle)
             {
-                BoxAttributes TopBoxAttributes = new BoxAttributes(78, 3, attr: new KVideo.TextAttribute(foreColor, backColor), borderType: 2, shadow: true, x: 1, y: 1);
-                Internal.DrawBox(TopBoxAttributes);
+                Internal.DrawBox(new BoxAttributes(78, 3, attr: new KVideo.TextAttribute(foreColor, backColor), borderType: 2, shadow: true, x: 1, y: 1));
                 Internal.DrawEmboss(1, 1, 78, 3, new KVideo.TextAttribute(Color16.Black, backColor));
 
                 // draw title
@@ -235,8 +232,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             // draw the middle box
             if (drawMain)
             {
-                BoxAttributes MiddleBoxAttributes = new BoxAttributes(78, 16, attr: new KVideo.TextAttribute(foreColor, backColor), borderType: 1, shadow: true, x: 1, y: 6);
-                Internal.DrawBox(MiddleBoxAttributes);
+                Internal.DrawBox(new BoxAttributes(78, 16, attr: new KVideo.TextAttribute(foreColor, backColor), borderType: 1, shadow: true, x: 1, y: 6));
             }
 
         }

@@ -409,7 +409,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
             {
                 firstRow = 1;
 
-                var dimenX = Internal.PrintTable(table.GetRange(0, 1), new Rect(boxAttributes.X, boxAttributes.Y, tableWidth, 1), headerAttrs, null);
+                Internal.PrintTable(table.GetRange(0, 1), new Rect(boxAttributes.X, boxAttributes.Y, tableWidth, 1), headerAttrs, null);
             }
 
             if (!selectAttributes.Empty) Internal.PrintTable(table.GetRange(firstRow, tableHeight), new Rect(0, 0, tableWidth, tableHeight), colAttrs, null, 0, true, scrollLayer, 0);

@@ -327,8 +327,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     void IInternal.Sleep(int amount)
     {
-        EventWaitHandle waitHandle = VProcess.CreateWaitHandle(null);
-        Clock.Game.Wait(waitHandle, amount);
+        Clock.Game.Wait(VProcess.CreateWaitHandle(null), amount);
     }
 
     bool IInternal.ReceiveFile(VFS.File file, TimeSpan time, bool progress)
@@ -430,8 +429,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     void IInternal.RegisterDebugCallback(string command, int args, Action<string[]> callback)
     {
-        VThread thread = VProcess.GetActiveThread();
-        UDebugCommand.RegisterCallback(thread, command, args, callback, false);
+        UDebugCommand.RegisterCallback(VProcess.GetActiveThread(), command, args, callback, false);
     }
 
     void IInternal.ClearDebugCallbacks()
