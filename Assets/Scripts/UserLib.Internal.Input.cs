@@ -327,8 +327,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     void IInternal.Sleep(int amount)
     {
-        EventWaitHandle waitHandle = VProcess.CreateWaitHandle(null);
-        Clock.Game.Wait(waitHandle, amount);
+        Clock.Game.Wait(VProcess.CreateWaitHandle(null), amount);
     }
 
     bool IInternal.ReceiveFile(VFS.File file, TimeSpan time, bool progress)
@@ -363,7 +362,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         }
 
         VFS.Directory dir = (VFS.Directory)vfs.GetNode(dirPath);
-        dir.AddFile(VFS.GetPathChild(((VFS.Node)file).Name), ((ICloneable)file.Value).Clone(), file.Size, true, file.RawLicenses);
+        dir.AddFile(VFS.GetPathChild(file.Name), ((ICloneable)file.Value).Clone(), file.Size, true, file.RawLicenses);
         return true;
     }
 
@@ -418,7 +417,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
         try
         {
-            vfs.GetNode($"{dirPath}/{((VFS.Node)file).Name}");
+            vfs.GetNode($"{dirPath}/{file.Name}");
         }
         catch (VFS.NodeMissing)
         {
@@ -430,8 +429,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
 
     void IInternal.RegisterDebugCallback(string command, int args, Action<string[]> callback)
     {
-        VThread thread = VProcess.GetActiveThread();
-        UDebugCommand.RegisterCallback(thread, command, args, callback, false);
+        UDebugCommand.RegisterCallback(VProcess.GetActiveThread(), command, args, callback, false);
     }
 
     void IInternal.ClearDebugCallbacks()

@@ -31,7 +31,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                 {
                     string addedText = (string)tag.Attributes["text"];
                     Rect rect = (Rect)tag.Attributes["rect"];
-                    string alignment = (string)tag.GetAttribute<string>("align");
+                    string alignment = tag.GetAttribute<string>("align");
 
                     // Get real length of text, add to dictionary
                     int actualLength = Math.Min(addedText.Length, rect.Cols.Value);
@@ -502,8 +502,8 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
                             video.ExitLock(stackName);
                         break;
                     case "m": // Set left indent
-                        int _left = int.Parse(param[1]);
-                        left = (_left == -1) ? cursorPos.Col : _left;
+                        int indent = int.Parse(param[1]);
+                        left = (indent == -1) ? cursorPos.Col : indent;
                         break;
                     case "t": // Terminate print string after value
                         int trunc = int.Parse(param[1]);
