@@ -110,7 +110,7 @@ public class UComputerInput : MonoBehaviour
 
 		for (int i = 0; i < 6; i++)
 		{
-			if (Input.GetKey(KeyCode.LeftAlt) && Input.GetKeyDown((KeyCode)(49 + i)))
+			if (Input.GetKey(KeyCode.LeftAlt) && Input.GetKeyDown(KeyCode.Alpha1 + i))
 			{
 				computer.ActiveTerminal = i;
 				return true;
@@ -178,7 +178,7 @@ public class UComputerInput : MonoBehaviour
 		{
 			foreach (int keyCode in Enum.GetValues(typeof(KeyCode)))
 			{
-				if (keyCode == (int)KeyCode.KeypadEnter || (keyCode < 128 && !(_shiftDown && keyCode == (int)KeyCode.Escape)) || keyCode >= 323)
+				if (keyCode == (int)KeyCode.KeypadEnter || (keyCode < 128 && !(_shiftDown && keyCode == (int)KeyCode.Escape)) || keyCode >= (int)KeyCode.Mouse0)
 				{
 					continue;
 				}
@@ -230,12 +230,12 @@ public class UComputerInput : MonoBehaviour
 			if (hit.collider.gameObject == _computer.Screen.gameObject)
 			{
 				var local = _computer.Screen.transform.InverseTransformPoint(hit.point);
-				int px = (int)((local.x + 0.5) * 670.0 - 15);
-				int py = (int)((1 - (local.y + 0.5)) * 430.0 - 15);
+				int px = (int)((local.x + 0.5) * UScreen.TOTAL_WIDTH - UScreen.SCREEN_MARGIN);
+				int py = (int)((1 - (local.y + 0.5)) * UScreen.TOTAL_HEIGHT - UScreen.SCREEN_MARGIN);
 
-				if (px >= 0 && px < 640 && py >= 0 && py < 400)
+				if (px >= 0 && px < UScreen.SCREEN_WIDTH && py >= 0 && py < UScreen.SCREEN_HEIGHT)
 				{
-					_computer.Screen.MouseX = px + 15;
+					_computer.Screen.MouseX = px + UScreen.SCREEN_MARGIN;
 					_computer.Screen.MouseY = 400 - py - 15 + 14;
 
 					bool[] btns = new bool[3], downBtns = new bool[3];
