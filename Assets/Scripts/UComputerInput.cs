@@ -166,9 +166,7 @@ public class UComputerInput : MonoBehaviour
 		
 		if (inputString != "")
 		{
-			string desiredOutput = inputString;
-			
-			foreach (char item in desiredOutput)
+			foreach (char item in inputString)
 			{
 				computer.GetProcess().Input.PutInputEvent(new InputEvent(new KeyPressed(false, CharToKeyCode(item), item.ToString(), modState), null));
 			}

@@ -183,8 +183,7 @@ public class UGame : MonoBehaviour
         StopGame();
         Clock.Game.Enabled = true;
         gameID = gameID == default(Guid) ? State.ID : gameID;
-        var state = GameState.Load(gameID);
-        State = state;
+        State = GameState.Load(gameID);
         if (State == null)
         {
             Log("Error loading game");

@@ -102,8 +102,7 @@ public abstract class UserFile : ICloneable
 
     public static (string path, string appendix, FileType type, bool largeFile, bool showInResourceMenu) GetProperties(VFS.File file)
     {
-        (string path, string appendix, FileType type, bool largeFile, bool showInResourceMenu) properties = GetProperties(file?.Value?.GetType());
-        return properties;
+        return GetProperties(file?.Value?.GetType());
     }
 
     public static string GetDisplayName(VFS.File file)
