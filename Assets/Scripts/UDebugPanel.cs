@@ -91,12 +91,12 @@ public class UDebugPanel : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
 
     public void LogMessage(string message, bool showTime = true)
     {
-        DateTime _now = DateTime.Now;
+        DateTime now = DateTime.Now;
         string realTime = string.Format(
             "[R:{0:00}:{1:00}:{2:00} G:{3:00}:{4:00}:{5:00}] ",
-            _now.Hour,
-            _now.Minute,
-            _now.Second,
+            now.Hour,
+            now.Minute,
+            now.Second,
             Clock.Game.Time.Hour,
             Clock.Game.Time.Minute,
             Clock.Game.Time.Second);

@@ -25,12 +25,12 @@ public class UPhoto : MonoBehaviour
         if (!UGame.Instance.GameReady)
 		    return;
         
-        var _computer = this._computer.Computer;
+        var computer = this._computer.Computer;
         try
         {
-            if (_computer.GetProcess().Owner.PhotoID != _photoID)
+            if (computer.GetProcess().Owner.PhotoID != _photoID)
             {
-                this._photoID = _computer.GetProcess().Owner.PhotoID;
+                this._photoID = computer.GetProcess().Owner.PhotoID;
                 if (!(this._photoID != Guid.Empty && Character.Characters[this._photoID].IsSysop()) ||
                     Character.Characters[this._photoID].Username == "")
                 {
@@ -38,7 +38,7 @@ public class UPhoto : MonoBehaviour
                 } 
                 else 
                 {
-                    if (_computer.Character.CharactersMet.Contains(this._photoID))
+                    if (computer.Character.CharactersMet.Contains(this._photoID))
                     {
                         Portrait.sprite = Resources.Load<Sprite>(string.Format("Images/Portraits/{0}", this._photoID));
                         NoPortrait.gameObject.SetActive(false);
