@@ -83,14 +83,14 @@ public class UGame : MonoBehaviour
             var games = new List<GameState>();
             foreach (var f in Directory.GetFiles(Instance.UserPath, "*.sav"))
             {
-                var text = JObject.Parse(File.ReadAllText(f));
+                var json = JObject.Parse(File.ReadAllText(f));
 
-                var ID = text["ID"].ToObject<Guid>();
-                var version = text["Version"].ToString();
-                var created = text["Created"].ToObject<DateTime>();
-                var modified = text["Modified"].ToObject<DateTime>();
-                var name = text["Name"].ToString();
-                var mode = text["Mode"].ToObject<GameModeType>();
+                var ID = json["ID"].ToObject<Guid>();
+                var version = json["Version"].ToString();
+                var created = json["Created"].ToObject<DateTime>();
+                var modified = json["Modified"].ToObject<DateTime>();
+                var name = json["Name"].ToString();
+                var mode = json["Mode"].ToObject<GameModeType>();
 
                 var state = new GameState
                 {
@@ -548,9 +548,9 @@ public class UGame : MonoBehaviour
     {
         var filePath = Path.Combine(DataPath, $"Resources/Objects/{vfs.ID}", "character.txt");
         var character = Computer.Computers[vfs.ID].Character;
-        var obj = JObject.FromObject(character);
-        obj.Add("$type", character.IsPlayer() ? "Player" : "NPC");
-        File.WriteAllText(filePath, obj.ToString(Formatting.None));
+        var json = JObject.FromObject(character);
+        json.Add("$type", character.IsPlayer() ? "Player" : "NPC");
+        File.WriteAllText(filePath, json.ToString(Formatting.None));
     }
 
     public static void ExportStartingRoom(VFS vfs)

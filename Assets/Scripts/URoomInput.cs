@@ -22,8 +22,8 @@ public class URoomInput : MonoBehaviour
         Ray ray = cam.ScreenPointToRay(Input.mousePosition);
         Physics.Raycast(ray, out hit, 100);
 
-		var ojCol = new System.Collections.Generic.List<MeshCollider>(URoomSceneRoot.Instance.Computer.GetComponentsInChildren<MeshCollider>(true));
-		var ojFx = new System.Collections.Generic.List<cakeslice.Outline>(URoomSceneRoot.Instance.Computer.GetComponentsInChildren<cakeslice.Outline>(true));
+		var computerCol = new System.Collections.Generic.List<MeshCollider>(URoomSceneRoot.Instance.Computer.GetComponentsInChildren<MeshCollider>(true));
+		var computerFx = new System.Collections.Generic.List<cakeslice.Outline>(URoomSceneRoot.Instance.Computer.GetComponentsInChildren<cakeslice.Outline>(true));
 
         var bedCol = new System.Collections.Generic.List<MeshCollider>(URoomSceneRoot.Instance.Bed.GetComponentsInChildren<MeshCollider>(true));
 		var bedFx = new System.Collections.Generic.List<cakeslice.Outline>(URoomSceneRoot.Instance.Bed.GetComponentsInChildren<cakeslice.Outline>(true));
@@ -40,7 +40,7 @@ public class URoomInput : MonoBehaviour
         }
 
 		// Reset Outlines
-        ojFx.ForEach(x => x.enabled = false);
+        computerFx.ForEach(x => x.enabled = false);
         bedFx.ForEach(x => x.enabled = false);
         doorFx.ForEach(x => x.enabled = false);
         pkgFxs.ForEach(x => x.ForEach(a => a.enabled = false));
@@ -58,12 +58,12 @@ public class URoomInput : MonoBehaviour
         if (hit.collider != null)
         {
 			// Handle Clicks
-            if (ojCol.Contains(hit.collider as MeshCollider))
+            if (computerCol.Contains(hit.collider as MeshCollider))
             {
-                ojFx.ForEach(x => x.enabled = true);
+                computerFx.ForEach(x => x.enabled = true);
                 if (Input.GetMouseButtonDown(0))
                 {
-                    ojFx.ForEach(x => x.enabled = false);
+                    computerFx.ForEach(x => x.enabled = false);
                     URoomSceneRoot.Instance.ActivateComputerCamera(true);
                 }
             }

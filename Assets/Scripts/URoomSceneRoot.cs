@@ -104,18 +104,18 @@ public class URoomSceneRoot : MonoBehaviour
         if (!DebugComputer.gameObject.activeSelf & activate)
         {
             DebugComputer.gameObject.SetActive(true);
-            var a = ComputerCamera.transform.position;
-            a.x -= 0.75f;
-            ComputerCamera.transform.position = a;
+            var position = ComputerCamera.transform.position;
+            position.x -= 0.75f;
+            ComputerCamera.transform.position = position;
             ComputerCamera.orthographicSize = 0.8f;
         }
 
         if (DebugComputer.gameObject.activeSelf && !activate)
         {
             DebugComputer.gameObject.SetActive(false);
-            var a = ComputerCamera.transform.position;
-            a.x += 0.75f;
-            ComputerCamera.transform.position = a;
+            var position = ComputerCamera.transform.position;
+            position.x += 0.75f;
+            ComputerCamera.transform.position = position;
             ComputerCamera.orthographicSize = 0.535f;
         }
     }
@@ -237,19 +237,19 @@ public class URoomSceneRoot : MonoBehaviour
 
 		if (_sleepStart != default(DateTime))
 		{
-			var m = p.Sleeping == Character.SleepType.Napping ? -35 : -100;
-			var t = (float)(DateTime.Now - _sleepStart).TotalMilliseconds;
-            _colorGrading.brightness.value = Math.Max(m, _colorGrading.brightness.value - t / 10000);
+			var minBrightness = p.Sleeping == Character.SleepType.Napping ? -35 : -100;
+			var elapsed = (float)(DateTime.Now - _sleepStart).TotalMilliseconds;
+            _colorGrading.brightness.value = Math.Max(minBrightness, _colorGrading.brightness.value - elapsed / 10000);
 		}
 	}
 	
 	void CheckRoomAudio()
 	{
-		string u;
-		while (Computer.Computer.Room.AudioClips.TryDequeue(out u))
+		string clipName;
+		while (Computer.Computer.Room.AudioClips.TryDequeue(out clipName))
 		{
-			var c = Resources.Load<AudioClip>("Audio/" + u);
-			UUISceneRoot.Instance.RoomAudio.PlayOneShot(c);
+			var clip = Resources.Load<AudioClip>("Audio/" + clipName);
+			UUISceneRoot.Instance.RoomAudio.PlayOneShot(clip);
 		}
 	}
 

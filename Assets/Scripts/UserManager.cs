@@ -40,7 +40,7 @@ public class UserManager : Program {
 			new List<string>() { "Unlocked" },
 		};
 
-		var g = "";
+		var query = "";
 		var sortCol = 0;
 
 		UserLib.Forms.DrawPrgTemplate("User Manager", Color16.Gray, Color16.Blue, Color16.LtGray, true, true);
@@ -66,7 +66,7 @@ public class UserManager : Program {
 			users.Clear();
 			users.Add(new List<string>() { "Name", "First", "Last", "Calls", "Sysop", "Locked", "" });
 			foreach(var user in bbs.Users.Values){
-				if(!user.Character.Username.Contains(g))
+				if(!user.Character.Username.Contains(query))
 					continue;
 				if(categorySelectAttrs.SelectRow == 1 && !user.Character.IsSysop())
 					continue;
@@ -94,7 +94,7 @@ public class UserManager : Program {
 			UserLib.Video.Print($"<<P:{categoryRect.X}:{categoryRect.Y}>><<A:white:black>>{new string(' ', 15)}<<R:-15:0>><<T:{categoryRect.Cols - 1}>>{categoryOptions[categorySelectAttrs.SelectRow][0]}");
 
 			var queryRect = new Rect(36, 7, 24, 1);
-			UserLib.Video.Print($"<<P:{queryRect.X}:{queryRect.Y}>><<A:white:black>>{new string(' ', 24)}<<R:-24:0>><<T:{queryRect.Cols}>>{g}");
+			UserLib.Video.Print($"<<P:{queryRect.X}:{queryRect.Y}>><<A:white:black>>{new string(' ', 24)}<<R:-24:0>><<T:{queryRect.Cols}>>{query}");
 
 			UserLib.Video.Print($"<<P:70:7>><<A:white:blue>>{new string(' ', 8)}<<R:-8:0>>{users.Count - 1}/{bbs.MaxUsers}");
 
@@ -116,14 +116,14 @@ public class UserManager : Program {
 			var input = UserLib.Input.GetInputEvent();
 
 			if(!isProcessed){
-				isProcessed = UserLib.Forms.ProcessInputField(input, queryRect, g, out var queryResult);
-				if(isProcessed && g != queryResult.Text)
+				isProcessed = UserLib.Forms.ProcessInputField(input, queryRect, query, out var queryResult);
+				if(isProcessed && query != queryResult.Text)
 					userSelectAttrs = userSelectAttrs.Copy(scrollRow: 0, selectRow: 0);
 
 				if(queryResult.Type == global::UserLib.InputResult.ResultType.Enter)
-					g = queryResult.Text;
+					query = queryResult.Text;
 				if(queryResult.Type == global::UserLib.InputResult.ResultType.Mouse){
-					g = queryResult.Text;
+					query = queryResult.Text;
 					input = queryResult.MouseEvent.Value;
 					isProcessed = false;
 				}
