@@ -611,7 +611,7 @@ public class UDebugCommand : InputField
       });
       methods["game.debug"] = Tuple.Create(false, () =>
       {
-        URoomSceneRoot.Instance.ActiveDebugComputer(commandArg == "1");
+        URoomSceneRoot.Instance.ActivateDebugComputer(commandArg == "1");
       });
       methods["game.save"] = Tuple.Create(false, () =>
       {

@@ -99,7 +99,7 @@ public class URoomSceneRoot : MonoBehaviour
         Computer.GetComponentInChildren<UScreen>().GetComponent<Renderer>().sharedMaterial.SetFloat("_Mode", (bool)activate ? 0 : 0);
     }
 
-    public void ActiveDebugComputer(bool activate)
+    public void ActivateDebugComputer(bool activate)
     {
         if (!DebugComputer.gameObject.activeSelf & activate)
         {
