@@ -868,25 +868,25 @@ public class UGame : MonoBehaviour
     {
         var procID = Process.GetCurrentProcess();
 
-        foreach (var comp1 in Computer.Computers.Values)
+        foreach (var comp in Computer.Computers.Values)
         {
-            if (comp1.BBS == null)
+            if (comp.BBS == null)
             {
                 continue;
             }
-            if (comp1.BBS.Value == null)
+            if (comp.BBS.Value == null)
             {
                 continue;
             }
-            if (!comp1.BBS.Value.ConfigureCallbacks.ContainsKey("Pages"))
+            if (!comp.BBS.Value.ConfigureCallbacks.ContainsKey("Pages"))
             {
                 continue;
             }
 
-            comp1.BBS.Value.ConfigureCallbacks["Screens"] = comp1.BBS.Value.ConfigureCallbacks["Pages"];
-            comp1.BBS.Value.ConfigureCallbacks.TryRemove("Pages", out _);
+            comp.BBS.Value.ConfigureCallbacks["Screens"] = comp.BBS.Value.ConfigureCallbacks["Pages"];
+            comp.BBS.Value.ConfigureCallbacks.TryRemove("Pages", out _);
 
-            Log($"Changed {comp1.Character.Username}");
+            Log($"Changed {comp.Character.Username}");
         }
 
         Log("Test complete");
