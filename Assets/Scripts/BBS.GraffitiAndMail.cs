@@ -30,7 +30,7 @@ public partial class BBS : BBS.IConfigurable
             {
                 List<Message> messages = Messages
                     .OrderByDescending(x => x.Timestamp)
-                    .Take(7)
+                    .Take(MAX_MESSAGES)
                     .OrderBy(x => x.Timestamp)
                     .ToList();
 

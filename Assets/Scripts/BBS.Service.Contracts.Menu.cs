@@ -24,7 +24,7 @@ partial class BBS
 
 				foreach (Contract contr in _available.Where(x => !x.Value.RecipeContract).Select(x => x.Value).ToList())
 				{
-					if (RNG.Random.NextDouble() < (contr.Age.TotalDays/7.00))
+					if (RNG.Random.NextDouble() < (contr.Age.TotalDays/EXPIRE_AGE))
 					{
 						_available.TryRemove(contr.ID, out _);
 					}
@@ -33,14 +33,14 @@ partial class BBS
 				IEnumerable<Contract> reqLevel = _available.Where(x => !x.Value.RecipeContract && x.Value.Qualified(player)).Select(x => x.Value);
 				IEnumerable<Contract> qualified = Contract.Contracts.Where(x => !x.Value.RecipeContract && x.Value.Qualified(player) && !_available.ContainsKey(x.Value.ID)).Select(x => x.Value);
 
-				RNG.RandomElements(qualified,(2-reqLevel.Count())).ForEach(x => _available[x.ID] = x.GetInstance());
+				RNG.RandomElements(qualified,(QUAL_MIN-reqLevel.Count())).ForEach(x => _available[x.ID] = x.GetInstance());
 
                 IEnumerable<Contract> unqualified = Contract.Contracts.Where(x => !x.Value.RecipeContract && !_available.ContainsKey(x.Value.ID)).Select(x => x.Value);
                 unqualified.OrderBy(x => x.ExpRequired.Sum(a => a.Value)).Take(2 - _available.Count).ToList().ForEach(x => _available[x.ID] = x.GetInstance());
 
 				unqualified = Contract.Contracts.Where(x => !x.Value.RecipeContract && !_available.ContainsKey(x.Value.ID)).Select(x => x.Value); // Basically all other contracts
 				IEnumerable<Contract> available = _available.Where(x => !x.Value.RecipeContract).Select(x => x.Value);
-				RNG.RandomElements(unqualified, (4 - available.Count())).ForEach(x => _available[x.ID] = x.GetInstance()); // Fill up to 4
+				RNG.RandomElements(unqualified, (AVAIL_MIN - available.Count())).ForEach(x => _available[x.ID] = x.GetInstance()); // Fill up to 4
 
 				foreach (Contract contract in Contract.Contracts.Where(x => x.Value.RecipeContract).Select(x => x.Value))
 				{
