@@ -131,8 +131,7 @@ public partial class BBS
 					Recipe.Recipes[contract.RecipeID].Build( serverEmployer.Computer );
 				}
 
-				Contract dummyContract;
-				_available.TryRemove( contract.ID, out dummyContract );
+				_available.TryRemove( contract.ID, out _ );
 
 				if ( !_completed.ContainsKey( serverEmployer.ID ) )
 				{

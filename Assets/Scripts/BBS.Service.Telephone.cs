@@ -128,7 +128,7 @@ public partial class BBS : BBS.IConfigurable {
                     float days_til_maint = (float)(next_maint - Clock.Game.Time).TotalDays;
                     int next_line = GetLineCost(character.Computer.Lines + 1, false);
                     int next_line_up = (int)Math.Round((next_line * (days_til_maint / 7d)));
-                    int next_telco = (int)Math.Round((double)(CALLERID_COST * (days_til_maint / 7d)));
+                    int next_telco = (int)Math.Round(CALLERID_COST * (days_til_maint / 7d));
 
                     ShowTitle(vthread, "Telephone Services Menu");
 

@@ -277,8 +277,8 @@ public partial class BBS : BBS.IConfigurable
                         if (choiceIdx < choices.Count)
                         {
                             int wins = Votes[ActivePoll].Count(x => x.Value.selected == choices[choiceIdx]);
-                            float percent = (float)wins / (float)wr;
-                            int length = (int)(((float)wins / (float)max) * BAR_MAX);
+                            float percent = (float)wins / wr;
+                            int length = (int)(((float)wins / max) * BAR_MAX);
 
                             string numtext = percentage ? $"{wins}" : $"{((int)(percent * 100))}%";
                             string highlight = selected == choices[choiceIdx] ? "ltgreen" : "white";
