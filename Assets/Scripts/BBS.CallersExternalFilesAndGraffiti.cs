@@ -49,23 +49,23 @@ public partial class BBS
             List<List<string>> calls = new List<List<string>>();
             calls.Add(new List<string> { "#", "Caller", "Time", "Day", "Speed" });
 
-            var res = BBS.Value.SessionHistory
+            var sessions = BBS.Value.SessionHistory
                 .Where(x => x.CharacterID != BBS.Value.GetSysopID())
                 .OrderByDescending(x => x.Login).ToList();
-            int i = Math.Max(0, res.Count - 10);
-            foreach (var callHash in res.Take(10).OrderBy(x => x.Login))
+            int i = Math.Max(0, sessions.Count - 10);
+            foreach (var session in sessions.Take(10).OrderBy(x => x.Login))
             {
-                var day = Clock.Game.DaysDifference(callHash.Login) == 0 ? "Today"
-                    : Clock.Game.DaysDifference(callHash.Login) ==1 ? "Yesterday"
-                    : $"{Clock.Game.DaysDifference(callHash.Login)} Days";
+                var day = Clock.Game.DaysDifference(session.Login) == 0 ? "Today"
+                    : Clock.Game.DaysDifference(session.Login) ==1 ? "Yesterday"
+                    : $"{Clock.Game.DaysDifference(session.Login)} Days";
                 
                 calls.Add(new List<string>
                 {
                     i.ToString(),
-                    callHash.Character.Username,
-                    callHash.Login.ToString("h:mm tt"),
+                    session.Character.Username,
+                    session.Login.ToString("h:mm tt"),
                     day,
-                    callHash.Speed.ToString()
+                    session.Speed.ToString()
                 });
                 i++;
             }
@@ -153,7 +153,7 @@ public partial class BBS
         public SConcurrentDictionary<string, int> Prices { get; private set; }
 
         [JsonProperty]
-        public SConcurrentQueue<(DateTime timestamm, Guid caller, VFS.File file)> History { get; private set; }
+        public SConcurrentQueue<(DateTime timestamp, Guid caller, VFS.File file)> History { get; private set; }
 
         public static void ExportPrices()
         {
@@ -186,7 +186,7 @@ public partial class BBS
         {
             _filesPath = InstanceDataPath + "/files";
             Prices = new SConcurrentDictionary<string, int>();
-            History = new SConcurrentQueue<(DateTime timestamm, Guid caller, VFS.File file)>();
+            History = new SConcurrentQueue<(DateTime timestamp, Guid caller, VFS.File file)>();
         }
 
         public override void Main(VThread vthread)
@@ -238,9 +238,9 @@ public partial class BBS
         public int GetNumDownloads(bool licensed, int range = -1)
         {
             if (range == 0)
-                return History.Where(x => x.file.Licensed == licensed && x.timestamm > Clock.Game.TimePrevious()).Sum(x => x.file.Licenses);
+                return History.Where(x => x.file.Licensed == licensed && x.timestamp > Clock.Game.TimePrevious()).Sum(x => x.file.Licenses);
             else if (range > 0)
-                return History.Where(x => x.file.Licensed == licensed && x.timestamm > Clock.Game.Time.AddDays(-range)).Sum(x => x.file.Licenses);
+                return History.Where(x => x.file.Licensed == licensed && x.timestamp > Clock.Game.Time.AddDays(-range)).Sum(x => x.file.Licenses);
             else
                 return History.Where(x => x.file.Licensed == licensed).Sum(x => x.file.Licenses);
         }
@@ -385,7 +385,7 @@ public partial class BBS
 
             var vfsBBS = vthread.VProcess.Computer.VFS;
 
-            Character characterID = Character.Characters[userLib.Server.BBS.GetCurrentUserID()];
+            Character character = Character.Characters[userLib.Server.BBS.GetCurrentUserID()];
 
             VFS.Directory fileDirBBS = (VFS.Directory)vfsBBS.GetNode(_filesPath);
     
@@ -448,7 +448,7 @@ public partial class BBS
             }
 
             // See if we can afford it. If so, remove the funds from their account.
-            if (!characterID.SetFunds((-1)*licensePrice*licensesRequested, true, 0, true))
+            if (!character.SetFunds((-1)*licensePrice*licensesRequested, true, 0, true))
             {
                 cancelDownload("Insufficient funds");
                 return;
@@ -457,7 +457,7 @@ public partial class BBS
             // Check that transfer time is good
             if (transferTime > BBS.Value.GetTimeRemaining(vthread))
             {
-                characterID.SetFunds(licensePrice * licensesRequested, true);
+                character.SetFunds(licensePrice * licensesRequested, true);
                 cancelDownload("Not enough daily time remaining");
                 return;
             }
@@ -470,7 +470,7 @@ public partial class BBS
             } 
             catch (VFS.InsufficientLicenses)
             {
-                characterID.SetFunds(licensePrice*licensesRequested, true);
+                character.SetFunds(licensePrice*licensesRequested, true);
                 cancelDownload("Requested license count no longer available, please try again");
                 return;
             }
@@ -489,8 +489,8 @@ public partial class BBS
                 if (success)
                 {
                     BBS.Value.Computer.Character.SetFunds(licensePrice * licensesRequested, true);
-                    BBS.Value.RegisterRevenue(characterID.ID, licensePrice * licensesRequested, RevenueType.FileSale);
-                    History.Enqueue((timestamm: Clock.Game.Time, caller: characterID.ID, file: remoteCopy.GetIndependentCopy(true)));
+                    BBS.Value.RegisterRevenue(character.ID, licensePrice * licensesRequested, RevenueType.FileSale);
+                    History.Enqueue((timestamp: Clock.Game.Time, caller: character.ID, file: remoteCopy.GetIndependentCopy(true)));
                 }
                 else
                 {
@@ -499,7 +499,7 @@ public partial class BBS
                         fileDirBBS.AddFile(file.Name, remoteCopy.Value, remoteCopy.Size, false, remoteCopy.RawLicenses);
                     
                     // Refund the payment
-                    characterID.SetFunds(licensePrice * licensesRequested, true);
+                    character.SetFunds(licensePrice * licensesRequested, true);
                 }
 
                 vthread.VProcess.SetIntDisabled(false);
