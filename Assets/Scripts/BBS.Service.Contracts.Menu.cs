@@ -30,10 +30,10 @@ partial class BBS
 					}
 				}
 
-				IEnumerable<Contract> reqLevel = _available.Where(x => !x.Value.RecipeContract && x.Value.Qualified(player)).Select(x => x.Value);
+				IEnumerable<Contract> qualifiedAvailable = _available.Where(x => !x.Value.RecipeContract && x.Value.Qualified(player)).Select(x => x.Value);
 				IEnumerable<Contract> qualified = Contract.Contracts.Where(x => !x.Value.RecipeContract && x.Value.Qualified(player) && !_available.ContainsKey(x.Value.ID)).Select(x => x.Value);
 
-				RNG.RandomElements(qualified,(QUAL_MIN-reqLevel.Count())).ForEach(x => _available[x.ID] = x.GetInstance());
+				RNG.RandomElements(qualified,(QUAL_MIN-qualifiedAvailable.Count())).ForEach(x => _available[x.ID] = x.GetInstance());
 
                 IEnumerable<Contract> unqualified = Contract.Contracts.Where(x => !x.Value.RecipeContract && !_available.ContainsKey(x.Value.ID)).Select(x => x.Value);
                 unqualified.OrderBy(x => x.ExpRequired.Sum(a => a.Value)).Take(2 - _available.Count).ToList().ForEach(x => _available[x.ID] = x.GetInstance());

@@ -29,8 +29,8 @@ public partial class BBS
 			{
 				UserLib sh = vthread.VProcess.UserLib;
 
-				Character clientEmployer = Character.Characters[sh.Client.Owner.CharacterID];
-				Character serverEmployer = Character.Characters[sh.BBS.GetCurrentUserID()];
+				Character clientCharacter = Character.Characters[sh.Client.Owner.CharacterID];
+				Character serverCharacter = Character.Characters[sh.BBS.GetCurrentUserID()];
 
 				var targetIdea = GenerateIdea();
 				var ideas = GenerateIdeas( targetIdea );
@@ -49,13 +49,13 @@ public partial class BBS
 
 				try
 				{
-					DateTime tDateTime = Clock.Game.Time;
+					DateTime countedTime = Clock.Game.Time;
 					Clock.Game.FastRange = (600, 600);
 					Clock.Game.ActiveMode = Clock.Mode.Fast;
 
 					while ( true )
 					{
-						sh.Client.Video.Print( $"<<P:0:21>><<J:C>>Completed: {(contract.ProgressPercent( serverEmployer.Computer )*100):F0}%", true, false );
+						sh.Client.Video.Print( $"<<P:0:21>><<J:C>>Completed: {(contract.ProgressPercent( serverCharacter.Computer )*100):F0}%", true, false );
 
 						AdvanceIdeas( ideas, targetIdea, ideaProb += IDEA_PROB );
 
@@ -67,15 +67,15 @@ public partial class BBS
 
 							if ( k == "x" ) return false;
 
-							var selBg = ideas[21].Color;
+							var selColor = ideas[21].Color;
 							var selSymbol = ideas[21].Symbol;
-							var currentBg = targetIdea.Color;
-							var currentSymbol = targetIdea.Symbol;
+							var targetColor = targetIdea.Color;
+							var targetSymbol = targetIdea.Symbol;
 
-							if ( selBg == currentBg && selSymbol == currentSymbol )
+							if ( selColor == targetColor && selSymbol == targetSymbol )
 							{
-								var keyIndex = RNG.RandomElement( contract.ExpRequired.Keys );
-								serverEmployer.SetExperience( keyIndex, (int)(contract.ExpRequired[keyIndex] * 0.01), true );
+								var stat = RNG.RandomElement( contract.ExpRequired.Keys );
+								serverCharacter.SetExperience( stat, (int)(contract.ExpRequired[stat] * 0.01), true );
 							}
 							else
 							{
@@ -99,17 +99,17 @@ public partial class BBS
 								sh.Client.Video.Print($"<<P:0:13>><<J:C>><<A:{targetIdea.Color}:black>>{targetIdea.Symbol}", true, false);
 							}
 
-							TimeSpan tTimeSpan = Clock.Game.Time - tDateTime;
-							int skip = (int)tTimeSpan.TotalMinutes;
+							TimeSpan elapsed = Clock.Game.Time - countedTime;
+							int skip = (int)elapsed.TotalMinutes;
 
-							tDateTime = tDateTime.AddMinutes( skip );
+							countedTime = countedTime.AddMinutes( skip );
 
 							// Skip to current time and accrue pay
-							if ( !clientEmployer.SetFocus( -1 * skip, true, 0 ) ) return false;
+							if ( !clientCharacter.SetFocus( -1 * skip, true, 0 ) ) return false;
 							if ( !sh.Client.Owner.ViewingTerminal() ) return false;
 							contract.Progress += skip * 60;
 
-							if ( contract.Progress >= contract.GetAdjustedTime( serverEmployer.Computer ) ) break;
+							if ( contract.Progress >= contract.GetAdjustedTime( serverCharacter.Computer ) ) break;
 						}
 					};
 				}
@@ -119,26 +119,26 @@ public partial class BBS
 					Clock.Game.FastRange = (5d, 120d);
 				}
 
-				serverEmployer.SetFunds( contract.Funds, true );
+				serverCharacter.SetFunds( contract.Funds, true );
 				foreach ( var key in contract.ExpRequired.Keys )
 				{
-					serverEmployer.SetExperience( key, (int)(contract.ExpRequired[key] * 0.1), true );
+					serverCharacter.SetExperience( key, (int)(contract.ExpRequired[key] * 0.1), true );
 				}
 
 				// Build if upgrade type contract
 				if ( contract.RecipeID != default )
 				{
-					Recipe.Recipes[contract.RecipeID].Build( serverEmployer.Computer );
+					Recipe.Recipes[contract.RecipeID].Build( serverCharacter.Computer );
 				}
 
 				_available.TryRemove( contract.ID, out _ );
 
-				if ( !_completed.ContainsKey( serverEmployer.ID ) )
+				if ( !_completed.ContainsKey( serverCharacter.ID ) )
 				{
-					_completed[serverEmployer.ID] = new SConcurrentDictionary<Guid, Contract>();
+					_completed[serverCharacter.ID] = new SConcurrentDictionary<Guid, Contract>();
 				}
 
-				_completed[serverEmployer.ID][contract.ID] = contract;
+				_completed[serverCharacter.ID][contract.ID] = contract;
 
 				var contractResult = contract.RecipeID == default
 					? $"Account credited: {contract.Funds}"
