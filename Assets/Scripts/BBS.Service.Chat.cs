@@ -74,7 +74,7 @@ public partial class BBS {
 				);
 				userLib.Client.Video.AddStack("chat-sysop", 80, 11, false);
 				userLib.Client.Video.SetEndMode(BufferEndMode.Expand, "chat-sysop");
-				UserLib.Viewport viewport = new UserLib.Viewport("chat-sysop", new Rect(0, 1, 80, 11));
+				UserLib.Viewport sysopViewport = new UserLib.Viewport("chat-sysop", new Rect(0, 1, 80, 11));
 				userLib.Client.Video.Print(
 					"<<N:chat-sysop>><<S:ltgreen:black:1>><<P:0:0>>",
 					true, true
@@ -82,7 +82,7 @@ public partial class BBS {
 				string sysopStr = "";
 				userLib.Client.Video.AddStack("chat-player", 80, 10, false);
 				userLib.Client.Video.SetEndMode(BufferEndMode.Expand, "chat-player");
-				UserLib.Viewport viewport2 = new UserLib.Viewport("chat-player", new Rect(0, 13, 80, 10));
+				UserLib.Viewport playerViewport = new UserLib.Viewport("chat-player", new Rect(0, 13, 80, 10));
 				userLib.Client.Video.Print(
 					"<<N:chat-player>><<S:ltcyan:black:1>><<E:1>><<P:0:0>>",
 					true, true
@@ -106,7 +106,7 @@ public partial class BBS {
 					)) {
 						sysopStr += @char;
 						userLib.Client.Text.StringToLayer(sysopStr, true, null, "chat-sysop");
-						userLib.Client.Forms.DrawViewport(viewport,
+						userLib.Client.Forms.DrawViewport(sysopViewport,
 							0, userLib.Client.Video.GetDims("chat-sysop").Rows - 11
 						);
 					}
@@ -128,7 +128,7 @@ public partial class BBS {
 						$"<<N:chat-player>><<E:1>>",
 						true, true
 					);
-					userLib.Client.Forms.DrawViewport(viewport2,
+					userLib.Client.Forms.DrawViewport(playerViewport,
 						0, userLib.Client.Video.GetDims("chat-player").Rows - 10
 					);
 					while (true) {
@@ -143,7 +143,7 @@ public partial class BBS {
 						} else if (input.Keyboard != null && input.Simulated) {
 							playerStr += input.Keyboard.Value.Chr;
 							userLib.Client.Text.StringToLayer(playerStr, true, playerStr.Length, "chat-player");
-							userLib.Client.Forms.DrawViewport(viewport2,
+							userLib.Client.Forms.DrawViewport(playerViewport,
 								0, userLib.Client.Video.GetDims("chat-player").Rows - 10
 							);
 						}
@@ -152,7 +152,7 @@ public partial class BBS {
 						$"<<N:chat-player>><<E:0>>",
 						true, true
 					);
-					userLib.Client.Forms.DrawViewport(viewport2,
+					userLib.Client.Forms.DrawViewport(playerViewport,
 						0, userLib.Client.Video.GetDims("chat-player").Rows - 10
 					);
 				}
@@ -160,7 +160,7 @@ public partial class BBS {
 					'\n', null, true, true,
 					"chat-sysop"
 				);
-				userLib.Client.Forms.DrawViewport(viewport,
+				userLib.Client.Forms.DrawViewport(sysopViewport,
 					0, userLib.Client.Video.GetDims("chat-sysop").Rows - 11
 				);
 				userLib.Client.Utils.Sleep(RNG.Random.Next(1000, 1500));
@@ -180,20 +180,20 @@ public partial class BBS {
 			private List<(Dialogue, float)> GetDialogueProbs(
 				Guid sender, Guid recipient, string parent
 			) {
-				Func<Guid, Guid, Dialogue, TimeSpan?> preq = (b, e, dialogue) => {
-					if (!Conversations.ContainsKey(b)) {
+				Func<Guid, Guid, Dialogue, TimeSpan?> getTimeElapsed = (fromID, toID, dialogue) => {
+					if (!Conversations.ContainsKey(fromID)) {
 						return null;
-					} else if (!Conversations[b].ContainsKey(e)) {
+					} else if (!Conversations[fromID].ContainsKey(toID)) {
 						return null;
-					} else if (!Conversations[b][e].ContainsKey(dialogue.ID)) {
+					} else if (!Conversations[fromID][toID].ContainsKey(dialogue.ID)) {
 						return null;
 					}
-					return Clock.Game.Time - Conversations[b][e][dialogue.ID];
+					return Clock.Game.Time - Conversations[fromID][toID][dialogue.ID];
 				};
 				return Dialogue.GetDialogueProbs(
 					sender, recipient,
 					BBS.Value.Computer.ID, parent,
-					preq
+					getTimeElapsed
 				);
 			}
 			private void Hangup(VThread vthread) {
