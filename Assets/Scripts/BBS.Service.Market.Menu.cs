@@ -98,11 +98,11 @@ public partial class BBS : BBS.IConfigurable {
                     data.Add(new List<string> { "", "Stats", "Product", "Price" });
 
                     for (int i = 0; i < Descriptions[category].Count; i++) {
-                        string stats1 = (i <= character.Computer.Hardware[category] ? "<<A:gray:black>>" : "");
+                        string grayed = (i <= character.Computer.Hardware[category] ? "<<A:gray:black>>" : "");
                         string[] spec = GetDescription(category, i);
                         string fmt_price = string.Format("${0}", GetPrice(category, i));
 
-                        data.Add(new List<string> { BBS.Value.GetMenuItemStr(i.ToString(), ""), stats1 + spec[0], stats1 + spec[1], stats1 + fmt_price });
+                        data.Add(new List<string> { BBS.Value.GetMenuItemStr(i.ToString(), ""), grayed + spec[0], grayed + spec[1], grayed + fmt_price });
                         options.Add(i.ToString()[0]);
                     }
 

@@ -128,7 +128,7 @@ public partial class BBS : BBS.IConfigurable {
                     float days_til_maint = (float)(next_maint - Clock.Game.Time).TotalDays;
                     int next_line = GetLineCost(character.Computer.Lines + 1, false);
                     int next_line_up = (int)Math.Round((next_line * (days_til_maint / 7d)));
-                    int next_telco = (int)Math.Round(CALLERID_COST * (days_til_maint / 7d));
+                    int next_caller_id_up = (int)Math.Round(CALLERID_COST * (days_til_maint / 7d));
 
                     ShowTitle(vthread, "Telephone Services Menu");
 
@@ -146,7 +146,7 @@ public partial class BBS : BBS.IConfigurable {
                         options.Add('R');
                     }
                     if (!character.Computer.CallerID) {
-                        UserLib.Client.Video.Print(" " + BBS.Value.GetMenuItemStr("C", $"Activate Caller ID (${next_telco} up-front, ${CALLERID_COST}/wk)") + "\n");
+                        UserLib.Client.Video.Print(" " + BBS.Value.GetMenuItemStr("C", $"Activate Caller ID (${next_caller_id_up} up-front, ${CALLERID_COST}/wk)") + "\n");
                     } else {
                         UserLib.Client.Video.Print(" " + BBS.Value.GetMenuItemStr("C", $"Deactivate Caller ID (no charges will be refunded)") + "\n");
                     }
@@ -164,7 +164,7 @@ public partial class BBS : BBS.IConfigurable {
                                 DelLine(vthread);
                                 break;
                             case 'C':
-                                UpdateCallerID(vthread, next_telco);
+                                UpdateCallerID(vthread, next_caller_id_up);
                                 break;
                         }
                     } finally {
@@ -203,12 +203,12 @@ public partial class BBS : BBS.IConfigurable {
 
                 Character character = Character.Characters[UserLib.BBS.GetCurrentUserID()];
 
-                string input = (character.Computer.CallerID ? "deactivate" : "activate");
-                if (ConfirmPrompt(vthread, "\n\n<<P:0:-1>>" + $"<<J:C>>Are you sure you want to {input} Caller ID? (Y/N)")) {
+                string action = (character.Computer.CallerID ? "deactivate" : "activate");
+                if (ConfirmPrompt(vthread, "\n\n<<P:0:-1>>" + $"<<J:C>>Are you sure you want to {action} Caller ID? (Y/N)")) {
                     if (!character.Computer.CallerID && !ProcessTransaction(vthread, cost)) return;
 
                     character.Computer.CallerID = !character.Computer.CallerID;
-                    UGame.Instance.Notifications.Enqueue(("Caller ID " + input + "d", "beep1"));
+                    UGame.Instance.Notifications.Enqueue(("Caller ID " + action + "d", "beep1"));
                 }
             }
 

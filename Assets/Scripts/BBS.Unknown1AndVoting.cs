@@ -265,8 +265,8 @@ public partial class BBS : BBS.IConfigurable
                 var choices = Polls[ActivePoll].Choices.OrderBy(x => x.Value.Count).Select(x => x.Key).ToList();
                 Guid selected = Votes.ContainsKey(ActivePoll) && Votes[ActivePoll].ContainsKey(characterID) ? Votes[ActivePoll][characterID].selected : Guid.Empty;
 
-                float wr = Votes.ContainsKey(ActivePoll) ? Votes[ActivePoll].Count() : 0;
-                float max = wr == 0 ? 0 : Polls[ActivePoll].Choices.Max(x => Votes[ActivePoll].Values.Count(y => x.Key == y.selected));
+                float totalVotes = Votes.ContainsKey(ActivePoll) ? Votes[ActivePoll].Count() : 0;
+                float max = totalVotes == 0 ? 0 : Polls[ActivePoll].Choices.Max(x => Votes[ActivePoll].Values.Count(y => x.Key == y.selected));
 
                 lib.Client.Video.Print($"<<P:0:5>><<J:C>>{Polls[ActivePoll].Question}<<J:L>>\n\n");
 
@@ -277,7 +277,7 @@ public partial class BBS : BBS.IConfigurable
                         if (choiceIdx < choices.Count)
                         {
                             int wins = Votes[ActivePoll].Count(x => x.Value.selected == choices[choiceIdx]);
-                            float percent = (float)wins / wr;
+                            float percent = (float)wins / totalVotes;
                             int length = (int)(((float)wins / max) * BAR_MAX);
 
                             string numtext = percentage ? $"{wins}" : $"{((int)(percent * 100))}%";
@@ -329,8 +329,8 @@ public partial class BBS : BBS.IConfigurable
                     case 'X':
                         return;
                     default:
-                        int select_int = Int32.Parse(KEYS[index].ToString());
-                        AddVote(characterID, select_int);
+                        int choice = Int32.Parse(KEYS[index].ToString());
+                        AddVote(characterID, choice);
                         break;
                 }
 
