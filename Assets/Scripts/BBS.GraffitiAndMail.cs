@@ -235,18 +235,18 @@ public partial class BBS : BBS.IConfigurable
                 }
 
                 //choose from any returned dialogue
-                foreach (float result in GetDialogueProbs(npc.ID, message.Sender, dialogues.First().ID).Select(x => x.Item2))
+                foreach (float prob in GetDialogueProbs(npc.ID, message.Sender, dialogues.First().ID).Select(x => x.Item2))
                 {
-                    results.Add((1.5f + 0.5f * result, $"reply:{message.ID}"));
+                    results.Add((1.5f + 0.5f * prob, $"reply:{message.ID}"));
                 }
             }
 
             //send messages
             if (npc.ID != BBS.Value.Computer.CharacterID)
             {
-                foreach (var item in GetDialogueProbs(npc.ID, BBS.Value.Computer.CharacterID, "StartMail").Select(x => x.Item2))
+                foreach (var prob in GetDialogueProbs(npc.ID, BBS.Value.Computer.CharacterID, "StartMail").Select(x => x.Item2))
                 {
-                    results.Add((1.5f + 0.5f * item, "write"));
+                    results.Add((1.5f + 0.5f * prob, "write"));
                 }
             }
 

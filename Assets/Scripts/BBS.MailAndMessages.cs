@@ -412,8 +412,8 @@ public partial class BBS : BBS.IConfigurable
 
 					long age = (long)(Clock.Game.Time - messages.Last().Timestamp).TotalMilliseconds;
 
-					var alt = Clock.GetAgeStr(Clock.Game.Time - messages.Last().Timestamp);
-					table.Add(new List<string> {"", subject, author, $"{messages.Count}", $"{age}", alt ?? "", $"{i}"});
+					var ageStr = Clock.GetAgeStr(Clock.Game.Time - messages.Last().Timestamp);
+					table.Add(new List<string> {"", subject, author, $"{messages.Count}", $"{age}", ageStr ?? "", $"{i}"});
 				}
 				var pageCount = Math.Max(0, (table.Count - 2) / 10);
 				page = Math.Min(page, pageCount);

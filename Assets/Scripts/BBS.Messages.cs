@@ -243,7 +243,7 @@ public partial class BBS {
             var messages = Conversations.SelectMany((conversation) => conversation).ToList();
             var sentDialogues = GetMessageDialogues(messages);
 
-            return Dialogue.GetDialogueProbs(sender, recipient, BBS.Value.Computer.ID, parent, (a, g, dialogue) =>
+            return Dialogue.GetDialogueProbs(sender, recipient, BBS.Value.Computer.ID, parent, (_, _, dialogue) =>
                 sentDialogues.ContainsKey(dialogue.ID) ? sentDialogues[dialogue.ID].Item2 : (TimeSpan?)null);
         }
 
