@@ -208,7 +208,7 @@ public partial class BBS
 				sh.Client.Forms.PrintTable( verticalTableLeft, new Rect( 10, 7, 39, 12 ), tableColsLeft );
 				sh.Client.Forms.PrintTable( verticalTable, new Rect( 46, 7, 39, 12 ), tableCols );
 
-				string exitOption = $"<<P:0:{13}>><<J:C>>" + BBS.Value.GetMenuItemStr( "X", "Exit", 1 ) + "\n\n";
+				string exitOption = $"<<P:0:13>><<J:C>>" + BBS.Value.GetMenuItemStr( "X", "Exit", 1 ) + "\n\n";
 
 				sh.Client.Video.Print( exitOption );
 
@@ -224,7 +224,7 @@ public partial class BBS
 					ideasStr += $"<<A:{ideas[i].Color}:black>>{ideas[i].Symbol}";
 				}
 
-				sh.Client.Video.Print( $"<<P:{19}:11>>{ideasStr}", true, false );
+				sh.Client.Video.Print( $"<<P:19:11>>{ideasStr}", true, false );
 			}
 
 			private string UnqualifiedStr( Character character, string str, Contract contract )

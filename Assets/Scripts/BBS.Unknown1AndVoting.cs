@@ -289,7 +289,7 @@ public partial class BBS : BBS.IConfigurable
                             lib.Client.Video.Print($"<<A:white:black>>{(length == 0 ? "" : " ")}{(numtext)}");
                         }
 
-                        lib.Client.Video.Print($"<<P:{45}:{9 + choiceIdx}>><<A:cyan:black>>³");
+                        lib.Client.Video.Print($"<<P:45:{9 + choiceIdx}>><<A:cyan:black>>³");
                     }
                     else
                     {
