@@ -204,31 +204,31 @@ partial class BBS
 					new UserLib.TableColAttribute(14, new KVideo.TextAttribute(Color16.LtGray, Color16.Black), UserLib.TableColAttribute.TextAlignment.Left)
 				};
 
-				List<List<string>> data1 = new List<List<string>>();
-				List<List<string>> data2 = new List<List<string>>();
+				List<List<string>> infoTable = new List<List<string>>();
+				List<List<string>> expTable = new List<List<string>>();
 
 				string award = contract.RecipeID == Guid.Empty ? $"${contract.Funds}": Recipe.Recipes[contract.RecipeID].Name;
 				while (true)
 				{
 					List<char> options = new List<char> {'X'};
 					bool active = contract.CharacterID == BBS.Value.GetCurrentUserID(vthread);
-					data1.Clear();
-					data1.Add(new List<string> {"Award:", award});
-					data1.Add(new List<string> {"Length:", $"{contract.GetAdjustedTime(playerChar.Computer)/3600}h"});
-					data1.Add(new List<string> {"Completed:", $"{contract.Progress/3600}h"});
-					data1.Add(new List<string> {"Progress:", $"{contract.ProgressPercent(playerChar.Computer)*100:F0}%"});
-					data1.Add(new List<string> {"Qualified:", contract.Qualified(playerChar) ? "Yes" : "No"});
+					infoTable.Clear();
+					infoTable.Add(new List<string> {"Award:", award});
+					infoTable.Add(new List<string> {"Length:", $"{contract.GetAdjustedTime(playerChar.Computer)/3600}h"});
+					infoTable.Add(new List<string> {"Completed:", $"{contract.Progress/3600}h"});
+					infoTable.Add(new List<string> {"Progress:", $"{contract.ProgressPercent(playerChar.Computer)*100:F0}%"});
+					infoTable.Add(new List<string> {"Qualified:", contract.Qualified(playerChar) ? "Yes" : "No"});
 
 					string color = AvailableSlots(vthread) ? "white" : "ltred";
-					data1.Add(new List<string> {"Slots:", $"<<A:{color}:black>>{UsedSlots(vthread)}/{TotalSlots(vthread)}<<A:white:black>>"});
+					infoTable.Add(new List<string> {"Slots:", $"<<A:{color}:black>>{UsedSlots(vthread)}/{TotalSlots(vthread)}<<A:white:black>>"});
 
 					Dictionary<string, int> missing = contract.MissingStats(playerChar);
-					data2.Clear();
+					expTable.Clear();
 					foreach (string stat in Stat.Descriptions.OrderBy(x => x.Value).Select(x => x.Key))
 					{
 						int req = contract.ExpRequired.ContainsKey(stat) ? contract.ExpRequired[stat] : 0;
 						string reqStr = missing.ContainsKey(stat) ? $"<<A:ltred:black>>{req} ({missing[stat]})<<A:white:black>>" : $"{req}";
-						data2.Add(new List<string> {Stat.Descriptions[stat] + ":", reqStr});
+						expTable.Add(new List<string> {Stat.Descriptions[stat] + ":", reqStr});
 					}
 
 					ShowTitle(vthread, BBS.Value.BBSName + ": Contract Details");
@@ -242,8 +242,8 @@ partial class BBS
 					UserLib.Client.Video.Print($"<<A:ltyellow:black>><<P:10:{row}>>General Information<<P:46:{row}>>Required Experience\n");
 					UserLib.Client.Video.Print($"<<A:white:black>><<P:10:{row+1}>>{new string('Ä', 25)}<<P:46:{row+1}>>{new string('Ä', 25)}\n");
 
-					UserLib.Client.Forms.PrintTable(data1, new Rect(10, row + 2, 39, 12), leftHeader);
-					UserLib.Client.Forms.PrintTable(data2, new Rect(46, row + 2, 39, 12), rightHeader);
+					UserLib.Client.Forms.PrintTable(infoTable, new Rect(10, row + 2, 39, 12), leftHeader);
+					UserLib.Client.Forms.PrintTable(expTable, new Rect(46, row + 2, 39, 12), rightHeader);
 
 					string prompt = "\n\n\n<<P:0:-1>><<J:C>>" + BBS.Value.GetMenuItemStr("X", "Exit");
 					if (contract.Qualified(playerChar) && AvailableSlots(vthread) && !active)

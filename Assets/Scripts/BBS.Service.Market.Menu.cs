@@ -12,11 +12,11 @@ public partial class BBS : BBS.IConfigurable {
 
                 Character character = Character.Characters[UserLib.BBS.GetCurrentUserID()];
 
-                List<UserLib.TableColAttribute> colAttrs1 = new List<UserLib.TableColAttribute> {
+                List<UserLib.TableColAttribute> menuColAttrs = new List<UserLib.TableColAttribute> {
                     new UserLib.TableColAttribute(39, new TextAttribute(Color16.White, Color16.Black, TextAttribute.TextVisibility.Solid), UserLib.TableColAttribute.TextAlignment.Left)
                 };
 
-                List<UserLib.TableColAttribute> colAttrs2 = new List<UserLib.TableColAttribute> {
+                List<UserLib.TableColAttribute> hardwareColAttrs = new List<UserLib.TableColAttribute> {
                     new UserLib.TableColAttribute(26, new TextAttribute(Color16.White, Color16.Black, TextAttribute.TextVisibility.Solid), UserLib.TableColAttribute.TextAlignment.Left)
                 };
 
@@ -52,8 +52,8 @@ public partial class BBS : BBS.IConfigurable {
                     // Menu drawing
                     UserLib.Client.Video.Print("<<A:ltyellow:black>><<P:9:7>>Browse Hardware<<P:45:7>>Current Configuration");
                     UserLib.Client.Video.Print("<<A:white:black>><<P:9:8>>" + new string('Ä', 25) + "<<P:45:8>>" + new string('Ä', 25));
-                    UserLib.Client.Forms.PrintTable(data, new Rect(9, 9, 39, 12), colAttrs1, null);
-                    UserLib.Client.Forms.PrintTable(hardware, new Rect(45, 9, 26, 12), colAttrs2, null);
+                    UserLib.Client.Forms.PrintTable(data, new Rect(9, 9, 39, 12), menuColAttrs, null);
+                    UserLib.Client.Forms.PrintTable(hardware, new Rect(45, 9, 26, 12), hardwareColAttrs, null);
                     UserLib.Client.Video.Print("<<P:1:20>>");
 
                     // Input prompt
@@ -82,8 +82,8 @@ public partial class BBS : BBS.IConfigurable {
 
                 Character character = Character.Characters[UserLib.BBS.GetCurrentUserID()];
 
-                List<UserLib.TableColAttribute> colAttrs1 = UserLib.TableColAttribute.GenList(new List<int> { 5, 20, 22, 10 }, new TextAttribute(Color16.LtYellow, Color16.Black, TextAttribute.TextVisibility.Solid));
-                List<UserLib.TableColAttribute> colAttrs2 = UserLib.TableColAttribute.GenList(new List<int> { 5, 20, 22, 10 }, new TextAttribute(Color16.White, Color16.Black, TextAttribute.TextVisibility.Solid));
+                List<UserLib.TableColAttribute> headerColAttrs = UserLib.TableColAttribute.GenList(new List<int> { 5, 20, 22, 10 }, new TextAttribute(Color16.LtYellow, Color16.Black, TextAttribute.TextVisibility.Solid));
+                List<UserLib.TableColAttribute> bodyColAttrs = UserLib.TableColAttribute.GenList(new List<int> { 5, 20, 22, 10 }, new TextAttribute(Color16.White, Color16.Black, TextAttribute.TextVisibility.Solid));
 
                 List<List<string>> data = new List<List<string>>();
                 string title = UGame.LookupString("BBS.Service.Market." + category + "Title");
@@ -113,7 +113,7 @@ public partial class BBS : BBS.IConfigurable {
                     UserLib.Client.Video.Print(description);
 
                     // Menu drawing
-                    UserLib.Client.Forms.PrintTable(data, new Rect(16, 7, 52, 12), colAttrs2, colAttrs1, 1);
+                    UserLib.Client.Forms.PrintTable(data, new Rect(16, 7, 52, 12), bodyColAttrs, headerColAttrs, 1);
                     UserLib.Client.Video.Print("\n\n");
 
                     // Market control prompt
