@@ -353,9 +353,9 @@ public partial class BBS
 
                 userLib.Client.Video.Print(promptBuf);
                 
-                int actID = BBS.Value.DisplayPrompt(vthread, validValues, "File Command", false, true);
+                int selection = BBS.Value.DisplayPrompt(vthread, validValues, "File Command", false, true);
 
-                switch (validValues[actID])
+                switch (validValues[selection])
                 {
                     case 'X':
                         return;
@@ -372,7 +372,7 @@ public partial class BBS
                         page++;
                         break;
                     default: // This is an actual file.
-                        int fileIndex = Int32.Parse(displayTable[Int32.Parse(validValues[actID].ToString()) + 1][5]);
+                        int fileIndex = Int32.Parse(displayTable[Int32.Parse(validValues[selection].ToString()) + 1][5]);
                         DownloadFile(vthread, fileList[fileIndex]);
                         break;
                 }

@@ -180,8 +180,8 @@ partial class BBS
 							page += 1;
 							break;
 						default:
-							int id = int.Parse(tableData[int.Parse(options[selection].ToString())+1][6]);
-							ShowContract(vthread, contracts[id]);
+							int contractIndex = int.Parse(tableData[int.Parse(options[selection].ToString())+1][6]);
+							ShowContract(vthread, contracts[contractIndex]);
 							break;
 					}
 				}
