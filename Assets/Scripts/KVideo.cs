@@ -283,9 +283,9 @@ public class KVideo : Kernel
                 for (int x = 0; x < Math.Min(stack.Dimensions.Cols, dst.Dimensions.Cols); x++)
                 {
                     int idx = y * stack.Dimensions.Cols + x;
-                    int dstIdx2 = y * dst.Dimensions.Cols + x;
-                    dst.Layers[dstIdx].TextBuffer[dstIdx2] = stack.Layers[layerIdx.Value].TextBuffer[idx];
-                    dst.Layers[dstIdx].TextAttrs[dstIdx2] = stack.Layers[layerIdx.Value].TextAttrs[idx];
+                    int dstPos = y * dst.Dimensions.Cols + x;
+                    dst.Layers[dstIdx].TextBuffer[dstPos] = stack.Layers[layerIdx.Value].TextBuffer[idx];
+                    dst.Layers[dstIdx].TextAttrs[dstPos] = stack.Layers[layerIdx.Value].TextAttrs[idx];
                 }
             }
         }
@@ -913,12 +913,12 @@ public class KVideo : Kernel
             {
                 int pos = row * ScreenCols + col;
                 char chr = buffer[pos];
-                TextAttribute mtaAttribute = attrs[pos];
-                DrawChar(col * CHAR_WIDTH, row * CHAR_HEIGHT, chr, mtaAttribute);
+                TextAttribute attribute = attrs[pos];
+                DrawChar(col * CHAR_WIDTH, row * CHAR_HEIGHT, chr, attribute);
 
                 if (cursorPos != null && (int)cursorPos == pos)
                 {
-                    TextAttribute cursorAttribute = new TextAttribute(mtaAttribute.Back, mtaAttribute.Fore, TextAttribute.TextVisibility.Solid);
+                    TextAttribute cursorAttribute = new TextAttribute(attribute.Back, attribute.Fore, TextAttribute.TextVisibility.Solid);
                     DrawChar(col * CHAR_WIDTH, row * CHAR_HEIGHT, chr, cursorAttribute);
                 }
             }
