@@ -260,8 +260,8 @@ public class KInput : Kernel
 			InputEvent[] eventQueue = _events.ToArray();
 			KeyPressed? prevKeyPressed = (eventQueue.Length == 0) ? (KeyPressed?)null : eventQueue[eventQueue.Length - 1].Keyboard;
 			
-			bool cond2 = (prevKeyPressed == null || inputEvent.Keyboard == null || prevKeyPressed.Value.Chr != inputEvent.Keyboard.Value.Chr || prevKeyPressed.Value.Code != inputEvent.Keyboard.Value.Code);
-			if (!dupeFilter.Value || cond2)
+			bool differsFromPrev = (prevKeyPressed == null || inputEvent.Keyboard == null || prevKeyPressed.Value.Chr != inputEvent.Keyboard.Value.Chr || prevKeyPressed.Value.Code != inputEvent.Keyboard.Value.Code);
+			if (!dupeFilter.Value || differsFromPrev)
 			{
 				_events.Add(inputEvent);
 			}
@@ -329,8 +329,8 @@ public class KInput : Kernel
 
 		if (keyRect == null) return false;
 
-		Tuple<Action<VThread>, Action<VThread>, VThread.RelayType> payloadB = vthread.HoverCallbacks[keyRect.Value];
-		_context.StartMethod(payloadB.Item1, vthread, payloadB.Item3);
+		Tuple<Action<VThread>, Action<VThread>, VThread.RelayType> payload = vthread.HoverCallbacks[keyRect.Value];
+		_context.StartMethod(payload.Item1, vthread, payload.Item3);
 		
 		return true;
 	}
