@@ -223,8 +223,7 @@ public class KInput : Kernel
 		
 		if (inputEvent.Keyboard != null)
 		{
-			KeyPressed? evKeyPressed = inputEvent.Keyboard;
-			KeyPressed ev = evKeyPressed.Value;
+			KeyPressed ev = inputEvent.Keyboard.Value;
 		
 			List<VThread> threads = new List<VThread>(_context.Threads);
 			threads.Reverse();
