@@ -122,7 +122,7 @@ public class Computer
 					}
 				}
 			}
-			if (value > _lines && value <= 6)
+			if (value > _lines && value <= MAX_LINES)
 			{
 				for (int i = _lines; i < value; i++)
 				{
@@ -156,7 +156,7 @@ public class Computer
 					}
 				}
 			}
-			if (value > _modems && value <= 6)
+			if (value > _modems && value <= MAX_LINES)
 			{
 				for (int i = _modems; i < value; i++)
 				{
@@ -205,7 +205,7 @@ public class Computer
 	{
 		get
 		{
-			for (int i = -2; i < 6; i++)
+			for (int i = -2; i < MAX_LINES; i++)
 			{
 				if (_processes?.ContainsKey(i) == true && GetProcess(i).Modem.IsConnected())
 				{

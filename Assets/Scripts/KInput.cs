@@ -87,8 +87,8 @@ public class KInput : Kernel
 		[JsonProperty] public bool DoubleClick { get; private set; }
 		[JsonProperty] public object PrevLeftEvent { get; private set; }
 		
-		public static int PixelToCol(int pixelX) { return pixelX / 8; }
-		public static int PixelToRow(int pixelY) { return pixelY / 16; }
+		public static int PixelToCol(int pixelX) { return pixelX / KVideo.CHAR_WIDTH; }
+		public static int PixelToRow(int pixelY) { return pixelY / KVideo.CHAR_HEIGHT; }
 
 		[JsonConstructor]
 		public MouseState(int pixelX, int pixelY, bool[] buttons, float scroll, MouseState? prevMouseEvent)

@@ -103,7 +103,7 @@ public class Sapphire : Program {
                 HoverButtonCallback("More options");
             }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             var terminals = new List<int>();
-            for (int i = 0; i < 6; i ++)
+            for (int i = 0; i < Computer.MAX_LINES; i ++)
             {
                 int row = i;
                 UserLib.Input.RegisterHoverCallback(this.VThread, new Rect(29, 6 + i, 21, 1), (vthread) => {
@@ -262,7 +262,7 @@ public class Sapphire : Program {
         });
 
         info = new List<List<string>>() { new List<string>() { "Recent Callers" } };
-        for (int node = 0; node < 6; node ++)
+        for (int node = 0; node < Computer.MAX_LINES; node ++)
         {
             try
             {
