@@ -122,36 +122,36 @@ public class Sapphire : Program {
                 try
                 {
                     var inputEvent = UserLib.Input.GetInputEvent(10);
-                    int resul = -1;
-                    if (resul == -1)
+                    int result = -1;
+                    if (result == -1)
                     {
-                        resul = UserLib.CheckButtons(inputEvent, allButtons[0]);
-                        if (resul == 0) this.VProcess.StartProgram(typeof(Terminal), new object[] { null });
-                        if (resul == 1) this.VProcess.StartProgram(typeof(FileManager));
-                        if (resul == 2) this.VProcess.StartProgram(typeof(Compiler));
+                        result = UserLib.CheckButtons(inputEvent, allButtons[0]);
+                        if (result == 0) this.VProcess.StartProgram(typeof(Terminal), new object[] { null });
+                        if (result == 1) this.VProcess.StartProgram(typeof(FileManager));
+                        if (result == 2) this.VProcess.StartProgram(typeof(Compiler));
                     }
-                    if (resul == -1)
+                    if (result == -1)
                     {
-                        resul = UserLib.CheckButtons(inputEvent, allButtons[1]);
-                        if (resul == 0) this.VProcess.StartProgram(typeof(Stats));
-                        if (resul == 1) this.VProcess.StartProgram(typeof(Calendar));
-                        if (resul == 2) this.VProcess.StartProgram(typeof(UserManager));
+                        result = UserLib.CheckButtons(inputEvent, allButtons[1]);
+                        if (result == 0) this.VProcess.StartProgram(typeof(Stats));
+                        if (result == 1) this.VProcess.StartProgram(typeof(Calendar));
+                        if (result == 2) this.VProcess.StartProgram(typeof(UserManager));
                     }
-                    if (resul == -1)
+                    if (result == -1)
                     {
-                        resul = UserLib.CheckButtons(inputEvent, allButtons[2]);
-                        if (resul == 0) this.VProcess.StartProgram(typeof(Configure));
-                        if (resul == 1) this.VProcess.StartProgram(typeof(Paint));
+                        result = UserLib.CheckButtons(inputEvent, allButtons[2]);
+                        if (result == 0) this.VProcess.StartProgram(typeof(Configure));
+                        if (result == 1) this.VProcess.StartProgram(typeof(Paint));
                     }
                     for (int i = 0; i < terminals.Count; i ++)
                     {
                         if (UserLib.CheckRect(inputEvent, default(KInput.KeyPressed), new Rect(29, 6 + i, 21, 1)))
                         {
                             this.VProcess.Computer.ActiveTerminal = terminals[i];
-                            resul = 0;
+                            result = 0;
                         }
                     }
-                    if (resul == -1) continue;
+                    if (result == -1) continue;
                 }
                 catch (TimeoutException)
                 {
