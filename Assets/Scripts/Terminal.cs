@@ -58,19 +58,19 @@ public class Terminal : Program
                 "Phone Directory", new KInput.InputEvent(
                     new KInput.KeyPressed?(new KInput.KeyPressed(
                         false, KeyCode.D, "d",
-                        new KInput.KeyModifierState(false, false, true))), (KInput.MouseState?)null, (Tag)null)));
+                        new KInput.KeyModifierState(false, false, true))), null, null)));
 
             UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>(
                 "Hangup Modem", new KInput.InputEvent(
                     new KInput.KeyPressed?(new KInput.KeyPressed(
                         false, KeyCode.H, "h",
-                        new KInput.KeyModifierState(false, false, true))), (KInput.MouseState?)null, (Tag)null)));
+                        new KInput.KeyModifierState(false, false, true))), null, null)));
 
             UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>(
                 "Exit Terminal", new KInput.InputEvent(
                     new KInput.KeyPressed?(new KInput.KeyPressed(
                         false, KeyCode.X, "q",
-                        new KInput.KeyModifierState(false, false, true))), (KInput.MouseState?)null, (Tag)null)));
+                        new KInput.KeyModifierState(false, false, true))), null, null)));
         }
 
         // Input handler for all programs should be specified before calling this function
@@ -81,7 +81,7 @@ public class Terminal : Program
         UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>(
             "View Help", new KInput.InputEvent(
                 new KInput.KeyPressed?(new KInput.KeyPressed(
-                    true, KeyCode.F4, "\0")), (KInput.MouseState?)null, (Tag)null)));
+                    true, KeyCode.F4, "\0")), null, null)));
 
         SetupScreen();
 

@@ -662,7 +662,7 @@ public partial class VFS {
             pnode.Children.TryAdd(cfile.Name, cfile);
         } else {
             File cfile = (File) GetNode(vfsPath);
-            Type type = GetNameType(((object) jsonObj["Item2"]).ToString());
+            Type type = GetNameType(jsonObj["Item2"].ToString());
             cfile.Value = jsonObj["Item3"].ToObject(type);
         }
     }
