@@ -418,10 +418,8 @@ using Directory = System.IO.Directory;
         }
 
         public File GetIndependentCopy(bool empty=false, int? licenses=null) {
-            string name = Name;
             object value = empty ? (object) new EmptyValue() : Value;
-            int size = Size;
-            return new File(name, value, null, size: size, licenses: licenses != null ? (int) licenses : RawLicenses, independent: true);
+            return new File(Name, value, null, size: Size, licenses: licenses != null ? (int) licenses : RawLicenses, independent: true);
         }
     }
 
