@@ -364,7 +364,7 @@ public abstract class Character
 		}
 
 		computer.GetProcess().Input.PutInputEvent(new KInput.InputEvent(
-			new KInput.KeyPressed(chr == "\0", code, chr, new KInput.KeyModifierState(shift, ctrl, alt)), Simulated: true), false);
+			new KInput.KeyPressed(chr == "\0", code, chr, new KInput.KeyModifierState(shift, ctrl, alt)), simulated: true), false);
 	}
 
 	public void SendString(Computer computer, string str, bool simulate)

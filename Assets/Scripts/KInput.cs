@@ -22,12 +22,12 @@ public class KInput : Kernel
 		[JsonProperty] public bool Simulated { get; private set; }
 		
 		[JsonConstructor]
-		public InputEvent(KeyPressed? keyboard = null, MouseState? mouse = null, Tag tag = null, bool Simulated = false)
+		public InputEvent(KeyPressed? keyboard = null, MouseState? mouse = null, Tag tag = null, bool simulated = false)
 		{
 			this.Keyboard = keyboard;
 			this.Mouse = mouse;
 			this.Tag = tag;
-			this.Simulated = Simulated;
+			this.Simulated = simulated;
 			
 		}
 	}

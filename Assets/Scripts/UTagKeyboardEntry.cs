@@ -78,7 +78,7 @@ public class UTagKeyboardEntry : MonoBehaviour, IPointerEnterHandler, IPointerEx
                     { "id", _dialogue.ID },
                 });
 
-            input.PutInputEvent(new KInput.InputEvent(tag: tag, Simulated: true));
+            input.PutInputEvent(new KInput.InputEvent(tag: tag, simulated: true));
         }).Start();
     }
 }
