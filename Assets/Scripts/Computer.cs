@@ -182,14 +182,14 @@ public class Computer
 	{
 		get
 		{
-			var n = ((VFS.Directory)VFS.GetNode("/")).Size;
+			var used = ((VFS.Directory)VFS.GetNode("/")).Size;
 			var BBSFilesID = "1154397a-1fde-40e9-85fa-88cd0e093eec"; // BBS Distribution - special case
 			var path = $"/System/ModuleData/BBS+Files_{BBSFilesID}/files";
 			if (VFS.ValidPath(path))
 			{
-				n -= ((VFS.Directory)VFS.GetNode(path)).Size;
+				used -= ((VFS.Directory)VFS.GetNode(path)).Size;
 			}
-			return n;
+			return used;
 		}
 	}
 

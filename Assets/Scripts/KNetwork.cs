@@ -327,7 +327,7 @@ public class KNetwork : Kernel
                 // Tell the server to create an instance
                 string setcmd = Interop.NetworkSerializeCommand("instset", global::Interop.GetTypeName(obj.GetType()), "", new string[] { json });
                 string setid = SendReceiveMessage(setcmd);
-                Interop.NetworkDeserializeReturn(setid, out string instanceString, out Guid bogus);
+                Interop.NetworkDeserializeReturn(setid, out string instanceString, out Guid _);
 
                 // Update the ObjectStores & cache
                 Guid instanceID = Guid.Parse(instanceString);

@@ -591,8 +591,8 @@ public partial class VFS {
         if(ValidPath(newPath))
             throw new VFS.NodeExists();
         File ofile = (File) GetNode(oldPath);
-        object tmp = ofile.Value.GetType().IsValueType ? ofile.Value : ((ICloneable) ofile.Value).Clone();
-        ndir.AddFile(nname, tmp, ofile.Size, licenses: ofile.Licensed ? 1 : FILE_UNLICENSED);
+        object valueCopy = ofile.Value.GetType().IsValueType ? ofile.Value : ((ICloneable) ofile.Value).Clone();
+        ndir.AddFile(nname, valueCopy, ofile.Size, licenses: ofile.Licensed ? 1 : FILE_UNLICENSED);
     }
     public void MoveNode(string oldPath, string newPath, int licenses=1) {
         Directory odir = (Directory) GetNode(GetPathParent(oldPath));
@@ -735,8 +735,8 @@ public partial class VFS {
         foreach(Node tnode in targetDir.Children.Values) {
             if(tnode.IsFile()) {
                 File tfile = (File) tnode;
-                object tmp = tfile.Value.GetType().IsValueType ? tfile.Value : ((ICloneable) tfile.Value).Clone();
-                thisDir.AddFile(tfile.Name, tmp, tfile.Size, licenses: tfile.RawLicenses);
+                object valueCopy = tfile.Value.GetType().IsValueType ? tfile.Value : ((ICloneable) tfile.Value).Clone();
+                thisDir.AddFile(tfile.Name, valueCopy, tfile.Size, licenses: tfile.RawLicenses);
             } else {
                 MergeVFS(vfs, ((Directory) tnode).Path);
             }
