@@ -62,23 +62,19 @@ public class KOwner : Kernel
 
 	public int GetExperience(string name)
 	{
-		Character character = _context.Computer.Character;
-		return character.GetExperience(name);
+		return _context.Computer.Character.GetExperience(name);
 	}
 	public bool SetExperience(string name, int amount, bool relative)
 	{
-		Character character = _context.Computer.Character;
-		return character.SetExperience(name, amount, relative);
+		return _context.Computer.Character.SetExperience(name, amount, relative);
 	}
 	public bool IsFlagSet(string flag, int age)
 	{
-		Character character = _context.Computer.Character;
-		return character.IsFlagSet(flag, age);
+		return _context.Computer.Character.IsFlagSet(flag, age);
 	}
 	public void SetFlag(string flag)
 	{
-		Character character = _context.Computer.Character;
-		character.SetFlag(flag);
+		_context.Computer.Character.SetFlag(flag);
 	}
 
 	public bool ViewingTerminal()

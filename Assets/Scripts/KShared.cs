@@ -125,8 +125,7 @@ public class KShared : Kernel
     {
         var comp = _context.Computer.ID;
         _prepareComputer(_computerQueues, comp, partition, key);
-        var queue = _computerQueues[comp][partition][key];
-        return queue.ToArray();
+        return _computerQueues[comp][partition][key].ToArray();
     }
 
     /// <summary>

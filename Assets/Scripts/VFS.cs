@@ -568,8 +568,7 @@ public partial class VFS {
 public partial class VFS {
     public Node GetNode(string path) {
         Node cnode = Root;
-        var parts = path.Split('/');
-        foreach(string p in parts) {
+        foreach(string p in path.Split('/')) {
             if(p == "")
                 continue;
             cnode = ((Directory) cnode).GetNode(p);
