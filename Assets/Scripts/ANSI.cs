@@ -25,7 +25,7 @@ public class ANSI
 
     public static char GetLineChar(LineShape shape, LineType horizType, LineType vertType)
     {
-        char[][] arr =
+        char[][] lineChars =
         {
             new[]{'Ä', '³', 'Ú', '¿', 'À', 'Ù', 'Â', 'Á', 'Ã', '´', 'Å'},
             new[]{'Ä', 'º', 'Ö', '·', 'Ó', '½', 'Ò', 'Ð', 'Ç', '¶', '×'},
@@ -33,6 +33,6 @@ public class ANSI
             new[]{'Í', 'º', 'É', '»', 'È', '¼', 'Ë', 'Ê', 'Ì', '¹', 'Î'}
         };
 
-        return arr[(int)horizType*2+(int)vertType][(int)shape];
+        return lineChars[(int)horizType*2+(int)vertType][(int)shape];
     }
 }

@@ -231,8 +231,7 @@ public class Computer
 			}
 			else
 			{
-				Computer a;
-				Computers.TryRemove(ID, out a);
+				Computers.TryRemove(ID, out Computer _);
 			}
 		}
 	}
