@@ -201,8 +201,8 @@ public class Sapphire : Program {
                 UserLib.Forms.ShowQuestionDialog(boxAttributes, UGame.LookupString("Sapphire.Setup.1"), errorButtons, true);
             });
             character.FirstName = getInput(UGame.LookupString("Sapphire.Setup.2.Title"), UGame.LookupString("Sapphire.Setup.2.Body"), UGame.LookupString("Sapphire.Setup.2.Error"), 16, 13, null);
-            character.Username = getInput(UGame.LookupString("Sapphire.Setup.3.Title"), UGame.LookupString("Sapphire.Setup.3.Body"), UGame.LookupString("Sapphire.Setup.3.Error"), 16, 13, null);
-            character.Password = getInput(UGame.LookupString("Sapphire.Setup.4.Title"), UGame.LookupString("Sapphire.Setup.4.Body"), UGame.LookupString("Sapphire.Setup.4.Error"), 16, 13, "*");
+            character.Username = getInput(UGame.LookupString("Sapphire.Setup.3.Title"), UGame.LookupString("Sapphire.Setup.3.Body"), UGame.LookupString("Sapphire.Setup.3.Error"), Character.MAX_USERNAME, 13, null);
+            character.Password = getInput(UGame.LookupString("Sapphire.Setup.4.Title"), UGame.LookupString("Sapphire.Setup.4.Body"), UGame.LookupString("Sapphire.Setup.4.Error"), Character.MAX_PASSWORD, 13, "*");
             VProcess.Computer.BBS.Value.BBSName = getInput(UGame.LookupString("Sapphire.Setup.5.Title"), UGame.LookupString("Sapphire.Setup.5.Body"), UGame.LookupString("Sapphire.Setup.5.Error"), 16, 13, null);
             DefaultStatus = UGame.LookupString("Sapphire.Setup.Status");
             PlayComplete();
