@@ -169,7 +169,7 @@ public abstract class Character
 		WaitTiming = new Timing();
 	}
 
-	public virtual void Test()
+	public virtual void ResetWaitHandle()
 	{
 		_waitHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
 	}
