@@ -122,7 +122,7 @@ public class Computer
 					}
 				}
 			}
-			if (value > _lines && value <= 6)
+			if (value > _lines && value <= MAX_LINES)
 			{
 				for (int i = _lines; i < value; i++)
 				{
@@ -156,7 +156,7 @@ public class Computer
 					}
 				}
 			}
-			if (value > _modems && value <= 6)
+			if (value > _modems && value <= MAX_LINES)
 			{
 				for (int i = _modems; i < value; i++)
 				{
@@ -182,14 +182,14 @@ public class Computer
 	{
 		get
 		{
-			var n = ((VFS.Directory)VFS.GetNode("/")).Size;
+			var used = ((VFS.Directory)VFS.GetNode("/")).Size;
 			var BBSFilesID = "1154397a-1fde-40e9-85fa-88cd0e093eec"; // BBS Distribution - special case
 			var path = $"/System/ModuleData/BBS+Files_{BBSFilesID}/files";
 			if (VFS.ValidPath(path))
 			{
-				n -= ((VFS.Directory)VFS.GetNode(path)).Size;
+				used -= ((VFS.Directory)VFS.GetNode(path)).Size;
 			}
-			return n;
+			return used;
 		}
 	}
 
@@ -205,7 +205,7 @@ public class Computer
 	{
 		get
 		{
-			for (int i = -2; i < 6; i++)
+			for (int i = -2; i < MAX_LINES; i++)
 			{
 				if (_processes?.ContainsKey(i) == true && GetProcess(i).Modem.IsConnected())
 				{
@@ -231,8 +231,7 @@ public class Computer
 			}
 			else
 			{
-				Computer a;
-				Computers.TryRemove(ID, out a);
+				Computers.TryRemove(ID, out Computer _);
 			}
 		}
 	}

@@ -22,12 +22,12 @@ public class KInput : Kernel
 		[JsonProperty] public bool Simulated { get; private set; }
 		
 		[JsonConstructor]
-		public InputEvent(KeyPressed? keyboard = null, MouseState? mouse = null, Tag tag = null, bool Simulated = false)
+		public InputEvent(KeyPressed? keyboard = null, MouseState? mouse = null, Tag tag = null, bool simulated = false)
 		{
 			this.Keyboard = keyboard;
 			this.Mouse = mouse;
 			this.Tag = tag;
-			this.Simulated = Simulated;
+			this.Simulated = simulated;
 			
 		}
 	}
@@ -87,8 +87,8 @@ public class KInput : Kernel
 		[JsonProperty] public bool DoubleClick { get; private set; }
 		[JsonProperty] public object PrevLeftEvent { get; private set; }
 		
-		public static int PixelToCol(int pixelX) { return pixelX / 8; }
-		public static int PixelToRow(int pixelY) { return pixelY / 16; }
+		public static int PixelToCol(int pixelX) { return pixelX / KVideo.CHAR_WIDTH; }
+		public static int PixelToRow(int pixelY) { return pixelY / KVideo.CHAR_HEIGHT; }
 
 		[JsonConstructor]
 		public MouseState(int pixelX, int pixelY, bool[] buttons, float scroll, MouseState? prevMouseEvent)
@@ -223,8 +223,7 @@ public class KInput : Kernel
 		
 		if (inputEvent.Keyboard != null)
 		{
-			KeyPressed? evKeyPressed = inputEvent.Keyboard;
-			KeyPressed ev = evKeyPressed.Value;
+			KeyPressed ev = inputEvent.Keyboard.Value;
 		
 			List<VThread> threads = new List<VThread>(_context.Threads);
 			threads.Reverse();
@@ -260,8 +259,8 @@ public class KInput : Kernel
 			InputEvent[] eventQueue = _events.ToArray();
 			KeyPressed? prevKeyPressed = (eventQueue.Length == 0) ? (KeyPressed?)null : eventQueue[eventQueue.Length - 1].Keyboard;
 			
-			bool cond2 = (prevKeyPressed == null || inputEvent.Keyboard == null || prevKeyPressed.Value.Chr != inputEvent.Keyboard.Value.Chr || prevKeyPressed.Value.Code != inputEvent.Keyboard.Value.Code);
-			if (!dupeFilter.Value || cond2)
+			bool differsFromPrev = (prevKeyPressed == null || inputEvent.Keyboard == null || prevKeyPressed.Value.Chr != inputEvent.Keyboard.Value.Chr || prevKeyPressed.Value.Code != inputEvent.Keyboard.Value.Code);
+			if (!dupeFilter.Value || differsFromPrev)
 			{
 				_events.Add(inputEvent);
 			}
@@ -329,8 +328,8 @@ public class KInput : Kernel
 
 		if (keyRect == null) return false;
 
-		Tuple<Action<VThread>, Action<VThread>, VThread.RelayType> payloadB = vthread.HoverCallbacks[keyRect.Value];
-		_context.StartMethod(payloadB.Item1, vthread, payloadB.Item3);
+		Tuple<Action<VThread>, Action<VThread>, VThread.RelayType> payload = vthread.HoverCallbacks[keyRect.Value];
+		_context.StartMethod(payload.Item1, vthread, payload.Item3);
 		
 		return true;
 	}

@@ -103,7 +103,7 @@ public class Sapphire : Program {
                 HoverButtonCallback("More options");
             }, (vthread) => ResetStatus(), VThread.RelayType.Parent);
             var terminals = new List<int>();
-            for (int i = 0; i < 6; i ++)
+            for (int i = 0; i < Computer.MAX_LINES; i ++)
             {
                 int row = i;
                 UserLib.Input.RegisterHoverCallback(this.VThread, new Rect(29, 6 + i, 21, 1), (vthread) => {
@@ -122,36 +122,36 @@ public class Sapphire : Program {
                 try
                 {
                     var inputEvent = UserLib.Input.GetInputEvent(10);
-                    int resul = -1;
-                    if (resul == -1)
+                    int result = -1;
+                    if (result == -1)
                     {
-                        resul = UserLib.CheckButtons(inputEvent, allButtons[0]);
-                        if (resul == 0) this.VProcess.StartProgram(typeof(Terminal), new object[] { null });
-                        if (resul == 1) this.VProcess.StartProgram(typeof(FileManager));
-                        if (resul == 2) this.VProcess.StartProgram(typeof(Compiler));
+                        result = UserLib.CheckButtons(inputEvent, allButtons[0]);
+                        if (result == 0) this.VProcess.StartProgram(typeof(Terminal), new object[] { null });
+                        if (result == 1) this.VProcess.StartProgram(typeof(FileManager));
+                        if (result == 2) this.VProcess.StartProgram(typeof(Compiler));
                     }
-                    if (resul == -1)
+                    if (result == -1)
                     {
-                        resul = UserLib.CheckButtons(inputEvent, allButtons[1]);
-                        if (resul == 0) this.VProcess.StartProgram(typeof(Stats));
-                        if (resul == 1) this.VProcess.StartProgram(typeof(Calendar));
-                        if (resul == 2) this.VProcess.StartProgram(typeof(UserManager));
+                        result = UserLib.CheckButtons(inputEvent, allButtons[1]);
+                        if (result == 0) this.VProcess.StartProgram(typeof(Stats));
+                        if (result == 1) this.VProcess.StartProgram(typeof(Calendar));
+                        if (result == 2) this.VProcess.StartProgram(typeof(UserManager));
                     }
-                    if (resul == -1)
+                    if (result == -1)
                     {
-                        resul = UserLib.CheckButtons(inputEvent, allButtons[2]);
-                        if (resul == 0) this.VProcess.StartProgram(typeof(Configure));
-                        if (resul == 1) this.VProcess.StartProgram(typeof(Paint));
+                        result = UserLib.CheckButtons(inputEvent, allButtons[2]);
+                        if (result == 0) this.VProcess.StartProgram(typeof(Configure));
+                        if (result == 1) this.VProcess.StartProgram(typeof(Paint));
                     }
                     for (int i = 0; i < terminals.Count; i ++)
                     {
                         if (UserLib.CheckRect(inputEvent, default(KInput.KeyPressed), new Rect(29, 6 + i, 21, 1)))
                         {
                             this.VProcess.Computer.ActiveTerminal = terminals[i];
-                            resul = 0;
+                            result = 0;
                         }
                     }
-                    if (resul == -1) continue;
+                    if (result == -1) continue;
                 }
                 catch (TimeoutException)
                 {
@@ -201,8 +201,8 @@ public class Sapphire : Program {
                 UserLib.Forms.ShowQuestionDialog(boxAttributes, UGame.LookupString("Sapphire.Setup.1"), errorButtons, true);
             });
             character.FirstName = getInput(UGame.LookupString("Sapphire.Setup.2.Title"), UGame.LookupString("Sapphire.Setup.2.Body"), UGame.LookupString("Sapphire.Setup.2.Error"), 16, 13, null);
-            character.Username = getInput(UGame.LookupString("Sapphire.Setup.3.Title"), UGame.LookupString("Sapphire.Setup.3.Body"), UGame.LookupString("Sapphire.Setup.3.Error"), 16, 13, null);
-            character.Password = getInput(UGame.LookupString("Sapphire.Setup.4.Title"), UGame.LookupString("Sapphire.Setup.4.Body"), UGame.LookupString("Sapphire.Setup.4.Error"), 16, 13, "*");
+            character.Username = getInput(UGame.LookupString("Sapphire.Setup.3.Title"), UGame.LookupString("Sapphire.Setup.3.Body"), UGame.LookupString("Sapphire.Setup.3.Error"), Character.MAX_USERNAME, 13, null);
+            character.Password = getInput(UGame.LookupString("Sapphire.Setup.4.Title"), UGame.LookupString("Sapphire.Setup.4.Body"), UGame.LookupString("Sapphire.Setup.4.Error"), Character.MAX_PASSWORD, 13, "*");
             VProcess.Computer.BBS.Value.BBSName = getInput(UGame.LookupString("Sapphire.Setup.5.Title"), UGame.LookupString("Sapphire.Setup.5.Body"), UGame.LookupString("Sapphire.Setup.5.Error"), 16, 13, null);
             DefaultStatus = UGame.LookupString("Sapphire.Setup.Status");
             PlayComplete();
@@ -262,7 +262,7 @@ public class Sapphire : Program {
         });
 
         info = new List<List<string>>() { new List<string>() { "Recent Callers" } };
-        for (int node = 0; node < 6; node ++)
+        for (int node = 0; node < Computer.MAX_LINES; node ++)
         {
             try
             {

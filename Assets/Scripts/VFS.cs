@@ -418,10 +418,8 @@ using Directory = System.IO.Directory;
         }
 
         public File GetIndependentCopy(bool empty=false, int? licenses=null) {
-            string name = Name;
             object value = empty ? (object) new EmptyValue() : Value;
-            int size = Size;
-            return new File(name, value, null, size: size, licenses: licenses != null ? (int) licenses : RawLicenses, independent: true);
+            return new File(Name, value, null, size: Size, licenses: licenses != null ? (int) licenses : RawLicenses, independent: true);
         }
     }
 
@@ -570,8 +568,7 @@ public partial class VFS {
 public partial class VFS {
     public Node GetNode(string path) {
         Node cnode = Root;
-        var parts = path.Split('/');
-        foreach(string p in parts) {
+        foreach(string p in path.Split('/')) {
             if(p == "")
                 continue;
             cnode = ((Directory) cnode).GetNode(p);
@@ -593,8 +590,8 @@ public partial class VFS {
         if(ValidPath(newPath))
             throw new VFS.NodeExists();
         File ofile = (File) GetNode(oldPath);
-        object tmp = ofile.Value.GetType().IsValueType ? ofile.Value : ((ICloneable) ofile.Value).Clone();
-        ndir.AddFile(nname, tmp, ofile.Size, licenses: ofile.Licensed ? 1 : FILE_UNLICENSED);
+        object valueCopy = ofile.Value.GetType().IsValueType ? ofile.Value : ((ICloneable) ofile.Value).Clone();
+        ndir.AddFile(nname, valueCopy, ofile.Size, licenses: ofile.Licensed ? 1 : FILE_UNLICENSED);
     }
     public void MoveNode(string oldPath, string newPath, int licenses=1) {
         Directory odir = (Directory) GetNode(GetPathParent(oldPath));
@@ -662,7 +659,7 @@ public partial class VFS {
             pnode.Children.TryAdd(cfile.Name, cfile);
         } else {
             File cfile = (File) GetNode(vfsPath);
-            Type type = GetNameType(((object) jsonObj["Item2"]).ToString());
+            Type type = GetNameType(jsonObj["Item2"].ToString());
             cfile.Value = jsonObj["Item3"].ToObject(type);
         }
     }
@@ -737,8 +734,8 @@ public partial class VFS {
         foreach(Node tnode in targetDir.Children.Values) {
             if(tnode.IsFile()) {
                 File tfile = (File) tnode;
-                object tmp = tfile.Value.GetType().IsValueType ? tfile.Value : ((ICloneable) tfile.Value).Clone();
-                thisDir.AddFile(tfile.Name, tmp, tfile.Size, licenses: tfile.RawLicenses);
+                object valueCopy = tfile.Value.GetType().IsValueType ? tfile.Value : ((ICloneable) tfile.Value).Clone();
+                thisDir.AddFile(tfile.Name, valueCopy, tfile.Size, licenses: tfile.RawLicenses);
             } else {
                 MergeVFS(vfs, ((Directory) tnode).Path);
             }
