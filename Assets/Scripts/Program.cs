@@ -37,19 +37,19 @@ public abstract class Program
 		UserLib.Video.MouseCursor = "ArrowNormal";
 	}
 
-	public void OpenHelp(Guid text)
+	public void OpenHelp(Guid helpFileID)
 	{
 		var helpProcess = VProcess.Computer.GetProcess(-3);
 
-		var textFile = UserFile.UserFiles[text];
+		var textFile = UserFile.UserFiles[helpFileID];
 
-		var status = new Action<VThread>(
+		var showHelp = new Action<VThread>(
 			vthread =>
 				vthread.VProcess.UserLib.Forms.ShowHelpDialog(textFile.GetValue<UserFile.Text>().String, textFile.Name)
 		);
 
 		helpProcess.GetActiveThread().Exception = new Custom.ResetCustom(
-			status,
+			showHelp,
 			VProcess.Computer.ActiveTerminal,
 			textFile.Name,
 			VProcess.Owner.PhotoID
