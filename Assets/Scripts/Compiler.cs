@@ -40,7 +40,7 @@ public class Compiler : Program
         UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>("Exit Compiler", new KInput.InputEvent(new KInput.KeyPressed(false, KeyCode.X/*A-x*/, "x", new KInput.KeyModifierState(false, false, true)))));
         UserLib.Input.ShortcutKeys.Enqueue(new Tuple<string, KInput.InputEvent>("View Help", new KInput.InputEvent(new KInput.KeyPressed(true, KeyCode.F2, "\0"))));
 
-        List<string> categorySymbols = new List<string> { "A", "\u000F", "\u0013", "û", "X", "÷" };
+        List<string> statusSymbols = new List<string> { "A", "\u000F", "\u0013", "û", "X", "÷" };
         List<string> statusColors = new List<string> { "white", "ltgreen", "ltyellow", "ltcyan", "ltred", "ltmagenta" };
         List<string> statusDescs = new List<string> { "All source code", "Ready to compile", "In progress", "Already compiled", "Missing dependencies", "Not enough disk space" };
 
@@ -48,8 +48,8 @@ public class Compiler : Program
 
         // Populate category list
         HashSet<string> categories = new HashSet<string>();
-        foreach (Recipe _rec in Recipe.Recipes.Values.Where(x => x.Buildable))
-            categories.Add(_rec.Category);
+        foreach (Recipe recipe in Recipe.Recipes.Values.Where(x => x.Buildable))
+            categories.Add(recipe.Category);
 
         var categoryList = new List<string>(categories);
         categoryList.Sort();
@@ -60,8 +60,8 @@ public class Compiler : Program
 
         // Populate status list
         var statusValues = new List<List<string>>();
-        for (int s = 0; s < categorySymbols.Count; s++)
-            statusValues.Add(new List<string> { "[<<A:" + statusColors[s] + ":cyan>>" + categorySymbols[s] + "<<A:white:cyan>>]", statusDescs[s], categorySymbols[s] });
+        for (int s = 0; s < statusSymbols.Count; s++)
+            statusValues.Add(new List<string> { "[<<A:" + statusColors[s] + ":cyan>>" + statusSymbols[s] + "<<A:white:cyan>>]", statusDescs[s], statusSymbols[s] });
 
         const int widthTypes = 30;
 
@@ -88,7 +88,7 @@ public class Compiler : Program
             new TableColAttribute(0, new KVideo.TextAttribute(Color16.White, Color16.Blue), TableColAttribute.TextAlignment.Left),
         };
 
-        var statusTableCols = new List<TableColAttribute>
+        var typeHeaderCols = new List<TableColAttribute>
         {
             new TableColAttribute(2, new KVideo.TextAttribute(Color16.White, Color16.Blue), TableColAttribute.TextAlignment.Left),
             new TableColAttribute(widthTypes - 2 - 7, new KVideo.TextAttribute(Color16.LtYellow, Color16.Blue), TableColAttribute.TextAlignment.Left),
@@ -97,7 +97,7 @@ public class Compiler : Program
         };
         
         var typeSelectAttrs = new SelectAttributes(new BoxAttributes(widthTypes - 2, 6, new KVideo.TextAttribute(Color16.White, Color16.Blue), 0, null, null, false, null, 3, 9),
-            sourceRows, Color16.Cyan, typeTableCols, statusTableCols);
+            sourceRows, Color16.Cyan, typeTableCols, typeHeaderCols);
 
         var categoryTableCols = new List<TableColAttribute>
         {
@@ -107,7 +107,7 @@ public class Compiler : Program
         var categoryButtons = ButtonAttribute.GenList(new List<string> { "OK", "Cancel" });
         var categorySelectAttrs = new SelectAttributes(SmSelectBoxAttributes.Copy(title: "Select Type"), categoryValues, Color16.Blue, categoryTableCols, null, 1);
 
-        var statusTableCols2 = new List<TableColAttribute>
+        var statusTableCols = new List<TableColAttribute>
         {
             new TableColAttribute(6, new KVideo.TextAttribute(Color16.White, Color16.Cyan), TableColAttribute.TextAlignment.Left),
             new TableColAttribute(24 - 3, new KVideo.TextAttribute(Color16.White, Color16.Cyan), TableColAttribute.TextAlignment.Left),
@@ -115,7 +115,7 @@ public class Compiler : Program
         };
 
         var statusButtons = ButtonAttribute.GenList(new List<string> { "OK", "Cancel" });
-        var statusSelectAttrs = new SelectAttributes(SmSelectBoxAttributes.Copy(title: "Select Status"), statusValues, Color16.Blue, statusTableCols2, null, 1);
+        var statusSelectAttrs = new SelectAttributes(SmSelectBoxAttributes.Copy(title: "Select Status"), statusValues, Color16.Blue, statusTableCols, null, 1);
 
 
         // Populate all sources list
@@ -141,7 +141,7 @@ public class Compiler : Program
 
                 sourceRows.Add(new List<string>
                 {
-                    "<<A:" + statusColors[s] + ":blue>>" + categorySymbols[s],
+                    "<<A:" + statusColors[s] + ":blue>>" + statusSymbols[s],
                     recipe.Name,
                     recipe.GetQuantityBuilt(VProcess.Computer) + "",
                     recipe.ID + ""
@@ -149,8 +149,8 @@ public class Compiler : Program
             }
 
             Recipe activeRecipe = typeSelectAttrs.Empty ? null : Recipe.Recipes[Guid.Parse(sourceRows[typeSelectAttrs.SelectRow + 1][3])];
-            var validedDetailsResult = GetDetailsStatus(activeRecipe, false);
-            var validedCompileResult = GetCompileStatus(statusDescs, activeRecipe, false);
+            var detailsValid = GetDetailsStatus(activeRecipe, false);
+            var compileValid = GetCompileStatus(statusDescs, activeRecipe, false);
 
             var categoryTypeBoxRect = new Rect(9, 7, 9, 1);
             UserLib.Video.Print(string.Format("<<P:{0}:{1}>><<A:white:black>>{2}<<R:-8:0>><<T:{3}>>{4}", categoryTypeBoxRect.X, categoryTypeBoxRect.Y, new string('\0', 8), categoryTypeBoxRect.Cols - 1, categoryValues[categorySelectAttrs.SelectRow][0]));
@@ -164,8 +164,8 @@ public class Compiler : Program
 
             var buttons = new List<ButtonAttribute>
             {
-                new ButtonAttribute("Details", 0, true, false, !validedDetailsResult),
-                new ButtonAttribute("Compile", 0, false, false, !validedCompileResult)
+                new ButtonAttribute("Details", 0, true, false, !detailsValid),
+                new ButtonAttribute("Compile", 0, false, false, !compileValid)
             };
 
             UserLib.Forms.DrawButtons(19, buttons);
@@ -233,12 +233,12 @@ public class Compiler : Program
             // Source
             if (!processed)
             {
-                var result2 = new SelectResult();
-                processed = UserLib.Forms.ProcessSelect(inputEvent, typeSelectAttrs, out result2);
+                var sourceSelectResult = new SelectResult();
+                processed = UserLib.Forms.ProcessSelect(inputEvent, typeSelectAttrs, out sourceSelectResult);
 
-                typeSelectAttrs = result2.SelectAttributes;
+                typeSelectAttrs = sourceSelectResult.SelectAttributes;
 
-                if (result2.Confirmed && validedDetailsResult)
+                if (sourceSelectResult.Confirmed && detailsValid)
                     ShowDetails(activeRecipe);
             }
  
@@ -262,16 +262,16 @@ public class Compiler : Program
 
         Rect iconRect = new Rect(descRect.X + descRect.Cols + 1, descRect.Y, 14, descRect.Rows);
 
-        var viewport1 = new Viewport("compiler-desc", descRect);
-        var viewport2 = new Viewport("compiler-icon", iconRect);
+        var descViewport = new Viewport("compiler-desc", descRect);
+        var iconViewport = new Viewport("compiler-icon", iconRect);
 
         UserLib.Video.Print("<<S:white:blue:1>><<P:0:0>>", stackName: "compiler-icon");
         UserLib.Video.Print("<<S:white:blue:1>><<P:0:0>>", stackName: "compiler-desc");
 
         if (activeRecipe == null)
         {
-            UserLib.Forms.DrawViewport(viewport1, 0, 0);
-            UserLib.Forms.DrawViewport(viewport2, 0, 0);
+            UserLib.Forms.DrawViewport(descViewport, 0, 0);
+            UserLib.Forms.DrawViewport(iconViewport, 0, 0);
         }
         else
         {
@@ -285,7 +285,7 @@ public class Compiler : Program
                 UserLib.Video.Print(ready ? "<<A:ltgreen:blue>>All Requirements Met" : "<<A:ltred:blue>>Missing Requirements", stackName: "compiler-desc");
             }
 
-            UserLib.Forms.DrawViewport(viewport1, 0, 0);
+            UserLib.Forms.DrawViewport(descViewport, 0, 0);
 
             if (UserFile.UserFiles.ContainsKey(activeRecipe.ID))
             {
@@ -293,7 +293,7 @@ public class Compiler : Program
                 UserLib.Video.Print(iconText ?? "", stackName: "compiler-icon");
             }
             
-            UserLib.Forms.DrawViewport(viewport2, 0, 0);
+            UserLib.Forms.DrawViewport(iconViewport, 0, 0);
         }
     }    
 
@@ -459,24 +459,24 @@ public class Compiler : Program
 
     private bool GetDetailsStatus(Recipe activeRecipe, bool update)
     {
-        var valid = false;
+        var invalid = false;
         var status = "View compile requirement details";
 
         if (activeRecipe == null)
         {
-            valid = true;
+            invalid = true;
             status = "Cannot view details: No source code selected";
         }
         else if (activeRecipe.GetStatus(VProcess.Computer) == Recipe.StatusType.Built)
         {
-            valid = true;
+            invalid = true;
             status = "Cannot view details: Already compiled";
         }
 
         if (update)
             UserLib.Forms.DrawStatus(status);
         
-        return !valid;
+        return !invalid;
     }
 
     private bool GetCompileStatus(List<string> statusDescs, Recipe activeRecipe, bool update)
