@@ -72,30 +72,30 @@ public class Calendar : Program
         DefaultStatus = "Event Calendar";
 
         // Show select window
-        List<TableColAttribute> columnAttributesHeader = new List<TableColAttribute>
+        List<TableColAttribute> eventCols = new List<TableColAttribute>
         {
             new TableColAttribute(6, new KVideo.TextAttribute(Color16.White, Color16.Blue)),
             new TableColAttribute(20, new KVideo.TextAttribute(Color16.White, Color16.Blue)),
             new TableColAttribute(0, new KVideo.TextAttribute(Color16.White, Color16.Blue))
         };
 
-        List<TableColAttribute> columnAttributes = new List<TableColAttribute>
+        List<TableColAttribute> eventHeaderCols = new List<TableColAttribute>
         {
             new TableColAttribute(6, new KVideo.TextAttribute(Color16.LtYellow, Color16.Blue)),
             new TableColAttribute(20, new KVideo.TextAttribute(Color16.LtYellow, Color16.Blue)),
             new TableColAttribute(0, new KVideo.TextAttribute(Color16.White, Color16.Blue))
         };
 
-        var selectAttrs = new UserLib.SelectAttributes(new BoxAttributes(27, 12, new KVideo.TextAttribute(Color16.White, Color16.Blue), 0, null, null, false, null, 3, 9), events, Color16.Cyan, columnAttributesHeader, columnAttributes);
+        var selectAttrs = new UserLib.SelectAttributes(new BoxAttributes(27, 12, new KVideo.TextAttribute(Color16.White, Color16.Blue), 0, null, null, false, null, 3, 9), events, Color16.Cyan, eventCols, eventHeaderCols);
 
-        List<TableColAttribute> columnAttributeHeader = new List<TableColAttribute>
+        List<TableColAttribute> categoryCols = new List<TableColAttribute>
         {
             new TableColAttribute(15, new KVideo.TextAttribute(Color16.White, Color16.Cyan)),
             new TableColAttribute(0, new KVideo.TextAttribute(Color16.White, Color16.Cyan))
         };
 
         List<UserLib.ButtonAttribute> categoryButtons = UserLib.ButtonAttribute.GenList(new List<string>() { "OK", "Cancel" });
-        var categorySelectAttrs = new UserLib.SelectAttributes(Styles.SmSelectBoxAttributes.Copy(title: "Select Events"), categories, Color16.Blue, columnAttributeHeader, null, 1);
+        var categorySelectAttrs = new UserLib.SelectAttributes(Styles.SmSelectBoxAttributes.Copy(title: "Select Events"), categories, Color16.Blue, categoryCols, null, 1);
 
         while (true)
         {
