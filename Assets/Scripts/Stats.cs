@@ -119,7 +119,7 @@ public class Stats : Program
             ResetStatus(true);
 
             // Get next input event
-            if (CheckRect(UserLib.Input.GetInputEvent(), new KInput.KeyPressed(true, (KeyCode)0, "\0"), dateDropdownRect, 0))
+            if (CheckRect(UserLib.Input.GetInputEvent(), new KInput.KeyPressed(true, KeyCode.None, "\0"), dateDropdownRect, 0))
             {
                 // Dates Select dialog
                 SelectResult categorySelectResult = new SelectResult();
