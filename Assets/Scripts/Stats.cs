@@ -103,14 +103,14 @@ public class Stats : Program
             }
 
             // Set up column attributes for stats panel
-            var userCols = TableColAttribute.GenList(new List<int>() { -1, -2, -1, 8 }, attr: new TextAttribute(Color16.LtYellow, Color16.Blue, TextAttribute.TextVisibility.Solid));
+            var statCols = TableColAttribute.GenList(new List<int>() { -1, -2, -1, 8 }, attr: new TextAttribute(Color16.LtYellow, Color16.Blue, TextAttribute.TextVisibility.Solid));
 
             // Highlight labels
-            userCols[1] = userCols[1].Copy(attr: new TextAttribute(Color16.White, Color16.Blue, TextAttribute.TextVisibility.Solid));
-            userCols[3] = userCols[3].Copy(attr: new TextAttribute(Color16.White, Color16.Blue, TextAttribute.TextVisibility.Solid));
+            statCols[1] = statCols[1].Copy(attr: new TextAttribute(Color16.White, Color16.Blue, TextAttribute.TextVisibility.Solid));
+            statCols[3] = statCols[3].Copy(attr: new TextAttribute(Color16.White, Color16.Blue, TextAttribute.TextVisibility.Solid));
 
             // Draw table
-            UserLib.Forms.PrintTable(tableData, new Rect(3, 9, 74, 10), userCols, null, 0, true, null, null);
+            UserLib.Forms.PrintTable(tableData, new Rect(3, 9, 74, 10), statCols, null, 0, true, null, null);
 
             // Set up hover callback for the dropdown
             UserLib.Input.RegisterHoverCallback(VThread, dateDropdownRect, vthread => UserLib.Forms.DrawStatus("Select range of time to display"), vthread => ResetStatus(false), VThread.RelayType.Parent);
