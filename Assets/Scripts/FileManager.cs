@@ -46,11 +46,11 @@ public class FileManager : Program
             "View Help",
             new KInput.InputEvent(new KInput.KeyPressed(true, KeyCode.F2, "\0"))));
 
-        var directoriesString = UserFile.GetTypes() // List of dir paths
+        var directoryPaths = UserFile.GetTypes() // List of dir paths
             .Select(x => UserFile.GetProperties(x).Item1)
             .OrderBy(x => x.Split('/').Last())
             .ToList();
-        var directories = directoriesString // List of ["Name"]
+        var directories = directoryPaths // List of ["Name"]
             .Select(x => new List<string> { x.Split('/').Last() })
             .ToList();
         var files = new List<List<string>>();
@@ -97,7 +97,7 @@ public class FileManager : Program
             files.Clear();
             files.Add(new List<string> { "Name", "Viewed", "Size", "Licenses", "Usage", "" });
 
-            VFS.Directory currentDir = (VFS.Directory)VProcess.Computer.VFS.GetNode(directoriesString[directorySelectAttrs.SelectRow]);
+            VFS.Directory currentDir = (VFS.Directory)VProcess.Computer.VFS.GetNode(directoryPaths[directorySelectAttrs.SelectRow]);
             foreach (var file in new VFS.DirectoryDictionary<object>(currentDir).Values)
             {
                 var viewedString = FileViewable(file.File) ? (VProcess.Computer.Character.FilesViewed.Contains(file.File.Path) ? "Yes" : "No") : "N/A";
@@ -122,7 +122,7 @@ public class FileManager : Program
 
             var dirDisp = new Rect(14, 7, 16, 1);
             UserLib.Video.Print($"<<P:{dirDisp.X}:{dirDisp.Y}>><<A:white:black>>{new string('\0', 15)}<<R:-15:0>><<T:{dirDisp.Cols - 1}>>{directories[directorySelectAttrs.SelectRow][0]}");
-            var dirUsedK = VProcess.Computer.VFS.GetNode(directoriesString[directorySelectAttrs.SelectRow]).Size / 1024;
+            var dirUsedK = VProcess.Computer.VFS.GetNode(directoryPaths[directorySelectAttrs.SelectRow]).Size / 1024;
             var diskFreeK = VProcess.Computer.DiskFree / 1024;
             UserLib.Video.Print($"<<P:44:7>><<A:white:blue>>{new string('\0', 7)}<<R:-7:0>>{dirUsedK:N0}K");
             UserLib.Video.Print($"<<P:69:7>><<A:white:blue>>{new string('\0', 7)}<<R:-7:0>>{diskFreeK:N0}K");
@@ -321,8 +321,8 @@ public class FileManager : Program
         {
             if(sell)
             {
-                var BBSFilesModule = (BBS.Files)VProcess.Computer.BBS.Value.Modules["1154397a-1fde-40e9-85fa-88cd0e093eec"].Value;
-                BBSFilesModule.MoveFile(file, licenses);
+                var filesModule = (BBS.Files)VProcess.Computer.BBS.Value.Modules["1154397a-1fde-40e9-85fa-88cd0e093eec"].Value;
+                filesModule.MoveFile(file, licenses);
             }
             else
             {
