@@ -187,13 +187,13 @@ public class Recipe
     public static void StrToCallbacks(string callbackStr, List<Func<Computer, bool, Guid, int, bool>> callbacks)
     {
         callbacks.Clear();
-        var callbacksStr = callbackStr.TrimEnd(',').Split(',');
-        if (callbacksStr[0] == "")
+        var callbackNames = callbackStr.TrimEnd(',').Split(',');
+        if (callbackNames[0] == "")
             return;
 
-        foreach (string callbackStr2 in callbacksStr)
+        foreach (string callbackName in callbackNames)
         {
-            string[] splitStr = callbackStr2.Split('.');
+            string[] splitStr = callbackName.Split('.');
             var type = Type.GetType(string.Join(".", splitStr.Take(splitStr.Count() - 1)));
             System.Reflection.MethodInfo info = type.GetMethod(splitStr[splitStr.Count() - 1]);
             callbacks.Add((Func<Computer, bool, Guid, int, bool>)Delegate.CreateDelegate(typeof(Func<Computer, bool, Guid, int, bool>), info));
@@ -283,12 +283,12 @@ public class Recipe
             return StatusType.InProgress;
 
         // Has it been built?
-        bool built = false;
+        bool canBuild = false;
         foreach (var callback in Callbacks)
         {
-            built = built || callback(computer, false, ID, prod.Item3);
+            canBuild = canBuild || callback(computer, false, ID, prod.Item3);
         }
-        if (!built)
+        if (!canBuild)
             return StatusType.Built;
 
         var res = true;
