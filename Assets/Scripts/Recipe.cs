@@ -291,14 +291,13 @@ public class Recipe
         if (!canBuild)
             return StatusType.Built;
 
-        var res = true;
+        var sufficient = true;
         var reqs = GetAvailRequirements(computer);
         foreach (var req in reqs)
         {
-            bool req_res = req.Item3 >= req.Item2 && req.Item3 > 0;
-            res &= req_res;
+            sufficient &= req.Item3 >= req.Item2 && req.Item3 > 0;
         }
-        if (!res)
+        if (!sufficient)
             return StatusType.Insufficient;
 
         return StatusType.Ready;
