@@ -166,8 +166,7 @@ public class Contract
 
     public float ProgressPercent(Computer computer)
     {
-        float clamp01 = (float)Math.Min(1, Progress / (float)GetAdjustedTime(computer));
-        return clamp01;
+        return Math.Min(1, Progress / (float)GetAdjustedTime(computer));
     }
 
     public Dictionary<string, int> MissingStats(Character character)

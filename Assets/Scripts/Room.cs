@@ -64,8 +64,7 @@ public class Room
 
     public void ReceivePackage(string category, int item)
     {
-        Tuple<string, int> tup = new Tuple<string, int>(category, item);
-        PackagesHallway.Add(tup);
+        PackagesHallway.Add(new Tuple<string, int>(category, item));
         UGame.Instance.Notifications.Enqueue(("Package Delivered", "doorknock"));
     }
 
