@@ -678,15 +678,15 @@ public class Paint : Program
         int curWidth = _cursorCols, curHeight = _cursorRows;
 
         // Clip
-        var startX2 = Math.Max(0, Math.Min(VProcess.Video.GetDims("base").Cols - 1, startX));
-        var startY2 = Math.Max(0, Math.Min(VProcess.Video.GetDims("base").Rows - 2, startY));
-        curWidth -= startX2 - startX;
-        curHeight -= startY2 - startY;
+        var clippedX = Math.Max(0, Math.Min(VProcess.Video.GetDims("base").Cols - 1, startX));
+        var clippedY = Math.Max(0, Math.Min(VProcess.Video.GetDims("base").Rows - 2, startY));
+        curWidth -= clippedX - startX;
+        curHeight -= clippedY - startY;
 
-        curWidth = Math.Min(curWidth, VProcess.Video.GetDims("base").Cols - startX2);
-        curHeight = Math.Min(curHeight, VProcess.Video.GetDims("base").Rows - 1 - startY2);
+        curWidth = Math.Min(curWidth, VProcess.Video.GetDims("base").Cols - clippedX);
+        curHeight = Math.Min(curHeight, VProcess.Video.GetDims("base").Rows - 1 - clippedY);
 
-        return new Rect(startX2, startY2, curWidth, curHeight);
+        return new Rect(clippedX, clippedY, curWidth, curHeight);
     }
 
     // Transfer the selection to the clipboard
@@ -1451,8 +1451,8 @@ public class Paint : Program
     {
         Func<string> convert = null;
 
-        var isPNG = Regex.Match(args[0].ToLower(), @"((\.png)|(\.jpg)|(\.jpeg))$").Success;
-        if (isPNG) 
+        var isImage = Regex.Match(args[0].ToLower(), @"((\.png)|(\.jpg)|(\.jpeg))$").Success;
+        if (isImage) 
         {
             var newTexture = new Texture2D(1, 1);
             var fileData = File.ReadAllBytes(args[0]);
