@@ -103,7 +103,7 @@ public class Stats : Program
             }
 
             // Set up column attributes for stats panel
-            var statCols = TableColAttribute.GenList(new List<int>() { -1, -2, -1, 8 }, attr: new TextAttribute(Color16.LtYellow, Color16.Blue, TextAttribute.TextVisibility.Solid));
+            var statCols = TableColAttribute.GenList(new List<int>() { TableColAttribute.COL_WIDTH_AUTO, TableColAttribute.COL_WIDTH_REMAINING, TableColAttribute.COL_WIDTH_AUTO, 8 }, attr: new TextAttribute(Color16.LtYellow, Color16.Blue, TextAttribute.TextVisibility.Solid));
 
             // Highlight labels
             statCols[1] = statCols[1].Copy(attr: new TextAttribute(Color16.White, Color16.Blue, TextAttribute.TextVisibility.Solid));
