@@ -321,7 +321,7 @@ public class FileManager : Program
         {
             if(sell)
             {
-                var filesModule = (BBS.Files)VProcess.Computer.BBS.Value.Modules["1154397a-1fde-40e9-85fa-88cd0e093eec"].Value;
+                var filesModule = (BBS.Files)VProcess.Computer.BBS.Value.Modules[BBS.Files.RECIPE_GUID].Value;
                 filesModule.MoveFile(file, licenses);
             }
             else
@@ -376,7 +376,7 @@ public class FileManager : Program
     }
     bool GetSellStatus(VFS.File file, bool update = true)
     {
-        bool downloadsInstalled = VProcess.Computer.BBS.Value.Modules.ContainsKey("1154397a-1fde-40e9-85fa-88cd0e093eec");
+        bool downloadsInstalled = VProcess.Computer.BBS.Value.Modules.ContainsKey(BBS.Files.RECIPE_GUID);
 
         string error = null;
         if (file == null)
