@@ -39,7 +39,7 @@ public abstract class Program
 
 	public void OpenHelp(Guid helpFileID)
 	{
-		var helpProcess = VProcess.Computer.GetProcess(-3);
+		var helpProcess = VProcess.Computer.GetProcess((int)Computer.SpecialTerms.Custom);
 
 		var textFile = UserFile.UserFiles[helpFileID];
 
@@ -57,6 +57,6 @@ public abstract class Program
 
 		helpProcess.IRQ();
 
-		VProcess.Computer.ActiveTerminal = -3;
+		VProcess.Computer.ActiveTerminal = (int)Computer.SpecialTerms.Custom;
 	}
 }
