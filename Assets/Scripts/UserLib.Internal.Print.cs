@@ -297,7 +297,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         return output;
     }
 
-    /// <inheritdoc cref="IServerUserLib.PrintChar(char, KVideo.TextAttribute?, bool, bool, string, int?)" />
+    /// <inheritdoc cref="IInternal.PrintChar(char, KVideo.TextAttribute?, bool, bool, string, int?)" />
     void IInternal.PrintChar(char chr, KVideo.TextAttribute? attr, bool textMode, bool allowRealistic, string stackName, int? layerIdx)
     {
         KVideo video = VProcess.Video;
@@ -565,7 +565,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         }
     }
 
-    /// <inheritdoc cref="IServerUserLib.RegisterInteropTask(string, bool, Guid)" />
+    /// <inheritdoc cref="IInternal.RegisterInteropTask(string, bool, Guid)" />
     Guid IInternal.RegisterInteropTask(string actionJSON, bool final, Guid task)
     {
         Interop interop = VProcess.Interop;
@@ -605,7 +605,7 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
         VProcess.Interop.Tasks[task].Reset();
     }
 
-    /// <inheritdoc cref="IServerUserLib.Modem" />
+    /// <inheritdoc cref="IClientUserLib.Modem" />
     public IModem Modem => AccessUserLib<IModem>(this);
 
     // Backwards compat
@@ -614,22 +614,22 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     int IModem.Session => VProcess.Modem.Session;
     BlockingCollection<Tuple<Task, int>> IModem.ActionQueue => VProcess.Modem.ActionQueue;
 
-    /// <inheritdoc cref="IServerUserLib.Modem_Connect(string, out KModem)" />
+    /// <inheritdoc cref="IModem.Connect(string, out KModem)" />
     KModem.ConnectResult IModem.Connect(string number, out KModem bbsModem) => VProcess.Modem.Connect(number, out bbsModem);
-    /// <inheritdoc cref="IServerUserLib.Modem_Hangup()" />
+    /// <inheritdoc cref="IModem.Hangup()" />
     void IModem.Hangup() => VProcess.Modem.Hangup();
-    /// <inheritdoc cref="IServerUserLib.Modem_SendRemoteCancel()" />
+    /// <inheritdoc cref="IModem.SendRemoteCancel()" />
     void IModem.SendRemoteCancel() => VProcess.Modem.SendRemoteCancel();
-    /// <inheritdoc cref="IServerUserLib.Modem_WaitConnectEvent(KModem.ConnectState)" />
+    /// <inheritdoc cref="IModem.WaitConnectEvent(KModem.ConnectState)" />
     void IModem.WaitConnectEvent(KModem.ConnectState state) => VProcess.Modem.WaitConnectEvent(state);
-    /// <inheritdoc cref="IServerUserLib.Modem_SetConnectEvent(KModem.ConnectState)" />
+    /// <inheritdoc cref="IModem.SetConnectEvent(KModem.ConnectState)" />
     void IModem.SetConnectEvent(KModem.ConnectState state) => VProcess.Modem.SetConnectEvent(state);
     void IModem.ResetConnectEvents() => VProcess.Modem.ResetConnectEvents();
-    /// <inheritdoc cref="IServerUserLib.Modem_GetAction(System.Threading.CancellationToken)" />
+    /// <inheritdoc cref="IModem.GetAction(System.Threading.CancellationToken)" />
     Tuple<Task, int> IModem.GetAction(System.Threading.CancellationToken cancellationToken) => VProcess.Modem.GetAction(cancellationToken);
-    /// <inheritdoc cref="IServerUserLib.Modem_IsConnected()" />
+    /// <inheritdoc cref="IModem.IsConnected()" />
     bool IModem.IsConnected() => VProcess.Modem.IsConnected();
-    /// <inheritdoc cref="IServerUserLib.Modem_GetTransferTime(int)" />
+    /// <inheritdoc cref="IModem.GetTransferTime(int)" />
     TimeSpan IModem.GetTransferTime(int size) => VProcess.Modem.GetTransferTime(size);
 
     /// <inheritdoc cref="IServerUserLib.Network" />
@@ -639,13 +639,13 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     KNetwork.ClientType INetwork.Type => VProcess.Network.Type;
     KNetwork.ClientType INetwork.RemoteType => VProcess.Network.RemoteType;
 
-    /// <inheritdoc cref="IServerUserLib.Network_ClientConnect(string)" />
+    /// <inheritdoc cref="INetwork.ClientConnect(string)" />
     bool INetwork.ClientConnect(string hostname) => VProcess.Network.ClientConnect(hostname);
-    /// <inheritdoc cref="IServerNetwork.Network_DataConnect(string)" />
+    /// <inheritdoc cref="INetwork.DataConnect(string)" />
     bool INetwork.DataConnect(string hostname) => VProcess.Network.DataConnect(hostname);
-    /// <inheritdoc cref="IServerUserLib.Network_Disconnect()" />
+    /// <inheritdoc cref="INetwork.Disconnect()" />
     void INetwork.Disconnect() => VProcess.Network.Disconnect();
-    /// <inheritdoc cref="IServerUserLib.Network_GetConnectedIP()" />
+    /// <inheritdoc cref="INetwork.GetRemoteAddress()" />
     string INetwork.GetRemoteAddress() => VProcess.Network.GetRemoteAddress();
     public double Ping() => 0;
 
@@ -660,17 +660,17 @@ public partial class UserLib : IAudio, IBBS, IForms, IInput, IInternal, IModem, 
     int IOwner.DiskFree => VProcess.Owner.DiskFree;
     Character.SleepType IOwner.Sleeping => VProcess.Owner.Sleeping;
 
-    /// <inheritdoc cref="IOwner.Owner_ProcessTag(Tag)" />
+    /// <inheritdoc cref="IOwner.ProcessTag(Tag)" />
     void IOwner.ProcessTag(Tag tag) => VProcess.Owner.ProcessTag(tag);
-    /// <inheritdoc cref="IOwner.Owner_GetExperience(string)" />
+    /// <inheritdoc cref="IOwner.GetExperience(string)" />
     int IOwner.GetExperience(string name) => VProcess.Owner.GetExperience(name);
-    /// <inheritdoc cref="IOwner.Owner_SetExperience(string, int, bool)" />
+    /// <inheritdoc cref="IOwner.SetExperience(string, int, bool)" />
     bool IOwner.SetExperience(string name, int amount, bool relative) => VProcess.Owner.SetExperience(name, amount, relative);
-    /// <inheritdoc cref="IOwner.Owner_IsFlagSet(string, int)" />
+    /// <inheritdoc cref="IOwner.IsFlagSet(string, int)" />
     bool IOwner.IsFlagSet(string flag, int age) => VProcess.Owner.IsFlagSet(flag, age);
-    /// <inheritdoc cref="IOwner.Owner_SetFlag(string)" />
+    /// <inheritdoc cref="IOwner.SetFlag(string)" />
     void IOwner.SetFlag(string flag) => VProcess.Owner.SetFlag(flag);
-    /// <inheritdoc cref="IOwner.Owner_IsViewingTerminal()" />
+    /// <inheritdoc cref="IOwner.ViewingTerminal()" />
     public bool ViewingTerminal() => VProcess.Owner.ViewingTerminal();
 
     // Media commands
