@@ -14,18 +14,18 @@ public partial class BBS : BBS.IConfigurable
         public void MainNetwork() {
             BBS bbs = VThread.VProcess.Computer.BBS.Value;
             bool expectedHangup = false;
-            bool IsData = UserLib.Network.RemoteType == KNetwork.ClientType.Data;
-            bool IsClient = UserLib.Network.RemoteType == KNetwork.ClientType.Client;
+            bool isData = UserLib.Network.RemoteType == KNetwork.ClientType.Data;
+            bool isClient = UserLib.Network.RemoteType == KNetwork.ClientType.Client;
 
             try
             {
-                if (IsData)
+                if (isData)
                 {
                     UGame.Log("Starting up Interop data", UGame.LogLevel.Debug);
                     UserLib.Utils.StartInterop(Interop.InteropType.Network, Guid.Empty, null, true);
                 }
 
-                if (IsClient)
+                if (isClient)
                 {
                     UGame.Log("Starting up Interop server", UGame.LogLevel.Debug);
                     UserLib.Utils.StartInterop(Interop.InteropType.Network, Guid.Empty, null, false);
@@ -68,12 +68,12 @@ public partial class BBS : BBS.IConfigurable
             }
             catch (VProcess.ThreadTerminated exc)
             {
-                UGame.Log($"BBS Server (network - {(IsData ? "data" : "server")}): Shutting down", UGame.LogLevel.Debug);
+                UGame.Log($"BBS Server (network - {(isData ? "data" : "server")}): Shutting down", UGame.LogLevel.Debug);
                 throw;
             }
             catch (Exception exc) when (VThread.IsSignalException(exc))
             {
-                UGame.Log($"BBS Server (network - {(IsData ? "data" : "server")}): Client disconnected", UGame.LogLevel.Debug);
+                UGame.Log($"BBS Server (network - {(isData ? "data" : "server")}): Client disconnected", UGame.LogLevel.Debug);
             }
         }
 

@@ -54,7 +54,7 @@ public class KShared : Kernel
     {
         var compid = _context.Computer.ID;
 
-        _prepareComputer(_computerStore, compid, partition);
+        PrepareComputer(_computerStore, compid, partition);
 
         return _computerStore[compid][partition][key];
     }
@@ -66,7 +66,7 @@ public class KShared : Kernel
     {
         var compid = _context.Computer.ID;
 
-        _prepareComputer(_computerStore, compid, partition);
+        PrepareComputer(_computerStore, compid, partition);
 
         return _computerStore[compid][partition];
     }
@@ -86,7 +86,7 @@ public class KShared : Kernel
     {
         var compid = _context.Computer.ID;
 
-        _prepareComputer(_computerStore, compid, partition);
+        PrepareComputer(_computerStore, compid, partition);
 
         _computerStore[compid][partition][key] = value;
     }
@@ -107,7 +107,7 @@ public class KShared : Kernel
     {
         var comp = _context.Computer.ID;
 
-        _prepareComputer(_computerStore, comp, partition);
+        PrepareComputer(_computerStore, comp, partition);
 
         string removed;
 
@@ -124,7 +124,7 @@ public class KShared : Kernel
     public string[] GetComputerQueue(string partition, string key)
     {
         var comp = _context.Computer.ID;
-        _prepareComputer(_computerQueues, comp, partition, key);
+        PrepareComputer(_computerQueues, comp, partition, key);
         return _computerQueues[comp][partition][key].ToArray();
     }
 
@@ -134,7 +134,7 @@ public class KShared : Kernel
     public void AddComputerQueue(string partition, string key, string value, int maxSize)
     {
         var comp = _context.Computer.ID;
-        _prepareComputer(_computerQueues, comp, partition, key);
+        PrepareComputer(_computerQueues, comp, partition, key);
         var queue = _computerQueues[comp][partition][key];
         queue.Enqueue(value);
         while (queue.Count > maxSize)
@@ -154,7 +154,7 @@ public class KShared : Kernel
     public void ComputerEnterLock(string partition, string key)
     {
         var comp = _context.Computer.ID;
-        _prepareComputer(_computerLocks, comp, partition);
+        PrepareComputer(_computerLocks, comp, partition);
         _computerLocks[comp][partition].TryAdd(key, Guid.NewGuid().ToString());
         System.Threading.Monitor.Enter(_computerLocks[comp][partition][key]);
     }
@@ -165,7 +165,7 @@ public class KShared : Kernel
     public void ComputerExitLock(string partition, string key)
     {
         var comp = _context.Computer.ID;
-        _prepareComputer(_computerLocks, comp, partition);
+        PrepareComputer(_computerLocks, comp, partition);
         _computerLocks[comp][partition].TryAdd(key, Guid.NewGuid().ToString());
         System.Threading.Monitor.Exit(_computerLocks[comp][partition][key]);
     }
@@ -174,14 +174,14 @@ public class KShared : Kernel
 
     #region Utility
 
-    private void _prepareComputer(SConcurrentDictionary<Guid, SConcurrentDictionary<string, SConcurrentDictionary<string, string>>> source, Guid computer, string partition)
+    private void PrepareComputer(SConcurrentDictionary<Guid, SConcurrentDictionary<string, SConcurrentDictionary<string, string>>> source, Guid computer, string partition)
     {
         //initialize lists if does not exist
         source.TryAdd(computer, new SConcurrentDictionary<string, SConcurrentDictionary<string, string>>());
         source[computer].TryAdd(partition, new SConcurrentDictionary<string, string>());
     }
 
-    private void _prepareComputer(SConcurrentDictionary<Guid, SConcurrentDictionary<string, SConcurrentDictionary<string, ConcurrentQueue<string>>>> source, Guid computer, string partition, string key)
+    private void PrepareComputer(SConcurrentDictionary<Guid, SConcurrentDictionary<string, SConcurrentDictionary<string, ConcurrentQueue<string>>>> source, Guid computer, string partition, string key)
     {
         source.TryAdd(computer, new SConcurrentDictionary<string, SConcurrentDictionary<string, ConcurrentQueue<string>>>());
         source[computer].TryAdd(partition, new SConcurrentDictionary<string, ConcurrentQueue<string>>());

@@ -306,8 +306,8 @@ public class Recipe
     public int GetAdjustedTime(Computer computer)
     {
         // Decrease by 10% per unit of CPU
-        float CPUTimeReduction = 1f - computer.Hardware["CPU"] * 0.1f;
-        return (int)(Time * CPUTimeReduction);
+        float cpuTimeReduction = 1f - computer.Hardware["CPU"] * 0.1f;
+        return (int)(Time * cpuTimeReduction);
     }
 
     public int GetProgress(Computer computer)
