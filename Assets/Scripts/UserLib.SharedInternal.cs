@@ -82,7 +82,7 @@ public partial class UserLib : IShared {
 				});
 				
 				// Stop at 100%
-				if(percent >= 1.0) {
+				if(options.Percent >= 1.0) {
 					break;
 				}
 			}

@@ -199,7 +199,14 @@ public class ProgramsTests
 
         Harness.Type("c");
         Wait("Compiling");
-        Clock.Game.AddSeconds(recipe.GetAdjustedTime(computer));
+        // As at normal speed, the clock crosses the last percent in small steps, each seen by the dialog
+        int total = recipe.GetAdjustedTime(computer) * 1000;
+        Clock.Game.AddSeconds((total * 0.99 - recipe.GetProgress(computer)) / 1000);
+        for (int progress; (progress = recipe.GetProgress(computer)) != -1; )
+        {
+            Clock.Game.AddSeconds(2);
+            Wait(() => recipe.GetProgress(computer) is var now && (now == -1 || now >= Math.Min(progress + 2000, total)));
+        }
         Wait(() => computer.VFS.ValidPath("/Libraries/ANSILib") && recipe.GetProgress(computer) == -1);
         Wait("ANSILib                1");
         Wait(() => Harness.UI.FundsAmount.text.Contains("compiled")); // the notification
